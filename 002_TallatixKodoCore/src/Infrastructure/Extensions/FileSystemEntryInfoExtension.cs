@@ -1,0 +1,26 @@
+using Alphaleonis.Win32.Filesystem;
+using System;
+
+namespace Tallatix.Kodo.Core.Infrastructure.Extensions
+{
+    public static class FileSystemEntryInfoExtension
+    {
+        /// <summary>
+        /// Returns the later of modification and creation time, matching
+        /// FileHelper.GetLastModyficationTime.
+        /// </summary>
+        public static DateTime GetLastModifiedDate(this FileSystemEntryInfo fileSystemEntryInfo)
+        {
+            DateTime lastModyficationDate;
+            if (fileSystemEntryInfo.LastModified > fileSystemEntryInfo.Created)
+            {
+                lastModyficationDate = fileSystemEntryInfo.LastModified;
+            }
+            else
+            {
+                lastModyficationDate = fileSystemEntryInfo.Created;
+            }
+            return lastModyficationDate;
+        }
+    }
+}

@@ -1,0 +1,345 @@
+using Serilog;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.Mvvm;
+using Tallatix.Kodo.Core.Mvvm.Configuration.Attributes;
+using Tallatix.Kodo.Core.Properties;
+using Tallatix.Kodo.Core.Services.Api;
+using Tallatix.Kodo.Core.Services.Remote.Responses;
+using System;
+using System.Security;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+
+namespace Tallatix.Kodo.Core.Mvvm
+{
+    public class SetPasswordViewModel : ViewModel
+    {
+        public System.Action<string> ReturnToLoginViev;
+
+        private string _errorPassowrdText = "";
+
+        private bool _ErrorPassowrdTextVisible;
+
+        private bool _isPasswordValid;
+
+        private bool _isUseArLeastNCharactersVisible;
+
+        private int _minimumCharacters = 1;
+
+        private SecureString _newPassword;
+
+        private SecureString _newPasswordConfirm;
+
+        private bool _useLowercaseLetters;
+
+        private bool _useNumbers;
+
+        private bool _useSpecialCharacters;
+
+        private bool _useUppercaseLetters;
+
+        private PasswordPolicyResult PasswordPolicy;
+
+        private string ServerAddress;
+
+        private string UserName;
+
+        public SetPasswordViewModel(string userName, string serverAddress)
+        {
+            UserName = userName;
+            ServerAddress = serverAddress;
+            ConfirmCommand = new RelayCommand(OnConfirm);
+        }
+
+        protected override void OnInitView()
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(ServerAddress))
+                {
+                    using (var api = new ApiProxyService())
+                    {
+                        api.Connect();
+
+                        PasswordPolicy = api.GetPasswordPolicy(ServerAddress, UserName);
+
+                        if (PasswordPolicy != null)
+                        {
+                            MinimumCharacters = PasswordPolicy.MinPasswordLength;
+                       
+                            IsUseAtLeastNCharactersVisible = true;
+                            UseLowercaseLetters = PasswordPolicy.UseLowerCaseLetters;
+                            UseNumbers = PasswordPolicy.UseNumbers;
+                            UseSpecialCharacters = PasswordPolicy.UseSpecialCharacters;
+                            UseUppercaseLetters = PasswordPolicy.UseUpperCaseLetters;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "SetPasswordViewModel OnInitView exception:");
+            }
+        }
+
+        public bool IsUseAtLeastNCharactersVisible
+        {
+            get { return _isUseArLeastNCharactersVisible; }
+            set
+            {
+                _isUseArLeastNCharactersVisible = value;
+                RaisePropertyChanged("IsUseAtLeastNCharactersVisible");
+            }
+        }
+
+        public int MinimumCharacters
+        {
+            get { return _minimumCharacters; }
+            set
+            {
+                _minimumCharacters = value;
+                RaisePropertyChanged("MinimumCharacters");
+                RaisePropertyChanged("UseAtLeastNCharactersText");
+            }
+        }
+
+        public string UseAtLeastNCharactersText
+        {
+            get
+            {
+                string wordForm = MessageFormatingHealper.GetWordFormByCurrentCulture(MinimumCharacters,
+                                                                            Resources.characterSingular,
+                                                                            Resources.charactersPlural1,
+                                                                            Resources.charactersPlural2);
+
+                return String.Format(Resources.PasswordPolicy_UseAtLeastNCharacters, _minimumCharacters, wordForm);
+            }
+        }
+
+        public bool UseLowercaseLetters
+        {
+            get { return _useLowercaseLetters; }
+            set
+            {
+                _useLowercaseLetters = value;
+                RaisePropertyChanged("UseLowercaseLetters");
+            }
+        }
+
+        public string UseLowercaseLettersText
+        {
+            get { return Resources.PasswordPolicy_UseLowercaseLetters; }
+        }
+
+        public bool UseNumbers
+        {
+            get { return _useNumbers; }
+            set
+            {
+                _useNumbers = value;
+                RaisePropertyChanged("UseNumbers");
+            }
+        }
+
+        public string UseNumbersText
+        {
+            get
+            {
+                return Resources.PasswordPolicy_UseNumbers;
+            }
+        }
+
+
+        public bool UseSpecialCharacters
+        {
+            get { return _useSpecialCharacters; }
+            set
+            {
+                _useSpecialCharacters = value;
+                RaisePropertyChanged("UseSpecialCharacters");
+            }
+        }
+
+        public string UseSpecialCharactersText
+        {
+            get { return Resources.PasswordPolicy_UseSpecialCharacters; }
+        }
+
+        public bool UseUppercaseLetters
+        {
+            get { return _useUppercaseLetters; }
+            set
+            {
+                _useUppercaseLetters = value;
+                RaisePropertyChanged("UseUppercaseLetters");
+            }
+        }
+
+        public string UseUppercaseLettersText
+        {
+            get { return Resources.PasswordPolicy_UseUppercaseLetters; }
+        }
+
+        public string ErrorPassowrdText
+        {
+            get { return _errorPassowrdText; }
+            private set
+            {
+                _errorPassowrdText = value;
+                RaisePropertyChanged("ErrorPassowrdText");
+            }
+        }
+
+        public bool ErrorPassowrdTextVisible
+        {
+            get { return _ErrorPassowrdTextVisible; }
+            set
+            {
+                _ErrorPassowrdTextVisible = value;
+                RaisePropertyChanged("ErrorPassowrdTextVisible");
+            }
+        }
+
+        public bool IsPasswordValid
+        {
+            get { return _isPasswordValid; }
+            set
+            {
+                _isPasswordValid = value;
+                RaisePropertyChanged("IsPasswordValid");
+            }
+        }
+
+        [PasswordRequired(ErrorMessageResourceName = "PasswordRequired",
+            ErrorMessageResourceType = typeof (Resources))]
+        public SecureString NewPassword
+        {
+            get { return _newPassword; }
+            set
+            {
+                _newPassword = value;
+                ValidatePassword();
+                RaisePropertyChanged("NewPassword");
+            }
+        }
+
+        [
+            PasswordRequired(ErrorMessageResourceName = "PasswordRequired",
+                ErrorMessageResourceType = typeof (Resources))]
+        public SecureString NewPasswordConfirm
+        {
+            get { return _newPasswordConfirm; }
+            set
+            {
+                _newPasswordConfirm = value;
+                ValidatePassword();
+                RaisePropertyChanged("NewPasswordConfirm");
+            }
+        }
+
+        public ICommand ConfirmCommand { set; get; }
+
+        private string GetPassword(SecureString password)
+        {
+            return Encryption.ToInsecureString(password);
+        }
+
+        private void OnConfirm()
+        {
+            try
+            {
+                var task = Task.Factory.StartNew(() =>
+                {
+                    try
+                    {
+                        Application.Current.Dispatcher.Invoke(() => IsLoading = true);
+
+                        var newPasswordString = GetPassword(NewPassword);
+
+
+                        using (var api = new ApiProxyService())
+                        {
+                            api.Connect();
+
+                            var response = api.SetPassword(ServerAddress, UserName, newPasswordString, false);
+                            if (response != null)
+                            {
+                                if (response.ErrorCode == Enums.SetPassowrdErrorCode.Ok)
+                                {
+
+                                    var changeView = ReturnToLoginViev;
+                                    changeView?.Invoke("");
+                                }
+                                else
+                                {
+                                    ErrorPassowrdTextVisible = true;
+                                    ErrorPassowrdText = response.ErrorCode.ToString();
+                                }
+                            }
+                            else
+                            {
+                                ErrorPassowrdTextVisible = true;
+                                ErrorPassowrdText = Resources.UnexpectedErrorHasOccurred;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        Application.Current.Dispatcher.Invoke(() => IsLoading = false);
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "SetPasswordViewModel OnConfirm exception:");
+
+                ErrorPassowrdText = Resources.UnexpectedErrorHasOccurred;
+                ErrorPassowrdTextVisible = true;
+            }
+        }
+
+        private void ValidatePassword()
+        {
+            try
+            {
+                ErrorPassowrdText = "";
+                ErrorPassowrdTextVisible = false;
+
+                string passwordString = GetPassword(NewPassword);
+                string passwordConfirmString = GetPassword(NewPasswordConfirm);
+
+                if (!passwordString.Equals(passwordConfirmString))
+                {
+                    ErrorPassowrdText = Resources.PasswordDoesNotMatch;
+                    ErrorPassowrdTextVisible = true;
+                    IsPasswordValid = false;
+                    return;
+                }
+
+                if (PasswordPolicy != null && !passwordString.IsPasswordValid(PasswordPolicy))
+                {
+                    ErrorPassowrdTextVisible = true;
+                    IsPasswordValid = false;
+
+                    if (!passwordString.IsNotContainSpecialUnAllowedCharacters())
+                    {
+                        ErrorPassowrdText = Resources.PasswordContainsInvalidCharacters;
+                    }
+                    else
+                    {
+                        ErrorPassowrdText = Resources.PasswordComplexity;
+                    }
+                    return;
+                }
+            }
+            catch (System.Exception ex)
+            {
+               Serilog.Log.Error(ex, "ValidatePassword error:");
+            }
+
+            IsPasswordValid = true;
+        }
+    }
+}

@@ -1,0 +1,501 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Tallatix.Kodo.Core.Infrastructure.Mapping;
+using Scc = Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Infrastructure.Tsm;
+using Tallatix.TsmApi.Net;
+
+namespace Tallatix.Kodo.Core.Services.Tsm
+{
+    public class TsmListService : IDisposable
+    {
+        private string _host;
+
+        private string _password;
+
+        private string _username;
+
+        /// <summary>
+        /// True for the parameterless constructor, false when host and credentials are supplied;
+        /// decides which pool AcuireSession uses.
+        /// </summary>
+        private bool IsLoacal = true;
+
+        public TsmListService()
+        {
+            IsLoacal = true;
+        }
+
+        public TsmListService(string host, string username, string password)
+        {
+            _password = password;
+
+            _username = username;
+
+            _host = host;
+
+            IsLoacal = false;
+        }
+
+        /// <summary>
+        /// Holds no resources; sessions are released inside each method.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
+        public List<Scc::TsmObjectDto> GetAllFilesFromRemoteStorage(bool onlyActive)
+        {
+            var result = new List<Scc::TsmObjectDto>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
+                {
+                    tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                    // Each filespace must be connected before GetBackupInfo, which queries the
+                    // connected filespace; results from all filespaces go into one list.
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, onlyActive,
+                        TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                }
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                {
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+                }
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetAllObjectsFromRemoteStorage()
+        {
+            var result = new List<Scc::TsmObjectDto>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
+                {
+                    tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                }
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetAllObjectsFromRemoteStorage(
+            string server,
+            string node,
+            string password)
+        {
+            TsmSession tsmSession = null;
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            try
+            {
+                tsmSession = new TsmSession(server, node, password);
+                foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
+                {
+                    tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetAvailableBackupVersions(Scc::TsmObjectDto tsmObjectDto)
+        {
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
+                TsmObject map = Mapper.Map<Scc::TsmObjectDto, TsmObject>(tsmObjectDto, true);
+                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>(p => new Scc::TsmObjectDto(p)).ToList<Scc::TsmObjectDto>();
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetAvailableBackupVersions(
+            Scc::TsmObjectDto tsmObjectDto,
+            string server,
+            string node,
+            string password,
+            bool showDeletedFile)
+        {
+            TsmSession tsmSession = null;
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            try
+            {
+                tsmSession = new TsmSession(server, node, password);
+                tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
+                TsmObject map = Mapper.Map<Scc::TsmObjectDto, TsmObject>(tsmObjectDto, true);
+                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, showDeletedFile, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>(p => new Scc::TsmObjectDto(p)).ToList<Scc::TsmObjectDto>();
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetDirectoryFromWorkstation(
+            string fileSpace,
+            string hl,
+            DateTime pointInTime,
+            string server,
+            string node,
+            string password,
+            bool showDeletedFile)
+        {
+            TsmSession tsmSession = null;
+            List<Scc::TsmObjectDto> source = new List<Scc::TsmObjectDto>();
+            try
+            {
+                tsmSession = new TsmSession(server, node, password);
+                tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.DIRECTORY).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                // list comes from ToList and is never null here, so only the showDeletedFile
+                // branch matters.
+                if (list != null)
+                {
+                    if (showDeletedFile)
+                        list = this.AddDeletedDirectory(hl, list, pointInTime, tsmSession);
+                    source = list;
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+            return source;
+        }
+        public List<Scc::TsmObjectDto> GetFileFromWorkstation(
+            string fileSpace,
+            string hl,
+            DateTime pointInTime,
+            string server,
+            string node,
+            string password,
+            bool showDeletedFile,
+            int pageSize,
+            int pageNumber)
+        {
+            TsmSession tsmSession = null;
+            try
+            {
+                List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+                tsmSession = new TsmSession(server, node, password);
+                tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                // Paging is applied before deleted files are merged, so one page can hold more
+                // than pageSize items; pageNumber is 1-based, e.g. pageSize 50, pageNumber 3 skips
+                // 100 and takes 50. A pageNumber of 0 gives a negative skip, which Skip treats as
+                // 0.
+                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.FILE).Skip<TsmObject>((pageNumber - 1) * pageSize).Take<TsmObject>(pageSize).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                if (list != null)
+                {
+                    if (showDeletedFile)
+                        list = this.AddDeletedFiles(hl, list, pointInTime, tsmSession);
+                    result = list;
+                }
+
+                return result;
+            }
+            catch
+            {
+                // Failures are rethrown here, unlike the other workstation listings, which return
+                // an empty list on error.
+                throw;
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+        }
+
+        public List<string> GetFileSpaces()
+        {
+            List<string> result = new List<string>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                result = tsmSession.Proxy.GetFileSpaces().ToList<string>();
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<string> GetFileSpaces(string server, string node, string password)
+        {
+            TsmSession tsmSession = null;
+            List<string> list = new List<string>();
+            try
+            {
+                tsmSession = new TsmSession(server, node, password);
+                list = tsmSession.Proxy.GetFileSpaces().ToList<string>();
+                // Sort is ordinal-by-culture on the filespace names; this overload has no catch,
+                // so errors reach the caller after the session is disposed.
+                if (list != null)
+                    list.Sort();
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+            return list;
+        }
+
+        public List<string> GetMgmtClasses()
+        {
+            List<string> result = new List<string>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                result = tsmSession.Proxy.GetMgmtClasses().ToList<string>();
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetObjectsFromRemoteDirectory(
+            string hl,
+            string server,
+            string node,
+            string password)
+        {
+            TsmSession tsmSession = null;
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            try
+            {
+                tsmSession = new TsmSession(server, node, password);
+                foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
+                {
+                    tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo(hl, (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                }
+            }
+            finally
+            {
+                tsmSession?.Dispose();
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> GetObjectsFromRemoteStorage(string filespace, string hl)
+        {
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                tsmSession.Proxy.ConnectToFileSpace(filespace);
+                // Unlike the other queries, no object type is passed and the third argument is
+                // true.
+                result = tsmSession.Proxy.GetBackupInfo(hl, (string) null, true).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> SearchFileFromRemoteStorage(
+            string fileSpace,
+            string ll,
+            DateTime pointInTime)
+        {
+            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            TsmSession tsmSession = null;
+            try
+            {
+                tsmSession = this.AcuireSession();
+                tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                // "*" as high-level name matches any path, so this searches the low-level name
+                // across the whole filespace as of pointInTime.
+                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+            }
+            catch
+            {
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+            return result;
+        }
+
+        public List<Scc::TsmObjectDto> SearchFileFromWorkstation(
+            string fileSpace,
+            string ll,
+            DateTime pointInTime,
+            string server,
+            string node,
+            string password)
+        {
+            TsmSession tsmSession = null;
+            try
+            {
+                List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+                tsmSession = new TsmSession(server, node, password);
+                tsmSession.Proxy.ConnectToFileSpace(fileSpace);
+                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                return result;
+            }
+            catch
+            {
+                // This session was built directly rather than taken from TsmSessionProvider, yet
+                // it is handed to the provider's Close/Free calls instead of being disposed like
+                // in the other direct-session methods.
+                TsmSessionProvider.Instance.CloseSession(tsmSession);
+                tsmSession = null;
+                throw;
+            }
+            finally
+            {
+                if (tsmSession != null)
+                    TsmSessionProvider.Instance.FreeSession(tsmSession);
+            }
+        }
+
+        /// <summary>
+        /// Chooses the pooled local session or a pooled remote session keyed by the constructor's
+        /// host and credentials; a null or empty host reaches the provider as given.
+        /// </summary>
+        private TsmSession AcuireSession()
+        {
+            return this.IsLoacal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(this._host, this._username, this._password);
+        }
+
+        private List<Scc::TsmObjectDto> AddDeletedDirectory(
+            string hl,
+            List<Scc::TsmObjectDto> existingFileList,
+            DateTime pointInTime,
+            TsmSession tsmSession)
+        {
+            var dictionary = new Dictionary<string, Scc::TsmObjectDto>();
+            foreach (Scc::TsmObjectDto tsmObjectDto in existingFileList)
+                dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
+            foreach (Scc::TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.DIRECTORY).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>())
+            {
+                // IsDeleted is set on every fetched entry before the date filter, so any entry
+                // that replaces an existing one is also flagged deleted.
+                tsmObjectDto1.IsDeleted = true;
+                // Only deleted entries backed up at or before pointInTime are merged; for a name
+                // already present, the later backup wins (09:00 replaces 08:00; an equal time
+                // keeps the existing entry).
+                if (tsmObjectDto1.BackupDate <= pointInTime)
+                {
+                    if (!dictionary.ContainsKey(tsmObjectDto1.FullName))
+                        dictionary.Add(tsmObjectDto1.FullName, tsmObjectDto1);
+                    else if (dictionary[tsmObjectDto1.FullName].BackupDate < tsmObjectDto1.BackupDate)
+                        dictionary[tsmObjectDto1.FullName] = tsmObjectDto1;
+                }
+            }
+            // The result order follows dictionary enumeration, not the order the server returned,
+            // so callers should not rely on it.
+            existingFileList = dictionary.Select<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>((Func<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>)(v => v.Value)).ToList<Scc::TsmObjectDto>();
+            return existingFileList;
+        }
+
+        private List<Scc::TsmObjectDto> AddDeletedFiles(
+            string hl,
+            List<Scc::TsmObjectDto> existingFileList,
+            DateTime pointInTime,
+            TsmSession tsmSession)
+        {
+            var dictionary = new Dictionary<string, Scc::TsmObjectDto>();
+            foreach (Scc::TsmObjectDto tsmObjectDto in existingFileList)
+                dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
+            foreach (Scc::TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>())
+            {
+                tsmObjectDto1.IsDeleted = true;
+                // Only deleted entries backed up at or before pointInTime are merged; for a name
+                // already present, the later backup wins, and on equal BackupDate the entry
+                // already in the dictionary stays.
+                if (tsmObjectDto1.BackupDate <= pointInTime)
+                {
+                    if (!dictionary.ContainsKey(tsmObjectDto1.FullName))
+                        dictionary.Add(tsmObjectDto1.FullName, tsmObjectDto1);
+                    else if (dictionary[tsmObjectDto1.FullName].BackupDate < tsmObjectDto1.BackupDate)
+                        dictionary[tsmObjectDto1.FullName] = tsmObjectDto1;
+                }
+            }
+            existingFileList = dictionary.Select<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>((Func<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>)(v => v.Value)).ToList<Scc::TsmObjectDto>();
+            return existingFileList;
+        }
+    }
+}
