@@ -81,7 +81,7 @@ namespace Tallatix.Kodo.Service
                 if (!File.Exists(ApplicationConfigurationManager.DatabasePath))
                 {
                     // CreateDatabase needs the folder to exist first.
-                    Directory.CreateDirectory(ApplicationConfigurationManager.AppDataPath);
+                    Directory.CreateDirectory(ApplicationConfigurationManager.AppData);
                     Log.Error("Database is missing: {path}", ApplicationConfigurationManager.DatabasePath);
                     engine.CreateDatabase();
                 }

@@ -1,16 +1,11 @@
 using Serilog;
-using Tallatix.Kodo.Core.Infrastructure.Collections;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
-using Tallatix.Kodo.Core.Infrastructure.Http;
 using Tallatix.Kodo.Core.Infrastructure.Mvvm;
 using Tallatix.Kodo.Core.Model.Configuration;
-using Tallatix.Kodo.Core.Model.Security;
 using Tallatix.Kodo.Core.Mvvm.Configuration;
 using Tallatix.Kodo.Core.Services.Api;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
-using Tallatix.Kodo.Core.Services.Remote.Proxies;
-using Tallatix.Tsm.Framework.Services.Remoting;
 using System;
 using System.IO;
 using System.ServiceModel;

@@ -1,5 +1,4 @@
 using Tallatix.Kodo.Core.Infrastructure.Model;
-using Tallatix.Kodo.Core.Infrastructure.Model.Security;
 using Tallatix.Kodo.Core.Infrastructure.Mvvm;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Services.Api;

@@ -2,13 +2,11 @@ using System;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using System.Windows;
-using Tallatix.Kodo.Core.Infrastructure.Communication.Subscribers;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Infrastructure.Mvvm;
 using Tallatix.Kodo.Core.Mvvm.Configuration;
 using Tallatix.Kodo.Core.Properties;
 using Tallatix.Kodo.Core.Services.Api;
-using Tallatix.Kodo.Core.Services.Communication;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 

@@ -13,7 +13,6 @@ using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services.Dto;
-using Tallatix.Kodo.Core.Services.FileSystem;
 
 namespace Tallatix.Kodo.Core.Services
 {

@@ -392,7 +392,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             }
 
             var uri = new Uri(path);
-            return Alphaleonis.Win32.Filesystem.Path.GetFullPath(uri.LocalPath).TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+            return Path.GetFullPath(uri.LocalPath).TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
         }
 
         /// <summary>

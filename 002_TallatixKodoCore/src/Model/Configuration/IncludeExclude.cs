@@ -1,7 +1,6 @@
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Logging;
 using Tallatix.Kodo.Core.Infrastructure.Model;
-using Tallatix.Kodo.Core.Model.Tasks;
 using Tallatix.Kodo.Core.Services.Api;
 using System;
 using System.Collections.Generic;

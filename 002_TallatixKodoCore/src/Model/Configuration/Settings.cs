@@ -1,7 +1,6 @@
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Model;
-using Tallatix.Kodo.Core.Infrastructure.Service;
 using Tallatix.Kodo.Core.Model.Storage;
 using System;
 using System.Collections.Generic;

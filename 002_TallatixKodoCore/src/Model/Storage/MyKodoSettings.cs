@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using Tallatix.Kodo.Core.Infrastructure.Model;
-using Tallatix.Kodo.Core.Services.Remote.Responses.MyKodo;
 
 namespace Tallatix.Kodo.Core.Model.Storage
 {

@@ -7,7 +7,6 @@ using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Model;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
-using Tallatix.Kodo.Core.Services.Remote.Responses.MyKodo;
 using Tallatix.Kodo.Core.Services.Remote.Responses.MyKodoShare;
 
 namespace Tallatix.Kodo.Core.Model.Storage

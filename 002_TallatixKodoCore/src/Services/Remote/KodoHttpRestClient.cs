@@ -1,6 +1,5 @@
 namespace Tallatix.Kodo.Core.Services.Remote
 {
-  using Tallatix.Kodo.Core.Common;
   using Tallatix.Kodo.Core.Infrastructure.Extensions;
   using Tallatix.Kodo.Core.Infrastructure.Helpers;
   using Tallatix.Kodo.Core.Infrastructure.Rest;

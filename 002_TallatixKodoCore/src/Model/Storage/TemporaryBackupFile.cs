@@ -1,0 +1,36 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.IO;
+using Tallatix.Kodo.Core.Services.Enums;
+
+namespace Tallatix.Kodo.Core.Model.Storage
+{
+    /// <summary>
+    /// A file copied into the temporary folder and waiting for upload; queued again at start.
+    /// </summary>
+    [Table("TemporaryBackupFiles")]
+    public class TemporaryBackupFile : BackupFileBase
+    {
+        public TemporaryBackupFile()
+        {
+        }
+
+        public FileType TempFileType { get; set; }
+
+        [StringLength(1024)]
+        public string TemporaryFilePath { get; set; }
+
+        [StringLength(50)]
+        public string MgmtClass { get; set; }
+
+        public ChangeType ChangeType { get; set; }
+
+        public static void DeleteTemporaryBackupFile(string path)
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}

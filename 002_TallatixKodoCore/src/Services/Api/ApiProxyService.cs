@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using Tallatix.Kodo.Core.Infrastructure.DTO;
+using Tallatix.Kodo.Core.Infrastructure.Rest;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Enums;
+using Tallatix.Kodo.Core.Services.Remote.Responses;
+
+namespace Tallatix.Kodo.Core.Services.Api
+{
+    /// <summary>
+    /// Client of the service's local API over the client endpoint the App.config names. Restore
+    /// progress comes back through DataRestored and goes to the progress action of the running call.
+    /// </summary>
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    public class ApiProxyService : IRestoreServiceCallback, IDisposable
+    {
+        public const string EndpointName = "KodoApiClient";
+
+        private DuplexChannelFactory<IApiService> _factory;
+        private IApiService _channel;
+        private Action<long> _progress;
+
+        /// <summary>
+        /// Opens the channel; a second call keeps an open channel and replaces a faulted one.
+        /// </summary>
+        public void Connect()
+        {
+            var current = _channel as ICommunicationObject;
+            if (current != null && current.State == CommunicationState.Opened)
+                return;
+
+            CloseChannel();
+            _factory = new DuplexChannelFactory<IApiService>(new InstanceContext(this), EndpointName);
+            _channel = _factory.CreateChannel();
+            ((ICommunicationObject)_channel).Open();
+        }
+
+        public void DataRestored(long bytesRead)
+        {
+            _progress?.Invoke(bytesRead);
+        }
+
+        public void Dispose()
+        {
+            CloseChannel();
+        }
+
+        private void CloseChannel()
+        {
+            foreach (var communicationObject in new[] { _channel as ICommunicationObject, _factory })
+            {
+                if (communicationObject == null)
+                    continue;
+                try
+                {
+                    if (communicationObject.State == CommunicationState.Opened)
+                        communicationObject.Close();
+                    else
+                        communicationObject.Abort();
+                }
+                catch (Exception)
+                {
+                    communicationObject.Abort();
+                }
+            }
+            _channel = null;
+            _factory = null;
+        }
+
+        private long WithProgress(Action<long> progress, Func<long> call)
+        {
+            _progress = progress;
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                _progress = null;
+            }
+        }
+
+        public void CancelRestoring() => _channel.CancelRestoring();
+
+        public SetEncryptionSettingsResult ChangeEncryptionPassword(string newPassword, string oldPassword) => _channel.ChangeEncryptionPassword(newPassword, oldPassword);
+
+        public void ChangeServer(string server) => _channel.ChangeServer(server);
+
+        public DeploymentResponse ConfigureApplicationWithToken(string token, string osUserName) => _channel.ConfigureApplicationWithToken(token, osUserName);
+
+        public void ConfirmActualization() => _channel.ConfirmActualization();
+
+        public long DownloadMobileEncryptedFile(RestoreObject restoreObject, string restorePath, Action<long> progress) =>
+            WithProgress(progress, () => _channel.DownloadMobileEncryptedFile(restoreObject, restorePath));
+
+        public long DownloadMobileFile(RestoreObject restoreObject, string restorePath, Action<long> progress) =>
+            WithProgress(progress, () => _channel.DownloadMobileFile(restoreObject, restorePath));
+
+        public bool DownloadPackage(string version, string destinationPath, bool forceInstallation) => _channel.DownloadPackage(version, destinationPath, forceInstallation);
+
+        public List<DeviceListRecordForDevice> GetAllDevice() => _channel.GetAllDevice();
+
+        public IList<TsmObjectDto> GetAvailableBackupVersionsFromWorkStation(TsmObjectDto tsmObjectDto, Workstation workstation, bool showDeletedFile) =>
+            _channel.GetAvailableBackupVersionsFromWorkStation(tsmObjectDto, workstation, showDeletedFile);
+
+        public List<Element> GetBackupedFileVersions(string deviceGuid, string path) => _channel.GetBackupedFileVersions(deviceGuid, path);
+
+        public ClientSettings GetClientSettings() => _channel.GetClientSettings();
+
+        public Settings GetConfiguration() => _channel.GetConfiguration();
+
+        public ApplicationOverviewDto GetDeviceStorageInfo() => _channel.GetDeviceStorageInfo();
+
+        public List<TsmObjectDto> GetDirectoryFromWorkstation(string directoryName, string path, DateTime pointInTime, Workstation workstation, bool showDeleted) =>
+            _channel.GetDirectoryFromWorkstation(directoryName, path, pointInTime, workstation, showDeleted);
+
+        public List<EmailClientType> GetEmailClientTypes() => _channel.GetEmailClientTypes();
+
+        public List<FileExtension> GetFileExtensions() => _channel.GetFileExtensions();
+
+        public List<TsmObjectDto> GetFileFromWorkstation(string fileName, string path, DateTime pointInTime, Workstation workstation, bool showDeleted, int limit, int offset) =>
+            _channel.GetFileFromWorkstation(fileName, path, pointInTime, workstation, showDeleted, limit, offset);
+
+        public List<Element> GetFilesList(string deviceGuid, string path, DateTime pointInTime, bool includesubdirs = false) =>
+            _channel.GetFilesList(deviceGuid, path, pointInTime, includesubdirs);
+
+        public List<string> GetFileSpacesForWorkstation(Workstation workstation) => _channel.GetFileSpacesForWorkstation(workstation);
+
+        public string GetKodoLanguage() => _channel.GetKodoLanguage();
+
+        public DateTime? GetLastBackupDone() => _channel.GetLastBackupDone();
+
+        public List<string> GetMgmtClasses(string host, string username, string password) => _channel.GetMgmtClasses(host, username, password);
+
+        public Notification GetNotification() => _channel.GetNotification();
+
+        public PasswordPolicyResult GetPasswordPolicy(string server, string userName) => _channel.GetPasswordPolicy(server, userName);
+
+        public ProtectionState GetProtectedState() => _channel.GetProtectedState();
+
+        public List<Workstation> GetWorkstations() => _channel.GetWorkstations();
+
+        public EncryptionInfo IsEncriptionEnable() => _channel.IsEncriptionEnable();
+
+        public UpdateDTO IsUpdateRequired() => _channel.IsUpdateRequired();
+
+        public List<Element> ListMobileDir(string deviceGuid, string path, DateTime pointInTime, bool includeSubdirs) => _channel.ListMobileDir(deviceGuid, path, pointInTime, includeSubdirs);
+
+        public List<Element> ListMobileVersion(string deviceGuid, string path) => _channel.ListMobileVersion(deviceGuid, path);
+
+        public void Logout() => _channel.Logout();
+
+        public void PausingSendingFor(int milisecond) => _channel.PausingSendingFor(milisecond);
+
+        public TallatixUserDetailsForUser RefreshUserPhoto() => _channel.RefreshUserPhoto();
+
+        public SetEncryptionSettingsResult ResolvEncryptionPoliceConflict() => _channel.ResolvEncryptionPoliceConflict();
+
+        public long RestorEncryptedObject(Workstation workstation, RestoreObject restorObject, DateTime? pointInTime, string restorePath, Action<long> progress) =>
+            WithProgress(progress, () => _channel.RestorEncryptedObject(workstation, restorObject, pointInTime, restorePath));
+
+        public long RestoreObject(TsmObjectDto tsmObjectDto, DateTime? pointInTime, string restorePath, Action<long> progress) =>
+            WithProgress(progress, () => _channel.RestoreObject(tsmObjectDto, pointInTime, restorePath));
+
+        public long RestoreObjectFromWorkstation(Workstation workstation, TsmObjectDto tsmObjectDto, DateTime? pointInTime, string restorePath, Action<long> progress) =>
+            WithProgress(progress, () => _channel.RestoreObjectFromWorkstation(workstation, tsmObjectDto, pointInTime, restorePath));
+
+        public Settings SaveBackupConfiguration(Settings settings) => _channel.SaveBackupConfiguration(settings);
+
+        public void SaveClientSettings(ClientSettings clientSettings) => _channel.SaveClientSettingsBandwidth(clientSettings);
+
+        public void SaveFileExtensions(List<FileExtension> fileExtensions) => _channel.SaveFileExtensions(fileExtensions);
+
+        public List<TsmObjectDto> SearchFileFromWorkstation(string fileSpace, string ll, DateTime pointInTime, Workstation workstation) =>
+            _channel.SearchFileFromWorkstation(fileSpace, ll, pointInTime, workstation);
+
+        public List<Element> SearchKodoFile(string searchText, string deviceGuid, bool global) => _channel.SearchKodoFile(searchText, deviceGuid, global);
+
+        public SetEncryptionSettingsResult SetEncryptionSettings(bool useEncryption, string newPassword, string oldPassword) => _channel.SetEncryptionSettings(useEncryption, newPassword, oldPassword);
+
+        public void SetKodoLanguage(string language) => _channel.SetKodoLanguage(language);
+
+        public RestResponseObject<ErrorResponse> SetPassword(string server, string userName, string newPassword, bool useOldPassword) =>
+            _channel.SetPassword(server, userName, newPassword, useOldPassword);
+
+        public void SetPasswordRemember(bool rememberPassword) => _channel.SetPasswordRemember(rememberPassword);
+
+        public bool TryAutoLogin(string server) => _channel.TryAutoLogin(server);
+
+        public void UnPausingSending() => _channel.UnPausingSending();
+    }
+}
