@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 
 namespace Tallatix.Kodo.Core.Infrastructure.Configuration
 {
@@ -37,11 +36,11 @@ namespace Tallatix.Kodo.Core.Infrastructure.Configuration
         }
 
         /// <summary>
-        /// The folder of the running program.
+        /// The folder of the running program, where this library is installed beside it.
         /// </summary>
         public static string InstallDir
         {
-            get { return Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location); }
+            get { return Path.GetDirectoryName(typeof(ApplicationConfigurationManager).Assembly.Location); }
         }
 
         /// <summary>
