@@ -170,7 +170,7 @@ namespace Tallatix.Kodo.Core.Services
                     
                     var aucResult = loginService.Login();
 
-                    if (aucResult == null || aucResult.ErrorCode != Infrastructure.Rest.ERestResponseCode.Ok || aucResult.Content == null)
+                    if (aucResult == null || aucResult.ErrorCode != KodoErrorCodes.OK || aucResult.Content == null)
                     {
                         return null;
                     }

@@ -1,7 +1,5 @@
 using Serilog;
 using Tallatix.Kodo.Core.Infrastructure.DTO;
-using Tallatix.Kodo.Core.Infrastructure.Queries;
-using Tallatix.Kodo.Core.RestAPI.Config.AuthenticationAPI.Requests;
 using Tallatix.Kodo.Core.Services.Remote.Handlers;
 using System;
 using System.Collections.Generic;

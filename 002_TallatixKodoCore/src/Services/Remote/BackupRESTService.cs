@@ -102,7 +102,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
             Headers.Clear();
             var url = new UrlBuilder(string.Format("devices/{0}/protected-objects", deviceGuid));
-            return this.DeleteWithErrorResponse(url.Build());
+            return this.DeleteWithErrorResponse<ErrorResponse>(url.Build());
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             {
                 return false;
             }
-            if (restResponse.ErrorCode != KodoErrorCodes.NO_ERROR
+            if (restResponse.ErrorCode != KodoErrorCodes.OK
                 && restResponse.ErrorCode != KodoErrorCodes.FileNotFound
                 && restResponse.ErrorCode != KodoErrorCodes.CannotFindRequestedResource)
             {

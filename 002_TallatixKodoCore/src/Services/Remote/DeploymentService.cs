@@ -31,7 +31,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var resp = Post<DeploymentConfirmationRequest, DeploymentConfirmationResponse>("session/deployment/confirmdesktop", req);
             if (resp != null)
             {
-                if (resp.ErrorCode == KodoErrorCodes.NO_ERROR)
+                if (resp.ErrorCode == KodoErrorCodes.OK)
                 {
                     Log.Information("Deployment completed successfully. Workstation {name} is registered.", req.Name);
                     Log.Debug("Node name: {name}, Tsm server: {address}", resp.Content.TsmNodeName, resp.Content.TsmServerAddress);

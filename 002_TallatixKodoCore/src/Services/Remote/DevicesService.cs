@@ -63,7 +63,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
             var listServers = new List<Workstation>();
             var resp = Get<WorkstationsResponse>("list/gosyncworkstations");
-            if (resp != null && resp.ErrorCode == Services.Enums.KodoErrorCodes.NO_ERROR)
+            if (resp != null && resp.ErrorCode == Services.Enums.KodoErrorCodes.OK)
             {
                 listServers.AddRange(resp.Content.Elements);
             }

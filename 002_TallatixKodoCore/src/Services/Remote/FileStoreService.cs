@@ -9,7 +9,6 @@ using System.Net.Http.Headers;
 using System.Linq.Expressions;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote.Requests;
-using Tallatix.Kodo.Core.Services.Local;
 using Tallatix.Kodo.Core.Infrastructure.DTO;
 
 namespace Tallatix.Kodo.Core.Services.Remote

@@ -1,6 +1,5 @@
 namespace Tallatix.Kodo.Core.Services.Remote
 {
-  using Tallatix.Kodo.Core.Common;
   using Tallatix.Kodo.Core.Infrastructure.Extensions;
   using Tallatix.Kodo.Core.Infrastructure.Helpers;
   using Tallatix.Kodo.Core.Infrastructure.Rest;
@@ -116,7 +115,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
       {
         return true;
       }
-      else if (response.ErrorCode != KodoErrorCodes.NoError &&
+      else if (response.ErrorCode != KodoErrorCodes.OK &&
           response.ErrorCode != KodoErrorCodes.FileNotFound &&
           response.ErrorCode != KodoErrorCodes.CannotFindRequestedResource)
       {
@@ -299,7 +298,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
         if (rez != null)
         {
-          if (rez.ErrorCode == KodoErrorCodes.NoError)
+          if (rez.ErrorCode == KodoErrorCodes.OK)
           {
             _lastSuccessfulLogin = DateTime.Now;
             _needAuthorization = false;
@@ -520,7 +519,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           else if ((int)response.StatusCode >= 400)
           {
             var errorResponse = WebExceptionHandling(response, method.ToString(), uri.ToString());
-            if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.NoError)
+            if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.OK)
             {
               restObjectResponse.ErrorCode = errorResponse.ErrorCode;
               restObjectResponse.ErrorResponse = errorResponse.Content;
@@ -734,7 +733,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           else if ((int)response.StatusCode >= 400)
           {
             var errorResponse = WebExceptionHandling(response, method.ToString(), url);
-            if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.NoError)
+            if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.OK)
             {
               return SetErrorToResponse<ResponseType>(errorResponse);
             }
@@ -805,7 +804,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
     /// <summary>
     /// Parses the body only when it is JSON. It returns the error object only when it carries
-    /// content and a code other than NoError, and null otherwise, so callers can fall back to
+    /// content and a code other than OK, and null otherwise, so callers can fall back to
     /// EnsureSuccessStatusCode.
     /// </summary>
     protected RestResponseObject<ErrorResponse> WebExceptionHandling(HttpResponseMessage webResponse, string method, string url)
@@ -822,7 +821,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         if (mediaType == HttpContentType.CONTENT_TYPE_JSON || mediaType == HttpContentType.CONTENT_TYPE_JSON_UTF8)
         {
           errorResponse = JsonConvert.DeserializeObject<RestResponseObject<ErrorResponse>>(task.Result);
-          if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.NoError)
+          if (errorResponse != null && errorResponse.Content != null && errorResponse.ErrorCode != KodoErrorCodes.OK)
           {
             this.LogErrorResponse(url, method, errorResponse.ErrorCode, webResponse.StatusCode, errorResponse.Content.Details);
             return errorResponse;

@@ -6,7 +6,6 @@ using Tallatix.Kodo.Core.Infrastructure.Streams;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
-using Tallatix.Kodo.Core.Services.Helpers;
 using System.Net.Http;
 
 namespace Tallatix.Kodo.Core.Services.Remote

@@ -6,7 +6,6 @@ using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Infrastructure.Streams;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
-using Tallatix.Kodo.Core.Services.Helpers;
 using Tallatix.Kodo.Core.Services.Remote.Requests;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
 using System;

@@ -172,7 +172,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         public RestResponseObject<ErrorResponse> SetPassword(NewPasswordRequest newPasswordRequest)
         {
             var url = "session/setpassword";
-            return SendRequest<NewPasswordRequest, ErrorResponse>(url, newPasswordRequest, "POST");
+            return SendRequest<NewPasswordRequest, ErrorResponse>(url, newPasswordRequest, "POST", null);
         }
 
     }

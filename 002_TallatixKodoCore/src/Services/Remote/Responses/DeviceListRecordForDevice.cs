@@ -57,7 +57,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses
             {
                 // Only WIN, OSX and LINUX count as desktop. Any other DeviceOS value, including
                 // ones added later, is non-desktop.
-                return DeviceOS == DeviceOS.WIN || DeviceOS == DeviceOS.OSX || DeviceOS == DeviceOS.LINUX;
+                return DeviceOS == DeviceOS.WINDOWS || DeviceOS == DeviceOS.OSX || DeviceOS == DeviceOS.LINUX;
             }
         }
     }
