@@ -1182,9 +1182,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         }
 
         /// <summary>
-        /// ModificationTime here is the DateTime's default ToString in the current culture, and a
-        /// null LastWriteTime gives DateTime.MinValue. SetRestoreObjectHeaders sends a Unix
-        /// timestamp instead.
+        /// ModificationTime here is the element's LastWriteTime as the server sent it, in Unix
+        /// seconds; a null LastWriteTime gives 0.
         /// </summary>
         protected void SetElementHeaders(Element el, TallatixOperation operation)
         {
