@@ -40,24 +40,24 @@ namespace Tallatix.Kodo.Core.Services.Remote
         }
 
         /// <summary>
-        /// Uploads the temporary copy as it is; null when the server does not confirm the file.
+        /// Uploads the file as it is; null when the server does not confirm the file.
         /// </summary>
         public Element SendFile(FileSystemChangeDto fileChanged)
         {
-            using (var fileStream = OpenTemporaryFile(fileChanged))
+            using (var fileStream = OpenSource(fileChanged))
             {
                 return PutFile(fileChanged, HttpClientRestHelper.GetFileSystemChangeHeaders(fileChanged), fileStream, fileStream.Length, null);
             }
         }
 
         /// <summary>
-        /// Uploads the temporary copy encrypted with the session key and the IV, which goes along
+        /// Uploads the file encrypted with the session key and the IV, which goes along
         /// as a hex header; the key GUID from GetSessionKeyAndEncryptedKeyGuid names the key.
         /// </summary>
         public bool BackupAndEncryptObject(FileSystemChangeDto fileChanged, byte[] key, byte[] iv)
         {
             var headers = HttpClientRestHelper.GetFileSystemChangeHeaders(fileChanged, CryptographyHelper.ByteArrayToHexString(iv));
-            using (var fileStream = OpenTemporaryFile(fileChanged))
+            using (var fileStream = OpenSource(fileChanged))
             using (var encryptedStream = CryptographyHelper.GetEncryptStream(fileStream, key, iv))
             {
                 return PutFile(fileChanged, headers, encryptedStream, fileStream.Length + GcmTagSize, _encryptionKeyGuid) != null;
@@ -81,12 +81,15 @@ namespace Tallatix.Kodo.Core.Services.Remote
         }
 
         /// <summary>
-        /// A missing temporary copy throws FileNotFoundException, which the backup takes as a file
+        /// Reads the temporary copy, or the shadow copy of a change that is not staged in the temp
+        /// folder. A missing file throws FileNotFoundException, which the backup takes as a file
         /// that is gone.
         /// </summary>
-        private static FileStream OpenTemporaryFile(FileSystemChangeDto fileChanged)
+        private static FileStream OpenSource(FileSystemChangeDto fileChanged)
         {
-            return new FileStream(fileChanged.TemporaryFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var vssFileChanged = fileChanged as VssFileSystemChangeDto;
+            var path = vssFileChanged != null && !vssFileChanged.CopyFileToTempFolder ? vssFileChanged.SnapshotPath : fileChanged.TemporaryFileName;
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         }
     }
 }
