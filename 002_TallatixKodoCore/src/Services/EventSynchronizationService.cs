@@ -205,6 +205,7 @@ namespace Tallatix.Kodo.Core.Services
 
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            Synchronization();
         }
 
         private void EventProccessing(long lastUpdate, List<EntityEventListRecord> eventList)

@@ -150,7 +150,7 @@ namespace Tallatix.Kodo.Core.Services
                         var errorMessage = string.Format(Resources.FilesUpdateError, countErrors, errorFiles);
                         // Summaries go through SendNotification, so they also pass duplicate
                         // suppression and history recording.
-                        SendNotification(new KodoMessageNotification(errorMessage, " ", KodoMessageType.Error));
+                        SendNotification(new KodoMessageNotification(errorMessage, " ", KodoMessageType.Error, NotificationCategory.KodoHistory));
                     }
 
                     //notifications for transfer files
@@ -159,7 +159,7 @@ namespace Tallatix.Kodo.Core.Services
                     {
                         var transferFiles = MessageFormatingHealper.GetWordFormByCurrentCulture(countTransfer, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2);
                         var updateMessage = string.Format(Resources.KODOHasUpdatedFiles, countTransfer, transferFiles);
-                        SendNotification(new KodoMessageNotification(updateMessage, " ", KodoMessageType.Info));
+                        SendNotification(new KodoMessageNotification(updateMessage, " ", KodoMessageType.Info, NotificationCategory.KodoHistory));
                     }
 
                     //notifications for deleted files
@@ -168,7 +168,7 @@ namespace Tallatix.Kodo.Core.Services
                     {
                         var deletedFiles = MessageFormatingHealper.GetWordFormByCurrentCulture(countDeleted, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2);
                         var deletedMessage = string.Format(Resources.KODOHasDeletedFiles, countDeleted, deletedFiles);
-                        SendNotification(new KodoMessageNotification(deletedMessage, " ", KodoMessageType.InfoDeleted));
+                        SendNotification(new KodoMessageNotification(deletedMessage, " ", KodoMessageType.InfoDeleted, NotificationCategory.KodoHistory));
                     }
 
                     //notifications for uploaded files
@@ -177,7 +177,7 @@ namespace Tallatix.Kodo.Core.Services
                     {
                         var uploadFiles = MessageFormatingHealper.GetWordFormByCurrentCulture(countUpload, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2);
                         var uploadMessage = string.Format(Resources.KODOHasUploadFile, countUpload, uploadFiles);
-                        SendNotification(new KodoMessageNotification(uploadMessage, " ", KodoMessageType.InfoUpload));
+                        SendNotification(new KodoMessageNotification(uploadMessage, " ", KodoMessageType.InfoUpload, NotificationCategory.KodoHistory));
                     }
 
                     CumulativeFilesHistory.Clear();

@@ -94,7 +94,7 @@ namespace Tallatix.Kodo.Core.Services
                     serverIsBackOnline = true;
                 }
 
-                if (loginResponse.ErrorCode != HttpResultCode.Ok || loginResponse.Content == null)
+                if (loginResponse.ErrorCode != KodoErrorCodes.OK || loginResponse.Content == null)
                 {
                     return;
                 }

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Serilog;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
-using Tallatix.Kodo.Core.Infrastructure.Registry;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
@@ -24,7 +23,7 @@ namespace Tallatix.Kodo.Core.Services
         {
             try
             {
-                var currentDirectory = System.IO.Path.Combine(RegistryManager.InstallDir, "version.txt");
+                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
                 if (File.Exists(currentDirectory))
                     File.Delete(currentDirectory);
 
@@ -39,7 +38,7 @@ namespace Tallatix.Kodo.Core.Services
             try
             {
                 var lastversion = ApplicationConfigurationManager.ProductVersion;
-                var currentDirectory = System.IO.Path.Combine(RegistryManager.InstallDir, "version.txt");
+                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
                 if (File.Exists(currentDirectory))
                     using (FileStream fs = new FileStream(currentDirectory, FileMode.Open))
                     {
@@ -170,7 +169,7 @@ namespace Tallatix.Kodo.Core.Services
                     
                     var aucResult = loginService.Login();
 
-                    if (aucResult == null || aucResult.ErrorCode != Infrastructure.Rest.ERestResponseCode.Ok || aucResult.Content == null)
+                    if (aucResult == null || aucResult.ErrorCode != KodoErrorCodes.OK || aucResult.Content == null)
                     {
                         return null;
                     }
@@ -210,7 +209,7 @@ namespace Tallatix.Kodo.Core.Services
             {
                 var version = ApplicationConfigurationManager.ProductVersion;
 
-                using (FileStream fs = new FileStream(RegistryManager.InstallDir + "\\version.txt", FileMode.Create))
+                using (FileStream fs = new FileStream(ApplicationConfigurationManager.InstallDir + "\\version.txt", FileMode.Create))
                 {
                     using (StreamWriter writer = new StreamWriter(fs))
                     {

@@ -12,13 +12,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Extensions
         public static DateTime GetLastModifiedDate(this FileSystemEntryInfo fileSystemEntryInfo)
         {
             DateTime lastModyficationDate;
-            if (fileSystemEntryInfo.LastModified > fileSystemEntryInfo.Created)
+            if (fileSystemEntryInfo.LastWriteTime > fileSystemEntryInfo.CreationTime)
             {
-                lastModyficationDate = fileSystemEntryInfo.LastModified;
+                lastModyficationDate = fileSystemEntryInfo.LastWriteTime;
             }
             else
             {
-                lastModyficationDate = fileSystemEntryInfo.Created;
+                lastModyficationDate = fileSystemEntryInfo.CreationTime;
             }
             return lastModyficationDate;
         }

@@ -56,7 +56,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 
             return decodeBuffer;
         }
-        public static byte[] GenerateIV(int size)
+        public static byte[] GenerateIV(int size = 12)
         {
             var iv = new byte[size];
             new SecureRandom().NextBytes(iv);

@@ -10,6 +10,7 @@ namespace Tallatix.Kodo.Core.Services.Enums
     public enum ShareType
     {
 		EMPTY,
-        ADMIN
+        ADMIN,
+        USER
     }
 }
