@@ -8,7 +8,6 @@ using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Remote;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
-using Tallatix.Kodo.Core.Services.Exceptions;
 
 namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 {
