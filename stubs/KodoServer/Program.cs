@@ -1,5 +1,45 @@
-var b = WebApplication.CreateBuilder();
-b.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, int.Parse(args[0]), l => l.UseHttps(System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile("cert/server.crt", "cert/server.key"))));
-var app = b.Build();
-app.MapGet("/api/version", () => Results.Json(new { value = "x" }));
+// Stands in for the management server (https://{Settings.KodoServer}/api/...) that the core's REST clients call:
+// Infrastructure/Rest/RestService.cs, Services/Remote/HttpClientRestHelper.cs, KodoHttpRestClient.cs and Services/Remote/**.
+// Usage: dotnet KodoServer.dll <port> <dataDir>; listens on https://127.0.0.1:<port> with the certificate that
+// make-cert.sh writes to cert/. Prints "KodoServer listening on ..." once it answers.
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using KodoServer;
+
+if (args.Length < 2 || !int.TryParse(args[0], out var port))
+{
+    Console.Error.WriteLine("usage: KodoServer <port> <dataDir>");
+    return 2;
+}
+
+var certDir = FindCertDir(AppContext.BaseDirectory) ?? FindCertDir(Directory.GetCurrentDirectory());
+if (certDir == null)
+{
+    Console.Error.WriteLine("cert/server.crt not found: run make-cert.sh first");
+    return 2;
+}
+
+var builder = WebApplication.CreateSlimBuilder();
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.ConfigureKestrel(k =>
+{
+    k.Limits.MaxRequestBodySize = null;
+    var cert = X509Certificate2.CreateFromPemFile(Path.Combine(certDir, "server.crt"), Path.Combine(certDir, "server.key"));
+    k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(cert));
+});
+var app = builder.Build();
+var api = new Api(new Store(Path.GetFullPath(args[1])));
+app.Run(api.Handle);
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"KodoServer listening on https://127.0.0.1:{port}"));
 app.Run();
+return 0;
+
+static string FindCertDir(string dir)
+{
+    for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
+    {
+        if (File.Exists(Path.Combine(d.FullName, "cert", "server.crt")))
+            return Path.Combine(d.FullName, "cert");
+    }
+    return null;
+}
