@@ -122,7 +122,7 @@ public partial class Api
                     Seconds(q["pointintime"]), q["type"]);
             case "POST" when p.StartsWith("list/gosync"):
                 var ws = Str(b, "goSyncWorkstationGuid") ?? Str(b, "deviceGuid");
-                return ListDir(_store.Device(ws), Norm(Str(b, "namespace") + "/" + p.Substring(11)), false, Seconds(q["pointintime"]), null);
+                return ListDir(Current(ctx, ws), Norm(Str(b, "namespace") + "/" + p.Substring(11)), false, Seconds(q["pointintime"]), null);
             case "POST" when p.StartsWith("list/file"): return Versions(ctx, b, Norm(p.Substring(9)));
             case "POST" when p == "protected-objects/search": return SearchObjects(ctx, b);
             case "GET" when Is(seg, "protected-objects", "*", "versions"):
