@@ -140,7 +140,7 @@ public partial class Api
             case "GET" when p == "events":
                 long.TryParse(q["from"], out var from);
                 var size = int.TryParse(q["size"], out var n) ? n : 200;
-                return Plain(S.Events.Where(e => e["date"]!.GetValue<long>() > from).Take(size).ToList());
+                return Plain(S.Events.Where(e => e["date"]!.GetValue<long>() >= from).OrderBy(e => e["date"]!.GetValue<long>()).Take(size).ToList());
             case "GET" when p == "users": return Plain(Users(q["sortBy"]));
             case "GET" when Is(seg, "users", "*"): return S.Users.FirstOrDefault(u => u.Guid == g) is { } u ? Plain(UserDetails(u)) : NotFoundReply();
             case "GET" when Is(seg, "res", "userphoto", "*"): return FileReply(Photo(seg[2]), "image/jpeg");
