@@ -266,7 +266,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                             var response = api.SetPassword(ServerAddress, UserName, newPasswordString, false);
                             if (response != null)
                             {
-                                if (response.ErrorCode == Enums.SetPassowrdErrorCode.Ok)
+                                if (response.ErrorCode == Services.Enums.KodoErrorCodes.OK)
                                 {
 
                                     var changeView = ReturnToLoginViev;
@@ -318,12 +318,12 @@ namespace Tallatix.Kodo.Core.Mvvm
                     return;
                 }
 
-                if (PasswordPolicy != null && !passwordString.IsPasswordValid(PasswordPolicy))
+                if (PasswordPolicy != null && !PasswordValidatorHelper.IsPasswordValid(passwordString, PasswordPolicy))
                 {
                     ErrorPassowrdTextVisible = true;
                     IsPasswordValid = false;
 
-                    if (!passwordString.IsNotContainSpecialUnAllowedCharacters())
+                    if (!PasswordValidatorHelper.IsNotContainSpecialUnAllowedCharacters(passwordString))
                     {
                         ErrorPassowrdText = Resources.PasswordContainsInvalidCharacters;
                     }

@@ -60,6 +60,10 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             return text.Any(c => char.IsNumber(c));
         }
+        public static bool IsContainSpecialAllowedCharacters(string text)
+        {
+            return text.Any(c => AllowedSpecialCharacters.Contains(c));
+        }
         public static bool IsNotContainSpecialUnAllowedCharacters(string text)
         {
             foreach (char ch in text)

@@ -753,7 +753,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
                         // On success the view is reloaded from the service; on failure the service
                         // detail is shown, or a generic message when it is null.
-                        if (result.ResultTyp == SetEncryptionSettingsResultType.Success)
+                        if (result.ResultTyp == EncryptionSettingsResult.OK)
                         {
                             Password = Encryption.ToSecureString("");
                             PasswordConfirm = Encryption.ToSecureString("");
@@ -1004,7 +1004,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         {
                             // Runs on the UI thread because it sets bound properties and may call
                             // OnInitView, which itself dispatches through Invoke.
-                            if (result.ResultTyp == SetEncryptionSettingsResultType.Success)
+                            if (result.ResultTyp == EncryptionSettingsResult.OK)
                             {
                                 Password = Encryption.ToSecureString("");
                                 PasswordConfirm = Encryption.ToSecureString("");
