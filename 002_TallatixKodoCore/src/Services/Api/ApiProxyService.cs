@@ -124,10 +124,14 @@ namespace Tallatix.Kodo.Core.Services.Api
         public List<TsmObjectDto> GetFileFromWorkstation(string fileName, string path, DateTime pointInTime, Workstation workstation, bool showDeleted, int limit, int offset) =>
             _channel.GetFileFromWorkstation(fileName, path, pointInTime, workstation, showDeleted, limit, offset);
 
+        public List<NotificationHistory> GetFilesHistoryList() => _channel.GetFilesHistoryList();
+
         public List<Element> GetFilesList(string deviceGuid, string path, DateTime pointInTime, bool includesubdirs = false) =>
             _channel.GetFilesList(deviceGuid, path, pointInTime, includesubdirs);
 
         public List<string> GetFileSpacesForWorkstation(Workstation workstation) => _channel.GetFileSpacesForWorkstation(workstation);
+
+        public List<NotificationHistory> GetKodoHistoryList() => _channel.GetKodoHistoryList();
 
         public string GetKodoLanguage() => _channel.GetKodoLanguage();
 
@@ -141,15 +145,24 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public ProtectionState GetProtectedState() => _channel.GetProtectedState();
 
+        public byte[] GetUserPhoto(string guid) => _channel.GetUserPhoto(guid);
+
+        public TallatixUserDetailsForUser GetUserProfile() => _channel.GetUserProfile();
+
         public List<Workstation> GetWorkstations() => _channel.GetWorkstations();
 
         public EncryptionInfo IsEncriptionEnable() => _channel.IsEncriptionEnable();
 
         public UpdateDTO IsUpdateRequired() => _channel.IsUpdateRequired();
 
+        public bool KerberosLogin(string server, string osUserName, string kerberosToken) => _channel.KerberosLogin(server, osUserName, kerberosToken);
+
         public List<Element> ListMobileDir(string deviceGuid, string path, DateTime pointInTime, bool includeSubdirs) => _channel.ListMobileDir(deviceGuid, path, pointInTime, includeSubdirs);
 
         public List<Element> ListMobileVersion(string deviceGuid, string path) => _channel.ListMobileVersion(deviceGuid, path);
+
+        public LoginResult Login(string server, string username, string password, bool isFirstLogin, string osUserName, bool rememberPassword) =>
+            _channel.Login(server, username, password, isFirstLogin, osUserName, rememberPassword);
 
         public void Logout() => _channel.Logout();
 
