@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// Starts the server stand-in (stubs/KodoServer) once per test run, on a free port of 127.0.0.1 with a fresh data folder.
+    /// </summary>
+    public static class KodoServerFixture
+    {
+        private static readonly Lazy<string> _address = new Lazy<string>(Start);
+
+        /// <summary>host:port, as Settings.KodoServer holds it.</summary>
+        public static string Address => _address.Value;
+
+        public static string DataDir { get; } = Path.Combine(Path.GetTempPath(), "kodo-server-" + Guid.NewGuid().ToString("N"));
+
+        private static string Start()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
+                root = Path.GetDirectoryName(root);
+            var project = Path.Combine(root, "stubs", "KodoServer");
+            var dll = Path.Combine(project, "bin", "Debug", "net10.0", "KodoServer.dll");
+            if (!File.Exists(Path.Combine(project, "cert", "server.crt")))
+                Run("bash", Path.Combine(project, "make-cert.sh"));
+            if (!File.Exists(dll))
+                Run("dotnet", "build " + Path.Combine(project, "KodoServer.csproj"));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables.Remove("MONO_IOMAP");
+            var process = Process.Start(info);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(); } catch { } };
+            var started = new ManualResetEventSlim();
+            process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("listening")) started.Set(); };
+            process.BeginOutputReadLine();
+            if (!started.Wait(TimeSpan.FromSeconds(60)))
+                throw new InvalidOperationException("The server stand-in did not start");
+            return "127.0.0.1:" + port;
+        }
+
+        private static void Run(string file, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }))
+                process.WaitForExit();
+        }
+    }
+}
