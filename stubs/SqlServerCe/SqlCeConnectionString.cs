@@ -13,7 +13,9 @@ namespace System.Data.SqlServerCe
             return new SQLiteConnectionStringBuilder
             {
                 DataSource = FilePath(connectionString),
-                ForeignKeys = true
+                ForeignKeys = true,
+                // The SQLite provider for Entity Framework binds Guid parameters as text.
+                BinaryGUID = false
             }.ConnectionString;
         }
 

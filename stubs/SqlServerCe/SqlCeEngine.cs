@@ -21,7 +21,14 @@ namespace System.Data.SqlServerCe
             if (File.Exists(path))
                 throw new SqlCeException("The database file already exists: " + path);
 
-            Run(LocalConnectionString, connection => Execute(connection, "PRAGMA user_version = 0"));
+            try
+            {
+                SQLiteConnection.CreateFile(path);
+            }
+            catch (IOException e)
+            {
+                throw new SqlCeException(e.Message, e);
+            }
         }
 
         public bool Verify()

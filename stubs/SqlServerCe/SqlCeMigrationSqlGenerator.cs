@@ -141,7 +141,7 @@ namespace System.Data.SqlServerCe
                 case bool b:
                     return b ? "1" : "0";
                 case Guid g:
-                    return "X'" + string.Concat(g.ToByteArray().Select(b => b.ToString("X2"))) + "'";
+                    return "'" + g + "'";
                 case DateTime d:
                     return "'" + d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'";
                 case string s:
