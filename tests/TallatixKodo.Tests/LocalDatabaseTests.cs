@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
+using System.Data.Entity.Core;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
@@ -133,6 +134,31 @@ namespace TallatixKodo.Tests
                 Assert.Null(repository.Get(@"C:\Photos\", "b.jpg"));
                 Assert.Equal(new[] { @"C:\Photos\" }, repository.GetBackupFilesByDirectory(@"C:\Photos\").Select(f => f.Hl));
                 Assert.Equal(new[] { @"C:\Photos\", @"C:\Photos\2020\" }, repository.GetFilesFromDir(@"C:\Photos").Select(f => f.Hl).OrderBy(h => h));
+            }
+        }
+
+        [Fact]
+        public void CommitRaisesOptimisticConcurrencyForARowAnotherUnitOfWorkDeleted()
+        {
+            var file = new BackupFile { Hl = @"C:\Gone\", Ll = "a.txt" };
+            using (var unitOfWork = new UnitOfWork())
+            {
+                new BackupRepository(unitOfWork).AddEntity(file);
+                unitOfWork.Commit();
+            }
+
+            using (var first = new UnitOfWork())
+            using (var second = new UnitOfWork())
+            {
+                var stale = new BackupRepository(first).Get(@"C:\Gone\", "a.txt");
+                var repository = new BackupRepository(second);
+                repository.DeleteEntity(repository.Get(@"C:\Gone\", "a.txt"));
+                second.Commit();
+
+                stale.Backup(DateTime.Now, "sum", 1);
+                new BackupRepository(first).UpdateEntity(stale);
+                var e = Assert.Throws<OptimisticConcurrencyException>(() => first.Commit());
+                Assert.Same(stale, e.StateEntries.Single().Entity);
             }
         }
 

@@ -15,7 +15,6 @@ namespace Tallatix.Kodo.Model.Migrations
         public Configuration()
         {
             AutomaticMigrationsEnabled = true;
-            AutomaticMigrationDataLossAllowed = true;
         }
 
         protected override void Seed(KodoDataContext context)
