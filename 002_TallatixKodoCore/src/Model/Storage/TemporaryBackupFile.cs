@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.IO;
+using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 
 namespace Tallatix.Kodo.Core.Model.Storage
@@ -13,6 +14,21 @@ namespace Tallatix.Kodo.Core.Model.Storage
     {
         public TemporaryBackupFile()
         {
+        }
+
+        /// <summary>
+        /// Keeps what is needed to queue the change again: the file, its check sum and dates, the temp
+        /// copy's path, the management class and the kind of change.
+        /// </summary>
+        public TemporaryBackupFile(FileSystemChangeDto change)
+            : base(change.Hl, change.Ll, change.Size, change.LastModyficationTime)
+        {
+            CheckSum = change.CheckSum;
+            BackupDate = change.BackupDate;
+            TemporaryFilePath = change.TemporaryFileName;
+            MgmtClass = change.MgmtClass;
+            ChangeType = change.ChangeType;
+            TempFileType = FileType.Backup;
         }
 
         public FileType TempFileType { get; set; }
