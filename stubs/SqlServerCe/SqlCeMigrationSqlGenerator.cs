@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.Migrations.Sql;
 using System.Data.SQLite.EF6;
@@ -93,6 +94,9 @@ namespace System.Data.SqlServerCe
                 return Quote(column.Name) + " INTEGER PRIMARY KEY AUTOINCREMENT";
 
             var sql = new StringBuilder(Quote(column.Name)).Append(' ').Append(StoreType(column));
+            // SQL Server Compact compares text without regard to case.
+            if (column.Type == PrimitiveTypeKind.String)
+                sql.Append(" COLLATE NOCASE");
             if (column.IsNullable == false)
                 sql.Append(" NOT NULL");
             if (column.DefaultValueSql != null)

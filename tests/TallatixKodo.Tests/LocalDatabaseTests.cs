@@ -132,6 +132,7 @@ namespace TallatixKodo.Tests
                 var repository = new BackupRepository(unitOfWork);
                 Assert.Equal(@"C:\Photos\2020\a.jpg", repository.Get(@"C:\Photos\2020", "a.jpg").FullName);
                 Assert.Null(repository.Get(@"C:\Photos\", "b.jpg"));
+                Assert.NotNull(repository.Get(@"c:\photos\", "A.JPG"));
                 Assert.Equal(new[] { @"C:\Photos\" }, repository.GetBackupFilesByDirectory(@"C:\Photos\").Select(f => f.Hl));
                 Assert.Equal(new[] { @"C:\Photos\", @"C:\Photos\2020\" }, repository.GetFilesFromDir(@"C:\Photos").Select(f => f.Hl).OrderBy(h => h));
             }
