@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TallatixKodo.Tests
 {
-    public class RestClientTests
+    public partial class RestClientTests
     {
         [Fact]
         public void UrlBuilder_EncodesPathWithSpacesAndDrive_KeepsExistingQueryFirst()
