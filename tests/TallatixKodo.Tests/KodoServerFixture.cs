@@ -3,66 +3,68 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace TallatixKodo.Tests
 {
     /// <summary>
-    /// Runs the management-server stand-in (stubs/KodoServer) on a free port of 127.0.0.1 with a
-    /// fresh data folder holding one user and one device; it is built first when it is not yet.
+    /// Starts the server stand-in (stubs/KodoServer) once per test run, on a free port of 127.0.0.1 with a fresh data folder.
+    /// The folder holds one user and one device of that user to begin with.
     /// </summary>
-    public class KodoServerFixture : IDisposable
+    public static class KodoServerFixture
     {
         public const string UserGuid = "5d0c7a3e-1f2b-4c3d-9e8f-0a1b2c3d4e5f";
         public const string UserEmail = "anna@example.test";
         public const string UserPassword = "Secret1pass";
         public const string DeviceGuid = "0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0";
+        public const string DeviceClientId = "c1";
+        public const string DeviceClientSecret = "s1";
 
-        private readonly Process _server;
+        private static readonly Lazy<string> _address = new Lazy<string>(Start);
 
-        public KodoServerFixture()
+        /// <summary>host:port, as Settings.KodoServer holds it.</summary>
+        public static string Address => _address.Value;
+
+        public static string DataDir { get; } = Path.Combine(Path.GetTempPath(), "kodo-server-" + Guid.NewGuid().ToString("N"));
+
+        private static string Start()
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+                root = Path.GetDirectoryName(root);
             var project = Path.Combine(root, "stubs", "KodoServer");
             var dll = Path.Combine(project, "bin", "Debug", "net10.0", "KodoServer.dll");
+            if (!File.Exists(Path.Combine(project, "cert", "server.crt")))
+                Run("bash", Path.Combine(project, "make-cert.sh"));
             if (!File.Exists(dll))
-                Run("dotnet", $"build \"{project}\"", project).WaitForExit();
+                Run("dotnet", "build " + Path.Combine(project, "KodoServer.csproj"));
 
-            var data = Path.Combine(Path.GetTempPath(), "KodoServer-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
-            File.WriteAllText(Path.Combine(data, "state.json"),
+            Directory.CreateDirectory(DataDir);
+            File.WriteAllText(Path.Combine(DataDir, "state.json"),
                 $"{{\"users\":[{{\"guid\":\"{UserGuid}\",\"email\":\"{UserEmail}\",\"firstName\":\"Anna\",\"lastName\":\"Nowak\",\"password\":\"{UserPassword}\"}}]," +
-                $"\"devices\":[{{\"guid\":\"{DeviceGuid}\",\"userGuid\":\"{UserGuid}\",\"deviceId\":\"D1\",\"name\":\"DESK\",\"clientId\":\"c1\",\"clientSecret\":\"s1\"}}]}}");
+                $"\"devices\":[{{\"guid\":\"{DeviceGuid}\",\"userGuid\":\"{UserGuid}\",\"deviceId\":\"D1\",\"name\":\"DESK\",\"clientId\":\"{DeviceClientId}\",\"clientSecret\":\"{DeviceClientSecret}\"}}]}}");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            _server = Run("dotnet", $"\"{dll}\" {port} \"{data}\"", project);
-            string line;
-            do
-            {
-                line = _server.StandardOutput.ReadLine() ?? throw new InvalidOperationException("KodoServer did not start");
-            } while (!line.Contains("listening"));
-            Server = "127.0.0.1:" + port;
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables.Remove("MONO_IOMAP");
+            var process = Process.Start(info);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(); } catch { } };
+            var started = new ManualResetEventSlim();
+            process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("listening")) started.Set(); };
+            process.BeginOutputReadLine();
+            if (!started.Wait(TimeSpan.FromSeconds(60)))
+                throw new InvalidOperationException("The server stand-in did not start");
+            return "127.0.0.1:" + port;
         }
 
-        public string Server { get; }
-
-        public void Dispose()
+        private static void Run(string file, string arguments)
         {
-            _server.Kill();
-            _server.WaitForExit();
-        }
-
-        private static Process Run(string file, string arguments, string directory)
-        {
-            return Process.Start(new ProcessStartInfo(file, arguments)
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = directory
-            });
+            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }))
+                process.WaitForExit();
         }
     }
 }

@@ -10,14 +10,9 @@ using Xunit;
 
 namespace TallatixKodo.Tests
 {
-    public partial class RestClientTests : IClassFixture<KodoServerFixture>
+    public partial class RestClientTests
     {
-        private readonly string _server;
-
-        public RestClientTests(KodoServerFixture server)
-        {
-            _server = server.Server;
-        }
+        private static string Server => KodoServerFixture.Address;
 
         [Fact]
         public void Login_IsRefusedAsTrialExpired_AndTellsTheLicenceInvalid()
@@ -27,7 +22,7 @@ namespace TallatixKodo.Tests
             LoginService.LicenseValidChange += onChange;
             try
             {
-                var response = new LoginService(_server, KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true).Login();
+                var response = new LoginService(Server, KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true).Login();
 
                 Assert.Equal(KodoErrorCodes.TrialExpired, response.ErrorCode);
             }
@@ -41,8 +36,8 @@ namespace TallatixKodo.Tests
         [Fact]
         public void SessionKey_IsUnwrappedWithTheDevicePassword_AndNotWithAnother()
         {
-            new LoginService(_server, "c1", "s1").Login();
-            using (var client = new BackupRESTService(_server))
+            new LoginService(Server, KodoServerFixture.DeviceClientId, KodoServerFixture.DeviceClientSecret).Login();
+            using (var client = new BackupRESTService(Server))
             {
                 var first = client.GetSessionKeyAndEncryptedKeyGuid(KodoServerFixture.DeviceGuid, "device pass 1");
                 var again = client.GetSessionKeyAndEncryptedKeyGuid(KodoServerFixture.DeviceGuid, "device pass 1");
@@ -58,7 +53,7 @@ namespace TallatixKodo.Tests
         [Fact]
         public void Tag_IsCreatedEditedAndDeleted()
         {
-            using (var client = new TagRestService(_server))
+            using (var client = new TagRestService(Server))
             {
                 var tag = client.AddNewTag(new TagDTO { Name = "Invoices", Description = "2024", Scope = TagScope.USER });
                 var edited = client.EditTag(tag.Guid, new TagEditDTO { Name = "Invoices 2024", Description = "paid", Scope = TagScope.USER });
@@ -75,9 +70,9 @@ namespace TallatixKodo.Tests
         [Fact]
         public void DevicesUsersAndPasswordPolicy_AreRead()
         {
-            var devices = new DevicesService(_server, "c1", "s1").GetAllDevice(KodoServerFixture.UserGuid);
-            var users = new UserService(_server).GetAllUser();
-            var policy = new UserService(_server).GetPasswordPolicy(KodoServerFixture.UserEmail);
+            var devices = new DevicesService(Server, KodoServerFixture.DeviceClientId, KodoServerFixture.DeviceClientSecret).GetAllDevice(KodoServerFixture.UserGuid);
+            var users = new UserService(Server).GetAllUser();
+            var policy = new UserService(Server).GetPasswordPolicy(KodoServerFixture.UserEmail);
 
             Assert.Contains(devices, d => d.Guid == KodoServerFixture.DeviceGuid && d.Name == "DESK");
             Assert.Contains(users, u => u.Guid == KodoServerFixture.UserGuid && u.FirstName == "Anna");
