@@ -9,9 +9,17 @@ namespace TallatixKodo.Tests
 {
     /// <summary>
     /// Starts the server stand-in (stubs/KodoServer) once per test run, on a free port of 127.0.0.1 with a fresh data folder.
+    /// The folder holds one user and one device of that user to begin with.
     /// </summary>
     public static class KodoServerFixture
     {
+        public const string UserGuid = "5d0c7a3e-1f2b-4c3d-9e8f-0a1b2c3d4e5f";
+        public const string UserEmail = "anna@example.test";
+        public const string UserPassword = "Secret1pass";
+        public const string DeviceGuid = "0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0";
+        public const string DeviceClientId = "c1";
+        public const string DeviceClientSecret = "s1";
+
         private static readonly Lazy<string> _address = new Lazy<string>(Start);
 
         /// <summary>host:port, as Settings.KodoServer holds it.</summary>
@@ -30,6 +38,11 @@ namespace TallatixKodo.Tests
                 Run("bash", Path.Combine(project, "make-cert.sh"));
             if (!File.Exists(dll))
                 Run("dotnet", "build " + Path.Combine(project, "KodoServer.csproj"));
+
+            Directory.CreateDirectory(DataDir);
+            File.WriteAllText(Path.Combine(DataDir, "state.json"),
+                $"{{\"users\":[{{\"guid\":\"{UserGuid}\",\"email\":\"{UserEmail}\",\"firstName\":\"Anna\",\"lastName\":\"Nowak\",\"password\":\"{UserPassword}\"}}]," +
+                $"\"devices\":[{{\"guid\":\"{DeviceGuid}\",\"userGuid\":\"{UserGuid}\",\"deviceId\":\"D1\",\"name\":\"DESK\",\"clientId\":\"{DeviceClientId}\",\"clientSecret\":\"{DeviceClientSecret}\"}}]}}");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
