@@ -26,6 +26,8 @@ namespace Tallatix.Kodo.Core.Services.Dto
         {
             var now = DateTime.Now;
             BackupDate = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, now.Kind);
+            // Only files are backed up; the storage manager keeps the object as a file.
+            IsFile = true;
         }
 
         public FileSystemChangeDto(string fullName, ChangeType changeType)

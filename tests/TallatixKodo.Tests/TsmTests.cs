@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Org.BouncyCastle.Crypto;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Tsm;
+using Tallatix.TsmApi.Net;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// Backup, listing, restore and delete through the storage-manager stand-in, kept in a temp folder.
+    /// </summary>
+    public class TsmTests : GlobalService, IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "TsmTests-" + Guid.NewGuid().ToString("N"));
+
+        private readonly byte[] _key = CryptographyHelper.GenerateIV(32);
+
+        private readonly byte[] _iv = CryptographyHelper.GenerateIV();
+
+        public TsmTests()
+        {
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(_dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            Settings = new Settings { Server = "127.0.0.1", NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret") };
+        }
+
+        public void Dispose()
+        {
+            TsmSessionProvider.Instance.CloseALLSession();
+            Directory.Delete(_dir, true);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task BackedUpFile_IsListedAndRestoredByteForByte(bool encrypted)
+        {
+            var data = Enumerable.Range(0, 600000).Select(i => (byte)(i * 7)).ToArray();
+            var change = Backup(data, encrypted);
+
+            var listed = new TsmListService().GetAllFilesFromRemoteStorage(true).Single();
+            Assert.Equal(change.FullName, listed.FullName);
+            Assert.Equal(change.BackupDate, listed.BackupDate);
+
+            long progress = 0;
+            var target = Path.Combine(_dir, "restored.bin");
+            var restore = new TsmRestoreService();
+            var size = await (encrypted
+                ? restore.RestoreEncryptedObject(listed, listed.TsmBackupDate, target, _key, _iv, i => progress += i)
+                : restore.RestoreObject(listed, listed.TsmBackupDate, target, i => progress += i));
+
+            Assert.Equal(data, File.ReadAllBytes(target));
+            Assert.Equal(data.Length + (encrypted ? 16 : 0), size);
+            Assert.Equal(size, progress);
+        }
+
+        [Fact]
+        public async Task EncryptedRestore_WithWrongKey_FailsAndLeavesNoFile()
+        {
+            Backup(new byte[1000], true);
+            var listed = new TsmListService().GetAllFilesFromRemoteStorage(true).Single();
+            var target = Path.Combine(_dir, "restored.bin");
+
+            await Assert.ThrowsAnyAsync<CryptoException>(() => new TsmRestoreService()
+                .RestoreEncryptedObject(listed, null, target, CryptographyHelper.GenerateIV(32), _iv, null));
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
+        public async Task CancelledRestore_StopsAndLeavesNoFile()
+        {
+            Backup(new byte[600000], false);
+            var listed = new TsmListService().GetAllFilesFromRemoteStorage(true).Single();
+            var target = Path.Combine(_dir, "restored.bin");
+
+            var size = await new TsmRestoreService().RestoreObject(listed, null, target, i => new TsmRestoreService().CancelRestoring());
+
+            Assert.True(size < 600000);
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
+        public void DeletedFile_IsGoneFromCurrentListingButKeptAsVersion()
+        {
+            var change = Backup(new byte[100], false);
+            var listed = new TsmListService().GetAllFilesFromRemoteStorage(true).Single();
+
+            new TsmDeleteService().DeleteObject(new TsmObjectDto(change.Hl, change.Ll, change.Size, change.BackupDate));
+
+            Assert.Empty(new TsmListService().GetAllFilesFromRemoteStorage(true));
+            Assert.Equal(listed.TsmBackupDate, new TsmListService().GetAvailableBackupVersions(listed).Single().TsmBackupDate);
+        }
+
+        [Fact]
+        public void SessionPool_HoldsAtMostMaxSessionsAndReusesFreedOnes()
+        {
+            Settings.MaxSessions = 1;
+            var provider = TsmSessionProvider.Instance;
+            var session = provider.GetSession(false);
+
+            Assert.Throws<TsmException>(() => provider.GetSession(false));
+            provider.FreeSession(session);
+            Assert.Same(session, provider.GetSession(false));
+            provider.CloseSession(session);
+            provider.CloseSession(null);
+            var other = provider.GetSession(true);
+            Assert.NotSame(session, other);
+            provider.FreeSession(other);
+        }
+
+        private FileSystemChangeDto Backup(byte[] data, bool encrypted)
+        {
+            var path = Path.Combine(_dir, "data", "a.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, data);
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null, data.Length, File.GetLastWriteTime(path));
+            Directory.CreateDirectory(change.TemporaryDirectory);
+            File.Copy(path, change.TemporaryFileName);
+            var backup = new TsmBackupService();
+            if (encrypted)
+                backup.BackupAndEncryptObject(change, _key, _iv);
+            else
+                backup.BackupObject(change);
+            return change;
+        }
+    }
+}
