@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Streams;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Extensions;
 using Xunit;
 
@@ -32,40 +34,43 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
-        public void ThrottledStream_HoldsReadsAndWritesToTheLimit()
+        public void ThrottledStreams_HoldReadsAndWritesToTheBandwidthLimits()
         {
             const long limit = 200 * 1024;
             var buffer = new byte[16 * 1024];
-
-            var watch = Stopwatch.StartNew();
-            using (var read = new LimitedStream(new MemoryStream(new byte[limit]), limit))
+            Bandwidth.Set(limit, limit);
+            try
             {
-                while (read.Read(buffer, 0, buffer.Length) > 0) { }
-            }
-            var readRatio = limit / watch.Elapsed.TotalSeconds / limit;
+                var watch = Stopwatch.StartNew();
+                using (var upload = new ThrottledUploadStream(new MemoryStream(new byte[limit])))
+                {
+                    while (upload.Read(buffer, 0, buffer.Length) > 0) { }
+                }
+                var uploadRatio = limit / watch.Elapsed.TotalSeconds / limit;
 
-            watch.Restart();
-            using (var written = new LimitedStream(new MemoryStream(), limit))
+                watch.Restart();
+                using (var download = new ThrottledDownloadStream(new MemoryStream()))
+                {
+                    for (var written = 0L; written < limit; written += buffer.Length)
+                        download.Write(buffer, 0, buffer.Length);
+                }
+                var downloadRatio = limit / watch.Elapsed.TotalSeconds / limit;
+
+                Assert.InRange(uploadRatio, 0.8, 1.05);
+                Assert.InRange(downloadRatio, 0.8, 1.05);
+            }
+            finally
             {
-                for (var sent = 0L; sent < limit; sent += buffer.Length)
-                    written.Write(buffer, 0, buffer.Length);
+                Bandwidth.Set(0, 0);
             }
-            var writeRatio = limit / watch.Elapsed.TotalSeconds / limit;
-
-            Assert.InRange(readRatio, 0.8, 1.05);
-            Assert.InRange(writeRatio, 0.8, 1.05);
         }
 
-        private class LimitedStream : ThrottledStream
+        private class Bandwidth : GlobalService
         {
-            private readonly long _limit;
-
-            public LimitedStream(Stream inner, long limit) : base(inner)
+            public static void Set(long upload, long download)
             {
-                _limit = limit;
+                ClientSettings = new ClientSettings { MaximumUploadBytesPerSecond = upload, MaximumDownloadBytesPerSecond = download };
             }
-
-            protected override long GetMaximumBytesPerSecond() => _limit;
         }
     }
 }
