@@ -11,6 +11,7 @@ using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Repositories;
+using Tallatix.Kodo.Core.Services;
 using Xunit;
 
 namespace TallatixKodo.Tests
@@ -76,15 +77,13 @@ namespace TallatixKodo.Tests
             Settings settings;
             using (var unitOfWork = new UnitOfWork())
             {
-                var repository = new ConfigurationRepository(unitOfWork);
-                var all = repository.GetAllFileExtensions().ToList();
-                var any = all.Single(e => e.Id == "*");
+                var service = new ConfigurationService(unitOfWork);
+                var any = service.GetAllFileExtensions().Single(e => e.Id == "*");
                 settings = new Settings { UserName = "user" };
                 settings.IncludesExcludes.Add(new IncludeExclude(@"C:\Data\", IncludeExcludeEntryType.Include, new List<FileExtension> { any, new FileExtension("kdx") }));
                 settings.IncludesExcludes.Add(new IncludeExclude(@"C:\Data\Temp\", IncludeExcludeEntryType.Exclude, new List<FileExtension> { any }));
                 settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1 };
-                settings = repository.AddEntity(settings);
-                unitOfWork.Commit();
+                settings = service.SaveSettings(settings);
             }
 
             // As the local API sends it: rules replaced by deserialized copies, one dropped, one new.
@@ -96,13 +95,12 @@ namespace TallatixKodo.Tests
             settings.BackupEmailSetting.ClientTypeId = 2;
             using (var unitOfWork = new UnitOfWork())
             {
-                settings = new ConfigurationRepository(unitOfWork).UpdateEntity(settings);
-                unitOfWork.Commit();
+                settings = new ConfigurationService(unitOfWork).SaveSettings(settings);
             }
 
             using (var unitOfWork = new UnitOfWork())
             {
-                var stored = new ConfigurationRepository(unitOfWork).Get();
+                var stored = new ConfigurationService(unitOfWork).GetSettings();
                 Assert.Equal(new[] { @"C:\Data\", @"C:\Docs\" }, stored.IncludesExcludes.Select(i => i.Path).OrderBy(p => p));
                 Assert.All(stored.IncludesExcludes, i => Assert.Equal(new[] { "*", "kdx" }, i.Extensions.Select(e => e.Id).OrderBy(e => e)));
                 Assert.Equal(2, stored.BackupEmailSetting.ClientType.Id);
