@@ -76,6 +76,16 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void RestoreService_GivesMinusOneAfterRetries_WhenNoVersionExists()
+        {
+            long progress = 0;
+            var missing = new TsmObjectDto(Path.Combine(_dir, "data"), "none.bin", 0, DateTime.Now);
+
+            Assert.Equal(-1, new RestoreService().RestoreObject(missing, null, Path.Combine(_dir, "restored.bin"), 2, i => progress += i));
+            Assert.Equal(0, progress);
+        }
+
+        [Fact]
         public async Task CancelledRestore_StopsAndLeavesNoFile()
         {
             Backup(new byte[600000], false);

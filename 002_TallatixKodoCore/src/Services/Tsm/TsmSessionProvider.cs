@@ -25,8 +25,6 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
         private readonly List<TsmSession> _freeSessions = new List<TsmSession>();
 
-        private bool _isDisposed;
-
         private TsmSessionProvider()
         {
         }
@@ -128,21 +126,16 @@ namespace Tallatix.Kodo.Core.Services.Tsm
         }
 
         /// <summary>
-        /// Opens the pool again after Dispose (a changed server, port or node): new sessions use the current settings.
+        /// After a policy change (server, port or node): drops the sessions of the previous settings; new ones open on
+        /// demand with the current settings.
         /// </summary>
         public void Init()
         {
-            lock (_locker)
-            {
-                _isDisposed = false;
-                Monitor.PulseAll(_locker);
-            }
+            CloseALLSession();
         }
 
         public void Dispose()
         {
-            lock (_locker)
-                _isDisposed = true;
             CloseALLSession();
         }
 
@@ -154,8 +147,6 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             {
                 while (true)
                 {
-                    if (_isDisposed)
-                        throw new TsmException("The TSM session pool is closed");
                     var session = _freeSessions.FirstOrDefault(s => s.Key == key);
                     if (session != null)
                     {
