@@ -27,6 +27,7 @@ namespace Tallatix.Kodo.Service
         
         public Service()
         {
+            InitializeComponent();
         }
 
         ~Service()

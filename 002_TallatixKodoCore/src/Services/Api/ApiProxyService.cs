@@ -56,7 +56,8 @@ namespace Tallatix.Kodo.Core.Services.Api
                     continue;
                 try
                 {
-                    if (communicationObject.State == CommunicationState.Opened)
+                    // The session channel is aborted: Mono's net.tcp host never answers its close, which then waits out the timeout.
+                    if (communicationObject.State == CommunicationState.Opened && communicationObject == _factory)
                         communicationObject.Close();
                     else
                         communicationObject.Abort();
