@@ -49,7 +49,7 @@ namespace TallatixKodo.Tests
         {
             var change = NewChange("a.txt", 1);
 
-            Assert.Equal(_dir, change.Hl);
+            Assert.Equal(_dir + Path.DirectorySeparatorChar, change.Hl);
             Assert.Equal("a.txt", change.Ll);
             Assert.Equal(Path.Combine(_dir, "a.txt"), change.FullName);
         }
@@ -93,7 +93,7 @@ namespace TallatixKodo.Tests
         [Fact]
         public void Mapper_StagingRowBecomesChangeWithItsTempFile_AndDriveBecomesFileSpace()
         {
-            var row = new TemporaryBackupFile { Hl = _dir, Ll = "g.txt", TemporaryFilePath = "/t/g.tmp", CheckSum = "AB", ChangeType = ChangeType.Deleted };
+            var row = new TemporaryBackupFile { Hl = _dir + Path.DirectorySeparatorChar, Ll = "g.txt", TemporaryFilePath = "/t/g.tmp", CheckSum = "AB", ChangeType = ChangeType.Deleted };
             var change = row.Map<TemporaryBackupFile, FileSystemChangeDto>(true);
             var tsmObject = Mapper.Map<TsmObjectDto, TsmObject>(new TsmObjectDto(@"C:\dir", "g.txt", 1, DateTime.Now));
 

@@ -8,7 +8,8 @@ using Tallatix.Kodo.Core.Services.FileSystem;
 namespace Tallatix.Kodo.Core.Services.Dto
 {
     /// <summary>
-    /// One change of a file to back up: Hl is its directory (no trailing separator), Ll its name.
+    /// One change of a file to back up: Hl is its directory with a trailing separator, as the backup
+    /// records keep it (FullName = Hl + Ll), and Ll its name.
     /// A change with a temporary directory is copied there before upload and sent from the copy.
     /// </summary>
     public class FileSystemChangeDto
@@ -35,6 +36,10 @@ namespace Tallatix.Kodo.Core.Services.Dto
         {
             _fullName = fullName;
             Hl = Path.GetDirectoryName(fullName);
+            if (!string.IsNullOrEmpty(Hl) && !Hl.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                Hl += Path.DirectorySeparatorChar;
+            }
             Ll = Path.GetFileName(fullName);
             ChangeType = changeType;
         }
@@ -83,7 +88,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
 
         public string FullName
         {
-            get { return _fullName ?? Path.Combine(Hl ?? string.Empty, Ll ?? string.Empty); }
+            get { return _fullName ?? Hl + Ll; }
             private set { _fullName = value; }
         }
 

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Repositories;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Dto;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// The API-only backup (Settings.UseKodoAPI) as the service wires it: the change tracker feeds
+    /// the queue, which stages the file in temp, uploads it to the server stand-in and records it.
+    /// The licence is set by the test's own code.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class EngineFlowTests : GlobalService
+    {
+        public EngineFlowTests(LocalDatabaseFixture fixture)
+        {
+        }
+
+        private static BackupFile WaitForRecord(string hl, string ll, bool present)
+        {
+            BackupFile row = null;
+            for (var i = 0; i < 60; i++)
+            {
+                using (var unitOfWork = new UnitOfWork())
+                    row = new BackupRepository(unitOfWork).Get(hl, ll);
+                if ((row != null) == present)
+                    break;
+                Thread.Sleep(500);
+            }
+            return row;
+        }
+
+        private static string ServerState()
+        {
+            return File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json"));
+        }
+
+        [Fact]
+        public void RestPath_UploadsIncludedFile_SkipsExcludedOne_AndDeletesRemovedOne()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            var watched = Path.Combine(dir, "watched");
+            var hl = watched + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(watched);
+            var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = true, ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            settings.IncludesExcludes = new List<IncludeExclude>
+            {
+                new IncludeExclude(watched, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }),
+                new IncludeExclude(watched, IncludeExcludeEntryType.Exclude, new List<FileExtension> { new FileExtension("log") })
+            };
+            Settings = settings;
+            IsRunning = true;
+            var tracker = new FileSystemChangeTrackerService();
+            var queue = new BackupQueueServiceByKodo();
+            tracker.FileSystemChanged += c => queue.EnqueueFile(c, false);
+            try
+            {
+                queue.ConfigurationChanged();
+                tracker.ConfigurationChanged();
+
+                File.WriteAllText(Path.Combine(watched, "skipped.log"), "log");
+                File.WriteAllText(Path.Combine(watched, "kept.txt"), "hello");
+                Assert.NotNull(WaitForRecord(hl, "kept.txt", true));
+                Assert.Contains("kept.txt", ServerState());
+                Assert.Null(WaitForRecord(hl, "skipped.log", false));
+                Assert.DoesNotContain("skipped.log", ServerState());
+
+                // Rule paths recurse only in the "\...\" form of Windows paths, so on Linux the
+                // tracker does not see a removed file as inside an included folder; the delete is
+                // queued as the full scan would queue it.
+                File.Delete(Path.Combine(watched, "kept.txt"));
+                queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(watched, "kept.txt"), ChangeType.Deleted), false);
+                Assert.Null(WaitForRecord(hl, "kept.txt", false));
+            }
+            finally
+            {
+                IsRunning = false;
+                tracker.Dispose();
+                queue.Dispose();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
