@@ -110,7 +110,8 @@ namespace Tallatix.Kodo.Core.Services
                             {
                                 fullDirectoryName = $@"\\{drive}{directory}";
                             }
-                            fullDirectoryName = $@"{drive}:{directory}";
+                            else
+                                fullDirectoryName = $@"{drive}:{directory}";
                             var backupFiles = new List<BackupFile>();
                             lock (_remoteLocker)
                             {

@@ -493,9 +493,10 @@ namespace Tallatix.Kodo.Core.Services
                 }
                 else
                 {
-                    // The result of the unencrypted upload is not checked here, so the local
-                    // record below is written even when SendFile returns null.
-                    SendToRemoteStorageAsMobile(fileChanged);
+                    if (!SendToRemoteStorageAsMobile(fileChanged))
+                    {
+                        return false;
+                    }
                 }
 
                 // The upsert and the removal of the staged copy happen under _remoteLocker, so

@@ -47,7 +47,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 };
                  
                 tsmObject.ObjInfo = JsonConvert.SerializeObject(additionalInfo);
-                TryConnectToFilespace(tsmObject.FileSpace, session);
+                TryConnectToFilespace(tsmObject.FileSpace, ref session);
                 session.Proxy.BeginBackup(tsmObject);
 
                 fileChangeDto.GetData(data => session.Proxy.SendData(data));
@@ -92,7 +92,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
           
                 tsmObject.ObjInfo = JsonConvert.SerializeObject(additionalInfo);
-                TryConnectToFilespace(tsmObject.FileSpace, session);
+                TryConnectToFilespace(tsmObject.FileSpace, ref session);
                 tsmObject.Size += 16;
                 session.Proxy.BeginBackup(tsmObject);
 
@@ -127,7 +127,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return session;
         }
 
-        public void TryConnectToFilespace(string filespace, TsmSession tsmSession)
+        public void TryConnectToFilespace(string filespace, ref TsmSession tsmSession)
         {
             try
             {
