@@ -6,7 +6,12 @@ set -euo pipefail
 dir="$(cd "$(dirname "$0")" && pwd)/cert"
 crt="$dir/server.crt"; key="$dir/server.key"
 trusted=/usr/local/share/ca-certificates/kodo-stub-127.0.0.1.crt
+machine=/usr/local/share/kodo-stub-cert
 mkdir -p "$dir"
+# One pair per machine, so that checkouts side by side do not replace each other's trusted certificate.
+if [ -s "$machine/server.crt" ] && [ -s "$machine/server.key" ] && ! cmp -s "$machine/server.crt" "$crt"; then
+    cp "$machine/server.crt" "$machine/server.key" "$dir/"
+fi
 if ! [ -s "$crt" ] || ! [ -s "$key" ] || ! openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null 2>&1; then
     openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -keyout "$key" -out "$crt" \
         -subj "/CN=127.0.0.1" -addext "subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost" \
@@ -14,6 +19,7 @@ if ! [ -s "$crt" ] || ! [ -s "$key" ] || ! openssl x509 -in "$crt" -noout -check
         -addext "extendedKeyUsage=serverAuth" >/dev/null 2>&1
     chmod 644 "$key"
 fi
+mkdir -p "$machine" && cp "$crt" "$key" "$machine/"
 if ! cmp -s "$crt" "$trusted"; then
     mkdir -p "$(dirname "$trusted")"
     cp "$crt" "$trusted"
