@@ -89,5 +89,25 @@ namespace TallatixKodo.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void PolicySynchronization_RefusedLicence_LeavesSettingsAsTheyWere()
+        {
+            var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = false, MaxTempSize = 123, Server = "tsm.example", ValidLicence = true };
+            Settings = settings;
+            var changed = 0;
+            using (var policy = new PolicySynchronizationService())
+            {
+                policy.SettingsChanged += () => changed++;
+                policy.PolicySynchronization();
+            }
+            Settings = null;
+
+            Assert.Equal(0, changed);
+            Assert.False(settings.UseKodoAPI);
+            Assert.Equal(123, settings.MaxTempSize);
+            Assert.Equal("tsm.example", settings.Server);
+            Assert.True(IsKodoServerAvailable);
+        }
     }
 }
