@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Tsm;
 using Xunit;
 
 namespace TallatixKodo.Tests
@@ -85,6 +89,45 @@ namespace TallatixKodo.Tests
                 IsRunning = false;
                 tracker.Dispose();
                 queue.Dispose();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void TsmPath_UploadsIncludedFileToTheStorageManager()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            var watched = Path.Combine(dir, "watched");
+            Directory.CreateDirectory(watched);
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            // The queue sends only while the storage server's port answers.
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var settings = new Settings { Server = "127.0.0.1", Port = ((IPEndPoint)port.LocalEndpoint).Port, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            settings.IncludesExcludes = new List<IncludeExclude> { new IncludeExclude(watched, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }) };
+            Settings = settings;
+            IsRunning = true;
+            var tracker = new FileSystemChangeTrackerService();
+            var queue = new BackupQueueService();
+            tracker.FileSystemChanged += c => queue.EnqueueFile(c, false);
+            try
+            {
+                queue.ConfigurationChanged();
+                tracker.ConfigurationChanged();
+
+                File.WriteAllText(Path.Combine(watched, "tsm.txt"), "hello");
+                Assert.NotNull(WaitForRecord(watched + Path.DirectorySeparatorChar, "tsm.txt", true));
+                Assert.Contains(new TsmListService().GetAllFilesFromRemoteStorage(true), o => o.Ll == "tsm.txt");
+            }
+            finally
+            {
+                IsRunning = false;
+                tracker.Dispose();
+                queue.Dispose();
+                port.Stop();
+                TsmSessionProvider.Instance.CloseALLSession();
                 Settings = null;
                 Directory.Delete(dir, true);
             }
