@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -11,6 +12,7 @@ using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Remote;
 using Tallatix.Kodo.Core.Services.Tsm;
 using Xunit;
 
@@ -131,6 +133,38 @@ namespace TallatixKodo.Tests
                 Settings = null;
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void EventSynchronization_TimerStoresTheServerEventsLocally()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, "event.txt");
+            File.WriteAllText(path, "event");
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(dir, "temp"), "") { Size = 5 };
+            Assert.True(change.CopyFileToTemp());
+            using (var files = new BackupFileRestService(KodoServerFixture.Address))
+                Assert.NotNull(files.SendFile(change));
+            change.DeleteTempFile();
+
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", ValidLicence = true, OsUsername = "user", UserGuid = "u" };
+            var stored = false;
+            using (var events = new EventSynchronizationService())
+            {
+                events.ConfigurationChanged();
+                // The timer's first tick comes after a minute.
+                for (var i = 0; i < 80 && !stored; i++)
+                {
+                    Thread.Sleep(1000);
+                    using (var unitOfWork = new UnitOfWork())
+                        stored = new EventRepository(unitOfWork).GetAll().Any(e => e.Complited);
+                }
+            }
+            Settings = null;
+            Directory.Delete(dir, true);
+
+            Assert.True(stored);
         }
 
         [Fact]
