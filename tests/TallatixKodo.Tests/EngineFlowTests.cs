@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Repositories;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Remote;
+using Tallatix.Kodo.Core.Services.Tsm;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// The API-only backup (Settings.UseKodoAPI) as the service wires it: the change tracker feeds
+    /// the queue, which stages the file in temp, uploads it to the server stand-in and records it.
+    /// The licence is set by the test's own code.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class EngineFlowTests : GlobalService
+    {
+        public EngineFlowTests(LocalDatabaseFixture fixture)
+        {
+        }
+
+        private static BackupFile WaitForRecord(string hl, string ll, bool present)
+        {
+            BackupFile row = null;
+            for (var i = 0; i < 60; i++)
+            {
+                using (var unitOfWork = new UnitOfWork())
+                    row = new BackupRepository(unitOfWork).Get(hl, ll);
+                if ((row != null) == present)
+                    break;
+                Thread.Sleep(500);
+            }
+            return row;
+        }
+
+        private static string ServerState()
+        {
+            return File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json"));
+        }
+
+        [Fact]
+        public void RestPath_UploadsIncludedFile_SkipsExcludedOne_AndDeletesRemovedOne()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            var watched = Path.Combine(dir, "watched");
+            var hl = watched + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(watched);
+            var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = true, ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            settings.IncludesExcludes = new List<IncludeExclude>
+            {
+                new IncludeExclude(watched, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }),
+                new IncludeExclude(watched, IncludeExcludeEntryType.Exclude, new List<FileExtension> { new FileExtension("log") })
+            };
+            Settings = settings;
+            IsRunning = true;
+            var tracker = new FileSystemChangeTrackerService();
+            var queue = new BackupQueueServiceByKodo();
+            tracker.FileSystemChanged += c => queue.EnqueueFile(c, false);
+            try
+            {
+                queue.ConfigurationChanged();
+                tracker.ConfigurationChanged();
+
+                File.WriteAllText(Path.Combine(watched, "skipped.log"), "log");
+                File.WriteAllText(Path.Combine(watched, "kept.txt"), "hello");
+                Assert.NotNull(WaitForRecord(hl, "kept.txt", true));
+                Assert.Contains("kept.txt", ServerState());
+                Assert.Null(WaitForRecord(hl, "skipped.log", false));
+                Assert.DoesNotContain("skipped.log", ServerState());
+
+                // Rule paths recurse only in the "\...\" form of Windows paths, so on Linux the
+                // tracker does not see a removed file as inside an included folder; the delete is
+                // queued as the full scan would queue it.
+                File.Delete(Path.Combine(watched, "kept.txt"));
+                queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(watched, "kept.txt"), ChangeType.Deleted), false);
+                Assert.Null(WaitForRecord(hl, "kept.txt", false));
+            }
+            finally
+            {
+                IsRunning = false;
+                tracker.Dispose();
+                queue.Dispose();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void TsmPath_UploadsIncludedFileToTheStorageManager()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            var watched = Path.Combine(dir, "watched");
+            Directory.CreateDirectory(watched);
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            // The queue sends only while the storage server's port answers.
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var settings = new Settings { Server = "127.0.0.1", Port = ((IPEndPoint)port.LocalEndpoint).Port, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            settings.IncludesExcludes = new List<IncludeExclude> { new IncludeExclude(watched, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }) };
+            Settings = settings;
+            IsRunning = true;
+            var tracker = new FileSystemChangeTrackerService();
+            var queue = new BackupQueueService();
+            tracker.FileSystemChanged += c => queue.EnqueueFile(c, false);
+            try
+            {
+                queue.ConfigurationChanged();
+                tracker.ConfigurationChanged();
+
+                File.WriteAllText(Path.Combine(watched, "tsm.txt"), "hello");
+                Assert.NotNull(WaitForRecord(watched + Path.DirectorySeparatorChar, "tsm.txt", true));
+                Assert.Contains(new TsmListService().GetAllFilesFromRemoteStorage(true), o => o.Ll == "tsm.txt");
+            }
+            finally
+            {
+                IsRunning = false;
+                tracker.Dispose();
+                queue.Dispose();
+                port.Stop();
+                TsmSessionProvider.Instance.CloseALLSession();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void EventSynchronization_TimerStoresTheServerEventsLocally()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, "event.txt");
+            File.WriteAllText(path, "event");
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(dir, "temp"), "") { Size = 5 };
+            Assert.True(change.CopyFileToTemp());
+            using (var files = new BackupFileRestService(KodoServerFixture.Address))
+                Assert.NotNull(files.SendFile(change));
+            change.DeleteTempFile();
+
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", ValidLicence = true, OsUsername = "user", UserGuid = "u" };
+            var stored = false;
+            using (var events = new EventSynchronizationService())
+            {
+                events.ConfigurationChanged();
+                // The timer's first tick comes after a minute.
+                for (var i = 0; i < 80 && !stored; i++)
+                {
+                    Thread.Sleep(1000);
+                    using (var unitOfWork = new UnitOfWork())
+                        stored = new EventRepository(unitOfWork).GetAll().Any(e => e.Complited);
+                }
+            }
+            Settings = null;
+            Directory.Delete(dir, true);
+
+            Assert.True(stored);
+        }
+
+        [Fact]
+        public void PolicySynchronization_RefusedLicence_LeavesSettingsAsTheyWere()
+        {
+            var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = false, MaxTempSize = 123, Server = "tsm.example", ValidLicence = true };
+            Settings = settings;
+            var changed = 0;
+            using (var policy = new PolicySynchronizationService())
+            {
+                policy.SettingsChanged += () => changed++;
+                policy.PolicySynchronization();
+            }
+            Settings = null;
+
+            Assert.Equal(0, changed);
+            Assert.False(settings.UseKodoAPI);
+            Assert.Equal(123, settings.MaxTempSize);
+            Assert.Equal("tsm.example", settings.Server);
+            Assert.True(IsKodoServerAvailable);
+        }
+    }
+}
