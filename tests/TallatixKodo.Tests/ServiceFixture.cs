@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using Tallatix.Kodo.Core.Services.Api;
 
 namespace TallatixKodo.Tests
@@ -15,22 +17,33 @@ namespace TallatixKodo.Tests
             if (_service != null)
                 return;
             _service = new HostedService();
-            _service.Start();
+            OnOwnThread(_service.Start);
         }
 
         public static void Stop()
         {
-            _service?.Halt();
+            if (_service != null)
+                OnOwnThread(_service.Halt);
             _service = null;
         }
 
-        /// <summary>Points the started service at the server stand-in.</summary>
         public static ApiProxyService Connect()
         {
             EnsureStarted();
             var proxy = new ApiProxyService();
             proxy.Connect();
             return proxy;
+        }
+
+        /// <summary>
+        /// As the service manager does: Mono's service host leaves a completed ambient transaction on the thread that
+        /// opens or aborts it, and later units of work on that thread would fail.
+        /// </summary>
+        private static void OnOwnThread(Action action)
+        {
+            var thread = new Thread(() => action());
+            thread.Start();
+            thread.Join();
         }
 
         private class HostedService : Tallatix.Kodo.Service.Service

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using System.Threading;
 using Tallatix.Kodo.Core.Infrastructure.DTO;
 using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Model.Configuration;
@@ -34,8 +35,25 @@ namespace Tallatix.Kodo.Core.Services.Api
 
             CloseChannel();
             _factory = new DuplexChannelFactory<IApiService>(new InstanceContext(this), EndpointName);
-            _channel = _factory.CreateChannel();
-            ((ICommunicationObject)_channel).Open();
+            // Made and opened on a thread of its own: Mono's channel leaves an ambient transaction on the thread that
+            // makes it, and the caller's later units of work would join it.
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    _channel = _factory.CreateChannel();
+                    ((ICommunicationObject)_channel).Open();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
         }
 
         public void DataRestored(long bytesRead)
