@@ -1,6 +1,6 @@
 // Stands in for the management server (https://{Settings.KodoServer}/api/...) that the core's REST clients call:
 // Infrastructure/Rest/RestService.cs, Services/Remote/HttpClientRestHelper.cs, KodoHttpRestClient.cs and Services/Remote/**.
-// Usage: dotnet KodoServer.dll <port> <dataDir>; listens on https://127.0.0.1:<port> with the certificate that
+// Usage: dotnet KodoServer.dll <port> <dataDir> [parentPid]; listens on https://127.0.0.1:<port> with the certificate that
 // make-cert.sh writes to cert/. Prints "KodoServer listening on ..." once it answers.
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -8,7 +8,7 @@ using KodoServer;
 
 if (args.Length < 2 || !int.TryParse(args[0], out var port))
 {
-    Console.Error.WriteLine("usage: KodoServer <port> <dataDir>");
+    Console.Error.WriteLine("usage: KodoServer <port> <dataDir> [parentPid]");
     return 2;
 }
 
@@ -31,6 +31,13 @@ var app = builder.Build();
 var api = new Api(new Store(Path.GetFullPath(args[1])));
 app.Run(api.Handle);
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"KodoServer listening on https://127.0.0.1:{port}"));
+// An optional third argument names a process (a test run) whose end stops the server.
+if (args.Length > 2 && int.TryParse(args[2], out var parent))
+    _ = Task.Run(async () =>
+    {
+        try { await System.Diagnostics.Process.GetProcessById(parent).WaitForExitAsync(); } catch (ArgumentException) { }
+        app.Lifetime.StopApplication();
+    });
 app.Run();
 return 0;
 

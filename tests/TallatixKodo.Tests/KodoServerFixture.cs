@@ -49,7 +49,7 @@ namespace TallatixKodo.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables.Remove("MONO_IOMAP");
             var process = Process.Start(info);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(); } catch { } };
