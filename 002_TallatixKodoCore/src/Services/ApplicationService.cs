@@ -55,16 +55,11 @@ namespace Tallatix.Kodo.Core.Services
         /// </summary>
         public static bool CheckTSMLibrary()
         {
-            try
-            {
-                return typeof(Tallatix.TsmApi.Net.TsmObject).Assembly != null;
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "TSM library is missing");
-                NotificationService.Instance.SendNotification(new Notification(NotificationType.MissingTSMLibrary, NotificationCategory.KodoHistory));
-                return false;
-            }
+            if (Type.GetType("Tallatix.TsmApi.Net.TsmObject, Tallatix.TsmApi.Net") != null)
+                return true;
+            Log.Error("TSM library is missing");
+            NotificationService.Instance.SendNotification(new Notification(NotificationType.MissingTSMLibrary, NotificationCategory.KodoHistory));
+            return false;
         }
 
         public void Start()
