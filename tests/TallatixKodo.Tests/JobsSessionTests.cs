@@ -1,0 +1,212 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Properties;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Api;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Enums;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// Deployment, sign-in, settings and protection state as the desktop client runs them: through ApiProxyService on
+    /// the started service, against the server stand-in. Each test puts the stored settings back as it found them.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class JobsSessionTests : GlobalService
+    {
+        public JobsSessionTests(LocalDatabaseFixture fixture)
+        {
+            ServiceFixture.EnsureStarted();
+        }
+
+        private static string Token(string json)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=');
+        }
+
+        /// <summary>Runs a job and then puts back the stored settings, the service's copy and the notification queue.</summary>
+        private static void KeepingSettings(Action job)
+        {
+            var global = Settings;
+            Settings before;
+            using (var unitOfWork = new UnitOfWork())
+                before = new ConfigurationService(unitOfWork).GetSettings();
+            try
+            {
+                job();
+            }
+            finally
+            {
+                using (var unitOfWork = new UnitOfWork())
+                {
+                    var configurationService = new ConfigurationService(unitOfWork);
+                    var now = configurationService.GetSettings();
+                    if (before != null)
+                        before = configurationService.SaveSettings(before);
+                    else if (now != null)
+                    {
+                        configurationService.DeleteSettings(now);
+                        unitOfWork.Commit();
+                    }
+                    Settings = global == null ? null : before ?? new Settings();
+                }
+                NotificationService.Instance.ClearNotification();
+            }
+        }
+
+        /// <summary>The first queued notification that matches, read as the client reads them (an empty queue would wait a minute).</summary>
+        private static Notification Next(ApiProxyService proxy, Func<Notification, bool> match)
+        {
+            while (NotificationService.Instance.GetCountNotificationInQueue() > 0)
+            {
+                var notification = proxy.GetNotification();
+                if (notification != null && match(notification))
+                    return notification;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void Deployment_WithToken_RegistersTheDeviceAndKeepsItsCredentials()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var result = proxy.ConfigureApplicationWithToken(Token($"{{\"kodoServer\":\"{KodoServerFixture.Address}\",\"userName\":\"{KodoServerFixture.UserEmail}\"}}"), "anna");
+                    Assert.True(result.IsDeploymentSucceeded, result.Details);
+
+                    var saved = proxy.GetConfiguration();
+                    Assert.Equal(KodoServerFixture.Address, saved.KodoServer);
+                    Assert.Equal(KodoServerFixture.UserGuid, saved.UserGuid);
+                    Assert.Equal("anna", saved.OsUsername);
+                    Assert.False(string.IsNullOrEmpty(saved.NodeName));
+                    Assert.Equal(1500, saved.Port);
+                    Assert.Null(saved.Token);
+                    Assert.False(saved.ValidLicence);
+                    Assert.Contains(saved.ClientId, File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json")));
+                }
+            });
+        }
+
+        [Fact]
+        public void SignIn_RefusedByTheLicence_TellsTheClient_AndLogoutDropsTheCredentials()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    NotificationService.Instance.ClearNotification();
+                    var result = proxy.Login(KodoServerFixture.Address, KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true, "anna", true);
+                    Assert.False(result.IsLoginSucceeded);
+                    Assert.Equal(KodoErrorCodes.TrialExpired, result.LoginErrorCodes);
+                    Assert.False(string.IsNullOrEmpty(result.Details));
+                    Assert.NotNull(Next(proxy, n => n.NotificationType == NotificationType.TrialExpired));
+                    Assert.Contains(proxy.GetKodoHistoryList(), h => h.Title == Resources.TrialExpired);
+                    Assert.False(proxy.GetConfiguration().ValidLicence);
+
+                    // Credentials as a granted sign-in would have left them.
+                    Settings.ClientId = KodoServerFixture.DeviceClientId;
+                    Settings.ClientSecret = KodoServerFixture.DeviceClientSecret;
+                    proxy.Logout();
+                    Assert.NotNull(Next(proxy, n => n.NotificationType == NotificationType.LoggedOut));
+                    Assert.Null(proxy.GetConfiguration().ClientId);
+                    Assert.False(proxy.TryAutoLogin(KodoServerFixture.Address));
+
+                    // The storage manager's sign-on, which registers a node at its first sign-on.
+                    var node = "N" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    Assert.True(new ApiService().IsAuthenticated("127.0.0.1", node, "secret"));
+                    Assert.False(new ApiService().IsAuthenticated("127.0.0.1", node, "wrong"));
+                }
+            });
+        }
+
+        [Fact]
+        public void Settings_ServerLanguageAndBandwidth_AreSavedAndReadBack()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            var resources = Resources.Culture;
+            var globalClient = ClientSettings;
+            ClientSettings clientBefore;
+            using (var unitOfWork = new UnitOfWork())
+                clientBefore = new ConfigurationService(unitOfWork).GetClientSettings();
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    proxy.ChangeServer("127.0.0.1:1");
+                    Assert.Equal("127.0.0.1:1", proxy.GetConfiguration().KodoServer);
+                    // The installer calls the service itself.
+                    new ApiService().SetServerAddressFromInstalator("127.0.0.1:2");
+                    Assert.Equal("127.0.0.1:1", proxy.GetConfiguration().KodoServer);
+
+                    proxy.SetKodoLanguage("pl-PL");
+                    Assert.Equal("pl-PL", proxy.GetKodoLanguage());
+                    Assert.Equal("pl-PL", proxy.GetConfiguration().Language);
+
+                    var client = proxy.GetClientSettings();
+                    client.MaximumUploadBytesPerSecond = 1000;
+                    proxy.SaveClientSettings(client);
+                    Assert.NotEqual(1000, proxy.GetClientSettings().MaximumUploadBytesPerSecond);
+
+                    // The server's policy allows the user to change the bandwidth.
+                    using (var unitOfWork = new UnitOfWork())
+                    {
+                        var configurationService = new ConfigurationService(unitOfWork);
+                        var allowed = configurationService.GetClientSettings() ?? new ClientSettings();
+                        allowed.IsUserAllowToChangeBandwidth = true;
+                        configurationService.SaveClientSettings(allowed);
+                    }
+                    client = proxy.GetClientSettings();
+                    client.MaximumUploadBytesPerSecond = 1000;
+                    client.MaximumDownloadBytesPerSecond = 2000;
+                    proxy.SaveClientSettings(client);
+                    client = proxy.GetClientSettings();
+                    Assert.Equal(1000, client.MaximumUploadBytesPerSecond);
+                    Assert.Equal(2000, client.MaximumDownloadBytesPerSecond);
+                    Assert.True(client.IsBandwidthChangedByUser);
+                }
+            });
+            ClientSettings now;
+            using (var unitOfWork = new UnitOfWork())
+                now = new ConfigurationService(unitOfWork).GetClientSettings();
+            if (now != null)
+                using (var unitOfWork = new UnitOfWork())
+                    new ConfigurationService(unitOfWork).SaveClientSettings(clientBefore ?? new ClientSettings { Id = now.Id });
+            ClientSettings = globalClient;
+            CultureInfo.DefaultThreadCurrentCulture = culture;
+            Resources.Culture = resources;
+        }
+
+        [Fact]
+        public void ProtectionState_PausedAndResumed_IsReportedWithItsNotifications()
+        {
+            using (var proxy = ServiceFixture.Connect())
+            {
+                proxy.UnPausingSending();
+                NotificationService.Instance.ClearNotification();
+
+                proxy.PausingSendingFor(int.MaxValue);
+                Assert.Equal(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
+                Assert.NotNull(Next(proxy, n => (n as ProtectionStateChengedNotification)?.ProtectionState == ProtectionState.ProtectedDisable));
+
+                // Resumed, the state is what the queue and the servers make it again.
+                proxy.UnPausingSending();
+                Assert.NotEqual(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
+
+                proxy.PausingSendingFor(300);
+                Assert.Equal(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
+                Thread.Sleep(1000);
+                Assert.NotEqual(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
+            }
+        }
+    }
+}
