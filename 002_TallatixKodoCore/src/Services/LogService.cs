@@ -35,7 +35,7 @@ namespace Tallatix.Kodo.Core.Services
                     using (var unitOfWork = new UnitOfWork())
                     {
                         var dataRepo = new LogsDataRepository(unitOfWork);
-                        LogData data = dataRepo.Get(Settings.UserGuid);
+                        LogData data = dataRepo.Get(Settings.UserGuid ?? ManufactureHelper.GetDeviceUuid());
 
                         string logText = string.Empty;
 

@@ -220,6 +220,14 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public void SetPasswordRemember(bool rememberPassword) => _channel.SetPasswordRemember(rememberPassword);
 
+        public void ShowRestoreView(string path) => _channel.ShowRestoreView(path);
+
+        public void ShowWindow() => _channel.ShowWindow();
+
+        public void StopService() => _channel.StopService();
+
+        public void TerminateWindow() => _channel.TerminateWindow();
+
         public bool TryAutoLogin(string server) => _channel.TryAutoLogin(server);
 
         public void UnPausingSending() => _channel.UnPausingSending();
