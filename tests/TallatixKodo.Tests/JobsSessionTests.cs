@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Properties;
@@ -134,6 +135,7 @@ namespace TallatixKodo.Tests
         {
             var culture = CultureInfo.DefaultThreadCurrentCulture;
             var resources = Resources.Culture;
+            var header = RestService.Language;
             var globalClient = ClientSettings;
             ClientSettings clientBefore;
             using (var unitOfWork = new UnitOfWork())
@@ -184,6 +186,7 @@ namespace TallatixKodo.Tests
             ClientSettings = globalClient;
             CultureInfo.DefaultThreadCurrentCulture = culture;
             Resources.Culture = resources;
+            RestService.Language = header;
         }
 
         [Fact]
@@ -207,6 +210,76 @@ namespace TallatixKodo.Tests
                 Thread.Sleep(1000);
                 Assert.NotEqual(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
             }
+        }
+
+        [Fact]
+        public void Deployment_TokenTheClientOrTheServerRefuses_SavesNothing_AndOneWithoutAUserSavesTheServerOnly()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var server = proxy.GetConfiguration().KodoServer;
+                    var result = proxy.ConfigureApplicationWithToken("not a token", "anna");
+                    Assert.False(result.IsDeploymentSucceeded);
+                    Assert.Equal("Invalid deployment token provided.", result.Details);
+
+                    result = proxy.ConfigureApplicationWithToken(Token($"{{\"kodoServer\":\"{KodoServerFixture.Address}\",\"userName\":\"{KodoServerFixture.UserEmail}\",\"exp\":1}}"), "anna");
+                    Assert.False(result.IsDeploymentSucceeded);
+                    Assert.Contains("expired", result.Details);
+                    Assert.Equal(server, proxy.GetConfiguration().KodoServer);
+
+                    result = proxy.ConfigureApplicationWithToken(Token($"{{\"kodoServer\":\"{KodoServerFixture.Address}\"}}"), "anna");
+                    Assert.True(result.IsDeploymentSucceeded);
+                    var saved = proxy.GetConfiguration();
+                    Assert.Equal(KodoServerFixture.Address, saved.KodoServer);
+                    Assert.Null(saved.ClientId);
+                }
+            });
+        }
+
+        [Fact]
+        public void SignIn_ServerThatDoesNotAnswer_EmptyOrRefusedTicket_AndRefusedPasswordChange_AreReported()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var result = proxy.Login("127.0.0.1:1", KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true, "anna", false);
+                    Assert.False(result.IsLoginSucceeded);
+                    Assert.Equal(KodoErrorCodes.Other, result.LoginErrorCodes);
+                    Assert.Equal(Resources.ConnectionProblem, result.Details);
+
+                    Assert.False(proxy.KerberosLogin(KodoServerFixture.Address, "anna", ""));
+                    proxy.ChangeServer(KodoServerFixture.Address);
+                    Assert.False(proxy.KerberosLogin(KodoServerFixture.Address, "anna", "ticket"));
+
+                    // The policy the set-password screen shows, and a change the server refuses.
+                    Assert.Equal(8, proxy.GetPasswordPolicy(KodoServerFixture.Address, KodoServerFixture.UserEmail).MinPasswordLength);
+                    var changed = proxy.SetPassword(KodoServerFixture.Address, KodoServerFixture.UserEmail, "Other1pass", false);
+                    Assert.Equal(KodoErrorCodes.IncorrectLoginOrPassword, changed.ErrorCode);
+                }
+            });
+        }
+
+        [Fact]
+        public void Settings_UnknownLanguageIsRefused_AndTheInstallerFillsOnlyAnEmptyServer()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var language = proxy.GetKodoLanguage();
+                    proxy.SetKodoLanguage("no-such-language");
+                    Assert.Equal(language, proxy.GetKodoLanguage());
+
+                    if (Settings == null)
+                        Settings = proxy.GetConfiguration();
+                    Settings.KodoServer = null;
+                    new ApiService().SetServerAddressFromInstalator(KodoServerFixture.Address);
+                    Assert.Equal(KodoServerFixture.Address, proxy.GetConfiguration().KodoServer);
+                }
+            });
         }
     }
 }
