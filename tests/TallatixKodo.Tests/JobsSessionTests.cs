@@ -111,7 +111,10 @@ namespace TallatixKodo.Tests
                     Assert.Equal(KodoErrorCodes.TrialExpired, result.LoginErrorCodes);
                     Assert.False(string.IsNullOrEmpty(result.Details));
                     Assert.NotNull(Next(proxy, n => n.NotificationType == NotificationType.TrialExpired));
-                    Assert.Contains(proxy.GetKodoHistoryList(), h => h.Title == Resources.TrialExpired);
+                    // A refusal repeated within ten minutes is shown once.
+                    proxy.Login(KodoServerFixture.Address, KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true, "anna", true);
+                    Assert.Null(Next(proxy, n => n.NotificationType == NotificationType.TrialExpired));
+                    Assert.Single(proxy.GetKodoHistoryList(), h => h.Title == Resources.TrialExpired);
                     Assert.False(proxy.GetConfiguration().ValidLicence);
 
                     // Credentials as a granted sign-in would have left them.

@@ -233,7 +233,7 @@ namespace Tallatix.Kodo.Core.Services
             {
                 NotificationType type;
                 if (Enum.TryParse(errorCode.ToString(), out type))
-                    NotificationService.Instance.SendNotification(new Notification(type, NotificationCategory.KodoHistory));
+                    NotificationService.Instance.SendNotification(new Notification(type, NotificationCategory.KodoHistory, true));
             }
             ConfigurationChanged();
         }
