@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
@@ -283,6 +284,32 @@ namespace TallatixKodo.Tests
                     Assert.Equal(KodoServerFixture.Address, proxy.GetConfiguration().KodoServer);
                 }
             });
+        }
+
+        [Fact]
+        public void Notifications_FileMessagesOfNestedBatchesAreSummarisedOnce_AndTheHistoryDropsItsOldestPastTheCap()
+        {
+            var service = NotificationService.GetNotificationServiceForUnitTest();
+            service.SetCumulativeFileHistoryNotification();
+            service.SetCumulativeFileHistoryNotification();
+            service.SendNotification(new KodoMessageNotification("a.txt", "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/a.txt"));
+            service.SendNotification(new KodoMessageNotification("b.txt", "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/b.txt"));
+            service.ReleaseCumulativeFileHistoryNotification();
+            Assert.Equal(0, service.GetCountNotificationInQueue());
+            service.ReleaseCumulativeFileHistoryNotification();
+
+            Assert.Equal(1, service.GetCountNotificationInQueue());
+            var summary = Assert.IsType<KodoMessageNotification>(service.GetNotification());
+            var files = MessageFormatingHealper.GetWordFormByCurrentCulture(2, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2);
+            Assert.Equal(string.Format(Resources.KODOHasUpdatedFiles, 2, files), summary.Title);
+            Assert.Equal(2, service.GetFilesHistoryList().Count);
+
+            for (var i = 0; i < 520; i++)
+                service.SendNotification(new KodoMessageNotification("t" + i, "m", KodoMessageType.Info, NotificationCategory.KodoHistory));
+            var history = service.GetKodoHistoryList();
+            Assert.InRange(history.Count, 500, 510);
+            Assert.DoesNotContain(history, h => h.Title == summary.Title);
+            Assert.Contains(history, h => h.Title == "t519");
         }
     }
 }
