@@ -1,9 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Properties;
@@ -110,7 +111,10 @@ namespace TallatixKodo.Tests
                     Assert.Equal(KodoErrorCodes.TrialExpired, result.LoginErrorCodes);
                     Assert.False(string.IsNullOrEmpty(result.Details));
                     Assert.NotNull(Next(proxy, n => n.NotificationType == NotificationType.TrialExpired));
-                    Assert.Contains(proxy.GetKodoHistoryList(), h => h.Title == Resources.TrialExpired);
+                    // A refusal repeated within ten minutes is shown once.
+                    proxy.Login(KodoServerFixture.Address, KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true, "anna", true);
+                    Assert.Null(Next(proxy, n => n.NotificationType == NotificationType.TrialExpired));
+                    Assert.Single(proxy.GetKodoHistoryList(), h => h.Title == Resources.TrialExpired);
                     Assert.False(proxy.GetConfiguration().ValidLicence);
 
                     // Credentials as a granted sign-in would have left them.
@@ -134,6 +138,7 @@ namespace TallatixKodo.Tests
         {
             var culture = CultureInfo.DefaultThreadCurrentCulture;
             var resources = Resources.Culture;
+            var header = RestService.Language;
             var globalClient = ClientSettings;
             ClientSettings clientBefore;
             using (var unitOfWork = new UnitOfWork())
@@ -184,6 +189,7 @@ namespace TallatixKodo.Tests
             ClientSettings = globalClient;
             CultureInfo.DefaultThreadCurrentCulture = culture;
             Resources.Culture = resources;
+            RestService.Language = header;
         }
 
         [Fact]
@@ -207,6 +213,102 @@ namespace TallatixKodo.Tests
                 Thread.Sleep(1000);
                 Assert.NotEqual(ProtectionState.ProtectedDisable, proxy.GetProtectedState());
             }
+        }
+
+        [Fact]
+        public void Deployment_TokenTheClientOrTheServerRefuses_SavesNothing_AndOneWithoutAUserSavesTheServerOnly()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var server = proxy.GetConfiguration().KodoServer;
+                    var result = proxy.ConfigureApplicationWithToken("not a token", "anna");
+                    Assert.False(result.IsDeploymentSucceeded);
+                    Assert.Equal("Invalid deployment token provided.", result.Details);
+
+                    result = proxy.ConfigureApplicationWithToken(Token($"{{\"kodoServer\":\"{KodoServerFixture.Address}\",\"userName\":\"{KodoServerFixture.UserEmail}\",\"exp\":1}}"), "anna");
+                    Assert.False(result.IsDeploymentSucceeded);
+                    Assert.Contains("expired", result.Details);
+                    Assert.Equal(server, proxy.GetConfiguration().KodoServer);
+
+                    result = proxy.ConfigureApplicationWithToken(Token($"{{\"kodoServer\":\"{KodoServerFixture.Address}\"}}"), "anna");
+                    Assert.True(result.IsDeploymentSucceeded);
+                    var saved = proxy.GetConfiguration();
+                    Assert.Equal(KodoServerFixture.Address, saved.KodoServer);
+                    Assert.Null(saved.ClientId);
+                }
+            });
+        }
+
+        [Fact]
+        public void SignIn_ServerThatDoesNotAnswer_EmptyOrRefusedTicket_AndRefusedPasswordChange_AreReported()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var result = proxy.Login("127.0.0.1:1", KodoServerFixture.UserEmail, KodoServerFixture.UserPassword, true, "anna", false);
+                    Assert.False(result.IsLoginSucceeded);
+                    Assert.Equal(KodoErrorCodes.Other, result.LoginErrorCodes);
+                    Assert.Equal(Resources.ConnectionProblem, result.Details);
+
+                    Assert.False(proxy.KerberosLogin(KodoServerFixture.Address, "anna", ""));
+                    proxy.ChangeServer(KodoServerFixture.Address);
+                    Assert.False(proxy.KerberosLogin(KodoServerFixture.Address, "anna", "ticket"));
+
+                    // The policy the set-password screen shows, and a change the server refuses.
+                    Assert.Equal(8, proxy.GetPasswordPolicy(KodoServerFixture.Address, KodoServerFixture.UserEmail).MinPasswordLength);
+                    var changed = proxy.SetPassword(KodoServerFixture.Address, KodoServerFixture.UserEmail, "Other1pass", false);
+                    Assert.Equal(KodoErrorCodes.IncorrectLoginOrPassword, changed.ErrorCode);
+                }
+            });
+        }
+
+        [Fact]
+        public void Settings_UnknownLanguageIsRefused_AndTheInstallerFillsOnlyAnEmptyServer()
+        {
+            KeepingSettings(() =>
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var language = proxy.GetKodoLanguage();
+                    proxy.SetKodoLanguage("no-such-language");
+                    Assert.Equal(language, proxy.GetKodoLanguage());
+
+                    if (Settings == null)
+                        Settings = proxy.GetConfiguration();
+                    Settings.KodoServer = null;
+                    new ApiService().SetServerAddressFromInstalator(KodoServerFixture.Address);
+                    Assert.Equal(KodoServerFixture.Address, proxy.GetConfiguration().KodoServer);
+                }
+            });
+        }
+
+        [Fact]
+        public void Notifications_FileMessagesOfNestedBatchesAreSummarisedOnce_AndTheHistoryDropsItsOldestPastTheCap()
+        {
+            var service = NotificationService.GetNotificationServiceForUnitTest();
+            service.SetCumulativeFileHistoryNotification();
+            service.SetCumulativeFileHistoryNotification();
+            service.SendNotification(new KodoMessageNotification("a.txt", "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/a.txt"));
+            service.SendNotification(new KodoMessageNotification("b.txt", "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/b.txt"));
+            service.ReleaseCumulativeFileHistoryNotification();
+            Assert.Equal(0, service.GetCountNotificationInQueue());
+            service.ReleaseCumulativeFileHistoryNotification();
+
+            Assert.Equal(1, service.GetCountNotificationInQueue());
+            var summary = Assert.IsType<KodoMessageNotification>(service.GetNotification());
+            var files = MessageFormatingHealper.GetWordFormByCurrentCulture(2, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2);
+            Assert.Equal(string.Format(Resources.KODOHasUpdatedFiles, 2, files), summary.Title);
+            Assert.Equal(2, service.GetFilesHistoryList().Count);
+
+            for (var i = 0; i < 520; i++)
+                service.SendNotification(new KodoMessageNotification("t" + i, "m", KodoMessageType.Info, NotificationCategory.KodoHistory));
+            var history = service.GetKodoHistoryList();
+            Assert.InRange(history.Count, 500, 510);
+            Assert.DoesNotContain(history, h => h.Title == summary.Title);
+            Assert.Contains(history, h => h.Title == "t519");
         }
     }
 }
