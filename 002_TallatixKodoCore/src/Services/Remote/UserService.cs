@@ -106,6 +106,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 WebExceptionHandling(e, "GET", url);
             }
 
+            using (stream)
             using (MemoryStream ms = new MemoryStream())
             {
                 if (stream != null)

@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
+using Tallatix.Kodo.Core.Infrastructure.DTO;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Api;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Enums;
+using Tallatix.Kodo.Core.Services.Remote;
+using Tallatix.Kodo.Core.Services.Remote.Responses;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// The server jobs of the local API as the desktop client runs them, through the started service against the
+    /// server stand-in: devices and users with a photo, browse and restore, tags and protected objects. The device
+    /// credentials are set by the test's own code.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class JobsServerTests : GlobalService, IDisposable
+    {
+        /// <summary>A user and device of these tests' own, deployed once: the seeded device's keys are other tests' too.</summary>
+        private static readonly Lazy<Settings> Device = new Lazy<Settings>(Deploy);
+
+        private readonly Settings _settingsBefore;
+        private readonly ClientSettings _clientSettingsBefore;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "jobs-server-" + Guid.NewGuid().ToString("N"));
+
+        public JobsServerTests(LocalDatabaseFixture fixture)
+        {
+            _settingsBefore = Settings;
+            _clientSettingsBefore = ClientSettings;
+            Directory.CreateDirectory(_dir);
+            ServiceFixture.EnsureStarted();
+            // The stored row, where there is one, so that jobs which save the settings keep a single row.
+            using (var unitOfWork = new UnitOfWork())
+                Settings = new ConfigurationService(unitOfWork).GetSettings() ?? new Settings();
+            Settings.KodoServer = KodoServerFixture.Address;
+            Settings.ClientId = Device.Value.ClientId;
+            Settings.ClientSecret = Device.Value.ClientSecret;
+            Settings.DeviceGuid = Device.Value.DeviceGuid;
+            Settings.UserGuid = Device.Value.UserGuid;
+            // The session cookie names the device for the calls that name none.
+            new LoginService(Settings.KodoServer, Settings.ClientId, Settings.ClientSecret).Login();
+        }
+
+        private static Settings Deploy()
+        {
+            var server = KodoServerFixture.Address;
+            var token = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{{\"server\":\"{server}\",\"userName\":\"jobs-server@example.test\"}}"));
+            var deployed = new DeploymentService(server).ConfirmDeployment(token).Content;
+            var devices = new DevicesService(server, deployed.ClientId, deployed.ClientSecret);
+            devices.Login();
+            var device = devices.GetAllDevice(deployed.UserGuid).Single();
+            return new Settings { ClientId = deployed.ClientId, ClientSecret = deployed.ClientSecret, UserGuid = deployed.UserGuid, DeviceGuid = device.Guid };
+        }
+
+        public void Dispose()
+        {
+            Settings = _settingsBefore;
+            ClientSettings = _clientSettingsBefore;
+            Directory.Delete(_dir, true);
+        }
+
+        /// <summary>
+        /// An operation the desktop client's proxy does not wrap, on a channel of the same endpoint, made, used and
+        /// aborted on a thread of its own (Mono leaves an ambient transaction on the thread that makes a channel).
+        /// </summary>
+        private static T OnChannel<T>(Func<IApiService, T> call)
+        {
+            var result = default(T);
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                var factory = new DuplexChannelFactory<IApiService>(new InstanceContext(new ApiProxyService()), ApiProxyService.EndpointName);
+                var channel = factory.CreateChannel();
+                try
+                {
+                    result = call(channel);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                ((ICommunicationObject)channel).Abort();
+                factory.Abort();
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
+            return result;
+        }
+
+        private string Upload(string name, string content, string password = null)
+        {
+            var path = Path.Combine(_dir, "data", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), "") { Size = content.Length };
+            Assert.True(change.CopyFileToTemp());
+            using (var files = new BackupFileRestService(Settings.KodoServer))
+            {
+                if (password == null)
+                    Assert.NotNull(files.SendFile(change));
+                else
+                {
+                    var key = files.GetSessionKeyAndEncryptedKeyGuid(Settings.DeviceGuid, password);
+                    Assert.True(files.BackupAndEncryptObject(change, key.Item1, CryptographyHelperIv()));
+                }
+            }
+            change.DeleteTempFile();
+            return path;
+        }
+        private static byte[] CryptographyHelperIv() => Tallatix.Kodo.Core.Infrastructure.Helpers.CryptographyHelper.GenerateIV();
+
+        [Fact]
+        public void DevicesAndUsers_WithAPhoto()
+        {
+            var photo = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 };
+            Directory.CreateDirectory(Path.Combine(KodoServerFixture.DataDir, "photos"));
+            File.WriteAllBytes(Path.Combine(KodoServerFixture.DataDir, "photos", Settings.UserGuid + ".jpg"), photo);
+            using (var api = ServiceFixture.Connect())
+            {
+                Assert.Equal(Settings.DeviceGuid, api.GetAllDevice().Single().Guid);
+                Assert.Contains(OnChannel(c => c.GetUsers()), u => u.Guid == Settings.UserGuid && u.FirstName == "jobs-server");
+                var profile = api.GetUserProfile();
+                Assert.Equal("jobs-server@example.test", profile.Email);
+                Assert.Equal(photo, api.GetUserPhoto(Settings.UserGuid));
+
+                var refreshed = api.RefreshUserPhoto();
+                Assert.Equal(profile.PhotoMD5, refreshed.PhotoMD5);
+                Assert.Equal(photo, Settings.UserPhoto);
+                Assert.Equal(profile.UserFullName, Settings.UserFullName);
+                // The overview logs the device in; the stand-in refuses the licence, so it stays empty.
+                Assert.Null(api.GetDeviceStorageInfo().DeviceGuid);
+            }
+        }
+
+        [Fact]
+        public void BrowseAndRestoreFromTheServer_PlainAndEncrypted_WithProgressAndACancel()
+        {
+            const string password = "restore pass 1";
+            var plain = Upload("plain.txt", "plain content");
+            var secret = Upload("secret.txt", "secret content", password);
+            var big = Upload("big.bin", new string('x', 3 * 262144));
+            var dir = Path.GetDirectoryName(plain);
+            var device = Settings.DeviceGuid;
+            var target = Path.Combine(_dir, "restored");
+            using (var api = ServiceFixture.Connect())
+            {
+                var listed = api.ListMobileDir(device, dir, DateTime.Now, false);
+                Assert.Equal(new[] { "big.bin", "plain.txt", "secret.txt" }, listed.Select(e => e.Name).OrderBy(n => n));
+                Assert.Equal(3, api.GetFilesList(device, dir, DateTime.Now).Count);
+                Assert.Single(api.ListMobileVersion(device, plain));
+                Assert.Single(api.GetBackupedFileVersions(device, plain));
+                Assert.Equal("plain.txt", api.SearchKodoFile("plai", device, false).Single().Name);
+
+                long progress = 0;
+                var element = listed.Single(e => e.Name == "plain.txt");
+                Assert.Equal(13, api.DownloadMobileFile(new RestoreObject(element, device, null, RestoreSourceType.MobileDevice), target, n => Interlocked.Add(ref progress, n)));
+                Assert.Equal("plain content", File.ReadAllText(target));
+
+                var encrypted = new RestoreObject(listed.Single(e => e.Name == "secret.txt"), device, null, RestoreSourceType.MobileDeviceEncrypted) { EncryptionPasword = password, IsEncrypted = true };
+                Assert.Equal(14, api.DownloadMobileEncryptedFile(encrypted, target, n => Interlocked.Add(ref progress, n)));
+                Assert.Equal("secret content", File.ReadAllText(target));
+
+                // A second connection cancels the throttled download, as the restore window does.
+                ClientSettings = new ClientSettings { MaximumDownloadBytesPerSecond = 262144 };
+                var started = new ManualResetEventSlim();
+                var download = Task.Run(() => api.DownloadMobileFile(new RestoreObject(listed.Single(e => e.Name == "big.bin"), device, null, RestoreSourceType.MobileDevice), target, n => started.Set()));
+                Assert.True(started.Wait(30000));
+                using (var other = ServiceFixture.Connect())
+                    other.CancelRestoring();
+                // Cancelled, the file is gone and the size is reported as for a whole one.
+                Assert.Equal(3 * 262144, download.Result);
+                Assert.False(File.Exists(target));
+                Assert.True(Interlocked.Read(ref progress) >= 27);
+            }
+        }
+
+        [Fact]
+        public void TagsAndProtectedObjects_WithSearchAndVersions()
+        {
+            Upload("tagged.txt", "first");
+            Upload("tagged.txt", "second");
+            var search = new ProtectedObjectUserSearchRequest { Name = "tagged.txt" };
+
+            var found = OnChannel(c => c.SearchProtectedObject(search, null, 30, 1, null)).Values.Single();
+            Assert.Equal(2, OnChannel(c => c.GetProtectedObjectVersions(found.Guid)).Count);
+
+            var tag = OnChannel(c => c.AddNewTag(new TagDTO { Name = "Job16", Description = "new", Scope = TagScope.USER }));
+            tag.Name = "Job16 edited";
+            Assert.Equal("Job16 edited", OnChannel(c => c.EditTag(tag)).Name);
+            Assert.Contains(OnChannel(c => c.GetAllTags()), t => t.Guid == tag.Guid && t.Name == "Job16 edited");
+
+            var tags = new TagsGuidList();
+            tags.Add(tag.Guid);
+            var tagged = OnChannel(c => c.EditProtectedObjectTag(new ProtectedObjectDetails { Guid = found.Guid, Name = found.Name }, tags));
+            Assert.Equal(tag.Guid, tagged.Tags.Single().guid);
+            Assert.Equal(tag.Guid, OnChannel(c => c.SearchProtectedObject(search, null, 30, 1, null)).Values.Single().Tags.Single().guid);
+
+            Assert.True(OnChannel(c => c.DeleteTag(tag)));
+            Assert.DoesNotContain(OnChannel(c => c.GetAllTags()), t => t.Guid == tag.Guid);
+        }
+    }
+}
