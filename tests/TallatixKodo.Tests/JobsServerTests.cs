@@ -5,7 +5,9 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Infrastructure.DTO;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Model;
@@ -15,6 +17,7 @@ using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
+using Tallatix.Kodo.Core.Services.Tsm;
 using Xunit;
 
 namespace TallatixKodo.Tests
@@ -28,6 +31,9 @@ namespace TallatixKodo.Tests
     public class JobsServerTests : GlobalService, IDisposable
     {
         /// <summary>A user and device of these tests' own, deployed once: the seeded device's keys are other tests' too.</summary>
+        /// <summary>The device's encryption password: its first use sets it on the server.</summary>
+        private const string Password = "restore pass 1";
+
         private static readonly Lazy<Settings> Device = new Lazy<Settings>(Deploy);
 
         private readonly Settings _settingsBefore;
@@ -113,14 +119,14 @@ namespace TallatixKodo.Tests
                     Assert.NotNull(files.SendFile(change));
                 else
                 {
-                    var key = files.GetSessionKeyAndEncryptedKeyGuid(Settings.DeviceGuid, password);
-                    Assert.True(files.BackupAndEncryptObject(change, key.Item1, CryptographyHelperIv()));
+                    var key = files.GetSessionKeyAndEncryptedKeyGuid(Settings.DeviceGuid, Password);
+                    Assert.True(files.BackupAndEncryptObject(change, key.Item1, CryptographyHelper.GenerateIV()));
                 }
             }
             change.DeleteTempFile();
             return path;
         }
-        private static byte[] CryptographyHelperIv() => Tallatix.Kodo.Core.Infrastructure.Helpers.CryptographyHelper.GenerateIV();
+        
 
         [Fact]
         public void DevicesAndUsers_WithAPhoto()
@@ -148,9 +154,8 @@ namespace TallatixKodo.Tests
         [Fact]
         public void BrowseAndRestoreFromTheServer_PlainAndEncrypted_WithProgressAndACancel()
         {
-            const string password = "restore pass 1";
             var plain = Upload("plain.txt", "plain content");
-            var secret = Upload("secret.txt", "secret content", password);
+            var secret = Upload("secret.txt", "secret content", Password);
             var big = Upload("big.bin", new string('x', 3 * 262144));
             var dir = Path.GetDirectoryName(plain);
             var device = Settings.DeviceGuid;
@@ -169,7 +174,7 @@ namespace TallatixKodo.Tests
                 Assert.Equal(13, api.DownloadMobileFile(new RestoreObject(element, device, null, RestoreSourceType.MobileDevice), target, n => Interlocked.Add(ref progress, n)));
                 Assert.Equal("plain content", File.ReadAllText(target));
 
-                var encrypted = new RestoreObject(listed.Single(e => e.Name == "secret.txt"), device, null, RestoreSourceType.MobileDeviceEncrypted) { EncryptionPasword = password, IsEncrypted = true };
+                var encrypted = new RestoreObject(listed.Single(e => e.Name == "secret.txt"), device, null, RestoreSourceType.MobileDeviceEncrypted) { EncryptionPasword = Password, IsEncrypted = true };
                 Assert.Equal(14, api.DownloadMobileEncryptedFile(encrypted, target, n => Interlocked.Add(ref progress, n)));
                 Assert.Equal("secret content", File.ReadAllText(target));
 
@@ -184,6 +189,50 @@ namespace TallatixKodo.Tests
                 Assert.Equal(3 * 262144, download.Result);
                 Assert.False(File.Exists(target));
                 Assert.True(Interlocked.Read(ref progress) >= 27);
+            }
+        }
+
+        /// <summary>
+        /// The encrypted object of the storage manager (sent and confirmed as the engine's TSM path does), restored
+        /// through the workstation with the key the server keeps for the confirmed version.
+        /// </summary>
+        [Fact]
+        public void EncryptedObjectOfTheStorageManager_IsRestoredWithTheServersKey()
+        {
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(_dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            Settings.Server = "127.0.0.1";
+            Settings.NodeName = "NODE";
+            Settings.SecurePassword = Encryption.ToSecureString("secret");
+            var path = Path.Combine(_dir, "data", "tsm.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "kept by the storage manager");
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null) { Size = 27 };
+            Assert.True(change.CopyFileToTemp());
+            Element confirmed;
+            using (var rest = new BackupRESTService(Settings.KodoServer))
+            using (var tsm = new TsmBackupService())
+            {
+                var key = rest.GetSessionKeyAndEncryptedKeyGuid(Settings.DeviceGuid, Password);
+                var iv = CryptographyHelper.GenerateIV(12);
+                change.Size = tsm.BackupAndEncryptObject(change, key.Item1, iv);
+                confirmed = rest.ConfirmFileEncryption(change, iv, key.Item2);
+            }
+            var restore = new RestoreObject(new TsmListService().GetAllFilesFromRemoteStorage(true).Single())
+            {
+                FileGuid = confirmed.Guid, DeviceGuid = Settings.DeviceGuid, EncryptionPasword = Password, IsEncrypted = true, RestoreSourceType = RestoreSourceType.TSMEncrypted
+            };
+            var target = Path.Combine(_dir, "restored.txt");
+            long progress = 0;
+            try
+            {
+                using (var api = ServiceFixture.Connect())
+                    Assert.True(api.RestorEncryptedObject(new Workstation { TsmNodeName = "NODE", TsmNodePassword = "secret" }, restore, null, target, n => Interlocked.Add(ref progress, n)) > 0);
+                Assert.Equal("kept by the storage manager", File.ReadAllText(target));
+            }
+            finally
+            {
+                TsmSessionProvider.Instance.CloseALLSession();
             }
         }
 
@@ -210,6 +259,55 @@ namespace TallatixKodo.Tests
 
             Assert.True(OnChannel(c => c.DeleteTag(tag)));
             Assert.DoesNotContain(OnChannel(c => c.GetAllTags()), t => t.Guid == tag.Guid);
+        }
+
+        [Fact]
+        public void RestoreFromTheServer_WithAWrongPasswordOrARefusedDownload_FailsAndLeavesNoFile()
+        {
+            var dir = Path.GetDirectoryName(Upload("locked.txt", "locked", Password));
+            var target = Path.Combine(_dir, "restored.txt");
+            using (var api = ServiceFixture.Connect())
+            {
+                var element = api.ListMobileDir(Settings.DeviceGuid, dir, DateTime.Now, false).Single();
+                var wrong = new RestoreObject(element, Settings.DeviceGuid, null, RestoreSourceType.MobileDeviceEncrypted) { EncryptionPasword = "wrong pass", IsEncrypted = true };
+                Assert.Equal(-2, api.DownloadMobileEncryptedFile(wrong, target, null));
+                Assert.False(File.Exists(target));
+                // The server refuses an encrypted version asked for as a plain one.
+                Assert.Equal(-1, api.DownloadMobileFile(new RestoreObject(element, Settings.DeviceGuid, null, RestoreSourceType.MobileDevice), target, null));
+                Assert.False(File.Exists(target));
+            }
+        }
+
+        [Fact]
+        public void TagCalls_TheServerRefuses_GiveNoResultAndTellTheUser()
+        {
+            var tag = OnChannel(c => c.AddNewTag(new TagDTO { Name = "Job16 twin", Scope = TagScope.USER }));
+            Assert.Null(OnChannel(c => c.AddNewTag(new TagDTO { Name = "Job16 twin", Scope = TagScope.USER })));
+            var tags = new TagsGuidList();
+            tags.Add(tag.Guid);
+            Assert.Null(OnChannel(c => c.EditProtectedObjectTag(new ProtectedObjectDetails { Guid = Guid.NewGuid().ToString(), Name = "gone.txt" }, tags)));
+            Assert.True(OnChannel(c => c.DeleteTag(tag)));
+            Assert.False(OnChannel(c => c.DeleteTag(tag)));
+
+            using (var api = ServiceFixture.Connect())
+            {
+                var history = api.GetKodoHistoryList().Concat(api.GetFilesHistoryList()).ToList();
+                Assert.Contains(history, h => h.Title == "Job16 twin" && h.MessageType == KodoMessageType.Error);
+                Assert.Contains(history, h => h.Title == "gone.txt" && h.MessageType == KodoMessageType.Error);
+            }
+        }
+
+        [Fact]
+        public void SearchProtectedObject_RefusesAMissingOrEmptyNameAndSizesOrPagesOutOfRange()
+        {
+            var api = new ApiService();
+            var search = new ProtectedObjectUserSearchRequest { Name = "none" };
+
+            Assert.Throws<ArgumentNullException>(() => api.SearchProtectedObject(null));
+            Assert.Throws<ArgumentException>(() => api.SearchProtectedObject(new ProtectedObjectUserSearchRequest { Name = "" }));
+            Assert.Equal("size", Assert.Throws<ArgumentOutOfRangeException>(() => api.SearchProtectedObject(search, size: -1)).ParamName);
+            Assert.Equal("page", Assert.Throws<ArgumentOutOfRangeException>(() => api.SearchProtectedObject(search, page: 0)).ParamName);
+            Assert.Empty(api.SearchProtectedObject(search, size: 0).Values);
         }
     }
 }

@@ -1544,7 +1544,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             if (size < 0) throw new ArgumentOutOfRangeException("size");
 
             // verify the required parameter 'page' is set
-            if (size < 1) throw new ArgumentOutOfRangeException("page");
+            if (page < 1) throw new ArgumentOutOfRangeException("page");
             KodoCollection<ProtectedObjectDetailsSearchResponse> result = null;
 
             try
