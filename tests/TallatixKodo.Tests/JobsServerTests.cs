@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
@@ -8,9 +7,9 @@ using System.Threading.Tasks;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Infrastructure.DTO;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
-using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Api;
 using Tallatix.Kodo.Core.Services.Dto;
@@ -30,10 +29,10 @@ namespace TallatixKodo.Tests
     [Collection("LocalDatabase")]
     public class JobsServerTests : GlobalService, IDisposable
     {
-        /// <summary>A user and device of these tests' own, deployed once: the seeded device's keys are other tests' too.</summary>
         /// <summary>The device's encryption password: its first use sets it on the server.</summary>
         private const string Password = "restore pass 1";
 
+        /// <summary>A user and device of these tests' own, deployed once: the seeded device's keys are other tests' too.</summary>
         private static readonly Lazy<Settings> Device = new Lazy<Settings>(Deploy);
 
         private readonly Settings _settingsBefore;
@@ -106,7 +105,7 @@ namespace TallatixKodo.Tests
             return result;
         }
 
-        private string Upload(string name, string content, string password = null)
+        private string Upload(string name, string content, bool encrypted = false)
         {
             var path = Path.Combine(_dir, "data", name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -115,7 +114,7 @@ namespace TallatixKodo.Tests
             Assert.True(change.CopyFileToTemp());
             using (var files = new BackupFileRestService(Settings.KodoServer))
             {
-                if (password == null)
+                if (!encrypted)
                     Assert.NotNull(files.SendFile(change));
                 else
                 {
@@ -126,7 +125,6 @@ namespace TallatixKodo.Tests
             change.DeleteTempFile();
             return path;
         }
-        
 
         [Fact]
         public void DevicesAndUsers_WithAPhoto()
@@ -152,11 +150,11 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
-        public void BrowseAndRestoreFromTheServer_PlainAndEncrypted_WithProgressAndACancel()
+        public async Task BrowseAndRestoreFromTheServer_PlainAndEncrypted_WithProgressAndACancel()
         {
             var plain = Upload("plain.txt", "plain content");
-            var secret = Upload("secret.txt", "secret content", Password);
-            var big = Upload("big.bin", new string('x', 3 * 262144));
+            Upload("secret.txt", "secret content", true);
+            Upload("big.bin", new string('x', 3 * 262144));
             var dir = Path.GetDirectoryName(plain);
             var device = Settings.DeviceGuid;
             var target = Path.Combine(_dir, "restored");
@@ -186,7 +184,7 @@ namespace TallatixKodo.Tests
                 using (var other = ServiceFixture.Connect())
                     other.CancelRestoring();
                 // Cancelled, the file is gone and the size is reported as for a whole one.
-                Assert.Equal(3 * 262144, download.Result);
+                Assert.Equal(3 * 262144, await download);
                 Assert.False(File.Exists(target));
                 Assert.True(Interlocked.Read(ref progress) >= 27);
             }
@@ -223,11 +221,10 @@ namespace TallatixKodo.Tests
                 FileGuid = confirmed.Guid, DeviceGuid = Settings.DeviceGuid, EncryptionPasword = Password, IsEncrypted = true, RestoreSourceType = RestoreSourceType.TSMEncrypted
             };
             var target = Path.Combine(_dir, "restored.txt");
-            long progress = 0;
             try
             {
                 using (var api = ServiceFixture.Connect())
-                    Assert.True(api.RestorEncryptedObject(new Workstation { TsmNodeName = "NODE", TsmNodePassword = "secret" }, restore, null, target, n => Interlocked.Add(ref progress, n)) > 0);
+                    Assert.True(api.RestorEncryptedObject(new Workstation { TsmNodeName = "NODE", TsmNodePassword = "secret" }, restore, null, target, null) > 0);
                 Assert.Equal("kept by the storage manager", File.ReadAllText(target));
             }
             finally
@@ -264,7 +261,7 @@ namespace TallatixKodo.Tests
         [Fact]
         public void RestoreFromTheServer_WithAWrongPasswordOrARefusedDownload_FailsAndLeavesNoFile()
         {
-            var dir = Path.GetDirectoryName(Upload("locked.txt", "locked", Password));
+            var dir = Path.GetDirectoryName(Upload("locked.txt", "locked", true));
             var target = Path.Combine(_dir, "restored.txt");
             using (var api = ServiceFixture.Connect())
             {
