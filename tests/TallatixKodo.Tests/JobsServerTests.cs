@@ -130,6 +130,8 @@ namespace TallatixKodo.Tests
         public void DevicesAndUsers_WithAPhoto()
         {
             var photo = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 };
+            using (var api = ServiceFixture.Connect())
+                Assert.Null(api.GetUserPhoto(Settings.UserGuid));
             Directory.CreateDirectory(Path.Combine(KodoServerFixture.DataDir, "photos"));
             File.WriteAllBytes(Path.Combine(KodoServerFixture.DataDir, "photos", Settings.UserGuid + ".jpg"), photo);
             using (var api = ServiceFixture.Connect())
@@ -195,7 +197,7 @@ namespace TallatixKodo.Tests
         /// through the workstation with the key the server keeps for the confirmed version.
         /// </summary>
         [Fact]
-        public void EncryptedObjectOfTheStorageManager_IsRestoredWithTheServersKey()
+        public void EncryptedObjectOfTheStorageManager_IsRestoredWithTheServersKey_AndNotWithAWrongPassword()
         {
             Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(_dir, "storage"));
             TsmSessionProvider.Instance.CloseALLSession();
@@ -221,11 +223,20 @@ namespace TallatixKodo.Tests
                 FileGuid = confirmed.Guid, DeviceGuid = Settings.DeviceGuid, EncryptionPasword = Password, IsEncrypted = true, RestoreSourceType = RestoreSourceType.TSMEncrypted
             };
             var target = Path.Combine(_dir, "restored.txt");
+            var workstation = new Workstation { TsmNodeName = "NODE", TsmNodePassword = "secret" };
             try
             {
                 using (var api = ServiceFixture.Connect())
-                    Assert.True(api.RestorEncryptedObject(new Workstation { TsmNodeName = "NODE", TsmNodePassword = "secret" }, restore, null, target, null) > 0);
-                Assert.Equal("kept by the storage manager", File.ReadAllText(target));
+                {
+                    Assert.True(api.RestorEncryptedObject(workstation, restore, null, target, null) > 0);
+                    Assert.Equal("kept by the storage manager", File.ReadAllText(target));
+                    File.Delete(target);
+
+                    // The key does not open with it; the restore window counts any negative answer as a failed file.
+                    restore.EncryptionPasword = "wrong pass";
+                    Assert.True(api.RestorEncryptedObject(workstation, restore, null, target, null) < 0);
+                    Assert.False(File.Exists(target));
+                }
             }
             finally
             {
