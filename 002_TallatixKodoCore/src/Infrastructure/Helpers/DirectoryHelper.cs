@@ -272,8 +272,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             directoryPath = DirectoryHelper.NormalizePath(directoryPath);
             parentdirectory = DirectoryHelper.NormalizePath(parentdirectory);
 
-            // Turns the parent into a regex. "\...\" means any depth of subfolders and "*:\" means
-            // any drive letter.
+            // Turns the parent into a regex. "\...\" means any depth of subfolders (below either
+            // separator) and "*:\" means any drive letter.
             var pattern = parentdirectory
                 .Replace("\\", @"\\")
                 .Replace("$", @"\$")
@@ -281,7 +281,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 .Replace(")", @"\)")
                 .Replace(".", @"\.");
 
-            pattern = pattern.Replace(@"\\\.\.\.\\", @"(\\[^\*\\\/:\?<>]+)*(\\)?");
+            pattern = pattern.Replace(@"\\\.\.\.\\", @"([\\/][^\*\\\/:\?<>]+)*([\\/])?");
             pattern = pattern.Replace(@"*:\", @"[a-zA-Z]:\");
             pattern = string.Format(@"^{0}$", pattern);
 

@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Repositories;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Api;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Enums;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// Jobs 5, 6, 7 and 10 run in the started service, called as the desktop client calls them (ApiProxyService).
+    /// The licence, credentials and what the refused login would have brought are set by the test's own code.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class JobsBackupTests : GlobalService
+    {
+        public JobsBackupTests(LocalDatabaseFixture fixture)
+        {
+        }
+
+        private static string NewDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static void SaveSettings()
+        {
+            using (var unitOfWork = new UnitOfWork())
+                Settings = new ConfigurationService(unitOfWork).SaveSettings(Settings);
+        }
+
+        [Fact]
+        public void BackupPolicy_SavedThroughTheApi_IsReadBackAndDecidesWhatIsIncluded()
+        {
+            var dir = NewDir();
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(dir, "a.log"), "a");
+            // IsFileIncluded answers only while the storage server's port answers.
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var (server, portNumber, useVpn, temp) = (Settings.Server, Settings.Port, Settings.UseVpn, Settings.TempDirectory);
+                try
+                {
+                    Settings.Server = "127.0.0.1";
+                    Settings.Port = ((IPEndPoint)port.LocalEndpoint).Port;
+                    Settings.UseVpn = true;
+                    Settings.TempDirectory = Path.Combine(dir, "temp");
+
+                    var txt = proxy.GetFileExtensions().Single(e => e.Id == "txt");
+                    txt.Description = "Text";
+                    proxy.SaveFileExtensions(new List<FileExtension> { txt, new FileExtension("kdx", "TEST") });
+                    var extensions = proxy.GetFileExtensions();
+                    Assert.Equal("Text", extensions.Single(e => e.Id == "txt").Description);
+                    Assert.Equal("TEST", extensions.Single(e => e.Id == "kdx").Type);
+                    Assert.Contains(proxy.GetEmailClientTypes().Single(c => c.Id == 1).Extensions, e => e.Id == "pst");
+
+                    var settings = proxy.GetConfiguration();
+                    settings.IncludesExcludes = new List<IncludeExclude>
+                    {
+                        new IncludeExclude(dir, IncludeExcludeEntryType.Include, new List<FileExtension> { extensions.Single(e => e.Id == "*") }),
+                        new IncludeExclude(dir, IncludeExcludeEntryType.Exclude, new List<FileExtension> { extensions.Single(e => e.Id == "kdx") }) { IsCustom = true }
+                    };
+                    settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1, IsCustom = true, IsMondaySelected = true };
+                    proxy.SaveBackupConfiguration(settings);
+
+                    var read = proxy.GetConfiguration();
+                    // No caller of the proxy asks these two; the service's own object answers them.
+                    var api = new ApiService();
+                    Assert.Equal(dir, read.Included.Single().Path);
+                    Assert.Equal("*", read.Included.Single().Extensions.Single().Id);
+                    Assert.True(read.Excluded.Single().IsCustom);
+                    Assert.Equal(1, read.BackupEmailSetting.ClientTypeId);
+                    Assert.True(read.BackupEmailSetting.IsCustom && read.BackupEmailSetting.IsMondaySelected);
+
+                    Assert.True(api.IsFileIncluded(Path.Combine(dir, "a.txt")));
+                    File.WriteAllText(Path.Combine(dir, "b.kdx"), "b");
+                    Assert.False(api.IsFileIncluded(Path.Combine(dir, "b.kdx")));
+                    Assert.True(api.IsDirectoryIncluded(dir));
+                    Assert.False(api.IsDirectoryIncluded(Path.GetTempPath()));
+
+                    // A rule dropped on the client is deleted from the database.
+                    read.IncludesExcludes.RemoveAll(i => i.Type == IncludeExcludeEntryType.Include);
+                    proxy.SaveBackupConfiguration(read);
+                    Assert.False(api.IsFileIncluded(Path.Combine(dir, "a.txt")));
+                    Assert.Single(proxy.GetConfiguration().IncludesExcludes);
+                }
+                finally
+                {
+                    (Settings.Server, Settings.Port, Settings.UseVpn, Settings.TempDirectory) = (server, portNumber, useVpn, temp);
+                    var settings = proxy.GetConfiguration();
+                    settings.IncludesExcludes.Clear();
+                    proxy.SaveBackupConfiguration(settings);
+                    port.Stop();
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+            [Fact]
+        public void Encryption_SwitchedOnThroughTheApi_ThenItsPasswordChanged()
+        {
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var (server, device, encryption) = (Settings.KodoServer, Settings.DeviceGuid, Settings.EncryptionSettings);
+                try
+                {
+                    Settings.KodoServer = KodoServerFixture.Address;
+                    // A device of its own: switching encryption on deletes the device's backups on the server.
+                    Settings.DeviceGuid = Guid.NewGuid().ToString();
+                    // What the refused login would have brought: the policy allows encryption.
+                    Settings.EncryptionSettings = new EncryptionSettings { EncryptionAllowed = true };
+                    var first = Encryption.EncryptString("first pass".ToSecureString());
+                    var second = Encryption.EncryptString("second pass".ToSecureString());
+
+                    var info = proxy.IsEncriptionEnable();
+                    Assert.True(info.IsValid && info.EncryptionAllowed && info.EmptyEncryptionPassword);
+                    Assert.False(info.UseEncryption);
+
+                    Assert.Equal(EncryptionSettingsResult.EncryptionPasswordRequired, proxy.SetEncryptionSettings(true, "", "").ResultTyp);
+                    Assert.Equal(EncryptionSettingsResult.OK, proxy.SetEncryptionSettings(true, first, "").ResultTyp);
+                    info = proxy.IsEncriptionEnable();
+                    Assert.True(info.UseEncryption);
+                    Assert.False(info.EmptyEncryptionPassword);
+                    Assert.Equal("first pass", Settings.EncryptionSettings.GetPassword());
+
+                    Assert.Equal(EncryptionSettingsResult.OK, proxy.ChangeEncryptionPassword(second, first).ResultTyp);
+                    Assert.Equal("second pass", Settings.EncryptionSettings.GetPassword());
+                    // The server holds the key under the new password now: the old one is refused.
+                    Assert.Equal(EncryptionSettingsResult.IncorrectPassword, proxy.ChangeEncryptionPassword(first, first).ResultTyp);
+                    Assert.Equal("second pass", Settings.EncryptionSettings.GetPassword());
+                }
+                finally
+                {
+                    Settings.EncryptionSettings.UseEncryption = false;
+                    Settings.EncryptionSettings.EncryptionPassword = string.Empty;
+                    (Settings.KodoServer, Settings.DeviceGuid) = (server, device);
+                    SaveSettings();
+                    Settings.EncryptionSettings = encryption;
+                }
+            }
+        }
+
+        [Fact]
+        public void PolicySynchronization_OfTheStartedService_MeetsTheRefusedLicence()
+        {
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var policy = (PolicySynchronizationService)typeof(ApplicationService)
+                    .GetField("_policySynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+                var (server, id, secret, tsm, temp) = (Settings.KodoServer, Settings.ClientId, Settings.ClientSecret, Settings.Server, Settings.MaxTempSize);
+                try
+                {
+                    Settings.KodoServer = KodoServerFixture.Address;
+                    (Settings.ClientId, Settings.ClientSecret) = (KodoServerFixture.DeviceClientId, KodoServerFixture.DeviceClientSecret);
+                    (Settings.Server, Settings.MaxTempSize, Settings.ValidLicence) = ("tsm.example", 123, true);
+                    SaveSettings();
+
+                    policy.PolicySynchronization();
+
+                    var read = proxy.GetConfiguration();
+                    Assert.False(read.ValidLicence);
+                    Assert.False(read.UseKodoAPI);
+                    Assert.Equal(123, read.MaxTempSize);
+                    Assert.Equal("tsm.example", read.Server);
+                    var refused = new Notification(NotificationType.TrialExpired, NotificationCategory.KodoHistory).GetTitleByNotificationType();
+                    Assert.Contains(proxy.GetKodoHistoryList(), h => h.Title == refused);
+                }
+                finally
+                {
+                    (Settings.KodoServer, Settings.ClientId, Settings.ClientSecret, Settings.Server, Settings.MaxTempSize) = (server, id, secret, tsm, temp);
+                    Settings.ValidLicence = false;
+                    SaveSettings();
+                }
+            }
+        }
+            /// <summary>The stand-in's record of a file: its last version, or null.</summary>
+        private static JToken ServerVersion(string name)
+        {
+            var state = JObject.Parse(File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json")));
+            return state["objects"].FirstOrDefault(o => ((string)o["path"]).EndsWith("/" + name))?["versions"].Last;
+        }
+
+        private static bool WaitFor(Func<bool> done)
+        {
+            for (var i = 0; i < 60 && !done(); i++)
+                Thread.Sleep(500);
+            return done();
+        }
+
+        [Fact]
+        public void RestBackup_OfTheStartedService_UploadsANewFileAndDeletesARemovedOne()
+        {
+            var dir = NewDir();
+            var watched = Path.Combine(dir, "watched");
+            Directory.CreateDirectory(watched);
+            Func<bool> recorded = () =>
+            {
+                using (var unitOfWork = new UnitOfWork())
+                    return new BackupRepository(unitOfWork).Get(watched + Path.DirectorySeparatorChar, "kept.txt") != null;
+            };
+            try
+            {
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    proxy.ChangeServer(KodoServerFixture.Address);
+                    (Settings.UseKodoAPI, Settings.TempDirectory) = (true, Path.Combine(dir, "temp"));
+                    var settings = proxy.GetConfiguration();
+                    var all = proxy.GetFileExtensions().Single(e => e.Id == "*");
+                    settings.IncludesExcludes = new List<IncludeExclude> { new IncludeExclude(watched + @"\...\", IncludeExcludeEntryType.Include, new List<FileExtension> { all }) };
+                    proxy.SaveBackupConfiguration(settings);
+                }
+                // The service picks the queue of the transfer its saved settings name when it starts.
+                ServiceFixture.Stop();
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    (Settings.ClientId, Settings.ClientSecret, Settings.DeviceGuid) = (KodoServerFixture.DeviceClientId, KodoServerFixture.DeviceClientSecret, KodoServerFixture.DeviceGuid);
+                    Settings.ValidLicence = true;
+                    proxy.SaveBackupConfiguration(proxy.GetConfiguration());
+                    File.WriteAllText(Path.Combine(watched, "kept.txt"), "hello");
+                    Assert.True(WaitFor(recorded));
+                    var version = ServerVersion("kept.txt");
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "blobs", (string)version["guid"])));
+
+                    File.Delete(Path.Combine(watched, "kept.txt"));
+                    Assert.True(WaitFor(() => !recorded()));
+                    Assert.NotEqual(0, (long)ServerVersion("kept.txt")["deleted"]);
+                }
+            }
+            finally
+            {
+                (Settings.UseKodoAPI, Settings.ValidLicence, Settings.ClientId, Settings.ClientSecret, Settings.DeviceGuid) = (false, false, null, null, null);
+                Settings.IncludesExcludes.Clear();
+                SaveSettings();
+                ServiceFixture.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
