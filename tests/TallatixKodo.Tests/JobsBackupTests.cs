@@ -5,9 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.Mapping;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
@@ -248,6 +251,59 @@ namespace TallatixKodo.Tests
                 Settings.IncludesExcludes.Clear();
                 SaveSettings();
                 ServiceFixture.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+            [Fact]
+        public void RestBackupService_StagesNoFileItMustNot_AndTakesTheServersFileNotFoundAsDeleted()
+        {
+            var dir = NewDir();
+            var saved = Settings;
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", DeviceGuid = Guid.NewGuid().ToString(), TempDirectory = Path.Combine(dir, "temp") };
+            Func<string, FileSystemChangeDto> change = name =>
+            {
+                File.WriteAllText(Path.Combine(dir, name), "hello");
+                return new FileSystemChangeDto(Path.Combine(dir, name), ChangeType.Created, Settings.TempDirectory, "");
+            };
+            try
+            {
+                using (var unitOfWork = new UnitOfWork())
+                {
+                    var backup = new BackupServiceByKodo(unitOfWork);
+                    var repository = new BackupRepository(unitOfWork);
+
+                    // A full temp folder: nothing staged, the server told.
+                    Func<int> told = () => Regex.Matches(File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json")), "TEMP_SIZE_EXCEEDED").Count;
+                    var before = told();
+                    TempDirHelper.SetMaxTempSize(1);
+                    Assert.False(backup.TrySendToTemporaryStorage(change("full.txt")));
+                    Assert.DoesNotContain(repository.GetAllTemporaryBackupFiles(), t => t.Ll == "full.txt");
+                    Assert.True(told() > before);
+                    TempDirHelper.SetMaxTempSize(0);
+
+                    Assert.False(backup.TrySendToTemporaryStorage(new FileSystemChangeDto(Path.Combine(dir, new string('\u017c', 128)), ChangeType.Created, Settings.TempDirectory, "")));
+                    File.WriteAllText(Path.Combine(dir, "empty.txt"), "");
+                    Assert.False(backup.TrySendToTemporaryStorage(new FileSystemChangeDto(Path.Combine(dir, "empty.txt"), ChangeType.Created, Settings.TempDirectory, "")));
+                    // A delete of a file never backed up is not sent.
+                    Assert.False(backup.TrySendToTemporaryStorage(new FileSystemChangeDto(Path.Combine(dir, "never.txt"), ChangeType.Deleted)));
+
+                    // The server answers FileNotFound to the delete of a file it does not hold: done, the record goes.
+                    var recorded = change("recorded.txt");
+                    var row = recorded.Map<FileSystemChangeDto, BackupFile>(true);
+                    row.Backup(recorded.BackupDate, recorded.CheckSum, 5);
+                    repository.AddEntity(row);
+                    unitOfWork.Commit();
+                    File.Delete(recorded.FullName);
+                    var delete = new FileSystemChangeDto(recorded.FullName, ChangeType.Deleted);
+                    Assert.True(backup.TrySendToTemporaryStorage(delete));
+                    Assert.True(backup.TrySendToRemoteStorage(delete));
+                    Assert.Null(repository.Get(delete.Hl, delete.Ll));
+                }
+            }
+            finally
+            {
+                TempDirHelper.SetMaxTempSize(0);
+                Settings = saved;
                 Directory.Delete(dir, true);
             }
         }
