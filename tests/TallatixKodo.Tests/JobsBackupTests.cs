@@ -160,6 +160,31 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void Encryption_WithNoPolicyYet_AsksTheServerAndReportsTheRefusedLogin()
+        {
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var (server, id, secret, encryption) = (Settings.KodoServer, Settings.ClientId, Settings.ClientSecret, Settings.EncryptionSettings);
+                try
+                {
+                    Settings.KodoServer = KodoServerFixture.Address;
+                    (Settings.ClientId, Settings.ClientSecret) = (KodoServerFixture.DeviceClientId, KodoServerFixture.DeviceClientSecret);
+                    Settings.EncryptionSettings = null;
+
+                    var result = proxy.SetEncryptionSettings(true, Encryption.EncryptString("pass".ToSecureString()), "");
+                    Assert.Equal(EncryptionSettingsResult.UnexpectedError, result.ResultTyp);
+                    Assert.Equal(Tallatix.Kodo.Core.Properties.Resources.AuthorizationFailed, result.ResultDetail);
+                    Settings.EncryptionSettings = null;
+                    Assert.False(proxy.IsEncriptionEnable().IsValid);
+                }
+                finally
+                {
+                    (Settings.KodoServer, Settings.ClientId, Settings.ClientSecret, Settings.EncryptionSettings) = (server, id, secret, encryption);
+                }
+            }
+        }
+
+        [Fact]
         public void PolicySynchronization_OfTheStartedService_MeetsTheRefusedLicence()
         {
             using (var proxy = ServiceFixture.Connect())

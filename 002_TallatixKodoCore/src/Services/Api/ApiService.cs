@@ -1317,12 +1317,12 @@ namespace Tallatix.Kodo.Core.Services.Api
                 {
                     var backupRest = new BackupRESTService(GlobalService.Settings.KodoServer);
                     var configurationService = new ConfigurationService(unitOfWork);
-                    var oldPassEncr = Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword));
                     lock (GlobalService.GetSettingsLocker())
                     {
                         var response = CheckEncryptionSetting();
                         if (response != null)
                             return response;
+                        var oldPassEncr = Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword));
 
                         if (GlobalService.Settings.EncryptionSettings.UseEncryption && !GlobalService.Settings.EncryptionSettings.EncryptionAllowed)
                         {
@@ -1580,12 +1580,12 @@ namespace Tallatix.Kodo.Core.Services.Api
                 {
                     var backupRest = new BackupRESTService(GlobalService.Settings.KodoServer);
                     var configurationService = new ConfigurationService(unitOfWork);
-                    var encryptionPasswordFromServer = Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword));
                     lock (GlobalService.GetSettingsLocker())
                     {
                         var response = CheckEncryptionSetting();
                         if (response != null)
                             return response;
+                        var encryptionPasswordFromServer = Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword));
 
                         if (!GlobalService.Settings.EncryptionSettings.UseEncryption & useEncryption)
                         {
