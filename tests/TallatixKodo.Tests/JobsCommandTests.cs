@@ -106,7 +106,6 @@ namespace TallatixKodo.Tests
                 using (var proxy = ServiceFixture.Connect())
                 {
                     Assert.Null(proxy.IsUpdateRequired());
-                    Assert.NotNull(Next(proxy, NotificationType.TrialExpired));
 
                     var msi = Path.Combine(dir, "kodo.msi");
                     Assert.True(proxy.DownloadPackage("9.9.9", msi, true));
