@@ -79,9 +79,9 @@ namespace TallatixKodo.Tests
                 Assert.Null(WaitForRecord(hl, "skipped.log", false));
                 Assert.DoesNotContain("skipped.log", ServerState());
 
-                // Rule paths recurse only in the "\...\" form of Windows paths, so on Linux the
-                // tracker does not see a removed file as inside an included folder; the delete is
-                // queued as the full scan would queue it.
+                // Only a rule ending in "\...\" covers what lies below its folder, so with this rule
+                // the tracker does not see a removed file as inside an included folder; the delete
+                // is queued as the full scan would queue it.
                 File.Delete(Path.Combine(watched, "kept.txt"));
                 queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(watched, "kept.txt"), ChangeType.Deleted), false);
                 Assert.Null(WaitForRecord(hl, "kept.txt", false));

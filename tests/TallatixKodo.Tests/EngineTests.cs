@@ -125,7 +125,7 @@ namespace TallatixKodo.Tests
                     var deadline = DateTime.Now.AddSeconds(10);
                     while (!seen.Contains(Path.Combine(_dir, name)) && DateTime.Now < deadline)
                         signal.WaitOne(500);
-                    Assert.Contains(Path.Combine(_dir, name), seen);
+                    lock (seen) Assert.Contains(Path.Combine(_dir, name), seen);
                     FileSystemChangeTracker.Instance.Dispose();
                 }
             }

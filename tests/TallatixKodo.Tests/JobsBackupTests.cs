@@ -52,7 +52,6 @@ namespace TallatixKodo.Tests
         {
             var dir = NewDir();
             File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
-            File.WriteAllText(Path.Combine(dir, "a.log"), "a");
             // IsFileIncluded answers only while the storage server's port answers.
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
