@@ -279,7 +279,7 @@ namespace TallatixKodo.Tests
             }
         }
             [Fact]
-        public void RestBackupService_StagesNoFileItMustNot_AndTakesTheServersFileNotFoundAsDeleted()
+        public void RestBackupService_StagesNoFileItMustNot_SendsNothingUnencrypted_AndTakesFileNotFoundAsDeleted()
         {
             var dir = NewDir();
             var saved = Settings;
@@ -310,6 +310,17 @@ namespace TallatixKodo.Tests
                     Assert.False(backup.TrySendToTemporaryStorage(new FileSystemChangeDto(Path.Combine(dir, "empty.txt"), ChangeType.Created, Settings.TempDirectory, "")));
                     // A delete of a file never backed up is not sent.
                     Assert.False(backup.TrySendToTemporaryStorage(new FileSystemChangeDto(Path.Combine(dir, "never.txt"), ChangeType.Deleted)));
+
+                    // Encryption on and no password: nothing goes unencrypted instead.
+                    Settings.EncryptionSettings = new EncryptionSettings { UseEncryption = true };
+                    var secret = change("secret.txt");
+                    Assert.True(backup.TrySendToTemporaryStorage(secret));
+                    Assert.False(backup.TrySendToRemoteStorage(secret));
+                    Assert.Null(repository.Get(secret.Hl, secret.Ll));
+                    Assert.Null(ServerVersion("secret.txt"));
+                    Settings.EncryptionSettings = null;
+                    repository.DeleteEntity(repository.GetTemporaryBackupFile(secret.Hl, secret.Ll, secret.BackupDate));
+                    unitOfWork.Commit();
 
                     // The server answers FileNotFound to the delete of a file it does not hold: done, the record goes.
                     var recorded = change("recorded.txt");
