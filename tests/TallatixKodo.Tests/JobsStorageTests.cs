@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.VolumeShadow;
+using Tallatix.Kodo.Core.Model.Configuration;
+using Tallatix.Kodo.Core.Model;
+using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Repositories;
+using Tallatix.Kodo.Core.Services;
+using Tallatix.Kodo.Core.Services.Api;
+using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Tsm;
+using Xunit;
+
+namespace TallatixKodo.Tests
+{
+    /// <summary>
+    /// The storage-manager jobs of the started service against the stand-ins: backup through the TSM queue, mail
+    /// backup, and browse and restore through the local API.
+    /// </summary>
+    [Collection("LocalDatabase")]
+    public class JobsStorageTests : GlobalService, IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "jobs-storage-" + Guid.NewGuid().ToString("N"));
+
+        private readonly Settings _saved;
+
+        private TcpListener _port;
+
+        public JobsStorageTests(LocalDatabaseFixture fixture)
+        {
+            // Started afresh: a minute after the start the policy synchronization signs in, and the stand-in's refusal
+            // takes back the licence that a test sets.
+            ServiceFixture.Stop();
+            ServiceFixture.EnsureStarted();
+            _saved = Settings;
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(_dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", Server = "127.0.0.1", NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), TempDirectory = Path.Combine(_dir, "temp") };
+        }
+
+        public void Dispose()
+        {
+            _port?.Stop();
+            Settings.ValidLicence = false;
+            ServiceFixture.Stop();
+            TsmSessionProvider.Instance.CloseALLSession();
+            Settings = _saved;
+            Directory.Delete(_dir, true);
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < until)
+                Thread.Sleep(500);
+            return condition();
+        }
+
+        private static bool IsRecorded(string path)
+        {
+            var change = new FileSystemChangeDto(path, ChangeType.Changed);
+            using (var unitOfWork = new UnitOfWork())
+                return new BackupRepository(unitOfWork).Get(change.Hl, change.Ll) != null;
+        }
+
+        private static long LastBackupTime()
+        {
+            var state = JObject.Parse(File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json")));
+            return state["devices"].Max(d => (long?)d["lastBackupTime"] ?? 0);
+        }
+
+        /// <summary>
+        /// Settings for the started service's storage-manager queue, which sends while the storage server's port
+        /// answers, with the given folders included.
+        /// </summary>
+        private void StartTsmBackup(params string[] included)
+        {
+            _port = new TcpListener(IPAddress.Loopback, 0);
+            _port.Start();
+            Settings.Port = ((IPEndPoint)_port.LocalEndpoint).Port;
+            Settings.UseVpn = true;
+            Settings.ValidLicence = true;
+            Settings.IncludesExcludes = included.Select(p => new IncludeExclude(p, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") })).ToList();
+            // As a finished full scan leaves it.
+            Settings.Sync(true);
+            // An earlier failed ping leaves the storage server marked unavailable until a reconnect a minute later.
+            IsTSMServerAvailable = true;
+            // No backup is confirmed while a file refused by a full temp folder is missed; freed temp space hands
+            // such files back to the tracker.
+            TempDirHelper.SetMaxTempSize(long.MaxValue);
+            TempDirHelper.AfterDeleteFileToTemp(Path.Combine(_dir, "freed"), 0);
+            TempDirHelper.SetMaxTempSize(0);
+        }
+
+        /// <summary>
+        /// The started service with the storage manager's queue: the change tracker hands a new file to the queue,
+        /// which sends it to the storage manager, records it and confirms the backup to the server; a removed file
+        /// is deleted there and its record dropped.
+        /// </summary>
+        [Fact]
+        public void TsmPath_StartedServiceBacksUpANewFile_ConfirmsIt_AndDeletesARemovedOne()
+        {
+            var watched = Path.Combine(_dir, "watched");
+            var folder = Path.Combine(watched, "folder");
+            var file = Path.Combine(folder, "tsm.txt");
+            Directory.CreateDirectory(folder);
+            StartTsmBackup(watched, folder);
+            var confirmedBefore = LastBackupTime();
+            using (var proxy = ServiceFixture.Connect())
+            {
+                proxy.UnPausingSending();
+                File.WriteAllText(file, "hello");
+
+                Assert.True(WaitFor(() => IsRecorded(file)));
+                Assert.Contains(new TsmListService().GetAllFilesFromRemoteStorage(true), o => o.FullName == file);
+                Assert.True(WaitFor(() => LastBackupTime() > confirmedBefore));
+
+                // A removed folder: its recorded files that are gone are deleted.
+                Directory.Delete(folder, true);
+                Assert.True(WaitFor(() => !IsRecorded(file)));
+                Assert.DoesNotContain(new TsmListService().GetAllFilesFromRemoteStorage(true), o => o.FullName == file);
+            }
+        }
+
+        /// <summary>
+        /// Mail backup. GetEmailFiles walks every fixed drive: under Mono that is "/" alone, walked depth first through
+        /// directory links as well, so the walk (and the daily run that waits for all of it) does not end here. It reads
+        /// the drive's root folder first, so a mail file there is found at once; its change, made from the shadow-copy
+        /// stand-in as the daily run makes it, goes through the started service's wiring into the storage manager.
+        /// </summary>
+        [Fact]
+        public void MailBackup_FindsAMailFile_AndSendsItsShadowCopyToTheStorageManager()
+        {
+            var mail = Path.Combine(Path.GetPathRoot(_dir), "kodo-" + Guid.NewGuid().ToString("N") + ".pst");
+            File.WriteAllText(mail, "mail");
+            try
+            {
+                StartTsmBackup();
+                using (var proxy = ServiceFixture.Connect())
+                {
+                    var setting = new BackupEmailSetting { ClientTypeId = 1, ClientType = proxy.GetEmailClientTypes().Single(c => c.Id == 1) };
+                    Assert.Equal(mail, setting.GetEmailFiles().First());
+
+                    proxy.UnPausingSending();
+                    VolumeShadowService.Instance.InitializeBackup(new List<string> { Path.GetPathRoot(mail) });
+                    var change = new VssFileSystemChangeDto(mail, VolumeShadowService.Instance.GetSnapshotPath(mail), setting.MgmtClass, Settings.TempDirectory, setting.CopyToTemp);
+                    var mailSynchronization = typeof(ApplicationService).GetField("_emailSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+                    ((Action<FileSystemChangeDto>)typeof(EmailSynchronizationService).GetField("FileSystemChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mailSynchronization))(change);
+
+                    Assert.True(WaitFor(() => IsRecorded(mail)));
+                    Assert.Contains(new TsmListService().GetAllFilesFromRemoteStorage(true), o => o.FullName == mail);
+                }
+            }
+            finally
+            {
+                File.Delete(mail);
+            }
+        }
+
+        [Fact]
+        public void StorageManager_BrowseAndRestore_ThroughTheLocalApi()
+        {
+            var data = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
+            var path = Path.Combine(_dir, "data", "report.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, data);
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null, data.Length, File.GetLastWriteTime(path));
+            Assert.True(change.CopyFileToTemp());
+            new TsmBackupService().BackupObject(change);
+            change.DeleteTempFile();
+
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var workstation = proxy.GetWorkstations().First();
+                Assert.False(workstation.IsExternalDevice);
+                var fileSpace = proxy.GetFileSpacesForWorkstation(workstation).Single();
+                var directories = proxy.GetDirectoryFromWorkstation(fileSpace, change.Hl.Substring(0, change.Hl.Length - "data/".Length), DateTime.Now, workstation, false);
+                Assert.Equal("data", directories.Single().Ll);
+                var file = proxy.GetFileFromWorkstation(fileSpace, change.Hl, DateTime.Now, workstation, false, 50, 1).Single();
+                Assert.Equal(path, file.FullName);
+                Assert.Equal(path, proxy.SearchFileFromWorkstation(fileSpace, "report.bin", DateTime.Now, workstation).Single().FullName);
+                Assert.Single(proxy.GetAvailableBackupVersionsFromWorkStation(file, workstation, false));
+                Assert.Single(new ApiService().GetAvailableBackupVersions(file));
+
+                long progress = 0;
+                var target = Path.Combine(_dir, "restored.bin");
+                var size = proxy.RestoreObject(file, null, target, i => progress += i);
+
+                Assert.Equal(data.Length, size);
+                Assert.Equal(data, File.ReadAllBytes(target));
+                Assert.Equal(size, progress);
+            }
+        }
+    }
+}
