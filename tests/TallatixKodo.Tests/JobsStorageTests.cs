@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -24,7 +25,7 @@ namespace TallatixKodo.Tests
 {
     /// <summary>
     /// The storage-manager jobs of the started service against the stand-ins: backup through the TSM queue, mail
-    /// backup, and browse and restore through the local API.
+    /// backup, event synchronization, and browse and restore through the local API.
     /// </summary>
     [Collection("LocalDatabase")]
     public class JobsStorageTests : GlobalService, IDisposable
@@ -32,6 +33,8 @@ namespace TallatixKodo.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "jobs-storage-" + Guid.NewGuid().ToString("N"));
 
         private readonly Settings _saved;
+
+        private Process _server;
 
         private TcpListener _port;
 
@@ -53,6 +56,8 @@ namespace TallatixKodo.Tests
             _port?.Stop();
             Settings.ValidLicence = false;
             ServiceFixture.Stop();
+            if (_server != null && !_server.HasExited)
+                _server.Kill();
             TsmSessionProvider.Instance.CloseALLSession();
             Settings = _saved;
             Directory.Delete(_dir, true);
@@ -164,6 +169,61 @@ namespace TallatixKodo.Tests
             finally
             {
                 File.Delete(mail);
+            }
+        }
+
+        /// <summary>
+        /// A second server stand-in, started as KodoServerFixture starts the first, whose data holds the user and the
+        /// given events; host:port.
+        /// </summary>
+        private string StartServerWithEvents(string events)
+        {
+            Assert.NotNull(KodoServerFixture.Address);
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
+                root = Path.GetDirectoryName(root);
+            var data = Path.Combine(_dir, "server");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"users\":[{{\"guid\":\"{KodoServerFixture.UserGuid}\",\"email\":\"{KodoServerFixture.UserEmail}\"}}],\"events\":[{events}]}}");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "KodoServer", "bin", "Debug", "net10.0", "KodoServer.dll")}\" {port} \"{data}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables.Remove("MONO_IOMAP");
+            _server = Process.Start(info);
+            var started = new ManualResetEventSlim();
+            _server.OutputDataReceived += (o, e) => { if (e.Data != null && e.Data.Contains("listening")) started.Set(); };
+            _server.BeginOutputReadLine();
+            Assert.True(started.Wait(TimeSpan.FromSeconds(60)));
+            return "127.0.0.1:" + port;
+        }
+
+        /// <summary>
+        /// The started service's event synchronization takes a server's SHARE event (an administrator's share
+        /// assigned to the user) into the local global shares and tells the user through the notification history.
+        /// Its timer ticks a minute after the settings become valid, no sooner than the policy synchronization's
+        /// refused sign-in takes back the licence: the test shortens the timer's interval.
+        /// </summary>
+        [Fact]
+        public void EventSynchronization_TurnsAnAssignedShareIntoANotification()
+        {
+            var share = Guid.NewGuid().ToString();
+            var date = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            Settings.KodoServer = StartServerWithEvents($"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
+            StartTsmBackup();
+            Settings.OsUsername = "anna";
+            Settings.UserGuid = KodoServerFixture.UserGuid;
+            var events = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Interval = 1000;
+            using (var proxy = ServiceFixture.Connect())
+            {
+                proxy.UnPausingSending();
+                // Polling the local API while the timer ran stalled the synchronization here (likely the ambient
+                // transaction Mono's WCF leaves on pool threads): the history is read in the process, then once
+                // through the API.
+                Assert.True(WaitFor(() => NotificationService.Instance.GetKodoHistoryList().Any(h => h.Message == "Team " + share)));
+                Assert.Contains(proxy.GetKodoHistoryList(), h => h.Message == "Team " + share);
             }
         }
 
