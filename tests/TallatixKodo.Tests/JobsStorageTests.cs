@@ -261,5 +261,37 @@ namespace TallatixKodo.Tests
                 Assert.Equal(size, progress);
             }
         }
+
+        /// <summary>
+        /// A workstation whose node password the storage server refuses: the listings come back empty and the restore,
+        /// after its retries, gives -1 with no file left.
+        /// </summary>
+        [Fact]
+        public void StorageManager_RefusedNodePassword_GivesEmptyListingsAndFailedRestore()
+        {
+            var path = Path.Combine(_dir, "data", "a.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, new byte[1000]);
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null, 1000, File.GetLastWriteTime(path));
+            Assert.True(change.CopyFileToTemp());
+            new TsmBackupService().BackupObject(change);
+            change.DeleteTempFile();
+
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var workstation = proxy.GetWorkstations().First();
+                var file = proxy.GetFileFromWorkstation("/", change.Hl, DateTime.Now, workstation, false, 50, 1).Single();
+                workstation.TsmNodePassword = "wrong";
+                var target = Path.Combine(_dir, "restored.bin");
+
+                Assert.Empty(proxy.GetFileSpacesForWorkstation(workstation));
+                Assert.Empty(proxy.GetDirectoryFromWorkstation("/", "/", DateTime.Now, workstation, false));
+                Assert.Empty(proxy.GetFileFromWorkstation("/", change.Hl, DateTime.Now, workstation, false, 50, 1));
+                Assert.Empty(proxy.SearchFileFromWorkstation("/", "a.bin", DateTime.Now, workstation));
+                Assert.Empty(proxy.GetAvailableBackupVersionsFromWorkStation(file, workstation, false));
+                Assert.Equal(-1, proxy.RestoreObjectFromWorkstation(workstation, file, null, target, null));
+                Assert.False(File.Exists(target));
+            }
+        }
     }
 }
