@@ -313,11 +313,11 @@ namespace TallatixKodo.Tests
 
                     // Encryption on and no password: nothing goes unencrypted instead.
                     Settings.EncryptionSettings = new EncryptionSettings { UseEncryption = true };
-                    var secret = change("secret.txt");
+                    var secret = change("unsent.txt");
                     Assert.True(backup.TrySendToTemporaryStorage(secret));
                     Assert.False(backup.TrySendToRemoteStorage(secret));
                     Assert.Null(repository.Get(secret.Hl, secret.Ll));
-                    Assert.Null(ServerVersion("secret.txt"));
+                    Assert.Null(ServerVersion("unsent.txt"));
                     Settings.EncryptionSettings = null;
                     repository.DeleteEntity(repository.GetTemporaryBackupFile(secret.Hl, secret.Ll, secret.BackupDate));
                     unitOfWork.Commit();
