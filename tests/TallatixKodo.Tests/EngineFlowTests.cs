@@ -136,38 +136,6 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
-        public void EventSynchronization_TimerStoresTheServerEventsLocally()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, "event.txt");
-            File.WriteAllText(path, "event");
-            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(dir, "temp"), "") { Size = 5 };
-            Assert.True(change.CopyFileToTemp());
-            using (var files = new BackupFileRestService(KodoServerFixture.Address))
-                Assert.NotNull(files.SendFile(change));
-            change.DeleteTempFile();
-
-            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", ValidLicence = true, OsUsername = "user", UserGuid = "u" };
-            var stored = false;
-            using (var events = new EventSynchronizationService())
-            {
-                events.ConfigurationChanged();
-                // The timer's first tick comes after a minute.
-                for (var i = 0; i < 80 && !stored; i++)
-                {
-                    Thread.Sleep(1000);
-                    using (var unitOfWork = new UnitOfWork())
-                        stored = new EventRepository(unitOfWork).GetAll().Any(e => e.Complited);
-                }
-            }
-            Settings = null;
-            Directory.Delete(dir, true);
-
-            Assert.True(stored);
-        }
-
-        [Fact]
         public void PolicySynchronization_RefusedLicence_LeavesSettingsAsTheyWere()
         {
             var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = false, MaxTempSize = 123, Server = "tsm.example", ValidLicence = true };

@@ -1,5 +1,7 @@
 using System;
+using System.Net.Sockets;
 using System.Threading;
+using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Api;
 
 namespace TallatixKodo.Tests
@@ -18,6 +20,26 @@ namespace TallatixKodo.Tests
                 return;
             _service = new HostedService();
             OnOwnThread(_service.Start);
+            // Mono frees the port of a host stopped a moment ago a little late: the local API is opened again until it answers.
+            for (int i = 0; i < 20 && !Listening(); i++)
+            {
+                Thread.Sleep(500);
+                OnOwnThread(ApplicationService.Instance.StartLocalServices);
+            }
+        }
+
+        /// <summary>The local API's port in the tests' App.config.</summary>
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 8741))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public static void Stop()
