@@ -1,7 +1,5 @@
 using System;
-using System.Net.Sockets;
 using System.Threading;
-using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Api;
 
 namespace TallatixKodo.Tests
@@ -20,32 +18,16 @@ namespace TallatixKodo.Tests
                 return;
             _service = new HostedService();
             OnOwnThread(_service.Start);
-            // Mono frees the port of a host stopped a moment ago a little late: the local API is opened again until it answers.
-            for (int i = 0; i < 20 && !Listening(); i++)
-            {
-                Thread.Sleep(500);
-                OnOwnThread(ApplicationService.Instance.StartLocalServices);
-            }
-        }
-
-        /// <summary>The local API's port in the tests' App.config.</summary>
-        private static bool Listening()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", 8741))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
 
         public static void Stop()
         {
             if (_service != null)
+            {
                 OnOwnThread(_service.Halt);
+                // Service's finalizer stops ApplicationService, the process's one instance, which a later start runs again.
+                GC.SuppressFinalize(_service);
+            }
             _service = null;
         }
 
