@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Threading;
 using Tallatix.Kodo.Core.Services.Api;
 
@@ -14,8 +15,10 @@ namespace TallatixKodo.Tests
 
         public static void EnsureStarted()
         {
-            if (_service != null)
+            // A test's own stop command, or an event that stops the service, may have stopped ApplicationService.
+            if (_service != null && Listening())
                 return;
+            Stop();
             _service = new HostedService();
             OnOwnThread(_service.Start);
         }
@@ -29,6 +32,20 @@ namespace TallatixKodo.Tests
                 GC.SuppressFinalize(_service);
             }
             _service = null;
+        }
+
+        /// <summary>The local API's port in the tests' App.config.</summary>
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 8741))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public static ApiProxyService Connect()
