@@ -23,17 +23,6 @@ namespace TallatixKodo.Tests
         {
         }
 
-        private static string Root
-        {
-            get
-            {
-                var root = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
-                    root = Path.GetDirectoryName(root);
-                return root;
-            }
-        }
-
         private static string NewDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid().ToString("N"));
@@ -98,7 +87,7 @@ namespace TallatixKodo.Tests
             var versionFile = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
             var msiLog = Path.Combine(dir, "msiexec.log");
             var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "Msiexec") + Path.PathSeparator + path);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(KodoServerFixture.Root, "stubs", "Msiexec") + Path.PathSeparator + path);
             Environment.SetEnvironmentVariable("MSIEXEC_LOG", msiLog);
             var restore = UseServer();
             try

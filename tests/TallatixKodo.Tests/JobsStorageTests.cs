@@ -179,9 +179,7 @@ namespace TallatixKodo.Tests
         private string StartServerWithEvents(string events)
         {
             Assert.NotNull(KodoServerFixture.Address);
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
-                root = Path.GetDirectoryName(root);
+            var root = KodoServerFixture.Root;
             var data = Path.Combine(_dir, "server");
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"users\":[{{\"guid\":\"{KodoServerFixture.UserGuid}\",\"email\":\"{KodoServerFixture.UserEmail}\"}}],\"events\":[{events}]}}");

@@ -27,12 +27,21 @@ namespace TallatixKodo.Tests
 
         public static string DataDir { get; } = Path.Combine(Path.GetTempPath(), "kodo-server-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The checkout's root folder, which holds TallatixKodo.sln.</summary>
+        public static string Root
+        {
+            get
+            {
+                var root = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
+                    root = Path.GetDirectoryName(root);
+                return root;
+            }
+        }
+
         private static string Start()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
-                root = Path.GetDirectoryName(root);
-            var project = Path.Combine(root, "stubs", "KodoServer");
+            var project = Path.Combine(Root, "stubs", "KodoServer");
             var dll = Path.Combine(project, "bin", "Debug", "net10.0", "KodoServer.dll");
             if (!File.Exists(Path.Combine(project, "cert", "server.crt")))
                 Run("bash", Path.Combine(project, "make-cert.sh"));

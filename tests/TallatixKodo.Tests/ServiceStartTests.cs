@@ -44,9 +44,7 @@ namespace TallatixKodo.Tests
             // A folder where the database file should be.
             Directory.CreateDirectory(Path.Combine(dir, "data", "Kodo.sdf"));
             var log = Path.Combine(dir, "start.log");
-            var root = bin;
-            while (!File.Exists(Path.Combine(root, "TallatixKodo.sln")))
-                root = Path.GetDirectoryName(root);
+            var root = KodoServerFixture.Root;
             File.WriteAllText(Path.Combine(dir, "TallatixKodoService.exe.config"), File.ReadAllText(Path.Combine(root, "001_TallatixKodoService", "App.config"))
                 .Replace("<appSettings>", $"<appSettings><add key=\"AppData\" value=\"{dir}/data\" />")
                 .Replace("127.0.0.1:8731", "127.0.0.1:8751"));
