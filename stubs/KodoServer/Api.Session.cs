@@ -44,7 +44,7 @@ public partial class Api
 
     /// <summary>
     /// Confirms a deployment token: base64 (padding optional) of a JWT or of a JSON object whose claims name this
-    /// server ("server", host:port as the client calls it) and the user ("userName"), with an optional "exp" (s).
+    /// server ("kodoServer", host:port as the client calls it) and the user ("userName"), with an optional "exp" (s).
     /// </summary>
     private Reply ConfirmDeployment(HttpContext ctx, JsonObject b)
     {

@@ -2,6 +2,8 @@
 // Infrastructure/Rest/RestService.cs, Services/Remote/HttpClientRestHelper.cs, KodoHttpRestClient.cs and Services/Remote/**.
 // Usage: dotnet KodoServer.dll <port> <dataDir> [parentPid]; listens on https://127.0.0.1:<port> with the certificate that
 // make-cert.sh writes to cert/. Prints "KodoServer listening on ..." once it answers.
+// It also accepts TCP connections on the storage manager's address of its settings (tsmAddress:tsmPort, by default
+// 127.0.0.1:1500), which the client pings before it sends; it does nothing with them: stubs/TsmApi keeps the objects.
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using KodoServer;
@@ -28,8 +30,16 @@ builder.WebHost.ConfigureKestrel(k =>
     k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(cert));
 });
 var app = builder.Build();
-var api = new Api(new Store(Path.GetFullPath(args[1])));
+var store = new Store(Path.GetFullPath(args[1]));
+var api = new Api(store);
 app.Run(api.Handle);
+var tsm = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(store.State.Settings.TsmAddress), store.State.Settings.TsmPort);
+tsm.Start();
+_ = Task.Run(async () =>
+{
+    while (true)
+        (await tsm.AcceptTcpClientAsync()).Dispose();
+});
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"KodoServer listening on https://127.0.0.1:{port}"));
 // An optional third argument names a process (a test run) whose end stops the server.
 if (args.Length > 2 && int.TryParse(args[2], out var parent))

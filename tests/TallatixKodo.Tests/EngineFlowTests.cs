@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Model;
@@ -105,9 +103,7 @@ namespace TallatixKodo.Tests
             Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(dir, "storage"));
             TsmSessionProvider.Instance.CloseALLSession();
             // The queue sends only while the storage server's port answers.
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            var settings = new Settings { Server = "127.0.0.1", Port = ((IPEndPoint)port.LocalEndpoint).Port, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            var settings = new Settings { Server = "127.0.0.1", Port = KodoServerFixture.TsmPort, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
             settings.IncludesExcludes = new List<IncludeExclude> { new IncludeExclude(watched, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }) };
             Settings = settings;
             IsRunning = true;
@@ -128,7 +124,6 @@ namespace TallatixKodo.Tests
                 IsRunning = false;
                 tracker.Dispose();
                 queue.Dispose();
-                port.Stop();
                 TsmSessionProvider.Instance.CloseALLSession();
                 Settings = null;
                 Directory.Delete(dir, true);

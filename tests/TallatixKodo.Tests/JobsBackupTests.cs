@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -53,15 +51,13 @@ namespace TallatixKodo.Tests
             var dir = NewDir();
             File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
             // IsFileIncluded answers only while the storage server's port answers.
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
             using (var proxy = ServiceFixture.Connect())
             {
                 var (server, portNumber, useVpn, temp) = (Settings.Server, Settings.Port, Settings.UseVpn, Settings.TempDirectory);
                 try
                 {
                     Settings.Server = "127.0.0.1";
-                    Settings.Port = ((IPEndPoint)port.LocalEndpoint).Port;
+                    Settings.Port = KodoServerFixture.TsmPort;
                     Settings.UseVpn = true;
                     Settings.TempDirectory = Path.Combine(dir, "temp");
 
@@ -109,7 +105,6 @@ namespace TallatixKodo.Tests
                     var settings = proxy.GetConfiguration();
                     settings.IncludesExcludes.Clear();
                     proxy.SaveBackupConfiguration(settings);
-                    port.Stop();
                     Directory.Delete(dir, true);
                 }
             }

@@ -90,7 +90,7 @@ namespace TallatixKodo.Tests
                     Assert.Equal(KodoServerFixture.UserGuid, saved.UserGuid);
                     Assert.Equal("anna", saved.OsUsername);
                     Assert.False(string.IsNullOrEmpty(saved.NodeName));
-                    Assert.Equal(1500, saved.Port);
+                    Assert.Equal(KodoServerFixture.TsmPort, saved.Port);
                     Assert.Null(saved.Token);
                     Assert.False(saved.ValidLicence);
                     Assert.Contains(saved.ClientId, File.ReadAllText(Path.Combine(KodoServerFixture.DataDir, "state.json")));

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -36,8 +34,6 @@ namespace TallatixKodo.Tests
 
         private Process _server;
 
-        private TcpListener _port;
-
         public JobsStorageTests(LocalDatabaseFixture fixture)
         {
             // Started afresh: a minute after the start the policy synchronization signs in, and the stand-in's refusal
@@ -53,7 +49,6 @@ namespace TallatixKodo.Tests
 
         public void Dispose()
         {
-            _port?.Stop();
             Settings.ValidLicence = false;
             ServiceFixture.Stop();
             if (_server != null && !_server.HasExited)
@@ -90,9 +85,7 @@ namespace TallatixKodo.Tests
         /// </summary>
         private void StartTsmBackup(params string[] included)
         {
-            _port = new TcpListener(IPAddress.Loopback, 0);
-            _port.Start();
-            Settings.Port = ((IPEndPoint)_port.LocalEndpoint).Port;
+            Settings.Port = KodoServerFixture.TsmPort;
             Settings.UseVpn = true;
             Settings.ValidLicence = true;
             Settings.IncludesExcludes = included.Select(p => new IncludeExclude(p, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") })).ToList();
@@ -182,11 +175,8 @@ namespace TallatixKodo.Tests
             var root = KodoServerFixture.Root;
             var data = Path.Combine(_dir, "server");
             Directory.CreateDirectory(data);
-            File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"users\":[{{\"guid\":\"{KodoServerFixture.UserGuid}\",\"email\":\"{KodoServerFixture.UserEmail}\"}}],\"events\":[{events}]}}");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"users\":[{{\"guid\":\"{KodoServerFixture.UserGuid}\",\"email\":\"{KodoServerFixture.UserEmail}\"}}],\"events\":[{events}],\"settings\":{{\"tsmPort\":{KodoServerFixture.FreePort()}}}}}");
+            var port = KodoServerFixture.FreePort();
             var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "KodoServer", "bin", "Debug", "net10.0", "KodoServer.dll")}\" {port} \"{data}\"") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables.Remove("MONO_IOMAP");
             _server = Process.Start(info);

@@ -27,6 +27,11 @@ namespace TallatixKodo.Tests
 
         public static string DataDir { get; } = Path.Combine(Path.GetTempPath(), "kodo-server-" + Guid.NewGuid().ToString("N"));
 
+        private static readonly int _tsmPort = FreePort();
+
+        /// <summary>The storage manager's port (tsmPort of the stand-in's settings), which the started stand-in answers on.</summary>
+        public static int TsmPort => Address == null ? 0 : _tsmPort;
+
         /// <summary>The checkout's root folder, which holds TallatixKodo.sln.</summary>
         public static string Root
         {
@@ -51,13 +56,10 @@ namespace TallatixKodo.Tests
             Directory.CreateDirectory(DataDir);
             File.WriteAllText(Path.Combine(DataDir, "state.json"),
                 $"{{\"users\":[{{\"guid\":\"{UserGuid}\",\"email\":\"{UserEmail}\",\"firstName\":\"Anna\",\"lastName\":\"Nowak\",\"password\":\"{UserPassword}\"}}]," +
-                $"\"devices\":[{{\"guid\":\"{DeviceGuid}\",\"userGuid\":\"{UserGuid}\",\"deviceId\":\"D1\",\"name\":\"DESK\",\"clientId\":\"{DeviceClientId}\",\"clientSecret\":\"{DeviceClientSecret}\"}}]}}");
+                $"\"devices\":[{{\"guid\":\"{DeviceGuid}\",\"userGuid\":\"{UserGuid}\",\"deviceId\":\"D1\",\"name\":\"DESK\",\"clientId\":\"{DeviceClientId}\",\"clientSecret\":\"{DeviceClientSecret}\"}}]," +
+                $"\"settings\":{{\"tsmPort\":{_tsmPort}}}}}");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
+            int port = FreePort();
             var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables.Remove("MONO_IOMAP");
             var process = Process.Start(info);
@@ -68,6 +70,16 @@ namespace TallatixKodo.Tests
             if (!started.Wait(TimeSpan.FromSeconds(60)))
                 throw new InvalidOperationException("The server stand-in did not start");
             return "127.0.0.1:" + port;
+        }
+
+        /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static void Run(string file, string arguments)
