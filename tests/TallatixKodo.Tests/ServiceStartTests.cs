@@ -3,15 +3,17 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Api;
 using Xunit;
 
 namespace TallatixKodo.Tests
 {
     [Collection("LocalDatabase")]
-    public class ServiceStartTests
+    public class ServiceStartTests : GlobalService
     {
         [Fact]
         public void StartedServiceAnswersOverTheLocalApiAndStopsCleanly()
@@ -24,7 +26,18 @@ namespace TallatixKodo.Tests
                 Assert.NotNull(proxy.GetConfiguration());
             }
 
+            // With a valid licence the change tracker's worker waits for changes; the stop ends it, so the process can end.
+            var settings = Settings;
+            var (licence, id, secret) = (settings.ValidLicence, settings.ClientId, settings.ClientSecret);
+            (settings.ValidLicence, settings.ClientId, settings.ClientSecret) = (true, "c", "s");
+            var tracker = typeof(ApplicationService).GetField("_changeTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+            ((FileSystemChangeTrackerService)tracker).ConfigurationChanged();
+            (settings.ValidLicence, settings.ClientId, settings.ClientSecret) = (licence, id, secret);
+            var worker = (Thread)typeof(FileSystemChangeTrackerService).GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tracker);
+            Assert.True(worker.IsAlive);
+
             ServiceFixture.Stop();
+            Assert.True(worker.Join(10000));
             using (var proxy = new ApiProxyService())
                 Assert.ThrowsAny<Exception>(() => { proxy.Connect(); proxy.GetConfiguration(); });
         }

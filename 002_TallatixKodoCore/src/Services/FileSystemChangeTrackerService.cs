@@ -74,6 +74,11 @@ namespace Tallatix.Kodo.Core.Services
         {
             TempDirHelper.OnFreeSpaceAvailableIsEnable -= TempDirHelper_OnFreeSpaceAvailableIsEnable;
 
+            if (_thread.IsAlive)
+            {
+                _thread.Abort();
+            }
+
             FileSystemChangeTracker.Instance.Dispose();
         }
 
