@@ -62,9 +62,9 @@ namespace Tallatix.Kodo.Core.Model.Configuration
         }
 
         /// <summary>
-        /// Lazily walks every directory on every fixed drive, so nothing is scanned until the
-        /// result is enumerated, and each enumeration scans again. ClientType must be loaded, or
-        /// this throws when enumeration starts.
+        /// Lazily walks every directory on every fixed drive, entering no link (reparse point), so
+        /// nothing is scanned until the result is enumerated, and each enumeration scans again.
+        /// ClientType must be loaded, or this throws when enumeration starts.
         /// </summary>
         public IEnumerable<string> GetEmailFiles()
         {
@@ -79,7 +79,7 @@ namespace Tallatix.Kodo.Core.Model.Configuration
 
             foreach (var directory in directories)
             {
-                var subDirectories = DirectoryHelper.GetDirectories(directory, true);
+                var subDirectories = DirectoryHelper.GetDirectories(directory, true, d => new DirectoryInfo(d).Attributes.HasFlag(FileAttributes.ReparsePoint));
 
                 foreach (var subDirectory in subDirectories)
                 {
