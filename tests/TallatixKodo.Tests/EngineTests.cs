@@ -17,6 +17,7 @@ using Xunit;
 
 namespace TallatixKodo.Tests
 {
+    [Collection("LocalDatabase")]
     public class EngineTests : GlobalService, IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));

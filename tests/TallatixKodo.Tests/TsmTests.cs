@@ -18,6 +18,7 @@ namespace TallatixKodo.Tests
     /// <summary>
     /// Backup, listing, restore and delete through the storage-manager stand-in, kept in a temp folder.
     /// </summary>
+    [Collection("LocalDatabase")]
     public class TsmTests : GlobalService, IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "TsmTests-" + Guid.NewGuid().ToString("N"));
