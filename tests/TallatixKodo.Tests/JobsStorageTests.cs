@@ -172,18 +172,11 @@ namespace TallatixKodo.Tests
         private string StartServerWithEvents(string events)
         {
             Assert.NotNull(KodoServerFixture.Address);
-            var root = KodoServerFixture.Root;
             var data = Path.Combine(_dir, "server");
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "state.json"), $"{{\"users\":[{{\"guid\":\"{KodoServerFixture.UserGuid}\",\"email\":\"{KodoServerFixture.UserEmail}\"}}],\"events\":[{events}],\"settings\":{{\"tsmPort\":{KodoServerFixture.FreePort()}}}}}");
             var port = KodoServerFixture.FreePort();
-            var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "KodoServer", "bin", "Debug", "net10.0", "KodoServer.dll")}\" {port} \"{data}\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables.Remove("MONO_IOMAP");
-            _server = Process.Start(info);
-            var started = new ManualResetEventSlim();
-            _server.OutputDataReceived += (o, e) => { if (e.Data != null && e.Data.Contains("listening")) started.Set(); };
-            _server.BeginOutputReadLine();
-            Assert.True(started.Wait(TimeSpan.FromSeconds(60)));
+            _server = KodoServerFixture.Launch(data, port);
             return "127.0.0.1:" + port;
         }
 

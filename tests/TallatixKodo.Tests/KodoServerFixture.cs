@@ -29,7 +29,7 @@ namespace TallatixKodo.Tests
 
         private static readonly int _tsmPort = FreePort();
 
-        /// <summary>The storage manager's port (tsmPort of the stand-in's settings), which the started stand-in answers on.</summary>
+        /// <summary>The storage manager's port (tsmPort of the stand-in's settings); asking for it starts the stand-in.</summary>
         public static int TsmPort => Address == null ? 0 : _tsmPort;
 
         /// <summary>The checkout's root folder, which holds TallatixKodo.sln.</summary>
@@ -60,7 +60,15 @@ namespace TallatixKodo.Tests
                 $"\"settings\":{{\"tsmPort\":{_tsmPort}}}}}");
 
             int port = FreePort();
-            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{DataDir}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false, RedirectStandardOutput = true };
+            Launch(DataDir, port);
+            return "127.0.0.1:" + port;
+        }
+
+        /// <summary>Starts a built server stand-in on a port with a data folder; it ends with the test run.</summary>
+        public static Process Launch(string dataDir, int port)
+        {
+            var dll = Path.Combine(Root, "stubs", "KodoServer", "bin", "Debug", "net10.0", "KodoServer.dll");
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{dataDir}\" {Process.GetCurrentProcess().Id}") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables.Remove("MONO_IOMAP");
             var process = Process.Start(info);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(); } catch { } };
@@ -69,7 +77,7 @@ namespace TallatixKodo.Tests
             process.BeginOutputReadLine();
             if (!started.Wait(TimeSpan.FromSeconds(60)))
                 throw new InvalidOperationException("The server stand-in did not start");
-            return "127.0.0.1:" + port;
+            return process;
         }
 
         /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
