@@ -17,14 +17,11 @@ namespace Tallatix.Kodo.Service
     {
         protected const string KodoServiceName = "KodoService";
 
+        private readonly Installer[] _serviceInstallers;
+
         public KodoServiceInstaller()
         {
             SetupLogger();
-
-            // If the service is already registered, no installers are added. A reinstall then only
-            // stops and restarts it, and its account, start type and dependency stay as they were.
-            if (IsKodoServiceExists)
-                return;
 
             var processInstaller = new ServiceProcessInstaller();
             var serviceInstaller = new ServiceInstaller();
@@ -35,6 +32,13 @@ namespace Tallatix.Kodo.Service
             serviceInstaller.StartType = ServiceStartMode.Automatic;
             // The service manager starts Windows Management Instrumentation before this service.
             serviceInstaller.ServicesDependedOn = new[] { "WINMGMT" };
+            _serviceInstallers = new Installer[] { processInstaller, serviceInstaller };
+
+            // If the service is already registered, no installers are added. A reinstall then only
+            // stops and restarts it, and its account, start type and dependency stay as they were;
+            // an uninstall adds them (OnBeforeUninstall) to remove the registration.
+            if (IsKodoServiceExists)
+                return;
 
             Installers.Add(processInstaller);
             Installers.Add(serviceInstaller);
@@ -59,6 +63,8 @@ namespace Tallatix.Kodo.Service
         {
             base.OnBeforeUninstall(savedState);
             StopService();
+            if (Installers.Count == 0)
+                Installers.AddRange(_serviceInstallers);
         }
 
         private void SetupLogger()
@@ -99,9 +105,9 @@ namespace Tallatix.Kodo.Service
                 if(service.Status == ServiceControllerStatus.Running)
                 {
                     Log.Information("Stopping service");
-                    // Returns once the stop request is sent, without waiting for the service to
-                    // stop.
+                    // Waits until the service has stopped, so its files are no longer locked.
                     service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
             catch (Exception e)

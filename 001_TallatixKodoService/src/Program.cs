@@ -55,6 +55,7 @@ namespace Tallatix.Kodo.Service
             try
             {
                 service = new Service();
+                service.StartInteractive();
 
                 // Keeps this foreground thread, and so the process, alive.
                 while (true)

@@ -73,6 +73,9 @@ namespace Tallatix.Kodo.Service
             }
         }
 
+        /// <summary>Starts the service as the service manager would, when no service manager runs it.</summary>
+        internal void StartInteractive() => OnStart(new string[0]);
+
         void InitializeDatabase()
         {
             try

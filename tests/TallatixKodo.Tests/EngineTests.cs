@@ -12,6 +12,7 @@ using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Domain;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.FileSystem;
+using Tallatix.Kodo.Core.Services.Remote.Responses;
 using Tallatix.TsmApi.Net;
 using Xunit;
 
@@ -154,6 +155,15 @@ namespace TallatixKodo.Tests
         public void DeploymentToken_Malformed_IsRefused(string token)
         {
             Assert.False(new DeploymentTokenProcessor(token).IsTokenValid());
+        }
+
+        [Fact]
+        public void DeploymentAnswer_NamingTheStoredStorageManager_AsksForNoAddressUpdate()
+        {
+            var stored = new Settings { Server = "127.0.0.1", Port = 1500 };
+            var answer = new DeploymentConfirmationResponse { TsmServerAddress = "127.0.0.1", TsmPort = 1500 };
+
+            Assert.False(new ConnectionSettingsHelper(stored, answer).IsNoSSLAdressNeedUpdate());
         }
     }
 }

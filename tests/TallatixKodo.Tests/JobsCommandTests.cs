@@ -101,7 +101,7 @@ namespace TallatixKodo.Tests
                     Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(msi));
                     Assert.Equal(ApplicationConfigurationManager.ProductVersion, File.ReadAllLines(versionFile)[0]);
                     WaitFor(() => File.Exists(msiLog));
-                    Assert.Equal($"/jm {msi} /quiet", File.ReadAllText(msiLog).Trim());
+                    Assert.Equal($"/i {msi} /quiet", File.ReadAllText(msiLog).Trim());
                 }
 
                 // The new version starts where the former one left its version.

@@ -103,12 +103,12 @@ namespace Tallatix.Kodo.Core.Services
                     var args = "";
                     if (!forceInstallation)
                     {
-                         args = String.Format("/jm {0}", "\"" + destinationPath + "\"");
+                         args = String.Format("/i {0}", "\"" + destinationPath + "\"");
                         Serilog.Log.Error("Begin force Upgrade");
                 
                     } else
                     {
-                        args = String.Format("/jm {0} /quiet ", "\"" + destinationPath + "\"");
+                        args = String.Format("/i {0} /quiet ", "\"" + destinationPath + "\"");
                         Serilog.Log.Error("Begin Upgrade");
                         
                     }

@@ -34,6 +34,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             TsmPort = deploymentConfirmationResponse.TsmPort;
             TsmSslPort = deploymentConfirmationResponse.TsmSslPort;
             TsmSslCertTs = deploymentConfirmationResponse.TsmSslCertTs;
+            TSMServer = deploymentConfirmationResponse.TsmServerAddress;
         }
 
         /// <summary>
@@ -307,17 +308,21 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 }
 
                 var envpath = Environment.GetEnvironmentVariable("PATH");
+                // The machine level gets its own PATH extended, not the process PATH that merges in the user's.
+                var machinePath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
                 if (!envpath.Contains(newenvpath))
                 {
                     envpath = envpath + ";" + newenvpath;
-                    Environment.SetEnvironmentVariable("PATH", envpath, EnvironmentVariableTarget.Machine);
+                    machinePath = machinePath + ";" + newenvpath;
+                    Environment.SetEnvironmentVariable("PATH", machinePath, EnvironmentVariableTarget.Machine);
                     Environment.SetEnvironmentVariable("PATH", envpath, EnvironmentVariableTarget.Process);
                 }
 
                 if (!envpath.Contains(newenvpathlib))
                 {
                     envpath = envpath + ";" + newenvpathlib;
-                    Environment.SetEnvironmentVariable("PATH", envpath, EnvironmentVariableTarget.Machine);
+                    machinePath = machinePath + ";" + newenvpathlib;
+                    Environment.SetEnvironmentVariable("PATH", machinePath, EnvironmentVariableTarget.Machine);
                     Environment.SetEnvironmentVariable("PATH", envpath, EnvironmentVariableTarget.Process);
                 }
             }
