@@ -1,4 +1,7 @@
+using System;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.Mvvm;
+using Tallatix.Kodo.Core.Mvvm.Restore;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
 using Xunit;
 
@@ -37,6 +40,45 @@ namespace TallatixKodo.Tests
             Assert.True(PasswordValidatorHelper.IsPasswordValid("abc", policy));
             Assert.False(PasswordValidatorHelper.IsPasswordValid("a\tb", policy));
             Assert.False(PasswordValidatorHelper.IsNotContainSpecialUnAllowedCharacters("a\tb"));
+        }
+
+        // The restore tree of a mobile device. Its folders are listed by the server; here the
+        // device's listing is left out and its folders are added by hand.
+        private class MobileDevice : DeviceItemViewModel
+        {
+            public MobileDevice()
+                : base(new DeviceListRecordForDevice { Name = "phone", Guid = Guid.NewGuid().ToString() }, null, "",
+                    DateTime.Now, TreeViewItemType.Mobile, false, true)
+            {
+            }
+
+            protected override void LoadChildrenSynch()
+            {
+                IsLoaded = true;
+            }
+        }
+
+        [Fact]
+        public void RestoreTree_NestedMobileFolder_ComesFromItsDevice()
+        {
+            var device = new MobileDevice();
+            var dcim = new MobileDirectoryViewModel("DCIM", "/DCIM", device, device, DateTime.Now, false, false, false);
+            var camera = new MobileDirectoryViewModel("Camera", "/DCIM/Camera", dcim, device, DateTime.Now, false, false, false);
+
+            Assert.Equal("phone", camera.OriginalDevice);
+        }
+
+        [Fact]
+        public void RestoreTree_ExpandsToTopLevelMobileFolder()
+        {
+            var device = new MobileDevice();
+            var dcim = new MobileDirectoryViewModel("DCIM", "/DCIM", device, device, DateTime.Now, false, false, false);
+            device.Children.Add(dcim);
+
+            // The path a selected top-level folder leaves as the device's current path.
+            device.ExpandToSelectedDirectory(dcim.TreePath);
+
+            Assert.True(dcim.IsSelected);
         }
     }
 }

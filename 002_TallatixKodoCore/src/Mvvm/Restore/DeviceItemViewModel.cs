@@ -132,8 +132,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 {
                     if (mobileDir != null && mobileDir.Name == android)
                     {
-                        // This compares with the device name, not the directory name.
-                        if (path == Name + @"\")
+                        if (path.TrimEnd('\\') == android)
                         {
                             mobileDir.IsSelected = true;
                             mobileDir.IsExpanded = true;

@@ -60,8 +60,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public override List<RestoreFileViewModel> GetCheckedFiles()
         {
             List<RestoreFileViewModel> Result = new List<RestoreFileViewModel>();
+            bool fetched = IsChecked && !this.IsLoaded;
 
-            if (IsChecked && !this.IsLoaded)
+            if (fetched)
             {
                 using (ApiProxyService client = new ApiProxyService())
                 {
@@ -90,16 +91,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 }
             }
 
-            // This can run straight after the block above. In that case the same files come back
-            // again and are added to Files, and Files is then read below.
-            if (IsChecked && !IsFilesLoaded)
+            // Files fetched in the block above are not loaded or added again from Files; only
+            // their ticked versions are.
+            if (IsChecked && !IsFilesLoaded && !fetched)
                 GetFilesInDirectory();
 
             if (IsFilesLoaded)
             {
                 foreach (RestoreFileViewModel file in Files)
                 {
-                    if (file.IsChecked)
+                    if (file.IsChecked && !fetched)
                         Result.Add(file);
 
                     // File versions are ticked one by one, so each version is checked separately

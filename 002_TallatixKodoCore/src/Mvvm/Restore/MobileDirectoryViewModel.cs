@@ -85,7 +85,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         {
             get
             {
-                return Parent.Name;
+                return _deviceItemViewModel.Name;
             }
         }
 

@@ -49,7 +49,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         }
 
         /// <summary>
-        /// From a listed element of a device; deviceItemViewModel must not be null here.
+        /// From a listed element of a device, or of no device when deviceItemViewModel is null.
         /// </summary>
         public RestoreFileViewModel(DeviceItemViewModel deviceItemViewModel, bool isSelected, bool showFullName,
             Element element, string filespace, RestoreSourceType restoreSourceType)
@@ -58,7 +58,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             _showFullName = showFullName;
             Filespace = filespace;
             DeviceItemViewModel = deviceItemViewModel;
-            RestorObject = new RestoreObject(element, deviceItemViewModel.DeviceGuid, filespace,
+            RestorObject = new RestoreObject(element, deviceItemViewModel?.DeviceGuid, filespace,
                 restoreSourceType);
             ShowVersions = new RelayCommand<DataGridRow>(OnShowVersions);
             IsRemoteVersionDeleted = element.Deleted;
@@ -87,9 +87,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             set
             {
                 _isVersionEnabled = value;
-                // Raises a name different from the property, so bindings on IsVersionEnabled are
-                // not refreshed by this.
-                RaisePropertyChanged("IsVersionToggleButtonEnabled");
+                RaisePropertyChanged("IsVersionEnabled");
             }
         }
 
@@ -157,9 +155,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             set
             {
                 _fileSpace = value;
-                // Raised name differs from the property, so Filespace bindings are not refreshed
-                // by this.
-                RaisePropertyChanged("Filspace");
+                RaisePropertyChanged("Filespace");
             }
         }
 
@@ -392,10 +388,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             }
                             else
                             {
-                                // DeviceItemViewModel is dereferenced here before the null test
-                                // below, so a null device throws and is only logged.
+                                // A row without a device lists its versions with no device guid.
                                 var ds =
-                                        apiProxyService.ListMobileVersion(DeviceItemViewModel.DeviceGuid,RestorObject.KodoDirectory + "/" + RestorObject.Ll)
+                                        apiProxyService.ListMobileVersion(DeviceItemViewModel?.DeviceGuid,RestorObject.KodoDirectory + "/" + RestorObject.Ll)
                                             .Where(t => t.GetLastWriteTime() < RestorObject.BackupDate)
                                             .OrderByDescending(t => t.LastWriteTime)
                                             .ToList();

@@ -578,13 +578,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         var restoreLocationInfo = GetTSMTargetDiskPath(singleFile, restoreLocation, drive, baseDirs);
 
                         // When there are several versions, each name is prefixed with its backup
-                        // date and time, formatted as yyyy-MM-dd_hh-mm-ss, so the keys differ. Two
+                        // date and time, formatted as yyyy-MM-dd_HH-mm-ss, so the keys differ. Two
                         // versions that format the same would make Add throw.
                         if (group.Count() > 1)
                         {
 
                             foreach (RestoreFileViewModel f in group)
-                                file.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_hh-mm-ss}" + f.Name, f);
+                                file.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_HH-mm-ss}" + f.Name, f);
                         }
                         else file.Add(restoreLocationInfo.directoryPath + singleFile.Name, singleFile);
 
@@ -1119,9 +1119,18 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             }, cancellationTokenSource.Token).ContinueWith((t) =>
             {
                 // IsCompleted is true for completed, faulted and cancelled tasks alike, so this
-                // cleanup runs after every restore and resets all checkboxes and counters.
+                // cleanup runs after every restore and resets all checkboxes and counters. A fault
+                // outside the per-file catch is logged and shown as an error.
                 if (t.IsCompleted)
                 {
+                    if (t.IsFaulted)
+                    {
+                        Log.Error(t.Exception, "Restore error:");
+                        if (!RestoringPopupViewModel.IsOpened)
+                            RestoringPopupViewModel.IsOpened = true;
+                        RestoringPopupViewModel.ErrorCount = Math.Max(RestoringPopupViewModel.ErrorCount, 1);
+                        RestoringPopupViewModel.RestoreErrorText = Resources.UnexpectedErrorHasOccurred;
+                    }
                     RestoringPopupViewModel.SetEndOfWork();
                     RestoringPopupViewModel.IsDoneVisible = true;
                     RestoringPopupViewModel.IsCancelVisible = false;

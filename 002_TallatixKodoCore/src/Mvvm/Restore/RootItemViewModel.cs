@@ -1,3 +1,4 @@
+using Serilog;
 using Tallatix.Kodo.Core.Infrastructure.Mvvm;
 using System;
 using System.Collections.Generic;
@@ -91,6 +92,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 		{
 			Task.Factory.StartNew(LoadChildrenSynch).ContinueWith(baseLoadChildrenTask =>
 			{
+				if (baseLoadChildrenTask.IsFaulted)
+				{
+					Log.Error(baseLoadChildrenTask.Exception, "LoadChildren error:");
+				}
 				if (IsLoaded)
 				{
 					base.LoadChildren();

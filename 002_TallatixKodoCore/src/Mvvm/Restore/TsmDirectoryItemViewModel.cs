@@ -40,7 +40,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             var list = new List<RestoreFileViewModel>();
             // Checked but never expanded: its files are fetched directly, since they are not in
             // the tree yet.
-            if (IsChecked && !IsLoaded)
+            var fetched = IsChecked && !IsLoaded;
+            if (fetched)
             {
                 using (var apiProxyService = new ApiProxyService())
                 {
@@ -57,9 +58,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     }
                     else if (DeviceItemViewModel.Device.Encrypted)
                     {
-                        foreach (Element elem in apiProxyService.GetFilesList(DeviceItemViewModel.DeviceGuid, Name + ":/", _pointInTime, false))
+                        foreach (Element elem in apiProxyService.GetFilesList(DeviceItemViewModel.DeviceGuid, UrlPath, _pointInTime, false))
                         {
-                            list.Add(new RestoreFileViewModel(DeviceItemViewModel, IsChecked, false, elem, Name, RestoreSourceType.TSMEncrypted));
+                            list.Add(new RestoreFileViewModel(DeviceItemViewModel, IsChecked, false, elem, FileSpace, RestoreSourceType.TSMEncrypted));
                         }
                         // For encrypted devices the children are also loaded here so the recursion
                         // below can reach them.
@@ -67,18 +68,19 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     }
                 }
             }
-            // A checked folder whose own file list was never opened is loaded now, so its files,
-            // all checked, are included.
-            if (IsChecked && !IsFilesLoaded)
+            // A checked folder whose own file list was never opened, and whose files were not
+            // fetched above, is loaded now, so its files, all checked, are included.
+            if (IsChecked && !IsFilesLoaded && !fetched)
             {
                 GetFilesInDirectory();
             }
             if (IsFilesLoaded)
             {
-                // Both checked files and any checked older versions of each file are returned.
+                // Checked files not fetched above and any checked older versions of each file
+                // are returned.
                 foreach (var fileViewModel2 in Files)
                 {
-                    if (fileViewModel2.IsChecked)
+                    if (fileViewModel2.IsChecked && !fetched)
                     {
                         list.Add(fileViewModel2);
                     }
