@@ -12,6 +12,7 @@ using Tallatix.Kodo.Core.Infrastructure.Mapping;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Mvvm.Configuration;
 using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Api;
@@ -107,6 +108,24 @@ namespace TallatixKodo.Tests
                     proxy.SaveBackupConfiguration(settings);
                     Directory.Delete(dir, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void EmailPopup_ClosedWhileTheSettingsHaveNoEmailBackup_LeavesBackupUnset()
+        {
+            // The popup reads the mail client types from the started service.
+            using (var proxy = ServiceFixture.Connect())
+            {
+                var settings = proxy.GetConfiguration();
+                settings.BackupEmailSetting = null;
+                var applications = new BackupPolicyApplicationsViewModel(settings, proxy.GetFileExtensions(), new List<string>());
+                applications.IsEmailChecked = true;
+
+                applications.BackupPolicyEmailViewModel.CloseEmailPopupClick.Execute(null);
+
+                Assert.False(applications.IsEmailSetToBackup);
+                Assert.False(applications.IsEmailApplicationsPopupVisible);
             }
         }
             [Fact]

@@ -46,12 +46,12 @@ namespace Tallatix.Kodo.Core.Mvvm
         /// <summary>
         /// Notification emitter
         /// </summary>
-        public event Action<Notification> NotificationReceived;
+        public event Action<Notification> NotificationReceived = delegate { };
 
         /// <summary>
         /// Show emitter
         /// </summary>
-        public event Action ShowWindow;
+        public event Action ShowWindow = delegate { };
 
         #endregion
 
@@ -109,9 +109,9 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         /// <summary>
         /// Fetches one pending notification and dispatches it by type. Every branch returns after
-        /// handling its own type, and only unknown types reach the fallthrough at the bottom. The
-        /// events NotificationReceived and ShowWindow are raised without a null check, so a
-        /// subscriber must be attached before polling starts. Polling starts in the constructor.
+        /// handling its own type, and only unknown types reach the fallthrough at the bottom.
+        /// Polling starts in the constructor, so a notification that arrives before the view
+        /// subscribes reaches no one.
         /// </summary>
         protected void GetNotifications()
         {
@@ -304,14 +304,15 @@ namespace Tallatix.Kodo.Core.Mvvm
                         SettingsViewModel.InitView(true);
                     break;
                 case ViewType.OverviewViewType:
-                    // Overview, restore, upgrade and policy are not null-checked here. Switching
-                    // to them before OnInitView has created them throws NullReferenceException.
-                    // The restore view is created last in OnInitView, so it stays null if the
-                    // service call fails.
+                    // Overview, upgrade and policy are not null-checked here. Switching to them
+                    // before OnInitView has created them throws NullReferenceException. The
+                    // restore view is created last in OnInitView, so it stays null if the service
+                    // call fails.
                     OverviewViewModel.InitView(true);
                     break;
                 case ViewType.RestoreViewType:
-                    RestoreViewModel.InitView(true);
+                    if (RestoreViewModel != null)
+                        RestoreViewModel.InitView(true);
                     break;
                 case ViewType.UpgradeViewType:
                     // The upgrade view is the only one initialised with false.
@@ -445,7 +446,6 @@ namespace Tallatix.Kodo.Core.Mvvm
         /// Runs on a background task. Sending is paused for Int32.MaxValue, the largest value the
         /// call accepts, and the updated protection state is shown. It then waits 15 seconds, then
         /// polls every 2 seconds until any running restore finishes, and only then upgrades.
-        /// RestoreViewModel must not be null here.
         /// </summary>
         private void OnStartForceUpgrade()
         {
@@ -461,7 +461,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                         OverviewViewModel.OnProtectedStatusChange(state);
                         System.Threading.Thread.Sleep(15000);
 
-                        if (RestoreViewModel.RestorInProgress)
+                        if (RestoreViewModel != null && RestoreViewModel.RestorInProgress)
                         {
                             while (RestoreViewModel.RestorInProgress)
                                 System.Threading.Thread.Sleep(2000);

@@ -1,3 +1,4 @@
+using Serilog;
 using System;
 using System.ServiceModel;
 using System.Threading.Tasks;
@@ -206,8 +207,10 @@ namespace Tallatix.Kodo.Core.Mvvm
                         ReturnToLoginView(string.Empty);
                     }
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    Log.Error(ex, "Logout error:");
+                    ReturnToLoginView(Resources.UnexpectedErrorHasOccurred);
                 }
                 finally
                 {

@@ -285,6 +285,13 @@ namespace Tallatix.Kodo.Core.Mvvm
                             }
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "SetPasswordViewModel OnConfirm exception:");
+
+                        ErrorPassowrdText = Resources.UnexpectedErrorHasOccurred;
+                        ErrorPassowrdTextVisible = true;
+                    }
                     finally
                     {
                         Application.Current.Dispatcher.Invoke(() => IsLoading = false);

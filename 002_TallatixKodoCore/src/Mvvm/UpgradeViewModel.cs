@@ -113,11 +113,12 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         protected void CheckIfUpdateAvailable()
         {
+            var started = false;
             try
             {
                 if (!_isUpdateInProgress && !IsUpdateAvailable)
                 {
-                    _isUpdateInProgress = true;
+                    _isUpdateInProgress = started = true;
 
                     using (var api = new ApiProxyService())
                     {
@@ -155,7 +156,8 @@ namespace Tallatix.Kodo.Core.Mvvm
             }
             finally
             {
-                _isUpdateInProgress = false;
+                if (started)
+                    _isUpdateInProgress = false;
             }
         }
 

@@ -187,10 +187,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             }
         }
 
-        /// <summary>
-        /// This counts all entries, includes and excludes alike.
-        /// </summary>
-        public bool IsIncludeEmptyTextVisible => Settings.IncludesExcludes.Count() == 0;
+        public bool IsIncludeEmptyTextVisible => Settings.Included.Count() == 0;
 
         public ObservableCollection<string> ManagmentClasses
         {
@@ -278,7 +275,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
                     // A path ending in a "\...\" segment stands for the folder plus all its
                     // subfolders.
-                    var matchRegularExpression = @"\\...\\$";
+                    var matchRegularExpression = @"\\\.\.\.\\$";
 
                     bool includeSubdirectories = Regex.IsMatch(includeExcludeDirectory.Path,
                         matchRegularExpression, RegexOptions.IgnoreCase);

@@ -47,11 +47,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             BackupPolicyEmailViewModel.OnClose += (o, e) =>
             {
                 // After the e-mail popup closes, backup counts as set only when a client type
-                // above zero was picked. BackupEmailSetting must be non-null here, or the IsCustom
-                // line throws after this check.
-                IsEmailSetToBackup = settings.BackupEmailSetting != null && Settings.BackupEmailSetting.ClientTypeId > 0;
+                // above zero was picked.
+                IsEmailSetToBackup = Settings.BackupEmailSetting != null && Settings.BackupEmailSetting.ClientTypeId > 0;
 
-                Settings.BackupEmailSetting.IsCustom = true;
+                if (Settings.BackupEmailSetting != null)
+                    Settings.BackupEmailSetting.IsCustom = true;
                 // Unticking the box also hides the e-mail popup through the IsEmailChecked setter.
                 IsEmailChecked = false;
             };

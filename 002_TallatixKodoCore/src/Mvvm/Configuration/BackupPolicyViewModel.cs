@@ -213,9 +213,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             {
                 _isTsmAvailable = value;
                 RaisePropertyChanged("IsTsmAvailable");
-                // The save state, tooltip flag and text depend on this value, so they are
-                // re-notified with it.
+                // The save and reset states, tooltip flag and text depend on this value, so they
+                // are re-notified with it.
                 RaisePropertyChanged("IsSaveButtonEnable");
+                RaisePropertyChanged("IsResetButtonEnable");
                 RaisePropertyChanged("IsToolTipEnable");
                 RaisePropertyChanged("TooltipText");
             }
@@ -238,13 +239,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 switch (value)
                 {
                     case 0:
-                        BackupPolicyApplicationsViewModel.UpdateView(Settings);
+                        BackupPolicyApplicationsViewModel?.UpdateView(Settings);
                         break;
                     case 1:
-                        BackupPolicyAdvancedViewModel.UpdateView(Settings);
+                        BackupPolicyAdvancedViewModel?.UpdateView(Settings);
                         break;
                     default:
-                        BackupPolicyApplicationsViewModel.UpdateView(Settings);
+                        BackupPolicyApplicationsViewModel?.UpdateView(Settings);
                         break;
                 }
             }
@@ -258,6 +259,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 _settings = value;
                 RaisePropertyChanged("Settings");
                 RaisePropertyChanged("IsSaveButtonEnable");
+                RaisePropertyChanged("IsResetButtonEnable");
                 RaisePropertyChanged("TooltipText");
             }
         }

@@ -140,6 +140,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             catch (UnauthorizedAccessException)
             {
             }
+            catch (IOException)
+            {
+            }
             base.LoadChildren();
         }
 

@@ -119,12 +119,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 					Regex regex = new Regex(@"^(\*\.\*)$|^(\*\.[a-zA-Z0-9]{1,6})$", RegexOptions.IgnoreCase);
 					foreach (FileExtension e in value)
 					{
-						RaiseError(!regex.IsMatch(e.Extension), nameof(Extensions), String.Format(Resources.Invalid, e));
-						// This return runs on the first pass, so only the first extension is
-						// tested, and Validate and RaisePropertyChanged are skipped whenever the
-						// list is non-empty.
-						return;
+						if (!regex.IsMatch(e.Extension))
+						{
+							RaiseError(true, nameof(Extensions), String.Format(Resources.Invalid, e));
+							return;
+						}
 					}
+					RaiseError(false, nameof(Extensions), null);
 				}
 				Validate(nameof(Extensions));
 				RaisePropertyChanged(nameof(Extensions));

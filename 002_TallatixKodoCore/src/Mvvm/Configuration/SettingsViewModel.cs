@@ -813,6 +813,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 return;
             }
 
+            ErrorPassowrdText = "";
             PasswordValid = true;
         } 
 
@@ -906,8 +907,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         }
 
         /// <summary>
-        /// The server switch and the bandwidth save use one connection. The language dialog opens
-        /// only after these calls succeed, since an exception ends the task before it.
+        /// The server switch and the bandwidth save use one connection. A failure of these calls is
+        /// shown on the server address, and the language dialog still opens after it.
         /// </summary>
         protected void Save(object obj)
         {
@@ -916,30 +917,38 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 Task.Factory.StartNew(() =>
                 {
                     IsLoading = true;
-                    using (var api = new ApiProxyService())
+                    try
                     {
-                        api.Connect();
-
-                        // The server is changed and logged in again only when the address differs,
-                        // ignoring case.
-                        if (!KodoServer.Equals(_initiallServerAdres, StringComparison.InvariantCultureIgnoreCase))
+                        using (var api = new ApiProxyService())
                         {
-                            api.ChangeServer(KodoServer);
-                            LoginToKodoServer(KodoServer);
+                            api.Connect();
+
+                            // The server is changed and logged in again only when the address differs,
+                            // ignoring case.
+                            if (!KodoServer.Equals(_initiallServerAdres, StringComparison.InvariantCultureIgnoreCase))
+                            {
+                                api.ChangeServer(KodoServer);
+                                LoginToKodoServer(KodoServer);
+                            }
+
+                            var settings = new Core.Model.Configuration.ClientSettings();
+                            settings.IsUserAllowToChangeBandwidth = UserAllowToChangeBandwidth;
+                            // Inverse of the conversion in OnInitView and OnReset: kilobits * 1024 /
+                            // 8. Example: 1000 gives 128000 B/s. Loading and saving an unedited value
+                            // can lose the remainder that truncation dropped on load.
+                            settings.MaximumDownloadBytesPerSecond = (MaximumDownloadBytesPerSecond * 1024) / 8;
+                            settings.MaximumUploadBytesPerSecond = (MaximumUploadBytesPerSecond * 1024) / 8;
+                            // Marks the limits as set by the user, unlike the values loaded from the
+                            // service.
+                            settings.IsBandwidthChangedByUser = true;
+
+                            api.SaveClientSettings(settings);
                         }
-
-                        var settings = new Core.Model.Configuration.ClientSettings();
-                        settings.IsUserAllowToChangeBandwidth = UserAllowToChangeBandwidth;
-                        // Inverse of the conversion in OnInitView and OnReset: kilobits * 1024 /
-                        // 8. Example: 1000 gives 128000 B/s. Loading and saving an unedited value
-                        // can lose the remainder that truncation dropped on load.
-                        settings.MaximumDownloadBytesPerSecond = (MaximumDownloadBytesPerSecond * 1024) / 8;
-                        settings.MaximumUploadBytesPerSecond = (MaximumUploadBytesPerSecond * 1024) / 8;
-                        // Marks the limits as set by the user, unlike the values loaded from the
-                        // service.
-                        settings.IsBandwidthChangedByUser = true;
-
-                        api.SaveClientSettings(settings);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "SettingsViewModel - Save threw an exception");
+                        RaiseError(true, "KodoServer", Resources.UnexpectedErrorHasOccurred);
                     }
 
                     string language = LocalizationHelper.IndexToShortcut(SelectedLanguageIndex);
