@@ -232,6 +232,12 @@ namespace TallatixKodo.Tests
                     Assert.Equal("kept by the storage manager", File.ReadAllText(target));
                     File.Delete(target);
 
+                    // A restore that fails (no version yet at that time) with no progress callback is retried, then -1.
+                    Assert.Equal(-1, new RestoreService().RestorEncryptedObject("127.0.0.1", "NODE", "secret", restore, DateTime.Now.AddDays(-1), target, 1, null));
+                    // With no encryption settings there is no password to open the key with.
+                    Settings.EncryptionSettings = null;
+                    Assert.Equal(-2, OnChannel(c => c.RestorEncryptedObjectFromCurrentWorkstation(restore, null, target)));
+
                     // The key does not open with it; the restore window counts any negative answer as a failed file.
                     restore.EncryptionPasword = "wrong pass";
                     Assert.True(api.RestorEncryptedObject(workstation, restore, null, target, null) < 0);

@@ -87,6 +87,16 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void RestoreService_WithNoProgressCallback_GivesMinusOneAfterRetries()
+        {
+            var missing = new TsmObjectDto(Path.Combine(_dir, "data"), "none.bin", 0, DateTime.Now);
+            var target = Path.Combine(_dir, "restored.bin");
+
+            Assert.Equal(-1, new RestoreService().RestoreObject(missing, null, target, 2, null));
+            Assert.Equal(-1, new RestoreService().RestoreObjectFromWorkstation("127.0.0.1", "NODE", "secret", missing, null, target, 2, null));
+        }
+
+        [Fact]
         public async Task CancelledRestore_StopsAndLeavesNoFile()
         {
             Backup(new byte[600000], false);
@@ -112,6 +122,20 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void WorkstationFilePage_WithDeletedFilesShown_HoldsOnlyThatPage()
+        {
+            var first = Backup(new byte[10], false, "a.bin");
+            Backup(new byte[10], false, "b.bin");
+            Backup(new byte[10], false, "c.bin");
+            var list = new TsmListService();
+
+            var page = list.GetFileFromWorkstation("/", first.Hl, DateTime.Now, "127.0.0.1", "NODE", "secret", true, 2, 1);
+            Assert.Equal(2, page.Count);
+            Assert.DoesNotContain(page, o => o.IsDeleted);
+            Assert.Equal(new[] { "a.bin", "b.bin", "c.bin" }, page.Concat(list.GetFileFromWorkstation("/", first.Hl, DateTime.Now, "127.0.0.1", "NODE", "secret", true, 2, 2)).Select(o => o.Ll).OrderBy(n => n));
+        }
+
+        [Fact]
         public void SessionPool_HoldsAtMostMaxSessionsAndReusesFreedOnes()
         {
             Settings.MaxSessions = 1;
@@ -128,9 +152,9 @@ namespace TallatixKodo.Tests
             provider.FreeSession(other);
         }
 
-        private FileSystemChangeDto Backup(byte[] data, bool encrypted)
+        private FileSystemChangeDto Backup(byte[] data, bool encrypted, string name = "a.bin")
         {
-            var path = Path.Combine(_dir, "data", "a.bin");
+            var path = Path.Combine(_dir, "data", name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, data);
             var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null, data.Length, File.GetLastWriteTime(path));

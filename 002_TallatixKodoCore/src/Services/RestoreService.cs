@@ -102,9 +102,8 @@ namespace Tallatix.Kodo.Core.Services
                         if (t.IsFaulted)
                         {
                             // Sends back the negated byte count of the failed attempt so a
-                            // progress total can undo it before the retry. With no callback given,
-                            // this line throws a null reference.
-                            callback(-restoredSize);
+                            // progress total can undo it before the retry.
+                            callback?.Invoke(-restoredSize);
 
                             Exception ex = t.Exception.Flatten().InnerExceptions.FirstOrDefault() ?? t.Exception;
 
@@ -173,7 +172,7 @@ namespace Tallatix.Kodo.Core.Services
 
                 if (t.IsFaulted)
                 {
-                    callback(-restoredSize);
+                    callback?.Invoke(-restoredSize);
 
                     Exception ex = t.Exception.Flatten().InnerExceptions.FirstOrDefault() ?? t.Exception;
 
@@ -221,7 +220,7 @@ namespace Tallatix.Kodo.Core.Services
 
                 if (t.IsFaulted)
                 {
-                    callback(-restoredSize);
+                    callback?.Invoke(-restoredSize);
 
                     Exception ex = t.Exception.Flatten().InnerExceptions.FirstOrDefault() ?? t.Exception;
 

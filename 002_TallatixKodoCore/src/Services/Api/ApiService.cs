@@ -1395,7 +1395,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                 NotificationService.Instance.SendNotification(new Notification(NotificationType.EncryptionPasswordRequired, NotificationCategory.KodoHistory));
                 return -2;
             }
-            restorObject.EncryptionPasword = Encryption.ToInsecureString(Encryption.DecryptString(encriptionSettings.EncryptionPassword));
+            restorObject.EncryptionPasword = Encryption.ToInsecureString(Encryption.DecryptString(encriptionSettings?.EncryptionPassword));
             var clientCallBack = OperationContext.Current.GetCallbackChannel<IRestoreServiceCallback>();
             try
             {

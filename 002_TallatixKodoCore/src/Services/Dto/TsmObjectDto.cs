@@ -63,6 +63,8 @@ namespace Tallatix.Kodo.Core.Services.Dto
                         if (DateTime.TryParseExact(tsmObjectInfo.Date, "yyyyMMddHHmmss",
                          CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                             this.BackupDate = date;
+                        else
+                            this.BackupDate = tsmObject.BackupDate;
 
                     }
                     else

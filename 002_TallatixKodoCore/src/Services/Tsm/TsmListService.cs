@@ -231,16 +231,16 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
                 tsmSession = new TsmSession(server, node, password);
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                // Paging is applied before deleted files are merged, so one page can hold more
-                // than pageSize items; pageNumber is 1-based, e.g. pageSize 50, pageNumber 3 skips
+                // Paging is applied after deleted files are merged, so a page holds at most
+                // pageSize items; pageNumber is 1-based, e.g. pageSize 50, pageNumber 3 skips
                 // 100 and takes 50. A pageNumber of 0 gives a negative skip, which Skip treats as
                 // 0.
-                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.FILE).Skip<TsmObject>((pageNumber - 1) * pageSize).Take<TsmObject>(pageSize).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
                 if (list != null)
                 {
                     if (showDeletedFile)
                         list = this.AddDeletedFiles(hl, list, pointInTime, tsmSession);
-                    result = list;
+                    result = list.Skip<Scc::TsmObjectDto>((pageNumber - 1) * pageSize).Take<Scc::TsmObjectDto>(pageSize).ToList<Scc::TsmObjectDto>();
                 }
 
                 return result;
