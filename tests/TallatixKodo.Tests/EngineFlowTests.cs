@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Model;
@@ -126,6 +127,61 @@ namespace TallatixKodo.Tests
                 queue.Dispose();
                 TsmSessionProvider.Instance.CloseALLSession();
                 Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void FullScan_OfMergedRules_KeepsTheirClassAndAllFiles_SkipsExcludedOnes_AndSeesASameSizeEdit()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "scan-" + Guid.NewGuid().ToString("N"));
+            var data = Path.Combine(dir, "data");
+            var wild = Path.Combine(dir, "wild");
+            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(wild);
+            File.WriteAllText(Path.Combine(data, "a.txt"), "hello");
+            File.WriteAllText(Path.Combine(data, "b.doc"), "doc");
+            File.WriteAllText(Path.Combine(wild, "w.log"), "log");
+            var settings = new Settings { TempDirectory = Path.Combine(dir, "temp") };
+            settings.IncludesExcludes = new List<IncludeExclude>
+            {
+                new IncludeExclude(data, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("txt") }) { MgmtClass = "GOLD" },
+                new IncludeExclude(data, IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }) { MgmtClass = "GOLD" },
+                new IncludeExclude(wild + @"\...\docs\", IncludeExcludeEntryType.Include, new List<FileExtension> { new FileExtension("*") }),
+                new IncludeExclude(wild, IncludeExcludeEntryType.Exclude, new List<FileExtension> { new FileExtension("log") })
+            };
+            var (saved, running) = (Settings, IsRunning);
+            (Settings, IsRunning) = (settings, true);
+            // a.txt was backed up an hour ago at the size it has now, and written since.
+            var hl = data + Path.DirectorySeparatorChar;
+            using (var unitOfWork = new UnitOfWork())
+            {
+                var row = new BackupFile { Hl = hl, Ll = "a.txt" };
+                row.Backup(DateTime.Now.AddHours(-1), "X", 5);
+                new BackupRepository(unitOfWork).AddEntity(row);
+                unitOfWork.Commit();
+            }
+            var seen = new List<FileSystemChangeDto>();
+            var scan = new FileSynchronizationService();
+            scan.FileSystemChanged += seen.Add;
+            try
+            {
+                typeof(FileSynchronizationService).GetMethod("SynchronizeFiles", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(scan, new object[] { settings.Included, settings.TempDirectory });
+
+                Assert.Equal("GOLD", seen.Single(c => c.Ll == "b.doc").MgmtClass);
+                Assert.DoesNotContain(seen, c => c.Ll == "w.log");
+                Assert.Contains(seen, c => c.Ll == "a.txt");
+            }
+            finally
+            {
+                using (var unitOfWork = new UnitOfWork())
+                {
+                    var repository = new BackupRepository(unitOfWork);
+                    repository.DeleteEntity(repository.Get(hl, "a.txt"));
+                    unitOfWork.Commit();
+                }
+                (Settings, IsRunning) = (saved, running);
                 Directory.Delete(dir, true);
             }
         }

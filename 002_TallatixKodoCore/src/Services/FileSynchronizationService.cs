@@ -131,9 +131,10 @@ namespace Tallatix.Kodo.Core.Services
 
             string regexExtensions = string.Empty;
 
-            // A lone "*.*" matches every name; otherwise each extension becomes an escaped suffix
-            // alternative, so "*.doc" and "*.txt" give "\.doc$|\.txt$".
-            if (include.Extensions.Count == 1 && include.Extensions[0].Extension.Equals("*.*"))
+            // A "*.*" matches every name, also among other extensions of merged rules; otherwise
+            // each extension becomes an escaped suffix alternative, so "*.doc" and "*.txt" give
+            // "\.doc$|\.txt$".
+            if (include.Extensions.Any(e => e.Extension.Equals("*.*")))
             {
                 regexExtensions = ".*";
             }
@@ -210,8 +211,6 @@ namespace Tallatix.Kodo.Core.Services
                                 break;
                             }
 
-                            // Per-file exclusions are applied only on the absolute branch; the
-                            // wildcard branch yields every matching file.
                             if (!Settings.IsFileExcluded(directoryFile))
                                 yield return (directoryFile);
                         }
@@ -240,7 +239,8 @@ namespace Tallatix.Kodo.Core.Services
                             break;
                         }
 
-                        yield return (directoryFile);
+                        if (!Settings.IsFileExcluded(directoryFile))
+                            yield return (directoryFile);
                     }
                 }
             }
@@ -255,7 +255,9 @@ namespace Tallatix.Kodo.Core.Services
                     BackupRepository backupRepository = new BackupRepository(unitOfWork);
                     Model.Storage.BackupFile backupStatus = backupRepository.Get(fileChanged.Hl, fileChanged.Ll);
 
-                    if (backupStatus != null && backupStatus.Size == fileChanged.Size)
+                    // Unchanged only when the size is the same and the file was last written no
+                    // later than the second of its last backup (BackupDate is kept to the second).
+                    if (backupStatus != null && backupStatus.Size == fileChanged.Size && fileChanged.LastModyficationTime < backupStatus.BackupDate.AddSeconds(1))
                     {
                         return (false);
                     }
@@ -409,9 +411,9 @@ namespace Tallatix.Kodo.Core.Services
                     fileChanged.Append(tsmObject.DisplayName);
                     string file = fileChanged.ToString();
 
-                    // This raises a deletion for elements whose Deleted flag is false; the local
-                    // file is never checked here.
-                    if (!tsmObject.Deleted)
+                    // Only elements still held on the server whose local file is gone are
+                    // reported as deleted.
+                    if (!tsmObject.Deleted && !FileHelper.FileExists(file, true))
                     {
                         FileSystemChangeDto fileChanged2 = new FileSystemChangeDto(file, ChangeType.Deleted);
                         FileSystemChanged(fileChanged2);
@@ -453,12 +455,12 @@ namespace Tallatix.Kodo.Core.Services
 
         protected void SynchronizeFiles(IEnumerable<IncludeExclude> includes, string temporaryDirectory)
         {
-            // Rules sharing a Path merge into one with all their extensions, so each folder is
-            // scanned once. The merged rule takes only Path and Extensions; the other properties
-            // keep their defaults.
+            // Rules sharing a Path and a management class merge into one with all their
+            // extensions, so each folder is scanned once per class. Subfolders and special
+            // directories follow from the Path.
             foreach (IncludeExclude include in
-                includes.GroupBy(g => g.Path,
-                    (key, group) => new IncludeExclude { Path = key, Extensions = group.SelectMany(g => g.Extensions).ToList() })
+                includes.GroupBy(g => new { g.Path, g.MgmtClass },
+                    (key, group) => new IncludeExclude { Path = key.Path, MgmtClass = key.MgmtClass, Extensions = group.SelectMany(g => g.Extensions).ToList() })
                 )
             {
                 if (_restartSynchronization || _isQuotaExceeded)

@@ -279,8 +279,7 @@ namespace Tallatix.Kodo.Core.Services
                             var isIncluded = GlobalService.Settings.IsFileIncluded(detectedChange.FileSystemEventArgs.FullPath, out ownerIncludeExclude);
 
                             // A renamed file is sent as a delete of the old path plus a change
-                            // under the new path; the block further down then reports the new path
-                            // again.
+                            // under the new path.
                             if (detectedChange.FileSystemEventArgs is RenamedEventArgs && isIncluded)
                             {
                                 var renamedEventArgs = (RenamedEventArgs)detectedChange.FileSystemEventArgs;
@@ -291,7 +290,7 @@ namespace Tallatix.Kodo.Core.Services
                                 fileSystemChange = new FileSystemChangeDto(renamedEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);
                                 FileSystemChanged(fileSystemChange);
                             }
-                            if (changedType == ChangeType.Deleted || isIncluded)
+                            else if (changedType == ChangeType.Deleted || isIncluded)
                             {
                                 Serilog.Log.Debug("Queue count {count} - Change detected for: {path}, fileSystem: {@fileSystem}", FileSystemDetectedChanged.Count, detectedChange.FileSystemEventArgs.FullPath, detectedChange.FileSystemEventArgs);
                                 var fileSystemChange2 = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);

@@ -274,15 +274,10 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 
             // Turns the parent into a regex. "\...\" means any depth of subfolders (below either
             // separator) and "*:\" means any drive letter.
-            var pattern = parentdirectory
-                .Replace("\\", @"\\")
-                .Replace("$", @"\$")
-                .Replace("(", @"\(")
-                .Replace(")", @"\)")
-                .Replace(".", @"\.");
+            var pattern = Regex.Escape(parentdirectory);
 
             pattern = pattern.Replace(@"\\\.\.\.\\", @"([\\/][^\*\\\/:\?<>]+)*([\\/])?");
-            pattern = pattern.Replace(@"*:\", @"[a-zA-Z]:\");
+            pattern = pattern.Replace(@"\*:\\", @"[a-zA-Z]:\\");
             pattern = string.Format(@"^{0}$", pattern);
 
             return System.Text.RegularExpressions.Regex.IsMatch(directoryPath, pattern,

@@ -167,23 +167,17 @@ namespace Tallatix.Kodo.Core.Model.Configuration
 
         public override int GetHashCode()
         {
-            // An unsaved entry (Id 0) is hashed by content. Saving it changes its hash, so it
-            // should not sit in a hashed collection while being saved.
-            if (this.Id == 0)
-            {
-                int aggregateExtensionHash = 0;
+            // Hashed by content as Equals compares it (path in any letter case, each extension
+            // once), also once saved, since Equals compares an unsaved entry with a saved one by
+            // content.
+            int aggregateExtensionHash = 0;
 
-                if (this.Extensions.Count > 0)
-                {
-                    aggregateExtensionHash = this.Extensions.Select(e => e.Id.GetHashCode()).Aggregate((x, y) => x ^ y);
-                }
-
-                return this.Id.GetHashCode() ^ this.Path.GetHashCode() ^ aggregateExtensionHash ^ this.Type.GetHashCode() ^ (this.MgmtClass != null ? this.MgmtClass.GetHashCode() : 0) ^ this.IsCustom.GetHashCode();
-            }
-            else
+            if (this.Extensions.Count > 0)
             {
-                return this.Id.GetHashCode();
+                aggregateExtensionHash = this.Extensions.Select(e => e.Id).Distinct().Select(id => id.GetHashCode()).Aggregate((x, y) => x ^ y);
             }
+
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.Path) ^ aggregateExtensionHash ^ this.Type.GetHashCode() ^ (this.MgmtClass != null ? this.MgmtClass.GetHashCode() : 0) ^ this.IsCustom.GetHashCode();
         }
 
         [OnDeserializing]

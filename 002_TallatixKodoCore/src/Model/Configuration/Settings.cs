@@ -115,10 +115,10 @@ namespace Tallatix.Kodo.Core.Model.Configuration
                     return false;
 
                 // The pattern matches a rule extension ending in the file's extension; for ".txt"
-                // it matches "*.txt". Unlike the include check, this match is case sensitive.
+                // it matches "*.txt". As in the include check, letter case is ignored.
                 var pattern = Regex.Escape(fileInfo.Extension) + "$";
 
-                return list.Any(d => d.Extensions.Any(e => e.Extension.Equals("*.*") || (!string.IsNullOrEmpty(fileInfo.Extension) && Regex.IsMatch(e.Extension, pattern))));
+                return list.Any(d => d.Extensions.Any(e => e.Extension.Equals("*.*") || (!string.IsNullOrEmpty(fileInfo.Extension) && Regex.IsMatch(e.Extension, pattern, RegexOptions.IgnoreCase))));
             }
             catch (PathTooLongException)
             {
@@ -186,9 +186,8 @@ namespace Tallatix.Kodo.Core.Model.Configuration
                     {
                         return false;
                     }
-                    // Unlike the test above, this lookup does not guard against an empty
-                    // extension.
-                    includeExclude = list.FirstOrDefault(d => d.Extensions.Any(e => e.Extension.Equals("*.*") || Regex.IsMatch(e.Extension, pattern, RegexOptions.IgnoreCase)));
+                    includeExclude = list.FirstOrDefault(d => d.Extensions.Any(e => e.Extension.Equals("*.*") ||
+                        (!string.IsNullOrEmpty(ext) && Regex.IsMatch(e.Extension, pattern, RegexOptions.IgnoreCase))));
                     return true;
                 }
                 else
