@@ -208,6 +208,28 @@ namespace TallatixKodo.Tests
             }
         }
 
+        /// <summary>
+        /// A full page of 200 events that share one date, the date the next page starts at: the synchronization goes
+        /// on past them to the share assigned a millisecond later.
+        /// </summary>
+        [Fact]
+        public void EventSynchronization_FullPageOfEventsOfOneDate_GoesOnToTheEventsAfterIt()
+        {
+            var share = Guid.NewGuid().ToString();
+            var date = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            var devices = Enumerable.Range(0, 200).Select(i => $"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"CREATED\",\"entityType\":\"DEVICE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{Guid.NewGuid()}\",\"name\":\"D{i}\"}}}}");
+            Settings.KodoServer = StartServerWithEvents(string.Join(",", devices) + $",{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date + 1},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
+            StartTsmBackup();
+            Settings.OsUsername = "anna";
+            Settings.UserGuid = KodoServerFixture.UserGuid;
+            var events = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Interval = 1000;
+            using (var proxy = ServiceFixture.Connect())
+                proxy.UnPausingSending();
+
+            Assert.True(WaitFor(() => NotificationService.Instance.GetKodoHistoryList().Any(h => h.Message == "Team " + share), 45));
+        }
+
         [Fact]
         public void StorageManager_BrowseAndRestore_ThroughTheLocalApi()
         {

@@ -289,6 +289,7 @@ namespace Tallatix.Kodo.Core.Services
 
                             var eventRestService = new EventRestService(GlobalService.Settings.KodoServer);
                             var lastUpdate = GetLastEventUpdate();
+                            var pageUpdate = lastUpdate;
                             var eventList = eventRestService.GetEventsList(lastUpdate, _maxEventCount);
                             do
                             {
@@ -297,11 +298,14 @@ namespace Tallatix.Kodo.Core.Services
                                     EventProccessing(lastUpdate, eventList);
                                     // A full page of 200 events means more may follow, so the next
                                     // page starts at the date of the last event. Events that share
-                                    // that date are fetched again but skipped once completed.
+                                    // that date are fetched again but skipped once completed; a page
+                                    // whose events all have its own start date cannot move on by
+                                    // date, so the next page starts one millisecond later.
                                     if (eventList.Count >= _maxEventCount)
                                     {
                                         var nextUpdate = eventList.Last().Date;
-                                        eventList = eventRestService.GetEventsList(nextUpdate, _maxEventCount);
+                                        pageUpdate = nextUpdate > pageUpdate ? nextUpdate : pageUpdate + 1;
+                                        eventList = eventRestService.GetEventsList(pageUpdate, _maxEventCount);
                                     }
                                     else
                                     {
