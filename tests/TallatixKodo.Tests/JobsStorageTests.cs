@@ -166,6 +166,31 @@ namespace TallatixKodo.Tests
         }
 
         /// <summary>
+        /// Mail backup moved to another time runs at that time only, and not at all once its mail client is set to
+        /// none: each change of the settings ends the timer of the schedule it replaces.
+        /// </summary>
+        [Fact]
+        public void MailBackup_MovedToAnotherTimeOrSwitchedOff_EndsTheEarlierSchedule()
+        {
+            Settings.ValidLicence = true;
+            var timer = typeof(EmailSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var mailSynchronization = new EmailSynchronizationService())
+            {
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1, BackupTime = DateTime.Now.AddHours(12) };
+                mailSynchronization.ConfigurationChanged();
+                var first = (Timer)timer.GetValue(mailSynchronization);
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1, BackupTime = DateTime.Now.AddHours(13) };
+                mailSynchronization.ConfigurationChanged();
+                var second = (Timer)timer.GetValue(mailSynchronization);
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 0 };
+                mailSynchronization.ConfigurationChanged();
+
+                Assert.Throws<ObjectDisposedException>(() => first.Change(Timeout.Infinite, Timeout.Infinite));
+                Assert.Throws<ObjectDisposedException>(() => second.Change(Timeout.Infinite, Timeout.Infinite));
+            }
+        }
+
+        /// <summary>
         /// A second server stand-in, started as KodoServerFixture starts the first, whose data holds the user and the
         /// given events; host:port.
         /// </summary>

@@ -67,8 +67,13 @@ namespace Tallatix.Kodo.Core.Services
                 {
                     _temporaryDirectory = Settings.TempDirectory;
                     _backupEmailSettings = Settings.BackupEmailSetting;
-                    // SetUpTimer replaces _timer without disposing the previous timer.
+                    // SetUpTimer disposes the previous timer before it replaces _timer.
                     SetUpTimer(Settings.BackupEmailSetting.BackupTime);
+                }
+                else
+                {
+                    _timer?.Dispose();
+                    _timer = null;
                 }
             }
             else
@@ -232,6 +237,7 @@ namespace Tallatix.Kodo.Core.Services
 
         private void SetUpTimer(DateTime dateTime)
         {
+            _timer?.Dispose();
             _timer = new Timer(x => EmailSynchronization());
             // Only hour and minute of the setting are used; seconds and the date are ignored.
             var timeSpan = new TimeSpan(dateTime.Hour, dateTime.Minute, 0);
