@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Rest;
 using Tallatix.Kodo.Core.Model;
@@ -309,6 +310,68 @@ namespace TallatixKodo.Tests
             Assert.InRange(history.Count, 500, 510);
             Assert.DoesNotContain(history, h => h.Title == summary.Title);
             Assert.Contains(history, h => h.Title == "t519");
+        }
+
+        [Fact]
+        public void Notifications_BatchReleasedWhileAnotherThreadSendsAFileMessage_BothGoOn()
+        {
+            var service = NotificationService.GetNotificationServiceForUnitTest();
+            var until = DateTime.Now.AddSeconds(3);
+            var batches = Task.Run(() =>
+            {
+                for (var i = 0; DateTime.Now < until; i++)
+                {
+                    service.SetCumulativeFileHistoryNotification();
+                    service.SendNotification(new KodoMessageNotification("b" + i, "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/b" + i));
+                    service.ReleaseCumulativeFileHistoryNotification();
+                }
+            });
+            var files = Task.Run(() =>
+            {
+                for (var i = 0; DateTime.Now < until; i++)
+                    service.SendNotification(new KodoMessageNotification("f" + i, "m", KodoMessageType.Info, NotificationCategory.FileHistory, "/f" + i));
+            });
+
+            Assert.True(Task.WaitAll(new[] { batches, files }, 30000));
+        }
+
+        [Fact]
+        public void Notifications_ReadWhileAnotherThreadSends_AreEachReadOnce()
+        {
+            var service = NotificationService.GetNotificationServiceForUnitTest();
+            var sender = Task.Run(() =>
+            {
+                for (var i = 0; i < 200000; i++)
+                    service.SendNotification(new Notification(NotificationType.BackupStarted, NotificationCategory.None));
+            });
+            var read = 0;
+            var until = DateTime.Now.AddSeconds(30);
+            // Read as the client's Next reads them: only while some are queued (an empty queue would wait a minute).
+            while (read < 200000 && DateTime.Now < until)
+            {
+                if (service.GetCountNotificationInQueue() > 0 && service.GetNotification() != null)
+                    read++;
+            }
+
+            Assert.True(sender.Wait(30000));
+            Assert.Equal(200000, read);
+            Assert.Equal(0, service.GetCountNotificationInQueue());
+        }
+
+        [Fact]
+        public void Notifications_HistoryReadWhileAnotherThreadAddsAndTrimsIt_IsReadWhole()
+        {
+            var service = NotificationService.GetNotificationServiceForUnitTest();
+            var until = DateTime.Now.AddSeconds(3);
+            var sender = Task.Run(() =>
+            {
+                for (var i = 0; DateTime.Now < until; i++)
+                    service.SendNotification(new KodoMessageNotification("t" + i, "m", KodoMessageType.Info, NotificationCategory.KodoHistory));
+            });
+
+            while (!sender.IsCompleted)
+                Assert.DoesNotContain(null, service.GetKodoHistoryList());
+            sender.Wait();
         }
     }
 }

@@ -74,12 +74,14 @@ namespace Tallatix.Kodo.Core.Services
 
         public List<NotificationHistory> GetFilesHistoryList()
         {
-            return FilesHistory.OrderByDescending(h => h.CreationDate).ToList();
+            lock (_FilesHistoryLocker)
+                return FilesHistory.OrderByDescending(h => h.CreationDate).ToList();
         }
 
         public List<NotificationHistory> GetKodoHistoryList()
         {
-            return KodoHistory.OrderByDescending(h => h.CreationDate).ToList();
+            lock (_KodoHistoryLocker)
+                return KodoHistory.OrderByDescending(h => h.CreationDate).ToList();
         }
 
         /// <summary>
@@ -92,10 +94,11 @@ namespace Tallatix.Kodo.Core.Services
             Notification result = null;
             try
             {
-                // Count and Dequeue run here without the notification lock that SendNotification
-                // holds while enqueuing.
-                if (Notifications.Count > 0)
-                    return Notifications.Dequeue();
+                // Count and Dequeue run under the notification lock that SendNotification holds
+                // while enqueuing.
+                lock (_notificationLocker)
+                    if (Notifications.Count > 0)
+                        return Notifications.Dequeue();
 
                 wait = new EventWaitHandle(false, EventResetMode.ManualReset);
 
@@ -112,10 +115,15 @@ namespace Tallatix.Kodo.Core.Services
 
                 wait.WaitOne(60000);
 
-                NotificationReceived -= handler;
-                // Nulling the event also drops handlers registered by other waiting callers, so
-                // only one waiter is served at a time.
-                NotificationReceived = null;
+                // Removed under the notification lock, so a sender cannot dequeue into result
+                // after it has been returned.
+                lock (_notificationLocker)
+                {
+                    NotificationReceived -= handler;
+                    // Nulling the event also drops handlers registered by other waiting callers, so
+                    // only one waiter is served at a time.
+                    NotificationReceived = null;
+                }
             }
             catch (Exception ex)
             {
@@ -131,6 +139,8 @@ namespace Tallatix.Kodo.Core.Services
         /// </summary>
         public void ReleaseCumulativeFileHistoryNotification()
         {
+            // The notification lock is taken first, in the order SendNotification takes both.
+            lock (_notificationLocker)
             lock (_FilesHistoryLocker)
             {
                 Interlocked.Decrement(ref CumulativeFileHistorySource);
