@@ -157,6 +157,43 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void LogsSentWhileTheAppWritesNewLines_LeaveNoneOfThemUnsent()
+        {
+            var appLog = Path.Combine(ApplicationConfigurationManager.AppData, "app.log");
+            var storedLogs = Path.Combine(KodoServerFixture.DataDir, "logs");
+            var text = "during-" + Guid.NewGuid().ToString("N");
+            var written = 0;
+            var restore = UseServer();
+            try
+            {
+                using (var proxy = ServiceFixture.Connect())
+                using (var stop = new CancellationTokenSource())
+                {
+                    var app = Task.Run(() =>
+                    {
+                        for (; !stop.IsCancellationRequested; written++)
+                        {
+                            File.AppendAllText(appLog, DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fff zzz") + " [ERR] " + text + "-" + written + "." + Environment.NewLine);
+                            Thread.Sleep(1);
+                        }
+                    });
+                    Thread.Sleep(100);
+                    Assert.False(proxy.DownloadPackage("0.0.404", Path.Combine(NewDir(), "kodo.msi"), false));
+                    stop.Cancel();
+                    app.Wait();
+                    Assert.False(proxy.DownloadPackage("0.0.404", Path.Combine(NewDir(), "kodo.msi"), false));
+                }
+
+                var sent = string.Concat(Directory.GetFiles(storedLogs, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+                Assert.All(Enumerable.Range(0, written), i => Assert.Contains(text + "-" + i + ".", sent));
+            }
+            finally
+            {
+                restore();
+            }
+        }
+
+        [Fact]
         public void WindowCommandsReachTheClient_AndStopServiceStopsTheService()
         {
             var proxy = ServiceFixture.Connect();

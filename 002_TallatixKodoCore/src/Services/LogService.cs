@@ -38,6 +38,10 @@ namespace Tallatix.Kodo.Core.Services
                         LogData data = dataRepo.Get(Settings.UserGuid ?? ManufactureHelper.GetDeviceUuid());
 
                         string logText = string.Empty;
+                        // Taken before the files are read, and a millisecond early since log lines
+                        // carry whole milliseconds, so lines logged while they are read or uploaded
+                        // are newer than the sent date and go with the next send.
+                        var sentDate = DateTime.Now.AddMilliseconds(-1);
 
                         // With no stored record the sent date is null and each file is read from
                         // its start.
@@ -69,7 +73,7 @@ namespace Tallatix.Kodo.Core.Services
 
                         // Local time, matching the local timestamps the log lines are compared
                         // against.
-                        data.LogsSentDate = DateTime.Now;
+                        data.LogsSentDate = sentDate;
 
                         dataRepo.AddOrUpdate(data);
                         unitOfWork.Commit();
