@@ -111,6 +111,17 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void SettingsTheStoreRefusesAreNotReturnedAsSaved()
+        {
+            using (var unitOfWork = new UnitOfWork())
+            {
+                // A mail client type the store does not list.
+                var settings = new Settings { UserName = "user", BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 3 } };
+                Assert.Throws<System.Data.Entity.Infrastructure.DbUpdateException>(() => new ConfigurationService(unitOfWork).SaveSettings(settings));
+            }
+        }
+
+        [Fact]
         public void BackupRecordsAreFoundByDirectoryAndByName()
         {
             using (var unitOfWork = new UnitOfWork())

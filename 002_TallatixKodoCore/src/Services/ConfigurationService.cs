@@ -107,11 +107,13 @@ namespace Tallatix.Kodo.Core.Services
                         }
                     }
                     SendLogs();
+                    throw;
                 }
                 catch (Exception ex)
                 {
                     Log.Error(ex, "Error on saving settings");
                     SendLogs();
+                    throw;
                 }
 
                 return settings;
@@ -145,7 +147,7 @@ namespace Tallatix.Kodo.Core.Services
             {
                 settings.EncryptionSettings = new EncryptionSettings();
                 settings.EncryptionSettings.UseEncryption = loginResponse.Encrypted;
-                settings.EncryptionSettings.EncryptionAllowed = loginResponse.ExcludePolicy.EncryptionAllowed;
+                settings.EncryptionSettings.EncryptionAllowed = loginResponse.ExcludePolicy?.EncryptionAllowed ?? false;
             }
 
             if (!string.IsNullOrEmpty(loginResponse.TsmAddress))
