@@ -85,8 +85,7 @@ namespace Tallatix.Kodo.Core.Services
                 }
 
                 // This only records that the server answered. An error code below still stops the
-                // pass, but serverIsBackOnline is lost then, so SettingsChanged for the return is
-                // not raised.
+                // pass, after SettingsChanged for the return is raised.
                 if (!IsKodoServerAvailable)
                 {
                     NotificationService.Instance.SendNotification(new Notification(NotificationType.KODOServerIsResponding, NotificationCategory.KodoHistory, false));
@@ -96,6 +95,11 @@ namespace Tallatix.Kodo.Core.Services
 
                 if (loginResponse.ErrorCode != KodoErrorCodes.OK || loginResponse.Content == null)
                 {
+                    if (serverIsBackOnline)
+                    {
+                        SettingsChanged.Invoke();
+                    }
+
                     return;
                 }
 
