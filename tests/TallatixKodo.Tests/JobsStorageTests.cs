@@ -166,6 +166,31 @@ namespace TallatixKodo.Tests
         }
 
         /// <summary>
+        /// Mail backup moved to another time runs at that time only, and not at all once its mail client is set to
+        /// none: each change of the settings ends the timer of the schedule it replaces.
+        /// </summary>
+        [Fact]
+        public void MailBackup_MovedToAnotherTimeOrSwitchedOff_EndsTheEarlierSchedule()
+        {
+            Settings.ValidLicence = true;
+            var timer = typeof(EmailSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var mailSynchronization = new EmailSynchronizationService())
+            {
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1, BackupTime = DateTime.Now.AddHours(12) };
+                mailSynchronization.ConfigurationChanged();
+                var first = (Timer)timer.GetValue(mailSynchronization);
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 1, BackupTime = DateTime.Now.AddHours(13) };
+                mailSynchronization.ConfigurationChanged();
+                var second = (Timer)timer.GetValue(mailSynchronization);
+                Settings.BackupEmailSetting = new BackupEmailSetting { ClientTypeId = 0 };
+                mailSynchronization.ConfigurationChanged();
+
+                Assert.Throws<ObjectDisposedException>(() => first.Change(Timeout.Infinite, Timeout.Infinite));
+                Assert.Throws<ObjectDisposedException>(() => second.Change(Timeout.Infinite, Timeout.Infinite));
+            }
+        }
+
+        /// <summary>
         /// A second server stand-in, started as KodoServerFixture starts the first, whose data holds the user and the
         /// given events; host:port.
         /// </summary>
@@ -206,6 +231,28 @@ namespace TallatixKodo.Tests
                 Assert.True(WaitFor(() => NotificationService.Instance.GetKodoHistoryList().Any(h => h.Message == "Team " + share)));
                 Assert.Contains(proxy.GetKodoHistoryList(), h => h.Message == "Team " + share);
             }
+        }
+
+        /// <summary>
+        /// A full page of 200 events that share one date, the date the next page starts at: the synchronization goes
+        /// on past them to the share assigned a millisecond later.
+        /// </summary>
+        [Fact]
+        public void EventSynchronization_FullPageOfEventsOfOneDate_GoesOnToTheEventsAfterIt()
+        {
+            var share = Guid.NewGuid().ToString();
+            var date = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            var devices = Enumerable.Range(0, 200).Select(i => $"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"CREATED\",\"entityType\":\"DEVICE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{Guid.NewGuid()}\",\"name\":\"D{i}\"}}}}");
+            Settings.KodoServer = StartServerWithEvents(string.Join(",", devices) + $",{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date + 1},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
+            StartTsmBackup();
+            Settings.OsUsername = "anna";
+            Settings.UserGuid = KodoServerFixture.UserGuid;
+            var events = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Interval = 1000;
+            using (var proxy = ServiceFixture.Connect())
+                proxy.UnPausingSending();
+
+            Assert.True(WaitFor(() => NotificationService.Instance.GetKodoHistoryList().Any(h => h.Message == "Team " + share), 45));
         }
 
         [Fact]
