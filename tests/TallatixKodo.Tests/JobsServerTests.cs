@@ -185,8 +185,8 @@ namespace TallatixKodo.Tests
                 Assert.True(started.Wait(30000));
                 using (var other = ServiceFixture.Connect())
                     other.CancelRestoring();
-                // Cancelled, the file is gone and the size is reported as for a whole one.
-                Assert.Equal(3 * 262144, await download);
+                // Cancelled, the file is gone and the restore is reported as failed.
+                Assert.Equal(-1, await download);
                 Assert.False(File.Exists(target));
                 Assert.True(Interlocked.Read(ref progress) >= 27);
             }
@@ -253,6 +253,10 @@ namespace TallatixKodo.Tests
 
             var found = OnChannel(c => c.SearchProtectedObject(search, null, 30, 1, null)).Values.Single();
             Assert.Equal(2, OnChannel(c => c.GetProtectedObjectVersions(found.Guid)).Count);
+            // An ordinary file becomes an element of its type, shown by its name.
+            var element = found.ToElement();
+            Assert.Equal(ElementType.FILE, element.Rel);
+            Assert.Equal("tagged.txt", element.DisplayName);
 
             var tag = OnChannel(c => c.AddNewTag(new TagDTO { Name = "Job16", Description = "new", Scope = TagScope.USER }));
             tag.Name = "Job16 edited";
@@ -302,6 +306,18 @@ namespace TallatixKodo.Tests
                 var history = api.GetKodoHistoryList().Concat(api.GetFilesHistoryList()).ToList();
                 Assert.Contains(history, h => h.Title == "Job16 twin" && h.MessageType == KodoMessageType.Error);
                 Assert.Contains(history, h => h.Title == "gone.txt" && h.MessageType == KodoMessageType.Error);
+            }
+        }
+
+        [Fact]
+        public void ProtectedObjectCalls_WithTheServerUnreachable_ReportAFailure()
+        {
+            using (var service = new ProtectedObjectsService("127.0.0.1:" + KodoServerFixture.FreePort()))
+            {
+                Assert.False(service.DeleteProtectedObject(Guid.NewGuid().ToString()));
+                Assert.Null(service.GetKodoElements(Settings.UserGuid, "C:/data", DateTime.Now));
+                Assert.Null(service.GetKodoElementsByType(Settings.UserGuid, "/C:/data", ElementType.FILE, DateTime.Now));
+                Assert.Null(service.SetFolder("new", "C:/data/"));
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using Tallatix.Kodo.Core.Infrastructure.DTO;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote;
@@ -47,6 +48,36 @@ namespace TallatixKodo.Tests
                 Assert.Equal(first.Item1, again.Item1);
                 Assert.Equal(first.Item2, again.Item2);
                 Assert.Null(wrong.Item1);
+            }
+        }
+
+        [Fact]
+        public void EncryptionPasswordChange_TheServerAnswersNotFound_GivesTheServersErrorCode()
+        {
+            using (var client = new BackupRESTService(Server))
+            {
+                // No device named: the server has no such resource and says so in a JSON body.
+                var response = client.ChangeEncryptionPassword("old", "new", null);
+
+                Assert.Equal(KodoErrorCodes.CannotFindRequestedResource, response.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void ThumbnailAndUserPhoto_FetchedOverAndOver_EachReleaseTheirConnection()
+        {
+            Directory.CreateDirectory(Path.Combine(KodoServerFixture.DataDir, "photos"));
+            File.WriteAllBytes(Path.Combine(KodoServerFixture.DataDir, "photos", KodoServerFixture.UserGuid + ".jpg"), new byte[] { 0xFF, 0xD8, 1 });
+
+            // Two connections to a server at most: an answer left open keeps one of them. The server is named
+            // localhost here, so that connections left open keep none of the other tests waiting.
+            for (var i = 0; i < 3; i++)
+            {
+                using (var users = new UserService(Server.Replace("127.0.0.1", "localhost")))
+                {
+                    Assert.Equal(3, users.GetThumbnail("res/userphoto/" + KodoServerFixture.UserGuid, RestoreSourceType.MobileDevice, null, null)?.Length);
+                    Assert.Equal(3, users.GetUserPhotoMemoryStream(KodoServerFixture.UserGuid).Length);
+                }
             }
         }
 

@@ -34,6 +34,15 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void UrlBuilder_ParamOfTheAddressAddedAgain_TakesTheNewValue()
+        {
+            var url = new UrlBuilder("res/file/a.txt?history=1700000000&encryptedContent=false");
+            url.AddParam(QueryStringKey.encryptedContent, "true");
+
+            Assert.Equal("res/file/a.txt?history=1700000000&encryptedContent=true", url.Build());
+        }
+
+        [Fact]
         public void ThrottledStreams_HoldReadsAndWritesToTheBandwidthLimits()
         {
             const long limit = 200 * 1024;

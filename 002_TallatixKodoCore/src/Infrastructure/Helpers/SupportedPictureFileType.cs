@@ -60,7 +60,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             foreach(var supported in SupportedFileTypes)
             {
-                if(extensions.Contains(supported))
+                if(extensions.Exists(e => string.Equals(e, supported, StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
                 }

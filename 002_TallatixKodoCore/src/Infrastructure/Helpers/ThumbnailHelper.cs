@@ -17,10 +17,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             if (hasThumbnail && fileExists)
             {
                 Image.GetThumbnailImageAbort myCallback = new Image.GetThumbnailImageAbort(ThumbnailCallback);
-                Bitmap myBitmap = new Bitmap(path);
-                Image myThumbnail = myBitmap.GetThumbnailImage(40, 40, myCallback, IntPtr.Zero);
-                myBitmap.Dispose();
-
+                using (Bitmap myBitmap = new Bitmap(path))
+                using (Image myThumbnail = myBitmap.GetThumbnailImage(40, 40, myCallback, IntPtr.Zero))
                 using (MemoryStream stream = new MemoryStream())
                 {
                     myThumbnail.Save(stream, ImageFormat.Png);

@@ -36,9 +36,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         public string Build()
         {
             var query = new Dictionary<string, string>();
-            // Union compares whole pairs, so a key that is already in the address with a different
-            // value gives two pairs and ToDictionary throws.
-            query = ParseQueryString(_url).Union(_params)
+            // A key that is already in the address takes the value added here.
+            query = ParseQueryString(_url).Where(pair => !_params.ContainsKey(pair.Key)).Union(_params)
                     .ToDictionary(k => k.Key, v => v.Value);
 
             foreach (var p in _paramsToRemove)

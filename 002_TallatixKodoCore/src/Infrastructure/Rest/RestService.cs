@@ -193,8 +193,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     {
                         SetAuthorizedFailure();
 
-                        // If the retry also fails, the exception propagates; the input stream
-                        // itself is never disposed here.
+                        // If the retry also fails, the exception propagates.
                         inputStream = invoke();
                     }
                     else if (error.StatusCode != HttpStatusCode.NotFound)
@@ -210,7 +209,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
             if (inputStream != null)
             {
-                inputStream.CopyTo(outputStream);
+                using (inputStream)
+                    inputStream.CopyTo(outputStream);
 
                 // Copying into a separate buffer is the same as calling ToArray; the int cast
                 // limits a thumbnail to 2 GB.
@@ -1057,20 +1057,11 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                         return invoke();
                     }
 
-                    WebExceptionHandling(e, "PUT", url);
-
-                    // WebExceptionHandling has already read this response stream to the end, so
-                    // the body is read a second time here after rewinding to 0; that works only if
-                    // the stream supports seeking.
-                    using (var stream = error.GetResponseStream())
-                    {
-                        stream.Position = 0;
-
-                        using (var sr = new StreamReader(stream))
-                        {
-                            return JsonConvert.DeserializeObject<RestResponseObject<ErrorResponse>>(sr.ReadToEnd());
-                        }
-                    }
+                    // WebExceptionHandling reads the response stream to the end, which cannot be
+                    // read again, and returns the error body parsed when it is JSON; any other body
+                    // is still an error.
+                    return WebExceptionHandling(e, "PUT", url) ??
+                        new RestResponseObject<ErrorResponse>() { ErrorCode = KodoErrorCodes.Other };
                 }
             }
 
@@ -1292,7 +1283,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// <summary>
         /// Reads the whole error body, logs it with the exception, and returns the parsed error
         /// only when the response is JSON; otherwise it logs the status code and returns null.
-        /// Because the body is consumed here, callers that read it again must rewind the stream.
+        /// Because the body is consumed here, callers cannot read it again.
         /// </summary>
         protected RestResponseObject<ErrorResponse> WebExceptionHandling(WebException webException, string method,
             string url)

@@ -108,7 +108,8 @@ namespace Tallatix.Kodo.Core.Services.Dto
                         case ElementType.METADATA:
                         case ElementType.LOGS:
                             {
-                                //invalid type
+                                e.Rel = this.Type.Value;
+                                e.DisplayName = this.Name;
                                 break;
                             }
                         case ElementType.OFFICE365_CALENDAR:

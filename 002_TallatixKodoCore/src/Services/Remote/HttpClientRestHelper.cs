@@ -98,8 +98,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
             Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            // The operation is always AUTO_BACKUP; the operation argument is not used here.
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
 
             return Headers;
         }
@@ -117,8 +116,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
         }
 
         /// <summary>
-        /// Each call builds a new client and handler; callers dispose it, while the shared cookie
-        /// container lives on.
+        /// Each call builds a new client and handler; callers dispose it, except GetStream, whose
+        /// stream is read after it returns, while the shared cookie container lives on.
         /// </summary>
         public HttpClient GetClient()
         {
@@ -134,32 +133,32 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
             try
             {
-                using (var httpClient = GetClient())
-                {
-                    if (headers != null)
-                        foreach (var entry in headers)
-                            SetClientHeadersKey(httpClient, entry.Key, entry.Value);
+                // Not disposed here: disposing the client cancels the response whose stream is
+                // returned, and the caller reads that stream after this returns.
+                var httpClient = GetClient();
 
-                    // Timeout is one second per 8192 bytes, held between 120 s and 8 h; a 100 MB
-                    // file gives 12800 s, a 500 KB file gets the 120 s floor.
-                    long bufferSize = 8192;
-                    long timeoutInSeconds = fileSize / bufferSize;
-                    if (timeoutInSeconds < 120)
-                        timeoutInSeconds = 120;
-                    var maxTimeoutInSeconds = 28800;
-                    if (timeoutInSeconds > maxTimeoutInSeconds)
-                        timeoutInSeconds = maxTimeoutInSeconds;
+                if (headers != null)
+                    foreach (var entry in headers)
+                        SetClientHeadersKey(httpClient, entry.Key, entry.Value);
 
-                    httpClient.Timeout = TimeSpan.FromSeconds(timeoutInSeconds);
-                    var fullUrl = string.Format("https://{0}/api/{1}", Server, url);
+                // Timeout is one second per 8192 bytes, held between 120 s and 8 h; a 100 MB
+                // file gives 12800 s, a 500 KB file gets the 120 s floor.
+                long bufferSize = 8192;
+                long timeoutInSeconds = fileSize / bufferSize;
+                if (timeoutInSeconds < 120)
+                    timeoutInSeconds = 120;
+                var maxTimeoutInSeconds = 28800;
+                if (timeoutInSeconds > maxTimeoutInSeconds)
+                    timeoutInSeconds = maxTimeoutInSeconds;
 
-                    // Blocks on the async call. The client is disposed on leaving the using block,
-                    // so the returned stream outlives its client.
-                    var contentTask = httpClient.GetStreamAsync(fullUrl);
-                    contentTask.Wait();
+                httpClient.Timeout = TimeSpan.FromSeconds(timeoutInSeconds);
+                var fullUrl = string.Format("https://{0}/api/{1}", Server, url);
 
-                    return contentTask.Result;
-                }
+                // Blocks on the async call.
+                var contentTask = httpClient.GetStreamAsync(fullUrl);
+                contentTask.Wait();
+
+                return contentTask.Result;
             }
             catch (Exception ex)
             {

@@ -107,7 +107,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
       UrlBuilder urlBuilder = new UrlBuilder(url);
       url = urlBuilder.Build();
 
-      // Returns null when the response body is empty or when the request throws.
+      // Returns null when the response body is empty, and an error when the request fails.
       RestResponseObject<ErrorResponse> response = DeleteWithNullResponseOrError(url);
 
       //Means everything went fine
@@ -165,7 +165,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
       catch (Exception ex)
       {
         Log.Debug(ex, "Request Error:");
-        return errorContent;
+        return new RestResponseObject<ErrorResponse>() { ErrorCode = KodoErrorCodes.Other };
       }
     }
 
@@ -209,7 +209,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
       urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
 
       var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
-      return m.Content.elements;
+      // A failed listing carries no content and gives null.
+      return m?.Content?.elements;
     }
 
     public List<Element> GetKodoElementsByType(string kodoUserGuid, string path, ElementType elementType, DateTime pointInTime, bool includeSubdirectory = true)
@@ -241,7 +242,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
       urlBuilder.AddParam(QueryStringKey.type, elementType.ToString());
 
       var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
-      return m.Content.elements;
+      return m?.Content?.elements;
     }
 
     /// <summary>
@@ -454,8 +455,9 @@ namespace Tallatix.Kodo.Core.Services.Remote
       var headers = GetElementHeaders(response);
       headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
 
-      // Creates the folder as a zero-length PUT with no stream and a timeout of 0 seconds.
-      response = this.PutStream<ElementResponse>(headers, null, response.Url, 0, 0).Content.elements;
+      // Creates the folder as a zero-length PUT with no stream and a timeout of 0 seconds; a
+      // failed PUT gives null.
+      response = this.PutStream<ElementResponse>(headers, null, response.Url, 0, 0)?.Content?.elements;
       return response;
     }
 

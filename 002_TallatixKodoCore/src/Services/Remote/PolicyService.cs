@@ -24,7 +24,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
             MemoryStream ms = new MemoryStream();
             if (s != null)
             {
-                s.CopyTo(ms);
+                using (s)
+                    s.CopyTo(ms);
                 // Rewound so the caller reads from the start.
                 ms.Seek(0, SeekOrigin.Begin);
             }

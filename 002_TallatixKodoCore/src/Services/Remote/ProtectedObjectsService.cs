@@ -38,8 +38,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
             urlBuilder.AddParam(QueryStringKey.size, size.ToString());
             urlBuilder.AddParam(QueryStringKey.page, page.ToString());
 
-            // A non-null but empty sequence makes Aggregate throw InvalidOperationException.
-            if (fields != null)
+            // An empty sequence is left out like a null one, as Aggregate needs an element.
+            if (fields != null && fields.Any())
             {
                 urlBuilder.AddParam(QueryStringKey.fields,
                     fields.Aggregate((current, next) => current + "," + next));

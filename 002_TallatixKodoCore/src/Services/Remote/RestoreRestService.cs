@@ -104,12 +104,11 @@ namespace Tallatix.Kodo.Core.Services.Remote
                                 }
                             }
 
-                            // Cancellation deletes the file yet still returns the full size, the
-                            // same value as success.
+                            // Cancellation deletes the file and returns -2, as a failure does.
                             if (ct.IsCancellationRequested)
                             {
                                 DeletePartiallyRestoredFile(restorePath);
-                                return FullLength;
+                                return -2;
                             }
 
                             return FullLength;
@@ -145,7 +144,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 CancellationToken ct = cancellationTokenSource.Token;
 
                 // Headers are instance-wide, so they are cleared before the restore headers are
-                // set and after success.
+                // set and after every outcome.
                 Headers.Clear();
                 SetRestoreObjectHeaders(restoreObject, TallatixOperation.RESTORE_SELECTED);
                 var FullLength = restoreObject.Size;
@@ -183,11 +182,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
                             } while (length > 0);
                         }
 
-                        // Cancelled downloads are deleted but report the full size, like success.
+                        // Cancelled downloads are deleted and report -1, like a failure.
                         if (ct.IsCancellationRequested)
                         {
                             DeletePartiallyRestoredFile(restorePath);
-                            return FullLength;
+                            Headers.Clear();
+                            return -1;
                         }
 
                         Headers.Clear();

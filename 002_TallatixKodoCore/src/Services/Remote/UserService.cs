@@ -132,7 +132,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
             if (s != null)
             {
                 // Not rewound; the caller must seek to 0 before reading.
-                s.CopyTo(ms);
+                using (s)
+                    s.CopyTo(ms);
             }
 
             return ms;

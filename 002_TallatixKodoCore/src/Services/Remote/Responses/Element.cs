@@ -130,7 +130,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses
                             break;
                         case ElementType.OFFICE365_CALENDAR:
                             var calendarMetadata = JsonConvert.DeserializeObject<CalendarMetadata>(this.Metadata.Value);
-                            if (calendarMetadata.Name != null)
+                            if (calendarMetadata?.Name != null)
                             {
                                 fileName = calendarMetadata.Name;
                                 // This getter has a side effect: it sets Extension whenever

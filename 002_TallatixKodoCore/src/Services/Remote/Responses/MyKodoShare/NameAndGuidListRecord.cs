@@ -30,11 +30,11 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses.MyKodoShare
         }
 
         /// <summary>
-        /// Throws if guid or name is null.
+        /// A null guid or name counts as 0, as Equals allows null fields.
         /// </summary>
         public override int GetHashCode()
         {
-            return (guid.GetHashCode() + name.GetHashCode());
+            return ((guid?.GetHashCode() ?? 0) + (name?.GetHashCode() ?? 0));
         }
 
         /// <summary>
