@@ -1178,9 +1178,9 @@ namespace Tallatix.Kodo.Core.Services.Api
                             GlobalService.Settings.EncryptionSettings = new EncryptionSettings();
                         }
                         bool needSendEncryptionChanged = false;
-                        if (GlobalService.Settings.EncryptionSettings.EncryptionAllowed != response.Content.ExcludePolicy.EncryptionAllowed)
+                        if (GlobalService.Settings.EncryptionSettings.EncryptionAllowed != (response.Content.ExcludePolicy?.EncryptionAllowed ?? false))
                         {
-                            GlobalService.Settings.EncryptionSettings.EncryptionAllowed = response.Content.ExcludePolicy.EncryptionAllowed;
+                            GlobalService.Settings.EncryptionSettings.EncryptionAllowed = response.Content.ExcludePolicy?.EncryptionAllowed ?? false;
                             needSendEncryptionChanged = true;
                         }
                         if (GlobalService.Settings.EncryptionSettings.UseEncryption != response.Content.Encrypted)
