@@ -2,14 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
+using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
 using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote;
 using Tallatix.Kodo.Core.Services.Tsm;
 using Xunit;
@@ -127,6 +131,96 @@ namespace TallatixKodo.Tests
                 TsmSessionProvider.Instance.CloseALLSession();
                 Settings = null;
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RestQueue_QuotaCleared_StagesAndUploadsWhatWaitedForIt()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = true, ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            IsRunning = true;
+            var queue = new BackupQueueServiceByKodo();
+            try
+            {
+                queue.ConfigurationChanged();
+                queue.QuotaExceeded(true);
+                File.WriteAllText(Path.Combine(dir, "waited.txt"), "hello");
+                queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(dir, "waited.txt"), ChangeType.Created, Settings.TempDirectory, ""), false);
+                Thread.Sleep(2000);
+                queue.QuotaExceeded(false);
+
+                Assert.NotNull(WaitForRecord(dir + Path.DirectorySeparatorChar, "waited.txt", true));
+            }
+            finally
+            {
+                IsRunning = false;
+                queue.Dispose();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void TsmQueue_QuotaCleared_StagesAndUploadsWhatWaitedForIt()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(dir, "storage"));
+            TsmSessionProvider.Instance.CloseALLSession();
+            Settings = new Settings { Server = "127.0.0.1", Port = KodoServerFixture.TsmPort, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            IsRunning = true;
+            var queue = new BackupQueueService();
+            try
+            {
+                queue.ConfigurationChanged();
+                queue.QuotaExceeded(true);
+                File.WriteAllText(Path.Combine(dir, "waited.txt"), "hello");
+                queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(dir, "waited.txt"), ChangeType.Created, Settings.TempDirectory, ""), false);
+                Thread.Sleep(2000);
+                queue.QuotaExceeded(false);
+
+                Assert.NotNull(WaitForRecord(dir + Path.DirectorySeparatorChar, "waited.txt", true));
+            }
+            finally
+            {
+                IsRunning = false;
+                queue.Dispose();
+                TsmSessionProvider.Instance.CloseALLSession();
+                Settings = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RestQueue_SynchronizationCompletedWhileSendingIsPaused_ReportsTheBackupOnceItResumes()
+        {
+            var settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = true };
+            settings.Sync(true);
+            Settings = settings;
+            // Files an earlier test could not stage stay counted as missed in this process.
+            ((System.Collections.IDictionary)typeof(TempDirHelper).GetField("MissedFiles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            var queue = new BackupQueueServiceByKodo();
+            var completed = new ManualResetEventSlim();
+            queue.BackupCompleted += completed.Set;
+            var state = CurrentProtectionState;
+            CurrentProtectionState = ProtectionState.ProtectedDisable;
+            try
+            {
+                Task.Run(() => queue.FileSynchronizationCompleted());
+                Thread.Sleep(4000);
+                Assert.False(completed.IsSet);
+                // As UnPausingSending does; nothing more is queued.
+                CurrentProtectionState = ProtectionState.Protected;
+
+                Assert.True(completed.Wait(TimeSpan.FromSeconds(75)));
+            }
+            finally
+            {
+                CurrentProtectionState = state;
+                queue.Dispose();
+                Settings = null;
             }
         }
 

@@ -84,6 +84,33 @@ namespace TallatixKodo.Tests
         }
 
         [Fact]
+        public void SharedFileReads_EndWhenTheFileIsCutShortWhileBeingRead()
+        {
+            var path = Path.Combine(_dir, "shrinking.bin");
+            foreach (var read in new Action<string, Action<byte[]>>[] { FileHelper.ReadSharedFile, FileHelper.ReadThrottleSharedFile })
+            {
+                File.WriteAllBytes(path, new byte[4 * 1024 * 1024]);
+                var calls = 0;
+                read(path, chunk =>
+                {
+                    // Another program cuts the file short after the second chunk.
+                    if (++calls == 2)
+                        using (var writer = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                            writer.SetLength(0);
+                    Assert.True(calls < 100, "the read goes on past the end of the file");
+                });
+            }
+        }
+
+        [Fact]
+        public void FreeSpacePercentage_FreeingMoreThanTheDriveHolds_GivesNoneUsed()
+        {
+            var drive = new DriveInfo(Path.GetPathRoot(_dir));
+
+            Assert.Equal(0, DriveHelper.GetAvailableFreeSpacePercentage(drive.Name, drive.TotalSize));
+        }
+
+        [Fact]
         public void IsPathToLongForTSM_CountsUtf8Bytes()
         {
             Assert.False(new FileSystemChangeDto(Path.Combine(_dir, new string('a', 200)), ChangeType.Changed).IsPathToLongForTSM());

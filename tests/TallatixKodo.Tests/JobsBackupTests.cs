@@ -337,5 +337,51 @@ namespace TallatixKodo.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void RestBackupService_UploadOrRecordThatFails_IsSentAgain()
+        {
+            var dir = NewDir();
+            var saved = Settings;
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", DeviceGuid = Guid.NewGuid().ToString(), TempDirectory = Path.Combine(dir, "temp") };
+            File.WriteAllText(Path.Combine(dir, "locked.txt"), "hello");
+            var change = new FileSystemChangeDto(Path.Combine(dir, "locked.txt"), ChangeType.Created, Settings.TempDirectory, "");
+            try
+            {
+                using (var unitOfWork = new UnitOfWork())
+                using (var writer = new System.Data.SqlServerCe.SqlCeConnectionFactory().CreateConnection(ApplicationConfigurationManager.ConnectionString))
+                using (var command = writer.CreateCommand())
+                {
+                    var backup = new BackupServiceByKodo(unitOfWork);
+                    Assert.True(backup.TrySendToTemporaryStorage(change));
+                    // The server cannot be reached: nothing is recorded.
+                    Settings.KodoServer = "127.0.0.1:1";
+                    Assert.False(backup.TrySendToRemoteStorage(change));
+                    Assert.Null(new BackupRepository(unitOfWork).Get(change.Hl, change.Ll));
+                    Settings.KodoServer = KodoServerFixture.Address;
+                    // Another writer holds the database while the file is sent, past the commit's time-out.
+                    ((System.Data.SQLite.SQLiteConnection)((System.Data.Entity.DbContext)unitOfWork.DataContext).Database.Connection).DefaultTimeout = 1;
+                    writer.Open();
+                    command.CommandText = "BEGIN IMMEDIATE";
+                    command.ExecuteNonQuery();
+
+                    Assert.False(backup.TrySendToRemoteStorage(change));
+                    command.CommandText = "ROLLBACK";
+                    command.ExecuteNonQuery();
+                }
+                using (var unitOfWork = new UnitOfWork())
+                {
+                    var repository = new BackupRepository(unitOfWork);
+                    Assert.Null(repository.Get(change.Hl, change.Ll));
+                    repository.DeleteEntity(repository.GetTemporaryBackupFile(change.Hl, change.Ll, change.BackupDate));
+                    unitOfWork.Commit();
+                }
+            }
+            finally
+            {
+                Settings = saved;
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -5,8 +5,11 @@ using System.Threading.Tasks;
 using Org.BouncyCastle.Crypto;
 using Tallatix.Kodo.Core.Infrastructure.Configuration;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Infrastructure.Mapping;
+using Tallatix.Kodo.Core.Model;
 using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Model.Storage;
+using Tallatix.Kodo.Core.Repositories;
 using Tallatix.Kodo.Core.Services;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Tsm;
@@ -43,9 +46,10 @@ namespace TallatixKodo.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public async Task BackedUpFile_IsListedAndRestoredByteForByte(bool encrypted)
+        [InlineData(true, 512 * 1024)]
+        public async Task BackedUpFile_IsListedAndRestoredByteForByte(bool encrypted, int length = 600000)
         {
-            var data = Enumerable.Range(0, 600000).Select(i => (byte)(i * 7)).ToArray();
+            var data = Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray();
             var change = Backup(data, encrypted);
 
             var listed = new TsmListService().GetAllFilesFromRemoteStorage(true).Single();
@@ -109,6 +113,57 @@ namespace TallatixKodo.Tests
 
             Assert.Empty(new TsmListService().GetAllFilesFromRemoteStorage(true));
             Assert.Equal(listed.TsmBackupDate, new TsmListService().GetAvailableBackupVersions(listed).Single().TsmBackupDate);
+        }
+
+        [Fact]
+        public void Delete_FailingWithAnErrorOfTheStorageManager_IsSentAgainAndKeepsTheRecord()
+        {
+            var change = Backup(new byte[100], false);
+            using (var unitOfWork = new UnitOfWork())
+            {
+                var repository = new BackupRepository(unitOfWork);
+                var row = change.Map<FileSystemChangeDto, BackupFile>(true);
+                row.Backup(change.BackupDate, change.CheckSum, change.Size);
+                repository.AddEntity(row);
+                unitOfWork.Commit();
+                File.Delete(change.FullName);
+                // The storage manager fails with an error of its own: the stand-in's store cannot be written.
+                TsmSessionProvider.Instance.CloseALLSession();
+                File.WriteAllText(Path.Combine(_dir, "down"), "");
+                Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(_dir, "down", "storage"));
+
+                Assert.False(new BackupService(unitOfWork).TrySendToRemoteStorage(new FileSystemChangeDto(change.FullName, ChangeType.Deleted)));
+                Assert.NotNull(repository.Get(change.Hl, change.Ll));
+                repository.DeleteEntity(row);
+                unitOfWork.Commit();
+            }
+        }
+
+        [Fact]
+        public void Backup_WhoseRecordCannotBeSaved_IsSentAgain()
+        {
+            var path = Path.Combine(_dir, "data", "b.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, new byte[100]);
+            var change = new FileSystemChangeDto(path, ChangeType.Created, Path.Combine(_dir, "temp"), null, 100, File.GetLastWriteTime(path));
+            Directory.CreateDirectory(change.TemporaryDirectory);
+            File.Copy(path, change.TemporaryFileName);
+            using (var unitOfWork = new UnitOfWork())
+            using (var writer = new System.Data.SqlServerCe.SqlCeConnectionFactory().CreateConnection(ApplicationConfigurationManager.ConnectionString))
+            using (var command = writer.CreateCommand())
+            {
+                // Another writer holds the database while the file is sent, past the commit's time-out.
+                ((System.Data.SQLite.SQLiteConnection)((System.Data.Entity.DbContext)unitOfWork.DataContext).Database.Connection).DefaultTimeout = 1;
+                writer.Open();
+                command.CommandText = "BEGIN IMMEDIATE";
+                command.ExecuteNonQuery();
+
+                Assert.False(new BackupService(unitOfWork).TrySendToRemoteStorage(change));
+                command.CommandText = "ROLLBACK";
+                command.ExecuteNonQuery();
+            }
+            using (var unitOfWork = new UnitOfWork())
+                Assert.Null(new BackupRepository(unitOfWork).Get(change.Hl, change.Ll));
         }
 
         [Fact]

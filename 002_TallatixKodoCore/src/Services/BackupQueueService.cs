@@ -240,8 +240,9 @@ namespace Tallatix.Kodo.Core.Services
             if (BackupCompleted != null)
             {
                 // A fresh handle is created on each call, so a Set left over from an earlier
-                // backup cannot release this wait early. The wait has no timeout and only returns
-                // once NotifyBackupDone reaches its Set.
+                // backup cannot release this wait early. The wait only returns once
+                // NotifyBackupDone reaches its Set; this thread checks again every minute, in case
+                // nothing more is queued to make that call.
                 _waitHandleBackupDone = new AutoResetEvent(false); // Auto-reset controller
 
                 // The 2000 ms pause lets changes that are still arriving reach the queues before
@@ -250,7 +251,8 @@ namespace Tallatix.Kodo.Core.Services
                 Thread.Sleep(2000);
                 NotifyBackupDone();
                 
-                _waitHandleBackupDone.WaitOne(); // Wait for file queue to be processed
+                while (!_waitHandleBackupDone.WaitOne(60000)) // Wait for file queue to be processed
+                    NotifyBackupDone();
 
                 BackupCompleted();
             }
@@ -278,10 +280,12 @@ namespace Tallatix.Kodo.Core.Services
         public void QuotaExceeded(bool isExceeded)
         {
             _isQuotaExceeded = isExceeded;
-            // Clearing the quota flag wakes the upload loop. The staging loop is not woken here,
-            // so it resumes on its next enqueue or finished task.
+            // Clearing the quota flag wakes the upload loop and the staging loop.
             if (!isExceeded)
+            {
                 _waitHandleProcessing.Set();
+                _waitHandlePreProcessing.Set();
+            }
         }
 
         public void ThresholdExceeded(bool isExceeded)
@@ -455,6 +459,10 @@ namespace Tallatix.Kodo.Core.Services
                                         return backupService.TrySendToRemoteStorage(fileChanged);
                                     }
                                 });
+                                // The session is added before the continuation is attached, so
+                                // the continuation always finds the entry it removes.
+                                lock (_lockerProcessing)
+                                    BackupSessions.Add(fileChanged, backupTask);
                                 // A failed upload goes back to the end of ProcessingQueue and
                                 // makes the loop sleep for a minute before trying again. The
                                 // session is removed and the handle is set in either case, so a
@@ -475,12 +483,6 @@ namespace Tallatix.Kodo.Core.Services
 
                                     NotifyBackupDone();
                                 });
-                                // The session is added after the continuation is attached, so a
-                                // fast task may try to remove its entry before it exists. That
-                                // removal finds nothing, and the Add then leaves an entry that is
-                                // never removed.
-                                lock (_lockerProcessing)
-                                    BackupSessions.Add(fileChanged, backupTask);
                             }
                         }
                         else

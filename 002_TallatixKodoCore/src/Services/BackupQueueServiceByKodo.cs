@@ -189,13 +189,15 @@ namespace Tallatix.Kodo.Core.Services
         {
             if (BackupCompleted != null)
             {
-                // A fresh event keeps an earlier Set from releasing this wait. WaitOne blocks
-                // until some NotifyBackupDone call passes all its conditions, which may happen on
-                // a pre-processing or upload continuation thread.
+                // A fresh event keeps an earlier Set from releasing this wait. The wait ends when
+                // some NotifyBackupDone call passes all its conditions, which may happen on a
+                // pre-processing or upload continuation thread, or on this one, which checks again
+                // every minute in case nothing more is queued.
                 _waitHandleBackupDone = new AutoResetEvent(false);
                 Thread.Sleep(2000);
                 NotifyBackupDone();
-                _waitHandleBackupDone.WaitOne();
+                while (!_waitHandleBackupDone.WaitOne(60000))
+                    NotifyBackupDone();
                 BackupCompleted();
             }
         }
@@ -206,11 +208,13 @@ namespace Tallatix.Kodo.Core.Services
 
         public void QuotaExceeded(bool isExceeded)
         {
-            // Clearing the quota wakes the processing loop. Pre-processing is woken on the next
-            // enqueue or task completion.
+            // Clearing the quota wakes the processing and pre-processing loops.
             _isQuotaExceeded = isExceeded;
             if (!isExceeded)
+            {
                 _waitHandleProcessing.Set();
+                _waitHandlePreProcessing.Set();
+            }
         }
 
         public void ThresholdExceeded(bool isExceeded)
@@ -365,6 +369,8 @@ namespace Tallatix.Kodo.Core.Services
 
                                         },
                                         TokenSource.Token);
+                                lock (_lockerProcessing)
+                                    BackupSessions.Add(fileChanged, backupSessionTask);
                                 backupSessionTask.ContinueWith(result =>
                                     {
                                         if (!result.Result)
@@ -389,8 +395,6 @@ namespace Tallatix.Kodo.Core.Services
                                         }
                                         NotifyBackupDone();
                                     });
-                                lock (_lockerProcessing)
-                                    BackupSessions.Add(fileChanged, backupSessionTask);
                                 continue;
                             }
                         }

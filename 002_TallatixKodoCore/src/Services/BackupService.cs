@@ -27,13 +27,13 @@ namespace Tallatix.Kodo.Core.Services
     {
         #region Lockers
         /// <summary>
-        /// The lockers and the bag are static, so they are shared by every BackupService instance,
-        /// whatever UnitOfWork it holds.
+        /// The lockers and the dictionary are static, so they are shared by every BackupService
+        /// instance, whatever UnitOfWork it holds.
         /// </summary>
         private static readonly object _kodoConfirmLocker = new object();
         private static readonly object _remoteLocker = new object();
         private static readonly object _tempLocker = new object();
-        private static readonly ConcurrentBag<Tuple<string, string>> _currentBackupedObjects = new ConcurrentBag<Tuple<string, string>>();
+        private static readonly ConcurrentDictionary<Tuple<string, string>, bool> _currentBackupedObjects = new ConcurrentDictionary<Tuple<string, string>, bool>();
         #endregion
 
         #region Constructor
@@ -343,7 +343,7 @@ namespace Tallatix.Kodo.Core.Services
             {
                 Serilog.Log.Debug(ex, "Exception Error on Deleting from TSM");
                 SendLogs();
-                return true;
+                return false;
             }
             return true;
         }
@@ -473,9 +473,9 @@ namespace Tallatix.Kodo.Core.Services
                                     // other encrypted send also stops here until then.
                                     lock (_currentBackupedObjects)
                                     {
-                                        if (!_currentBackupedObjects.Contains(itemTuple))
+                                        if (!_currentBackupedObjects.ContainsKey(itemTuple))
                                         {
-                                            _currentBackupedObjects.Add(itemTuple);
+                                            _currentBackupedObjects.TryAdd(itemTuple, true);
                                         }
                                         else
                                         {
@@ -483,8 +483,8 @@ namespace Tallatix.Kodo.Core.Services
                                             {
                                                 //delay for when file is in progress
                                                 Thread.Sleep(TimeSpan.FromSeconds(1));
-                                            } while (_currentBackupedObjects.Contains(itemTuple));
-                                            _currentBackupedObjects.Add(itemTuple);
+                                            } while (_currentBackupedObjects.ContainsKey(itemTuple));
+                                            _currentBackupedObjects.TryAdd(itemTuple, true);
                                         }
                                     }
 
@@ -517,9 +517,9 @@ namespace Tallatix.Kodo.Core.Services
                                     finally
                                     {
                                         // This runs on every exit from the encrypted send,
-                                        // including early returns and exceptions, so waiting
-                                        // callers are released.
-                                        _currentBackupedObjects.TryTake(out itemTuple);
+                                        // including early returns and exceptions, and removes this
+                                        // pair, so callers waiting for it are released.
+                                        _currentBackupedObjects.TryRemove(itemTuple, out _);
                                     }
                                 }
                             }
@@ -560,7 +560,8 @@ namespace Tallatix.Kodo.Core.Services
                         backupFile.Backup(fileChanged.BackupDate, fileChanged.CheckSum, fileChanged.Size);
                         BackupRepository.UpdateEntity(backupFile);
                     }
-                    // The Commit in this call also saves the BackupFile added or updated above.
+                    // The BackupFile is saved here, so a failed commit reaches the handlers below.
+                    UnitOfWork.Commit();
                     DeleteFileFromTempraryStorage(fileChanged);
                 }
             }

@@ -517,8 +517,8 @@ namespace Tallatix.Kodo.Core.Services
                         backupFile.Backup(fileChanged.BackupDate, fileChanged.CheckSum, fileChanged.Size);
                         BackupRepository.UpdateEntity(backupFile);
                     }
-                    // This Commit inside DeleteFileFromTempraryStorage also saves the BackupFile
-                    // added or updated above. No other commit follows on this path.
+                    // The BackupFile is saved here, so a failed commit reaches the handlers below.
+                    UnitOfWork.Commit();
                     DeleteFileFromTempraryStorage(fileChanged);
                 }
             }

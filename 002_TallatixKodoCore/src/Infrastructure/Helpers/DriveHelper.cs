@@ -21,7 +21,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 // 100 GB total gives 50.
                 if ((drive.AvailableFreeSpace + fileSize) > drive.TotalSize)
                 {
-                    return 100;
+                    return 0;
                 }
                 else
                 {

@@ -270,7 +270,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                     totalOutput = totalOutput + output;
                     callback(buffer.Take(output).ToArray());
                 }
-                while (totalOutput < fileSize);
+                while (output > 0 && totalOutput < fileSize + 16); // AES-GCM appends a 16-byte tag
 
                 cipherStream.Close();
                 cipherStream.Dispose();
@@ -296,7 +296,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                         totalOutput = totalOutput + output;
                         callback(buffer.Take(output).ToArray());
                     }
-                    while (totalOutput < size);
+                    while (output > 0 && totalOutput < size + 16); // AES-GCM appends a 16-byte tag
                     cipherStream.Close();
                     cipherStream.Dispose();
                 }
@@ -328,7 +328,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                             totalOutput = totalOutput + output;
                             callback(buffer.Take(output).ToArray());
                         }
-                        while (totalOutput < fileSize);
+                        while (output > 0 && totalOutput < fileSize + 16); // AES-GCM appends a 16-byte tag
                     }
                 }
 
@@ -358,7 +358,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                                 totalOutput = totalOutput + output;
                                 callback(buffer.Take(output).ToArray());
                             }
-                            while (totalOutput < size);
+                            while (output > 0 && totalOutput < size + 16); // AES-GCM appends a 16-byte tag
                         }
                     }
 
@@ -392,15 +392,15 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                     totalOutput = totalOutput + output;
                     callback(buffer.Take(output).ToArray());
                 }
-                while (totalOutput < fileSize);
+                while (output > 0 && totalOutput < fileSize);
 
                 bufferedWriter.Close();
             }
         }
 
         /// <summary>
-        /// The loop reads FileInfo.Length on every pass, so a file that grows while being read is
-        /// read up to its new size.
+        /// FileInfo keeps the length it read first, so the loop ends there, or earlier when a read
+        /// returns nothing because the file was cut short meanwhile.
         /// </summary>
         public static void ReadSharedFile(string fileName, Action<byte[]> callback)
         {
@@ -419,7 +419,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                         totalOutput = totalOutput + output;
                         callback(buffer.Take(output).ToArray());
                     }
-                    while (totalOutput < fileInfo.Length);
+                    while (output > 0 && totalOutput < fileInfo.Length);
 
                     bufferedWriter.Close();
                     bufferedWriter.Dispose();
@@ -452,7 +452,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                         totalOutput = totalOutput + output;
                         callback(buffer.Take(output).ToArray());
                     }
-                    while (totalOutput < fileSize);
+                    while (output > 0 && totalOutput < fileSize);
                 }
                 bufferedWriter.Close();
             }
@@ -477,7 +477,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                             totalOutput = totalOutput + output;
                             callback(buffer.Take(output).ToArray());
                         }
-                        while (totalOutput < fileInfo.Length);
+                        while (output > 0 && totalOutput < fileInfo.Length);
                     }
 
                     bufferedWriter.Close();
