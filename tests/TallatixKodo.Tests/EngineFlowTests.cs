@@ -189,44 +189,18 @@ namespace TallatixKodo.Tests
             }
         }
 
-        [Fact]
-        public void RestQueue_QuotaCleared_StagesAndUploadsWhatWaitedForIt()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Settings = new Settings { KodoServer = KodoServerFixture.Address, ClientId = "c", ClientSecret = "s", UseKodoAPI = true, ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
-            IsRunning = true;
-            var queue = new BackupQueueServiceByKodo();
-            try
-            {
-                queue.ConfigurationChanged();
-                queue.QuotaExceeded(true);
-                File.WriteAllText(Path.Combine(dir, "waited.txt"), "hello");
-                queue.EnqueueFile(new FileSystemChangeDto(Path.Combine(dir, "waited.txt"), ChangeType.Created, Settings.TempDirectory, ""), false);
-                Thread.Sleep(2000);
-                queue.QuotaExceeded(false);
-
-                Assert.NotNull(WaitForRecord(dir + Path.DirectorySeparatorChar, "waited.txt", true));
-            }
-            finally
-            {
-                IsRunning = false;
-                queue.Dispose();
-                Settings = null;
-                Directory.Delete(dir, true);
-            }
-        }
-
-        [Fact]
-        public void TsmQueue_QuotaCleared_StagesAndUploadsWhatWaitedForIt()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Queue_QuotaCleared_StagesAndUploadsWhatWaitedForIt(bool restApi)
         {
             var dir = Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("TSMAPI_STORAGE", Path.Combine(dir, "storage"));
             TsmSessionProvider.Instance.CloseALLSession();
-            Settings = new Settings { Server = "127.0.0.1", Port = KodoServerFixture.TsmPort, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
+            Settings = new Settings { KodoServer = KodoServerFixture.Address, Server = "127.0.0.1", Port = KodoServerFixture.TsmPort, UseVpn = true, NodeName = "NODE", SecurePassword = Encryption.ToSecureString("secret"), ClientId = "c", ClientSecret = "s", UseKodoAPI = restApi, ValidLicence = true, TempDirectory = Path.Combine(dir, "temp") };
             IsRunning = true;
-            var queue = new BackupQueueService();
+            IBackupQueueService queue = restApi ? (IBackupQueueService)new BackupQueueServiceByKodo() : new BackupQueueService();
             try
             {
                 queue.ConfigurationChanged();

@@ -216,12 +216,7 @@ namespace TallatixKodo.Tests
         {
             var share = Guid.NewGuid().ToString();
             var date = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
-            Settings.KodoServer = StartServerWithEvents($"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
-            StartTsmBackup();
-            Settings.OsUsername = "anna";
-            Settings.UserGuid = KodoServerFixture.UserGuid;
-            var events = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
-            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Interval = 1000;
+            SynchronizeEventsEverySecond($"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
             using (var proxy = ServiceFixture.Connect())
             {
                 proxy.UnPausingSending();
@@ -231,6 +226,17 @@ namespace TallatixKodo.Tests
                 Assert.True(WaitFor(() => NotificationService.Instance.GetKodoHistoryList().Any(h => h.Message == "Team " + share)));
                 Assert.Contains(proxy.GetKodoHistoryList(), h => h.Message == "Team " + share);
             }
+        }
+
+        /// <summary>The started service's event synchronization, on a server stand-in holding these events, ticking every second.</summary>
+        private void SynchronizeEventsEverySecond(string events)
+        {
+            Settings.KodoServer = StartServerWithEvents(events);
+            StartTsmBackup();
+            Settings.OsUsername = "anna";
+            Settings.UserGuid = KodoServerFixture.UserGuid;
+            var synchronization = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
+            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(synchronization)).Interval = 1000;
         }
 
         /// <summary>
@@ -243,12 +249,7 @@ namespace TallatixKodo.Tests
             var share = Guid.NewGuid().ToString();
             var date = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
             var devices = Enumerable.Range(0, 200).Select(i => $"{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date},\"type\":\"CREATED\",\"entityType\":\"DEVICE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{Guid.NewGuid()}\",\"name\":\"D{i}\"}}}}");
-            Settings.KodoServer = StartServerWithEvents(string.Join(",", devices) + $",{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date + 1},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
-            StartTsmBackup();
-            Settings.OsUsername = "anna";
-            Settings.UserGuid = KodoServerFixture.UserGuid;
-            var events = typeof(ApplicationService).GetField("_eventSynchronization", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ApplicationService.Instance);
-            ((System.Timers.Timer)typeof(EventSynchronizationService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Interval = 1000;
+            SynchronizeEventsEverySecond(string.Join(",", devices) + $",{{\"guid\":\"{Guid.NewGuid()}\",\"date\":{date + 1},\"type\":\"ASSIGNED_TO\",\"entityType\":\"SHARE\",\"contextType\":\"DEVICE\",\"entity\":{{\"guid\":\"{share}\",\"name\":\"Team {share}\",\"type\":\"ADMIN\"}}}}");
             using (var proxy = ServiceFixture.Connect())
                 proxy.UnPausingSending();
 
