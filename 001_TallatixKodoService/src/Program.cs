@@ -17,7 +17,7 @@ namespace Tallatix.Kodo.Service
                 // Started first so every later failure in Main can be logged.
                 LoggerHelper.StartLogger();
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-                System.Diagnostics.Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
+                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
                 // The service manager starts services with the system folder as working directory.
                 // This makes relative paths resolve against the install folder.
                 Environment.CurrentDirectory = ApplicationConfigurationManager.InstallDir;

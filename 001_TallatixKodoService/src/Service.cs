@@ -6,13 +6,11 @@ using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Services;
 using System;
 using System.ComponentModel;
-using System.Configuration.Install;
 using System.Data.Entity;
 using System.Data.SqlServerCe;
 using System.Globalization;
 using System.IO;
 using System.ServiceProcess;
-using ILogger = Serilog.ILogger;
 using Log = Serilog.Log;
 
 namespace Tallatix.Kodo.Service
