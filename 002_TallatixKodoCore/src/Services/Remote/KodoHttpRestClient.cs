@@ -19,7 +19,6 @@ namespace Tallatix.Kodo.Core.Services.Remote
   using System.Threading.Tasks;
   using Newtonsoft.Json;
   using Serilog;
-  using StringsUtils = Tallatix.Kodo.Core.Infrastructure.Helpers.StringsUtils;
 
   /// <summary>
   /// Synchronous wrapper over the server's REST API. Each call blocks on its task, checks the
@@ -139,7 +138,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
           request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -261,7 +260,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           request.SetTimeoutInSeconds(timeout);
           request.SetHeaders(headers);
 
-          Task<System.Net.Http.HttpResponseMessage> task = _streamingClient.SendAsync(request);
+          Task<HttpResponseMessage> task = _streamingClient.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -499,7 +498,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
           request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -705,7 +704,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           request.SetHeaders(headers);
           request.SetJsonBody(requestBody);
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
