@@ -283,7 +283,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var results = new List<Element>();
             try
             {
-                var dir = new Dto.ListData
+                var dir = new ListData
                 {
                     DeviceGuid = deviceGuid,
                     Limit = 0,
@@ -304,7 +304,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     urlBuilder.AddParam(QueryStringKey.includesubdirs, "true");
                 }
                 urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
-                RestResponseObject<ListResult<Element>> response = Post<Dto.ListData, ListResult<Element>>(urlBuilder.Build(), dir);
+                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), dir);
                 if (response != null)
                 {
                     if (response.ErrorCode == KodoErrorCodes.OK)
@@ -335,7 +335,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var results = new List<Element>();
             try
             {
-                var dir = new Dto.ListData
+                var dir = new ListData
                 {
                     DeviceGuid = deviceGuid,
                     Limit = 0,
@@ -345,7 +345,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                 // As in ListMobileDir, the path must begin with "/".
                 var urlBuilder = new UrlBuilder(string.Format("list/file{0}", path));
-                RestResponseObject<ListResult<Element>> response = Post<Dto.ListData, ListResult<Element>>(urlBuilder.Build(), dir);
+                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), dir);
                 if (response != null)
                 {
                     if (response.ErrorCode == KodoErrorCodes.OK)

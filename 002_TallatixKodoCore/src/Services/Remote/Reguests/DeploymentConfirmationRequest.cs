@@ -22,7 +22,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Reguests
                 // Recomputed on every read from the machine name, with whitespace removed and
                 // diacritics stripped. The property has no setter, so deserialization cannot set
                 // it.
-                return Infrastructure.Helpers.EncodingHelper.RemoveDiacritics(Regex.Replace(Environment.MachineName, @"\s+", String.Empty));
+                return EncodingHelper.RemoveDiacritics(Regex.Replace(Environment.MachineName, @"\s+", String.Empty));
             }
         }
         /// token
@@ -36,7 +36,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Reguests
             {
                 // Read from the helper each time the request is serialized, so the id sent always
                 // matches this device.
-                return Infrastructure.Helpers.ManufactureHelper.GetDeviceUuid();
+                return ManufactureHelper.GetDeviceUuid();
             }
         }
         /// device OS

@@ -23,7 +23,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Reguests
             {
                 // Recomputed on each read, like the other derived properties here, so the value
                 // follows the current device.
-                return Infrastructure.Helpers.ManufactureHelper.GetDeviceUuid();
+                return ManufactureHelper.GetDeviceUuid();
             }
         }
         /// device alias
@@ -34,7 +34,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Reguests
             {
                 // Same derivation as the deployment confirmation name: machine name without
                 // whitespace and without diacritics.
-                return Infrastructure.Helpers.EncodingHelper.RemoveDiacritics(Regex.Replace(Environment.MachineName, @"\s+", String.Empty));
+                return EncodingHelper.RemoveDiacritics(Regex.Replace(Environment.MachineName, @"\s+", String.Empty));
             }
         }
         /// application version
