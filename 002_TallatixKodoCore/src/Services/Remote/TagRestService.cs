@@ -43,7 +43,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public ProtectedObjectDetails EditProtectedObjectTags(string objectGuid, TagsGuidList tagList)
         {
-            var response = PatchProtectedObject<TagsGuidList>(objectGuid, tagList);
+            var response = PatchProtectedObject(objectGuid, tagList);
             return response;
         }
 

@@ -43,7 +43,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses.MyKodoShare
             set
             {
                 _stringType = value;
-                _type = _stringType.ToEnum<ElementType>(ElementType.NOT_DEFINED);
+                _type = _stringType.ToEnum(ElementType.NOT_DEFINED);
             }
         }
     }
