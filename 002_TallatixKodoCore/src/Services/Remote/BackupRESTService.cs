@@ -146,12 +146,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
             // No slash after "list/file", so the path is expected to start with one; unlike the
             // other methods it is not converted from backslashes.
             var url = new UrlBuilder(string.Format("list/file{0}", path));
-            var reguest = new ShareFilesData();
-            reguest.limit = 0;
-            reguest.offset = 0;
-            reguest.deviceGuid = deviceGuid;
+            var request = new ShareFilesData();
+            request.limit = 0;
+            request.offset = 0;
+            request.deviceGuid = deviceGuid;
             SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
-            var readDetailsResponse = Post<ShareFilesData, ListResult<Element>>(url.Build(), reguest);
+            var readDetailsResponse = Post<ShareFilesData, ListResult<Element>>(url.Build(), request);
 
             if (readDetailsResponse != null && readDetailsResponse.Content != null &&
                 readDetailsResponse.Content.Elements != null)
@@ -168,15 +168,15 @@ namespace Tallatix.Kodo.Core.Services.Remote
             Headers.Clear();
             var url = new UrlBuilder(string.Format("list/gosync{0}", StringsUtils.RawUrlEncode(path)));
             url.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
-            var reguest = new ShareFilesData();
-            reguest.deviceGuid = deviceGuid;
-            reguest.GoSyncWorkstationGuid = deviceGuid;
-            reguest.Namespace = Namespace;
-            reguest.limit = 0;
-            reguest.offset = 0;
+            var request = new ShareFilesData();
+            request.deviceGuid = deviceGuid;
+            request.GoSyncWorkstationGuid = deviceGuid;
+            request.Namespace = Namespace;
+            request.limit = 0;
+            request.offset = 0;
 
             SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
-            var readDetailsResponse = Post<ShareFilesData, ListResult<Element>>(url.Build(), reguest);
+            var readDetailsResponse = Post<ShareFilesData, ListResult<Element>>(url.Build(), request);
 
             if (readDetailsResponse != null && readDetailsResponse.Content != null &&
                 readDetailsResponse.Content.Elements != null)
@@ -195,16 +195,16 @@ namespace Tallatix.Kodo.Core.Services.Remote
         public List<Element> GetFilesList(string deviceGuid, string path, DateTime pointInTime, bool includesubdirs)
         {
             Headers.Clear();
-            var reguest = new RestorRequest();
-            reguest.deviceGuid = deviceGuid;
-            reguest.offset = 0;
-            reguest.limit = 0;
+            var request = new RestorRequest();
+            request.deviceGuid = deviceGuid;
+            request.offset = 0;
+            request.limit = 0;
             var cleanPath = StringsUtils.RawUrlEncode(path.Replace("\\", "/"));
             SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
             var url = new UrlBuilder(string.Format("list/dir/{0}", cleanPath));
             url.AddParam(QueryStringKey.includesubdirs, includesubdirs.ToString().ToLower());
             url.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
-            var readDetailsResponse = Post<RestorRequest, ElementsListResponse>(url.Build(), reguest);
+            var readDetailsResponse = Post<RestorRequest, ElementsListResponse>(url.Build(), request);
 
             var returnvalue = new List<Element>();
             if (readDetailsResponse != null && readDetailsResponse.Content != null &&
@@ -264,12 +264,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
             sessionKeyRequest.Operation = TallatixOperation.AUTO_BACKUP;
             sessionKeyRequest.PrivateKey = prKey;
 
-            var q = PostBasic<SessionKeyRequest, KeyResponse>("session", sessionKeyRequest);
-            if (q!=null && !string.IsNullOrEmpty(q.Key))
+            var keyResponse = PostBasic<SessionKeyRequest, KeyResponse>("session", sessionKeyRequest);
+            if (keyResponse!=null && !string.IsNullOrEmpty(keyResponse.Key))
             {
-                key = DecryptAesKey(q.Key, password, deviceGuid);
+                key = DecryptAesKey(keyResponse.Key, password, deviceGuid);
             }
-            return new Tuple<byte[], string>(key, q != null ? q.EncryptionKeyGuid : null);
+            return new Tuple<byte[], string>(key, keyResponse != null ? keyResponse.EncryptionKeyGuid : null);
         }
 
         public List<string> ListGoSyncWorkstationNamespaces(string workstationGuid)
@@ -295,18 +295,18 @@ namespace Tallatix.Kodo.Core.Services.Remote
         public List<Element> SearchFile(string searchText, string deviceGuid, bool global)
         {
             Headers.Clear();
-            var reguest = new ListDataSearchRequest();
-            reguest.offset = 0;
-            reguest.limit = 0;
-            reguest.filter = new Filter();
-            reguest.filter.fileTypes.Add(ElementType.FILE);
-            reguest.filter.filter = searchText;
-            reguest.global = global;
-            reguest.deviceGuid = deviceGuid;
+            var request = new ListDataSearchRequest();
+            request.offset = 0;
+            request.limit = 0;
+            request.filter = new Filter();
+            request.filter.fileTypes.Add(ElementType.FILE);
+            request.filter.filter = searchText;
+            request.global = global;
+            request.deviceGuid = deviceGuid;
 
             SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
             var url = new UrlBuilder("list/search");
-            var readDetailsResponse = Post<ListDataSearchRequest, ElementsListResponse>(url.Build(), reguest);
+            var readDetailsResponse = Post<ListDataSearchRequest, ElementsListResponse>(url.Build(), request);
 
             var returnvalue = new List<Element>();
             if (readDetailsResponse != null && readDetailsResponse.Content != null &&
@@ -354,21 +354,21 @@ namespace Tallatix.Kodo.Core.Services.Remote
         private byte[] DecryptAesKey(string base64Key, string password, string deviceGuid)
         {
             byte[] key = null;
-            var encyptedData = Convert.FromBase64String(base64Key);
+            var encryptedData = Convert.FromBase64String(base64Key);
             // The guard only needs more than 12 bytes, yet 44 are read before the ciphertext; a
             // blob of 13 to 43 bytes makes Array.Copy throw.
-            if (encyptedData.Length > 12)
+            if (encryptedData.Length > 12)
             {
                 var tag = new byte[32];
-                Array.Copy(encyptedData, 0, tag, 0, 32);
+                Array.Copy(encryptedData, 0, tag, 0, 32);
 
                 var nonce = new byte[12];
-                Array.Copy(encyptedData, 32, nonce, 0, 12);
+                Array.Copy(encryptedData, 32, nonce, 0, 12);
 
-                var key2 = new byte[encyptedData.Length - (32 + 12)];
-                Array.Copy(encyptedData, 32 + 12, key2, 0, key2.Length);
+                var ciphertext = new byte[encryptedData.Length - (32 + 12)];
+                Array.Copy(encryptedData, 32 + 12, ciphertext, 0, ciphertext.Length);
 
-                var decryptedKey = CryptographyHelper.DecryptAESKey(key2, password, nonce, tag);
+                var decryptedKey = CryptographyHelper.DecryptAESKey(ciphertext, password, nonce, tag);
                 if (decryptedKey.Length >= 48)
                 {
                     var guidBytes = new byte[16];

@@ -61,14 +61,14 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public List<Workstation> GetWorkstationsDetails()
         {
-            var listServers = new List<Workstation>();
+            var workstations = new List<Workstation>();
             var resp = Get<WorkstationsResponse>("list/gosyncworkstations");
             if (resp != null && resp.ErrorCode == Services.Enums.KodoErrorCodes.OK)
             {
-                listServers.AddRange(resp.Content.Elements);
+                workstations.AddRange(resp.Content.Elements);
             }
 
-            return listServers;
+            return workstations;
         }
 
 

@@ -42,12 +42,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     if (entityEventListRecord.EntityType == Enums.EntityType.PROTECTEDOBJECT)
                     {
                         var entity = entityEventListRecord.Entity;
-                        var smth = JsonConvert.SerializeObject(entityEventListRecord);
+                        var json = JsonConvert.SerializeObject(entityEventListRecord);
                     }
                     else if (entityEventListRecord.EntityType == Enums.EntityType.SHARE)
                     {
                         var entity = entityEventListRecord.Entity;
-                        var smth = JsonConvert.SerializeObject(entityEventListRecord);
+                        var json = JsonConvert.SerializeObject(entityEventListRecord);
                     }
                 }
             }

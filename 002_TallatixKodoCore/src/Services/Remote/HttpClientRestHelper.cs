@@ -236,23 +236,23 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     responseMessageTask.Wait();
                     var responseMessage = responseMessageTask.Result;
 
-                    var getStreamTask = responseMessage.Content.ReadAsStringAsync();
-                    getStreamTask.Wait();
+                    var stringTask = responseMessage.Content.ReadAsStringAsync();
+                    stringTask.Wait();
 
                     if (responseMessage.IsSuccessStatusCode)
                     {
-                        resObject = JsonConvert.DeserializeObject<RestResponseObject<ResponseType>>(getStreamTask.Result);
+                        resObject = JsonConvert.DeserializeObject<RestResponseObject<ResponseType>>(stringTask.Result);
                     }
                     else if ((int)responseMessage.StatusCode >= 400)
                     {
                         // A parsed JSON error body becomes an object carrying only the error code;
                         // otherwise EnsureSuccessStatusCode throws, the catch logs it and null is
                         // returned.
-                        var webECall = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl.ToString());
-                        if (webECall != null)
+                        var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl.ToString());
+                        if (errorResponse != null)
                         {
                             resObject = new RestResponseObject<ResponseType>();
-                            resObject.ErrorCode = webECall.ErrorCode;
+                            resObject.ErrorCode = errorResponse.ErrorCode;
                             return resObject;
                         }
                         responseMessage.EnsureSuccessStatusCode();

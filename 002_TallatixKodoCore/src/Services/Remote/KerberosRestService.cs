@@ -17,7 +17,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
         public ClientCredentials ValidateKerberosToken(string kerberosToken)
         {
-            ClientCredentials client = null;
+            ClientCredentials credentials = null;
             try
             {
                 var kerberosLoginRequest = new KerberosLoginRequest();
@@ -31,7 +31,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 Headers.Clear();
                 SetHeadersKey("content-type", "application/json; charset=utf-8");
                 
-                client = PostBasic<KerberosLoginRequest, ClientCredentials>("auth/kerberos-login", kerberosLoginRequest);
+                credentials = PostBasic<KerberosLoginRequest, ClientCredentials>("auth/kerberos-login", kerberosLoginRequest);
               
             }
             catch (System.Exception ex)
@@ -40,7 +40,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 // login.
                 Serilog.Log.Error(ex, @"{methodName} exception:", nameof(ValidateKerberosToken));
             }
-            return client;
+            return credentials;
         }
 
     }

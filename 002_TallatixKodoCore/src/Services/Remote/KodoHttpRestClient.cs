@@ -207,9 +207,9 @@ namespace Tallatix.Kodo.Core.Services.Remote
       // InPointTime apply PointInTime
       urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
 
-      var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
+      var response = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
       // A failed listing carries no content and gives null.
-      return m?.Content?.elements;
+      return response?.Content?.elements;
     }
 
     public List<Element> GetKodoElementsByType(string kodoUserGuid, string path, ElementType elementType, DateTime pointInTime, bool includeSubdirectory = true)
@@ -240,8 +240,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
       urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
       urlBuilder.AddParam(QueryStringKey.type, elementType.ToString());
 
-      var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
-      return m?.Content?.elements;
+      var response = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
+      return response?.Content?.elements;
     }
 
     /// <summary>
@@ -294,28 +294,28 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
         // Sent anonymously and without retry, so this request does not call CheckAuthorization or
         // Login again.
-        var rez = SendRequestWithRestResponse<LoginResponse, LoginRequest>(url, HttpMethod.Post, loginRequest, null, anonymousAllowed: true, retry: false);
+        var response = SendRequestWithRestResponse<LoginResponse, LoginRequest>(url, HttpMethod.Post, loginRequest, null, anonymousAllowed: true, retry: false);
 
-        if (rez != null)
+        if (response != null)
         {
-          if (rez.ErrorCode == KodoErrorCodes.OK)
+          if (response.ErrorCode == KodoErrorCodes.OK)
           {
             _lastSuccessfulLogin = DateTime.Now;
             _needAuthorization = false;
-            return rez;
+            return response;
           }
           else
           {
             _needAuthorization = true;
             // Error codes the enum does not define are turned into Other, so callers only ever
             // compare against known values.
-            if (!Enum.IsDefined(typeof(KodoErrorCodes), rez.ErrorCode))
+            if (!Enum.IsDefined(typeof(KodoErrorCodes), response.ErrorCode))
             {
-              rez.ErrorCode = KodoErrorCodes.Other;
+              response.ErrorCode = KodoErrorCodes.Other;
             }
           }
         }
-        return rez;
+        return response;
       }
     }
 
@@ -434,13 +434,13 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
     public Element SetFolder(string folderName, string folderPath, bool isHidden = false)
     {
-      Element response = new Element();
+      Element folder = new Element();
       // Stored folder names carry a leading dot, while DisplayName keeps the plain name.
-      response.Name = "." + folderName;
-      response.DisplayName = folderName;
+      folder.Name = "." + folderName;
+      folder.DisplayName = folderName;
 
-      response.Url = StringsUtils.RawUrlEncode(folderPath + response.Name);
-      UrlBuilder urlBuilder = new UrlBuilder(response.Url);
+      folder.Url = StringsUtils.RawUrlEncode(folderPath + folder.Name);
+      UrlBuilder urlBuilder = new UrlBuilder(folder.Url);
       urlBuilder.AddParam(QueryStringKey.myKodoUserGuid, GlobalService.Settings.UserGuid);
 
 
@@ -449,15 +449,15 @@ namespace Tallatix.Kodo.Core.Services.Remote
         urlBuilder.AddParam(QueryStringKey.hidden, true.ToString().ToLower());
       }
 
-      response.Url = urlBuilder.Build();
+      folder.Url = urlBuilder.Build();
 
-      var headers = GetElementHeaders(response);
+      var headers = GetElementHeaders(folder);
       headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
 
       // Creates the folder as a zero-length PUT with no stream and a timeout of 0 seconds; a
       // failed PUT gives null.
-      response = this.PutStream<ElementResponse>(headers, null, response.Url, 0, 0)?.Content?.elements;
-      return response;
+      folder = this.PutStream<ElementResponse>(headers, null, folder.Url, 0, 0)?.Content?.elements;
+      return folder;
     }
 
     protected void CheckAuthorization()

@@ -20,12 +20,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public MemoryStream GetCert()
         {
-            Stream s = GetStream("device/tsm/sslcert");
+            Stream stream = GetStream("device/tsm/sslcert");
             MemoryStream ms = new MemoryStream();
-            if (s != null)
+            if (stream != null)
             {
-                using (s)
-                    s.CopyTo(ms);
+                using (stream)
+                    stream.CopyTo(ms);
                 // Rewound so the caller reads from the start.
                 ms.Seek(0, SeekOrigin.Begin);
             }

@@ -55,12 +55,12 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     var client = new HttpClientRestHelper(Server, CookieContainer);
 
                     headers = HttpClientRestHelper.GetRestoreObjectHeaders(restoreObject, TallatixOperation.RESTORE_SELECTED);
-                    var FullLength = restoreObject.Size;
+                    var fullLength = restoreObject.Size;
                     var urlBuilder = new UrlBuilder(restoreObject.Url);
                     // Requests the ciphertext, which is decrypted locally while it is written.
                     urlBuilder.AddParam(QueryStringKey.encryptedContent, "true");
 
-                    using (Stream stream = client.GetStream(urlBuilder.Build(), FullLength, headers))
+                    using (Stream stream = client.GetStream(urlBuilder.Build(), fullLength, headers))
                     {
                         if (stream != null)
                         {
@@ -72,16 +72,16 @@ namespace Tallatix.Kodo.Core.Services.Remote
                             {
                                 // Plain bytes are written to the file through the decrypting
                                 // stream; disposing it before the file flushes the final block.
-                                using (CipherStream encryptedStream = CryptographyHelper.GetDecryptStream(fileStream, keyAndIV.Key, keyAndIV.IV))
+                                using (CipherStream decryptStream = CryptographyHelper.GetDecryptStream(fileStream, keyAndIV.Key, keyAndIV.IV))
                                 {
-                                    Stream targetStream = encryptedStream;
+                                    Stream targetStream = decryptStream;
 
                                     // Throttling wraps the cipher stream, so the limit applies to
                                     // bytes before they are decrypted.
                                     if (GlobalService.GetMaximumDownloadBytesPerSecond() > 0)
-                                        targetStream = new ThrottledDownloadStream(encryptedStream);
+                                        targetStream = new ThrottledDownloadStream(decryptStream);
                                     else
-                                        targetStream = encryptedStream;
+                                        targetStream = decryptStream;
 
                                     while ((length = stream.Read(buffer, 0, bufferSize)) > 0)
                                     {
@@ -111,7 +111,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                                 return -2;
                             }
 
-                            return FullLength;
+                            return fullLength;
                         }
                         else
                         {
@@ -147,7 +147,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 // set and after every outcome.
                 Headers.Clear();
                 SetRestoreObjectHeaders(restoreObject, TallatixOperation.RESTORE_SELECTED);
-                var FullLength = restoreObject.Size;
+                var fullLength = restoreObject.Size;
 
                 using (Stream stream = GetStream(restoreObject.Url))
                 {
@@ -191,7 +191,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                         }
 
                         Headers.Clear();
-                        return FullLength;
+                        return fullLength;
                     }
                     else
                     {
@@ -283,7 +283,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var results = new List<Element>();
             try
             {
-                var dir = new ListData
+                var request = new ListData
                 {
                     DeviceGuid = deviceGuid,
                     Limit = 0,
@@ -304,7 +304,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     urlBuilder.AddParam(QueryStringKey.includesubdirs, "true");
                 }
                 urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
-                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), dir);
+                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), request);
                 if (response != null)
                 {
                     if (response.ErrorCode == KodoErrorCodes.OK)
@@ -335,7 +335,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var results = new List<Element>();
             try
             {
-                var dir = new ListData
+                var request = new ListData
                 {
                     DeviceGuid = deviceGuid,
                     Limit = 0,
@@ -345,7 +345,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 SetHeadersKey(HttpHeaderKey.TALLATIX_SESSION, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                 // As in ListMobileDir, the path must begin with "/".
                 var urlBuilder = new UrlBuilder(string.Format("list/file{0}", path));
-                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), dir);
+                RestResponseObject<ListResult<Element>> response = Post<ListData, ListResult<Element>>(urlBuilder.Build(), request);
                 if (response != null)
                 {
                     if (response.ErrorCode == KodoErrorCodes.OK)

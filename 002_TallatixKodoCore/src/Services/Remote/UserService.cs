@@ -80,8 +80,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 SetLanguage();
                 // Built by hand to call OpenRead directly, so the 404 and 401 status can be read
                 // from the WebException.
-                string fulUrl = $"https://{Server}/api/{url}";
-                return OpenRead(fulUrl);
+                string fullUrl = $"https://{Server}/api/{url}";
+                return OpenRead(fullUrl);
             };
 
             try
@@ -127,13 +127,13 @@ namespace Tallatix.Kodo.Core.Services.Remote
         public MemoryStream GetUserPhotoMemoryStream(string userGuid)
         {
             // Unlike GetUserPhoto, a 404 is not treated specially here.
-            Stream s = GetStream("res/userphoto/" + userGuid);
+            Stream stream = GetStream("res/userphoto/" + userGuid);
             MemoryStream ms = new MemoryStream();
-            if (s != null)
+            if (stream != null)
             {
                 // Not rewound; the caller must seek to 0 before reading.
-                using (s)
-                    s.CopyTo(ms);
+                using (stream)
+                    stream.CopyTo(ms);
             }
 
             return ms;

@@ -230,8 +230,8 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses
                 {
                     // For example, "/host/C:/Users/x" drops everything through the colon and
                     // becomes "\Users\x\".
-                    int temp = hl.IndexOf(":/") + 1;
-                    hl = hl.Remove(0, temp);
+                    int prefixLength = hl.IndexOf(":/") + 1;
+                    hl = hl.Remove(0, prefixLength);
                 }
                 // The result always ends with a backslash.
                 return hl.Replace("/", "\\") + "\\";
