@@ -73,7 +73,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var url = new UrlBuilder(string.Format("res/file/{0}", StringsUtils.RawUrlEncode(fileFullPath)));
             url.AddParam(QueryStringKey.noContent, "true");
             var restResponse =
-                SendRequest<object, ElementResponse>(url.Build(), "", "PUT", "application/octet-stream");
+                SendRequest<object, ElementResponse>(url.Build(), "", "PUT", HttpContentType.CONTENT_TYPE_OCTET_STREAM);
             if (restResponse != null && restResponse.Content != null && restResponse.Content.elements != null)
                 return restResponse.Content.elements;
             return null;
@@ -92,7 +92,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             url.AddParam(QueryStringKey.noContent, "true");
             url.AddParam(QueryStringKey.encKey, encryptionKeyGuid);
             var restResponse =
-                SendRequest<object, ElementResponse>(url.Build(), "", "PUT", "application/octet-stream");
+                SendRequest<object, ElementResponse>(url.Build(), "", "PUT", HttpContentType.CONTENT_TYPE_OCTET_STREAM);
             if (restResponse != null && restResponse.Content != null && restResponse.Content.elements != null)
                 return restResponse.Content.elements;
             return null;
@@ -120,7 +120,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             SetHeadersKey(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
             var fileFullPath = fileChanged.FullName.Replace("\\", "/");
             var url = new UrlBuilder(string.Format("res/file/{0}", StringsUtils.RawUrlEncode(fileFullPath)));
-            var restResponse = SendRequest<object, ErrorResponse>(url.Build(), "", "DELETE", "application/octet-stream");
+            var restResponse = SendRequest<object, ErrorResponse>(url.Build(), "", "DELETE", HttpContentType.CONTENT_TYPE_OCTET_STREAM);
             if (restResponse == null)
             {
                 return false;

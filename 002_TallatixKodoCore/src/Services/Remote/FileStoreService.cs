@@ -24,7 +24,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         public void SendLogFileContent(string content)
         {
             // Content is sent as raw octet-stream, not JSON.
-            Put("logs/store", content, "application/octet-stream");
+            Put("logs/store", content, HttpContentType.CONTENT_TYPE_OCTET_STREAM);
         }
     }
 }

@@ -179,7 +179,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 using (var client = GetClient())
                 {
                     client.DefaultRequestHeaders.Accept.Clear();
-                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
                     HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Put, fullUrl);
 
                     long bufferSize = 8192;
@@ -222,7 +222,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                             content = new StreamContent(fileStream);
                         }
 
-                        SetHttpContentHeadersKey(content, "Content-Type", "application/octet-stream");
+                        SetHttpContentHeadersKey(content, "Content-Type", HttpContentType.CONTENT_TYPE_OCTET_STREAM);
                         // Clearing Expect keeps the body from waiting on a 100-continue reply.
                         request.SetHttpRequestMessageHeadersKey("Expect", "");
 
@@ -307,7 +307,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 var data = dataTask.Result;
 
                 // Only a non-empty JSON body is parsed; a null ContentType here throws.
-                if (!string.IsNullOrEmpty(data) && webResponse.Content.Headers.ContentType.MediaType.Contains("application/json"))
+                if (!string.IsNullOrEmpty(data) && webResponse.Content.Headers.ContentType.MediaType.Contains(HttpContentType.CONTENT_TYPE_JSON))
                 {
                     restResponseObject = JsonConvert.DeserializeObject<RestResponseObject<ErrorResponse>>(data);
 

@@ -29,7 +29,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 // Clears any headers left from earlier calls on this instance before setting the
                 // JSON content type.
                 Headers.Clear();
-                SetHeadersKey("content-type", "application/json; charset=utf-8");
+                SetHeadersKey(HttpHeaderKey.CONTENT_TYPE, HttpContentType.CONTENT_TYPE_JSON_UTF8);
                 
                 credentials = PostBasic<KerberosLoginRequest, ClientCredentials>("auth/kerberos-login", kerberosLoginRequest);
               
