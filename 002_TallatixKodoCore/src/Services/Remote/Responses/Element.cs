@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Tallatix.Kodo.Core.Infrastructure.Extensions;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
+using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using System;
 
@@ -199,7 +200,7 @@ namespace Tallatix.Kodo.Core.Services.Remote.Responses
                 // other than this fixed value. Name must not be null.
                 if (this.Rel == ElementType.FILE && this.Name.StartsWith(".") && this.ElementSize == 0L)
                 {
-                    if (!string.IsNullOrEmpty(this.HashCode) && !this.HashCode.Equals("d41d8cd98f00b204e9800998ecf8427e", StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.IsNullOrEmpty(this.HashCode) && !this.HashCode.Equals(ProtectedObjectDetailsSearchResponse.DirectoryHashCode, StringComparison.InvariantCultureIgnoreCase))
                         return this.Rel;
                     return ElementType.DIRECTORY;
                 }
