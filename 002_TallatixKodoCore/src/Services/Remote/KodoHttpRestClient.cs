@@ -456,8 +456,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
       // Creates the folder as a zero-length PUT with no stream and a timeout of 0 seconds; a
       // failed PUT gives null.
-      folder = this.PutStream<ElementResponse>(headers, null, folder.Url, 0, 0)?.Content?.elements;
-      return folder;
+      return this.PutStream<ElementResponse>(headers, null, folder.Url, 0, 0)?.Content?.elements;
     }
 
     protected void CheckAuthorization()

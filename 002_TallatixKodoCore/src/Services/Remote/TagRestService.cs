@@ -25,16 +25,14 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
             Headers.Clear();
             var urlBuilder = new UrlBuilder("tags");
-            var response = PostBasic<TagDTO, TagDTO>(urlBuilder.Build(), newTag);
-            return response;
+            return PostBasic<TagDTO, TagDTO>(urlBuilder.Build(), newTag);
         }
 
         public RestResponseObject<string> DeleteTag(string guid)
         {
             Headers.Clear();
             var urlBuilder = new UrlBuilder("tags/" + guid);
-            RestResponseObject<string> response = DeleteWithErrorResponse<string>(urlBuilder.Build());
-            return response;
+            return DeleteWithErrorResponse<string>(urlBuilder.Build());
         }
 
         /// <summary>
@@ -43,24 +41,21 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public ProtectedObjectDetails EditProtectedObjectTags(string objectGuid, TagsGuidList tagList)
         {
-            var response = PatchProtectedObject(objectGuid, tagList);
-            return response;
+            return PatchProtectedObject(objectGuid, tagList);
         }
 
         public TagDTO EditTag(string guid, TagEditDTO tag)
         {
             Headers.Clear();
             var urlBuilder = new UrlBuilder("tags/" + guid);
-            var response = PUTBasic<TagEditDTO, TagDTO>(urlBuilder.Build(), tag);
-            return response;
+            return PUTBasic<TagEditDTO, TagDTO>(urlBuilder.Build(), tag);
         }
 
         public TagDTO GetTagByGuid(string guid)
         {
             Headers.Clear();
             var urlBuilder = new UrlBuilder("tags/" + guid);
-            TagDTO tag = GetPlain<TagDTO>(urlBuilder.Build());
-            return tag;
+            return GetPlain<TagDTO>(urlBuilder.Build());
         }
 
         /// <summary>
