@@ -48,11 +48,11 @@ namespace Tallatix.Kodo.Core.Services.Remote
             }
 
             url = builder.Build();
-            var Headers = new Dictionary<string, string>();
+            var headers = new Dictionary<string, string>();
             // Downloads through this method are always tagged as a selected restore operation.
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.RESTORE_SELECTED.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.RESTORE_SELECTED.ToString());
 
-            return GetStream(url, Headers, -1);
+            return GetStream(url, headers, -1);
         }
 
         /// <summary>
@@ -83,20 +83,20 @@ namespace Tallatix.Kodo.Core.Services.Remote
             // headers and the timeout.
             var fileSize = stream.Length;
 
-            var Headers = new Dictionary<string, string>();
+            var headers = new Dictionary<string, string>();
             // The whole stream goes in one request, so total length and length carry the same
             // value.
-            Headers.Add(HttpHeaderKey.TALLATIX_TOTAL_LENGTH, fileSize.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_LENGTH, fileSize.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_TOTAL_LENGTH, fileSize.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_LENGTH, fileSize.ToString());
             // The display name is encoded separately because header values cannot carry arbitrary
             // characters.
-            Headers.Add(HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(name));
+            headers.Add(HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(name));
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(modificationTime.Value);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
 
-            return PutStream<ResponseType>(Headers, stream, url, fileSize, base.CountTimeoutInSecond(fileSize));
+            return PutStream<ResponseType>(headers, stream, url, fileSize, base.CountTimeoutInSecond(fileSize));
         }
     }
 }

@@ -44,38 +44,38 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public static Dictionary<string, string> GetFileSystemChangeHeaders(FileSystemChangeDto file, string IV)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
-            Headers.Add(HttpHeaderKey.TALLATIX_EHASHCODE, IV);
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
+            headers.Add(HttpHeaderKey.TALLATIX_EHASHCODE, IV);
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetFileSystemChangeHeaders(FileSystemChangeDto file)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetElementHeaders(Element el, TallatixOperation operation)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, el.ElementSize.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(el.DisplayName) }
                                 };
@@ -83,36 +83,36 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var modTime = el.LastWriteTime;
             // LastWriteTime goes out as-is, not converted like the other builders; a null value
             // sends the default of its type.
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.GetValueOrDefault().ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.GetValueOrDefault().ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetRestoreObjectHeaders(RestoreObject file, TallatixOperation operation)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
 
-            return Headers;
+            return headers;
         }
         /// <summary>
         /// Replaces an existing key instead of letting Dictionary.Add throw on a duplicate.
         /// </summary>
-        public static void SetHeadersKey(Dictionary<string, string> Headers, string key, string value)
+        public static void SetHeadersKey(Dictionary<string, string> headers, string key, string value)
         {
-            if (Headers.ContainsKey(key))
+            if (headers.ContainsKey(key))
             {
-                Headers[key] = value;
+                headers[key] = value;
             }
             else
-                Headers.Add(key, value);
+                headers.Add(key, value);
         }
 
         /// <summary>
