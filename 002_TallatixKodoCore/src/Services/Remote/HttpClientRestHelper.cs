@@ -248,7 +248,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                         // A parsed JSON error body becomes an object carrying only the error code;
                         // otherwise EnsureSuccessStatusCode throws, the catch logs it and null is
                         // returned.
-                        var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl.ToString());
+                        var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl);
                         if (errorResponse != null)
                         {
                             resObject = new RestResponseObject<ResponseType>();

@@ -362,7 +362,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             }
             else if ((int)responseMessage.StatusCode >= 400)
             {
-              RestResponseObject<ErrorResponse> errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri.ToString());
+              RestResponseObject<ErrorResponse> errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri);
               if (errorResponse != null)
               {
                 return this.SetErrorToResponse<ResponseType>(errorResponse);
@@ -413,7 +413,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           }
           else if ((int)responseMessage.StatusCode >= 400)
           {
-            var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri.ToString());
+            var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri);
 
             if (errorResponse != null)
             {
