@@ -44,38 +44,38 @@ namespace Tallatix.Kodo.Core.Services.Remote
         /// </summary>
         public static Dictionary<string, string> GetFileSystemChangeHeaders(FileSystemChangeDto file, string IV)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
-            Headers.Add(HttpHeaderKey.TALLATIX_EHASHCODE, IV);
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
+            headers.Add(HttpHeaderKey.TALLATIX_EHASHCODE, IV);
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetFileSystemChangeHeaders(FileSystemChangeDto file)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_HASHCODE, file.CheckSum);
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetElementHeaders(Element el, TallatixOperation operation)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, el.ElementSize.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(el.DisplayName) }
                                 };
@@ -83,36 +83,36 @@ namespace Tallatix.Kodo.Core.Services.Remote
             var modTime = el.LastWriteTime;
             // LastWriteTime goes out as-is, not converted like the other builders; a null value
             // sends the default of its type.
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.GetValueOrDefault().ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.GetValueOrDefault().ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
 
-            return Headers;
+            return headers;
         }
 
         public static Dictionary<string, string> GetRestoreObjectHeaders(RestoreObject file, TallatixOperation operation)
         {
-            var Headers = new Dictionary<string, string>{
+            var headers = new Dictionary<string, string>{
                                 { HttpHeaderKey.TALLATIX_LENGTH, file.Size.ToString() },
                                 { HttpHeaderKey.TALLATIX_DISPLAY_NAME, StringsUtils.RawUrlEncode(file.Ll) }
                                 };
 
             var modTime = DateTimeHelper.DateTimeToUnixTimeStamp(file.BackupDate);
-            Headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
-            Headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_MODIFICATION_TIME, modTime.ToString());
+            headers.Add(HttpHeaderKey.TALLATIX_OPERATION, operation.ToString());
 
-            return Headers;
+            return headers;
         }
         /// <summary>
         /// Replaces an existing key instead of letting Dictionary.Add throw on a duplicate.
         /// </summary>
-        public static void SetHeadersKey(Dictionary<string, string> Headers, string key, string value)
+        public static void SetHeadersKey(Dictionary<string, string> headers, string key, string value)
         {
-            if (Headers.ContainsKey(key))
+            if (headers.ContainsKey(key))
             {
-                Headers[key] = value;
+                headers[key] = value;
             }
             else
-                Headers.Add(key, value);
+                headers.Add(key, value);
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 using (var client = GetClient())
                 {
                     client.DefaultRequestHeaders.Accept.Clear();
-                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
                     HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Put, fullUrl);
 
                     long bufferSize = 8192;
@@ -222,7 +222,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                             content = new StreamContent(fileStream);
                         }
 
-                        SetHttpContentHeadersKey(content, "Content-Type", "application/octet-stream");
+                        SetHttpContentHeadersKey(content, "Content-Type", HttpContentType.CONTENT_TYPE_OCTET_STREAM);
                         // Clearing Expect keeps the body from waiting on a 100-continue reply.
                         request.SetHttpRequestMessageHeadersKey("Expect", "");
 
@@ -236,23 +236,23 @@ namespace Tallatix.Kodo.Core.Services.Remote
                     responseMessageTask.Wait();
                     var responseMessage = responseMessageTask.Result;
 
-                    var getStreamTask = responseMessage.Content.ReadAsStringAsync();
-                    getStreamTask.Wait();
+                    var stringTask = responseMessage.Content.ReadAsStringAsync();
+                    stringTask.Wait();
 
                     if (responseMessage.IsSuccessStatusCode)
                     {
-                        resObject = JsonConvert.DeserializeObject<RestResponseObject<ResponseType>>(getStreamTask.Result);
+                        resObject = JsonConvert.DeserializeObject<RestResponseObject<ResponseType>>(stringTask.Result);
                     }
                     else if ((int)responseMessage.StatusCode >= 400)
                     {
                         // A parsed JSON error body becomes an object carrying only the error code;
                         // otherwise EnsureSuccessStatusCode throws, the catch logs it and null is
                         // returned.
-                        var webECall = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl.ToString());
-                        if (webECall != null)
+                        var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), fullUrl);
+                        if (errorResponse != null)
                         {
                             resObject = new RestResponseObject<ResponseType>();
-                            resObject.ErrorCode = webECall.ErrorCode;
+                            resObject.ErrorCode = errorResponse.ErrorCode;
                             return resObject;
                         }
                         responseMessage.EnsureSuccessStatusCode();
@@ -307,7 +307,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
                 var data = dataTask.Result;
 
                 // Only a non-empty JSON body is parsed; a null ContentType here throws.
-                if (!string.IsNullOrEmpty(data) && webResponse.Content.Headers.ContentType.MediaType.Contains("application/json"))
+                if (!string.IsNullOrEmpty(data) && webResponse.Content.Headers.ContentType.MediaType.Contains(HttpContentType.CONTENT_TYPE_JSON))
                 {
                     restResponseObject = JsonConvert.DeserializeObject<RestResponseObject<ErrorResponse>>(data);
 

@@ -19,7 +19,6 @@ namespace Tallatix.Kodo.Core.Services.Remote
   using System.Threading.Tasks;
   using Newtonsoft.Json;
   using Serilog;
-  using StringsUtils = Tallatix.Kodo.Core.Infrastructure.Helpers.StringsUtils;
 
   /// <summary>
   /// Synchronous wrapper over the server's REST API. Each call blocks on its task, checks the
@@ -139,7 +138,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
         {
           request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -208,9 +207,9 @@ namespace Tallatix.Kodo.Core.Services.Remote
       // InPointTime apply PointInTime
       urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
 
-      var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
+      var response = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
       // A failed listing carries no content and gives null.
-      return m?.Content?.elements;
+      return response?.Content?.elements;
     }
 
     public List<Element> GetKodoElementsByType(string kodoUserGuid, string path, ElementType elementType, DateTime pointInTime, bool includeSubdirectory = true)
@@ -241,8 +240,8 @@ namespace Tallatix.Kodo.Core.Services.Remote
       urlBuilder.AddParam(QueryStringKey.pointintime, DateTimeHelper.DateTimeToUnixTimeStamp(pointInTime).ToString());
       urlBuilder.AddParam(QueryStringKey.type, elementType.ToString());
 
-      var m = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
-      return m?.Content?.elements;
+      var response = SendRequestWithRestResponse<ElementsListResponse, MyKodoRequest>(urlBuilder.Build(), HttpMethod.Post, myKodoRequest, requestHeaders);
+      return response?.Content?.elements;
     }
 
     /// <summary>
@@ -261,7 +260,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           request.SetTimeoutInSeconds(timeout);
           request.SetHeaders(headers);
 
-          Task<System.Net.Http.HttpResponseMessage> task = _streamingClient.SendAsync(request);
+          Task<HttpResponseMessage> task = _streamingClient.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -295,28 +294,28 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
         // Sent anonymously and without retry, so this request does not call CheckAuthorization or
         // Login again.
-        var rez = SendRequestWithRestResponse<LoginResponse, LoginRequest>(url, HttpMethod.Post, loginRequest, null, anonymousAllowed: true, retry: false);
+        var response = SendRequestWithRestResponse<LoginResponse, LoginRequest>(url, HttpMethod.Post, loginRequest, null, anonymousAllowed: true, retry: false);
 
-        if (rez != null)
+        if (response != null)
         {
-          if (rez.ErrorCode == KodoErrorCodes.OK)
+          if (response.ErrorCode == KodoErrorCodes.OK)
           {
             _lastSuccessfulLogin = DateTime.Now;
             _needAuthorization = false;
-            return rez;
+            return response;
           }
           else
           {
             _needAuthorization = true;
             // Error codes the enum does not define are turned into Other, so callers only ever
             // compare against known values.
-            if (!Enum.IsDefined(typeof(KodoErrorCodes), rez.ErrorCode))
+            if (!Enum.IsDefined(typeof(KodoErrorCodes), response.ErrorCode))
             {
-              rez.ErrorCode = KodoErrorCodes.Other;
+              response.ErrorCode = KodoErrorCodes.Other;
             }
           }
         }
-        return rez;
+        return response;
       }
     }
 
@@ -363,7 +362,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
             }
             else if ((int)responseMessage.StatusCode >= 400)
             {
-              RestResponseObject<ErrorResponse> errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri.ToString());
+              RestResponseObject<ErrorResponse> errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri);
               if (errorResponse != null)
               {
                 return this.SetErrorToResponse<ResponseType>(errorResponse);
@@ -414,7 +413,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           }
           else if ((int)responseMessage.StatusCode >= 400)
           {
-            var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri.ToString());
+            var errorResponse = WebExceptionHandling(responseMessage, HttpMethod.Put.ToString(), uri);
 
             if (errorResponse != null)
             {
@@ -435,13 +434,13 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
     public Element SetFolder(string folderName, string folderPath, bool isHidden = false)
     {
-      Element response = new Element();
+      Element folder = new Element();
       // Stored folder names carry a leading dot, while DisplayName keeps the plain name.
-      response.Name = "." + folderName;
-      response.DisplayName = folderName;
+      folder.Name = "." + folderName;
+      folder.DisplayName = folderName;
 
-      response.Url = StringsUtils.RawUrlEncode(folderPath + response.Name);
-      UrlBuilder urlBuilder = new UrlBuilder(response.Url);
+      folder.Url = StringsUtils.RawUrlEncode(folderPath + folder.Name);
+      UrlBuilder urlBuilder = new UrlBuilder(folder.Url);
       urlBuilder.AddParam(QueryStringKey.myKodoUserGuid, GlobalService.Settings.UserGuid);
 
 
@@ -450,15 +449,14 @@ namespace Tallatix.Kodo.Core.Services.Remote
         urlBuilder.AddParam(QueryStringKey.hidden, true.ToString().ToLower());
       }
 
-      response.Url = urlBuilder.Build();
+      folder.Url = urlBuilder.Build();
 
-      var headers = GetElementHeaders(response);
+      var headers = GetElementHeaders(folder);
       headers.Add(HttpHeaderKey.TALLATIX_OPERATION, TallatixOperation.AUTO_BACKUP.ToString());
 
       // Creates the folder as a zero-length PUT with no stream and a timeout of 0 seconds; a
       // failed PUT gives null.
-      response = this.PutStream<ElementResponse>(headers, null, response.Url, 0, 0)?.Content?.elements;
-      return response;
+      return this.PutStream<ElementResponse>(headers, null, folder.Url, 0, 0)?.Content?.elements;
     }
 
     protected void CheckAuthorization()
@@ -499,7 +497,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
 
           request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpContentType.CONTENT_TYPE_JSON));
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
@@ -705,7 +703,7 @@ namespace Tallatix.Kodo.Core.Services.Remote
           request.SetHeaders(headers);
           request.SetJsonBody(requestBody);
 
-          Task<System.Net.Http.HttpResponseMessage> task = _client.SendAsync(request);
+          Task<HttpResponseMessage> task = _client.SendAsync(request);
           task.Wait();
           var response = task.Result;
 
