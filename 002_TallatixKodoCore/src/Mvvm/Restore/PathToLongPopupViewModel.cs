@@ -175,11 +175,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 				OnCloseWindow?.Invoke();
 		}
 
-        public System.Action OnChangePath;
-        public System.Action OnCloseWindow;
-        public System.Action OnCancel;
-        public System.Action OnSkipAllFiles;
-        public System.Action<KeyValuePair<String, RestoreFileViewModel>> OnSkipSelectedFile;
+        public Action OnChangePath;
+        public Action OnCloseWindow;
+        public Action OnCancel;
+        public Action OnSkipAllFiles;
+        public Action<KeyValuePair<String, RestoreFileViewModel>> OnSkipSelectedFile;
         public ICommand Cancel { get; set; }
 		public ICommand ChangePath { get; set; }
 		public ICommand SkipAllFiles { get; set; }

@@ -1084,12 +1084,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         }
                                         catch (UnauthorizedAccessException)
                                         {
-                                            Serilog.Log.Error("UnauthorizedAccess Exception while restoring: {path}", sfile.Value.FullName);
+                                            Log.Error("UnauthorizedAccess Exception while restoring: {path}", sfile.Value.FullName);
                                             errorFileCounter++;
                                         }
                                     }
                                 }
-                                catch (System.Exception e)
+                                catch (Exception e)
                                 {
                                     errorFileCounter++;
                                     Log.Error(e,
@@ -1577,10 +1577,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     var restorePath = SelectedFile.Key;
                     if (SelectedFile.Value != null)
                     {
-                        var root = System.IO.Path.GetPathRoot(restorePath);
-                        var fileNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(restorePath);
-                        var fileExtension = System.IO.Path.GetExtension(restorePath);
-                        var restoreDirectory = System.IO.Path.GetDirectoryName(restorePath);
+                        var root = Path.GetPathRoot(restorePath);
+                        var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(restorePath);
+                        var fileExtension = Path.GetExtension(restorePath);
+                        var restoreDirectory = Path.GetDirectoryName(restorePath);
                         StringBuilder groupKeyBuilder = new StringBuilder();
                         string groupKey = "";
 

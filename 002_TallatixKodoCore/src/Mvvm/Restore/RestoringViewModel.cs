@@ -106,7 +106,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             }
         }
 
-        public System.Action OnCanceling;
+        public Action OnCanceling;
 
         public long ProgressBarByte
         {

@@ -28,9 +28,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             OnOpening += new EventHandler(FileExistsPopupViewModel_OnOpening);
         }
 
-        public System.Action OnOverwrite;
+        public Action OnOverwrite;
 
-        public System.Action OnSkip;
+        public Action OnSkip;
         public string FilePath
         {
             get

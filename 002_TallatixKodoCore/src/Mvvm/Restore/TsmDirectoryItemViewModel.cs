@@ -181,7 +181,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 System.IO.Path.DirectorySeparatorChar
             }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            System.Action action = delegate ()
+            Action action = delegate ()
             {
                 if (dirs.Count > 0)
                 {
@@ -250,7 +250,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             DirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, FileSpace, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted));
                         });
                         List<TsmDirectoryItemViewModel> tempList = new List<TsmDirectoryItemViewModel>();
-                        System.Action addAction = delegate ()
+                        Action addAction = delegate ()
                         {
                             tempList.ForEach(delegate (TsmDirectoryItemViewModel d)
                             {

@@ -157,7 +157,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         // Queued without waiting, so devices appear in order after this method
                         // returns.
-                        Application.Current.Dispatcher.BeginInvoke(new System.Action(() => Children.Add(deviceItemViewModel)));
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => Children.Add(deviceItemViewModel)));
                     }
                 }
             }
