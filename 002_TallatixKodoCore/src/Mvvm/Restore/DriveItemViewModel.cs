@@ -270,7 +270,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // assigned just before it.
                         Action action = new Action(() =>
                         {
-                            tempList.ForEach(d => Children.Add((ITreeViewItemViewModel)d));
+                            tempList.ForEach(d => Children.Add(d));
                         });
 
                         while (skip < dirs.Count)

@@ -218,7 +218,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     var items = Children.OfType<MobileDirectoryViewModel>().ToList();
                     foreach (var item in items)
                     {
-                        MobileDirectoryViewModel child = item as MobileDirectoryViewModel;
+                        MobileDirectoryViewModel child = item;
 
                         if (child != null && child.Name == dirs[0])
                         {

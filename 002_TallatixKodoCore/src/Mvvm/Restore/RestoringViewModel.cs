@@ -276,7 +276,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     num = bytesRestored / timeSpan.TotalMilliseconds;
                     if (num != 0.0)
                     {
-                        var timeSpan2 = TimeSpan.FromMilliseconds((double)(RestoreDataViewModel.BytesToRestore - bytesRestored) / num);
+                        var timeSpan2 = TimeSpan.FromMilliseconds((RestoreDataViewModel.BytesToRestore - bytesRestored) / num);
                         // Only hours, minutes and seconds are shown, so an estimate of a day or
                         // more drops the days.
                         ProgressTimeRemaining = $"{timeSpan2.Hours:D2}:{timeSpan2.Minutes:D2}:{timeSpan2.Seconds:D2}";

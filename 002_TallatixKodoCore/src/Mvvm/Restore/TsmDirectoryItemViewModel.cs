@@ -120,7 +120,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 foreach (ITreeViewItemViewModel itreeViewItemViewModel in Children)
                 {
-                    var tsmDirectoryItemViewModel = (TreeViewItemViewModel)itreeViewItemViewModel as TsmDirectoryItemViewModel;
+                    var tsmDirectoryItemViewModel = itreeViewItemViewModel as TsmDirectoryItemViewModel;
                     if (tsmDirectoryItemViewModel != null)
                     {
                         list.AddRange(tsmDirectoryItemViewModel.GetCheckedTopDirectories());
@@ -185,7 +185,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 if (dirs.Count > 0)
                 {
-                    foreach (var item in Children.OfType<TsmDirectoryItemViewModel>().ToList<TsmDirectoryItemViewModel>())
+                    foreach (var item in Children.OfType<TsmDirectoryItemViewModel>().ToList())
                     {
                         if (item != null && item.Name == dirs[0])
                         {
@@ -261,7 +261,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
                             // tempList is replaced before each Invoke; the delegate reads the
                             // current batch because Invoke waits until it has run.
-                            tempList = DirList.Skip(index).Take(packageSize).ToList<TsmDirectoryItemViewModel>();
+                            tempList = DirList.Skip(index).Take(packageSize).ToList();
                             Application.Current.Dispatcher.Invoke(addAction);
                             Thread.Sleep(10);
                             index += packageSize;
