@@ -170,7 +170,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     
 			// Children is bound to the UI, so it is replaced on the dispatcher thread while the
 			// remote listing runs on the caller's thread.
-			Application.Current.Dispatcher.Invoke(delegate
+			Application.Current.Dispatcher.Invoke(() =>
 			{
                     Children.Clear();
                     driveNames.ForEach(
@@ -182,7 +182,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     // Lists the mobile root "/" as of PointInTime.
                     var result = apiProxyService.ListMobileDir(DeviceGuid, @"/", PointInTime, false);
 
-			Application.Current.Dispatcher.Invoke(delegate
+			Application.Current.Dispatcher.Invoke(() =>
 			{
                     Children.Clear();
                     foreach (var rec in result)

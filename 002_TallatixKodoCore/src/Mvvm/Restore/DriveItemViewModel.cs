@@ -192,7 +192,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             // are dropped.
             List<string> dirs = path.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            Action act = new Action(() =>
+            Action act = () =>
             {
                 foreach (var item in Children.OfType<TreeViewItemViewModel>().ToList())
                 {
@@ -218,7 +218,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         }
                     }
                 }
-            });
+            };
 
             if (IsLoaded)
             {
@@ -268,10 +268,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         List<TsmDirectoryItemViewModel> tempList = new List<TsmDirectoryItemViewModel>();
                         // The closure reads tempList by reference, so each Invoke adds the batch
                         // assigned just before it.
-                        Action action = new Action(() =>
+                        Action action = () =>
                         {
                             tempList.ForEach(d => Children.Add(d));
-                        });
+                        };
 
                         while (skip < dirs.Count)
                         {

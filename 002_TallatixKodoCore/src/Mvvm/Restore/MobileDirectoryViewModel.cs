@@ -109,7 +109,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     // The view models are created on the dispatcher thread, even though AllFiles
                     // is a local list.
                     Application.Current.Dispatcher.Invoke(
-                        new Action(() =>
+                        () =>
                         {
                             foreach (var e in Elements)
                             {
@@ -128,7 +128,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 AllFiles.Add(new RestoreFileViewModel(_deviceItemViewModel, IsChecked, false, e, e.GetFilespace(), source));
                             }
                         }
-                        ));
+                        );
                 }
             }
 
@@ -213,7 +213,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     return;
                 }
 
-                Action act = new Action(() =>
+                Action act = () =>
                 {
                     var items = Children.OfType<MobileDirectoryViewModel>().ToList();
                     foreach (var item in items)
@@ -239,7 +239,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             }
                         }
                     }
-                });
+                };
 
                 if (IsLoaded)
                 {
@@ -310,7 +310,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         Dirs = elements.Where(d => d.Rel == ElementType.DIRECTORY).ToList();
                         Elements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
 
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             foreach (var d in Dirs)
                             {
@@ -318,9 +318,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 // child's name. New children take this folder's tick state.
                                 Children.Add(new MobileDirectoryViewModel(d.DisplayName, this.FullName + "/" + d.DisplayName, this, _deviceItemViewModel, _pointInTime, this.IsChecked, d.Deleted, ShowDeleted));
                             }
-                        }));
+                        });
                         
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             Files = new ObservableCollection<RestoreFileViewModel>();
 
@@ -346,7 +346,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // built.
                             IsFilesLoaded = true;
                         }
-                        ));
+                        );
 
                     }
                     IsLoaded = true;

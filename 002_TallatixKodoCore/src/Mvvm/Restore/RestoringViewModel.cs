@@ -42,7 +42,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             CancelClick = new RelayCommand(OnCancelClick);
             // The opening handler reads RestoreDataViewModel, so it must be assigned, e.g. by
             // ResetRestoringView, before the dialog opens.
-            OnOpening += new EventHandler(RestoringViewModel_OnOpening);
+            OnOpening += RestoringViewModel_OnOpening;
         }
 
         public ICommand CancelClick { get; set; }

@@ -25,7 +25,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 OnSkip();
             });
-            OnOpening += new EventHandler(FileExistsPopupViewModel_OnOpening);
+            OnOpening += FileExistsPopupViewModel_OnOpening;
         }
 
         public Action OnOverwrite;

@@ -149,14 +149,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
                             filesList.RemoveAll(f => f.Deleted);
                         }
-                        filesList.ForEach(delegate (Element d)
+                        filesList.ForEach(d =>
                         {
                             Files.Add(new RestoreFileViewModel(DeviceItemViewModel, IsChecked, false, d, FileSpace, RestoreSourceType.TSMEncrypted));
                         });
                     }
                     else
                     {
-                        apiProxyService.GetFileFromWorkstation(FileSpace, FullName, _pointInTime, _workstation, ShowDeleted, int.MaxValue, 1).ForEach(delegate (TsmObjectDto d)
+                        apiProxyService.GetFileFromWorkstation(FileSpace, FullName, _pointInTime, _workstation, ShowDeleted, int.MaxValue, 1).ForEach(d =>
                         {
                             Files.Add(new RestoreFileViewModel(DeviceItemViewModel, IsChecked, false, d));
                         });
@@ -181,7 +181,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 System.IO.Path.DirectorySeparatorChar
             }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            Action action = delegate ()
+            Action action = () =>
             {
                 if (dirs.Count > 0)
                 {
@@ -243,16 +243,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         int packageSize = 15;
                         List<TsmDirectoryItemViewModel> DirList = new List<TsmDirectoryItemViewModel>();
 
-                        directoryFromWorkstation.ForEach(delegate (TsmObjectDto d)
+                        directoryFromWorkstation.ForEach(d =>
                         {
                             // New children inherit this node's check state, point in time and
                             // deleted-items setting.
                             DirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, FileSpace, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted));
                         });
                         List<TsmDirectoryItemViewModel> tempList = new List<TsmDirectoryItemViewModel>();
-                        Action addAction = delegate ()
+                        Action addAction = () =>
                         {
-                            tempList.ForEach(delegate (TsmDirectoryItemViewModel d)
+                            tempList.ForEach(d =>
                             {
                                 Children.Add(d);
                             });
@@ -280,7 +280,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         {
             string operationGUID = Guid.NewGuid().ToString();
             // Selection work runs on a worker task, as base handling may load data synchronously.
-            Task.Factory.StartNew(delegate ()
+            Task.Factory.StartNew(() =>
             {
                 try
                 {

@@ -38,7 +38,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 treeViewItemViewModel.ClearAll();
             }
             // Children is bound to the view, so clearing goes through the UI thread.
-            Application.Current.Dispatcher.Invoke(delegate ()
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 Children.Clear();
             });
@@ -47,7 +47,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public void PointInTimeHasChanged(DateTime pointInTime)
         {
             _pointInTime = pointInTime;
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(pointInTime, _showDeleted, PageSize);
             });
@@ -55,7 +55,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         public void PageSizeHasChanged()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, _showDeleted, PageSize);
             });
@@ -67,7 +67,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void PageNumberHasChanged()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, _showDeleted, PageSize);
             });
@@ -75,7 +75,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         public void RefreshView()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.UpdateTreeView(null);
             });
@@ -84,7 +84,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public void ShowDeletedChanged(bool showDeleted)
         {
             _showDeleted = showDeleted;
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, showDeleted, PageSize);
             });
