@@ -228,7 +228,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void SetEndOfWork()
         {
-            ProgressPercent = $"{100} %";
+            ProgressPercent = "100 %";
             ProgressBarByte = RestoreDataViewModel.BytesToRestore;
         }
 
@@ -238,7 +238,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             // The culture helper picks between the singular and two plural forms by count; the
             // chosen text is then used as a format string with the count as its argument.
             var wordFormByCurrentCulture = MessageFormatingHealper.GetWordFormByCurrentCulture(errorCount, Resources.RestoreErrorTextSingular, Resources.RestoreErrorTextPlural1, Resources.RestoreErrorTextPlural2);
-            RestoreErrorText = $"{string.Format(wordFormByCurrentCulture, errorCount)}";
+            RestoreErrorText = string.Format(wordFormByCurrentCulture, errorCount);
         }
 
         public void UpdateFilesRestored(int numberFilesResotred)
@@ -294,8 +294,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             IsCancelVisible = true;
             ErrorCount = 0;
             RestoreErrorText = "";
-            ProgressPercent = $"{0} %";
-            ProgressTimeRemaining = $"{0:D2}:{0:D2}:{0:D2}";
+            ProgressPercent = "0 %";
+            ProgressTimeRemaining = "00:00:00";
             ProgressBytes = string.Format(Resources.KbRestoredOfTotal, "0 KB", FileHelper.ConvertBytesToKb(RestoreDataViewModel.BytesToRestore));
             ProgressFiles = string.Format(Resources.NumberFilesOfTotalRestored, 0, RestoreDataViewModel.NumberFilesToRestore, MessageFormatingHealper.GetWordFormByCurrentCulture(0, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
         }

@@ -359,7 +359,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         {
             get
             {
-                if (!(_fullName == "\\"))
+                if (_fullName != "\\")
                 {
                     return _fullName + "\\";
                 }
