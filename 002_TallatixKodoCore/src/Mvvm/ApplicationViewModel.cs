@@ -461,9 +461,9 @@ namespace Tallatix.Kodo.Core.Mvvm
                         OverviewViewModel.OnProtectedStatusChange(state);
                         System.Threading.Thread.Sleep(15000);
 
-                        if (RestoreViewModel != null && RestoreViewModel.RestorInProgress)
+                        if (RestoreViewModel != null && RestoreViewModel.RestoreInProgress)
                         {
-                            while (RestoreViewModel.RestorInProgress)
+                            while (RestoreViewModel.RestoreInProgress)
                                 System.Threading.Thread.Sleep(2000);
                         }
 

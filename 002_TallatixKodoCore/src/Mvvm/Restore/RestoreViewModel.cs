@@ -88,7 +88,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                 RestoringPopupViewModel.OnCanceling += CancelRestoring;
                 cancellationTokenSource = new CancellationTokenSource();
-                RestorInProgress = false;
+                RestoreInProgress = false;
 
                 PageSizes = GetPageSizes();
                 TreeViewItemViewModel.TotalPagesChanged += () => OnTotalPagesChange();
@@ -532,7 +532,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 RaisePropertyChanged("TsmExplorerViewModel");
             }
         }
-        internal bool RestorInProgress { get; private set; }
+        internal bool RestoreInProgress { get; private set; }
         protected TsmDirectoryItemViewModel CurrentSelectedTsmDirectoryItemViewModel { get; private set; }
         protected bool UseKodoAPI { get; set; }
 
@@ -640,7 +640,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 try
                 {
-                    RestorInProgress = true;
+                    RestoreInProgress = true;
                     int restoredShare = 0;
                     using (var tsmProxy = new ApiProxyService())
                     {
@@ -850,13 +850,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                     // Each too-long file is moved to a shorter key under the
                                     // chosen folder. The new key is computed before the old one is
-                                    // removed, so the uniqueness check in SetShorterRestorPath
+                                    // removed, so the uniqueness check in SetShorterRestorePath
                                     // still sees the old entry.
                                     PathToLongPopupViewModel.OnChangePath = () =>
                                     {
                                         foreach (var tooLongFile in withToLongPath)
                                         {
-                                            var newPath = SetShorterRestorPath(tooLongFile, filesToRestore, restorePath,
+                                            var newPath = SetShorterRestorePath(tooLongFile, filesToRestore, restorePath,
                                                 restoreLocation);
                                             filesToRestore.Remove(tooLongFile.Key);
                                             filesToRestore[newPath] = tooLongFile.Value;
@@ -1113,7 +1113,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 {
                     // Cleared on every exit, including early returns and exceptions, so a new
                     // restore can start.
-                    RestorInProgress = false;
+                    RestoreInProgress = false;
                 }
 
             }, cancellationTokenSource.Token).ContinueWith((t) =>
@@ -1567,7 +1567,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// report(1).pdf, report(2).pdf. On any error, or when no dictionary or file is given, the
         /// original key is returned unchanged.
         /// </summary>
-        private string SetShorterRestorPath(KeyValuePair<string, RestoreFileViewModel> SelectedFile, IDictionary<string, RestoreFileViewModel> FileToRestore,
+        private string SetShorterRestorePath(KeyValuePair<string, RestoreFileViewModel> SelectedFile, IDictionary<string, RestoreFileViewModel> FileToRestore,
             string SelectedPath, RestoreLocationType RestoreLocationType)
         {
             try
