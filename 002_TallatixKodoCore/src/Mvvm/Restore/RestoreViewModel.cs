@@ -557,11 +557,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public IDictionary<string, RestoreFileViewModel> GetCheckedFileFromDevice(DeviceItemViewModel device, RestoreLocationType restoreLocation)
         {
-            var file = new Dictionary<string, RestoreFileViewModel>();
+            var checkedFiles = new Dictionary<string, RestoreFileViewModel>();
             if (device.Workstation != null && !UseKodoAPI)
             {
-                var Drives = device.Children.OfType<DriveItemViewModel>().ToList();
-                foreach (var drive in Drives)
+                var drives = device.Children.OfType<DriveItemViewModel>().ToList();
+                foreach (var drive in drives)
                 {
                     var files = new List<RestoreFileViewModel>();
                     files.AddRange(drive.GetCheckedFiles());
@@ -584,13 +584,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
 
                             foreach (RestoreFileViewModel f in group)
-                                file.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_HH-mm-ss}" + f.Name, f);
+                                checkedFiles.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_HH-mm-ss}" + f.Name, f);
                         }
-                        else file.Add(restoreLocationInfo.directoryPath + singleFile.Name, singleFile);
+                        else checkedFiles.Add(restoreLocationInfo.directoryPath + singleFile.Name, singleFile);
 
                     }
                 }
-                return file;
+                return checkedFiles;
             }
             else
             {
@@ -604,15 +604,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     foreach (var f in files)
                     {
                         var restoreLocationInfo = GetMobileTargetDiskPath(f, restoreLocation, additionaldirs);
-                        if (!file.Any(c => c.Key.Equals(restoreLocationInfo.directoryPath + f.Name, StringComparison.CurrentCultureIgnoreCase)))
+                        if (!checkedFiles.Any(c => c.Key.Equals(restoreLocationInfo.directoryPath + f.Name, StringComparison.CurrentCultureIgnoreCase)))
                         {
-                            file.Add(restoreLocationInfo.directoryPath + f.Name, f);
+                            checkedFiles.Add(restoreLocationInfo.directoryPath + f.Name, f);
                         }
 
                     }
                 }
             }
-            return file;
+            return checkedFiles;
         }
 
         /// <summary>
@@ -641,11 +641,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 try
                 {
                     RestoreInProgress = true;
-                    int restoredShare = 0;
+                    int restoredFileCounter = 0;
                     using (var tsmProxy = new ApiProxyService())
                     {
                         tsmProxy.Connect();
-                        int filesToRestoreCount = 0;
+                        int existingFilesCount = 0;
 
                         // Checked search results are collected first. Their target folder is built
                         // from the object's filespace and high-level path, or from the chosen
@@ -655,16 +655,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             var listOfCheckedFilesFromViewModel = DirectoryContentViewModel.GetCheckedFile();
                             if (listOfCheckedFilesFromViewModel != null && listOfCheckedFilesFromViewModel.Count > 0)
                             {
-                                foreach (var Selectedfile in listOfCheckedFilesFromViewModel)
+                                foreach (var selectedFile in listOfCheckedFilesFromViewModel)
                                 {
                                     string directoryPath = string.Empty;
                                     // An encrypted device with no password asks for one. If the
                                     // dialog is cancelled and the password stays empty, the file
                                     // is left out of the restore.
-                                    if (Selectedfile.DeviceItemViewModel != null && Selectedfile.DeviceItemViewModel.IsEncrypted && string.IsNullOrEmpty(Selectedfile.DeviceItemViewModel.Password))
+                                    if (selectedFile.DeviceItemViewModel != null && selectedFile.DeviceItemViewModel.IsEncrypted && string.IsNullOrEmpty(selectedFile.DeviceItemViewModel.Password))
                                     {
-                                        ShowGetPasswordDialog(Selectedfile.DeviceItemViewModel, waiter);
-                                        if (string.IsNullOrEmpty(Selectedfile.DeviceItemViewModel.Password))
+                                        ShowGetPasswordDialog(selectedFile.DeviceItemViewModel, waiter);
+                                        if (string.IsNullOrEmpty(selectedFile.DeviceItemViewModel.Password))
                                             continue;
                                     }
                                     if (restoreLocation == RestoreLocationType.OriginalLocation)
@@ -673,14 +673,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         // letter, so the system drive is used instead. For
                                         // example, system directory C:\Windows gives "C", and the
                                         // path becomes C:<Hl>\.
-                                        if (string.IsNullOrEmpty(Selectedfile.RestorObject.FileSpace) || Selectedfile.RestorObject.FileSpace == "\\")
+                                        if (string.IsNullOrEmpty(selectedFile.RestorObject.FileSpace) || selectedFile.RestorObject.FileSpace == "\\")
                                         {
                                             var drive = Path.GetPathRoot(Environment.SystemDirectory).Replace(":\\", "");
-                                            directoryPath = $"{drive}:{Selectedfile.RestorObject.Hl}\\";
+                                            directoryPath = $"{drive}:{selectedFile.RestorObject.Hl}\\";
                                         }
                                         else
                                         {
-                                            directoryPath = $"{Selectedfile.RestorObject.FileSpace}:{Selectedfile.RestorObject.Hl}\\";
+                                            directoryPath = $"{selectedFile.RestorObject.FileSpace}:{selectedFile.RestorObject.Hl}\\";
                                         }
                                     }
                                     else if (restoreLocation == RestoreLocationType.Desktop)
@@ -695,9 +695,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     // duplicates are dropped. The comparison ignores case because
                                     // Windows paths are case-insensitive, and a plain dictionary
                                     // Add would throw on an exact duplicate key.
-                                    if (!filesToRestore.Any(c => c.Key.Equals(directoryPath + Selectedfile.RestorObject.Ll, StringComparison.CurrentCultureIgnoreCase)))
+                                    if (!filesToRestore.Any(c => c.Key.Equals(directoryPath + selectedFile.RestorObject.Ll, StringComparison.CurrentCultureIgnoreCase)))
                                     {
-                                        filesToRestore.Add(directoryPath + Selectedfile.RestorObject.Ll, Selectedfile);
+                                        filesToRestore.Add(directoryPath + selectedFile.RestorObject.Ll, selectedFile);
                                     }
                                 }
                             }
@@ -706,13 +706,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // using the same case-insensitive first-wins rule.
                         foreach (var device in TsmExplorerViewModel.Children.OfType<RootItemViewModel>())
                         {
-                            IDictionary<string, RestoreFileViewModel> file = new Dictionary<string, RestoreFileViewModel>();
+                            IDictionary<string, RestoreFileViewModel> deviceFiles = new Dictionary<string, RestoreFileViewModel>();
                             if (device is DeviceItemViewModel)
                             {
-                                file = GetCheckedFileFromDevice(device as DeviceItemViewModel, restoreLocation);
+                                deviceFiles = GetCheckedFileFromDevice(device as DeviceItemViewModel, restoreLocation);
                             }
 
-                            foreach (var f in file)
+                            foreach (var f in deviceFiles)
                             {
                                 if (!filesToRestore.Any(c => c.Key.Equals(f.Key, StringComparison.CurrentCultureIgnoreCase)))
                                 {
@@ -723,7 +723,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // The password prompt for a device comes after its files are already
                             // added. Cancelling it only moves on to the next device, and the files
                             // stay in the list.
-                            if (device.IsEncrypted && file.Count > 0 && string.IsNullOrEmpty(device.Password))
+                            if (device.IsEncrypted && deviceFiles.Count > 0 && string.IsNullOrEmpty(device.Password))
                             {
                                 if (device is DeviceItemViewModel)
                                 {
@@ -878,10 +878,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         // Counts targets that already exist on disk. The dialog only opens when at
                         // least one exists and the restore was not cancelled.
-                        filesToRestoreCount = filesToRestore.Count(f => File.Exists(f.Key));
-                        if (filesToRestoreCount > 0 && restoreType != RestoreType.Cancel)
+                        existingFilesCount = filesToRestore.Count(f => File.Exists(f.Key));
+                        if (existingFilesCount > 0 && restoreType != RestoreType.Cancel)
                         {
-                            FilesExistPopupViewModel.NumberOfExistingFiles = filesToRestoreCount;
+                            FilesExistPopupViewModel.NumberOfExistingFiles = existingFilesCount;
                             FilesExistPopupViewModel.IsOpened = true;
                             FilesExistPopupViewModel.OnOverwrite = () =>
                             {
@@ -1080,7 +1080,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 errorFileCounter++;
                                             }
                                             else
-                                                restoredShare++;
+                                                restoredFileCounter++;
                                         }
                                         catch (UnauthorizedAccessException)
                                         {
@@ -1095,7 +1095,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     Log.Error(e,
                                         "Restore Files error: {path}", sfile.Value.FullName);
                                 }
-                                RestoringPopupViewModel.UpdateFilesRestored(restoredShare);
+                                RestoringPopupViewModel.UpdateFilesRestored(restoredFileCounter);
                                 RestoringPopupViewModel.UpdateErrorCount(errorFileCounter);
                                 // Cancellation is checked only between files, so the file
                                 // currently running finishes first. CancelRestoring also asks the
@@ -1241,7 +1241,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// or the system drive when none is set. Otherwise, it is the chosen folder plus the path
         /// from the checked base directory down.
         /// </summary>
-        protected RestoreLocationInfo GetTSMTargetDiskPath(RestoreFileViewModel file, RestoreLocationType restoreLocation, DriveItemViewModel driver, List<DirectoryItemViewModel> baseDirs)
+        protected RestoreLocationInfo GetTSMTargetDiskPath(RestoreFileViewModel file, RestoreLocationType restoreLocation, DriveItemViewModel driveItem, List<DirectoryItemViewModel> baseDirs)
         {
             var tsmBaseDirs = baseDirs.Cast<TsmDirectoryItemViewModel>().ToList();
             RestoreLocationInfo restoreLocationInfo = new RestoreLocationInfo();
@@ -1267,7 +1267,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 string basePath = string.Empty;
                 // If the drive's children were never loaded, there are no base directories to
                 // match, so the whole Hl is kept under the chosen folder.
-                if (!driver.IsLoaded)
+                if (!driveItem.IsLoaded)
                 {
                     basePath = file.Hl;
                 }
@@ -1421,25 +1421,25 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 Task.Factory.StartNew(() =>
                 {
                     var resultList = new ObservableCollection<RestoreFileViewModel>();
-                    var deviceItem = TsmExplorerViewModel.Children.OfType<DeviceItemViewModel>();
+                    var devices = TsmExplorerViewModel.Children.OfType<DeviceItemViewModel>();
 
                     //Check for workstation and encryption flag
                     using (var tsmProxy = new ApiProxyService())
                     {
-                        foreach (var DI in deviceItem)
+                        foreach (var device in devices)
                         {
                             // Connect is called again for each device on the same proxy.
                             tsmProxy.Connect();
-                            if (DI.Workstation != null)
+                            if (device.Workstation != null)
                             {
-                                if (DI.IsEncrypted)
+                                if (device.IsEncrypted)
                                 {
-                                    var res = tsmProxy.SearchKodoFile(searchValue, DI.DeviceGuid, false);
+                                    var res = tsmProxy.SearchKodoFile(searchValue, device.DeviceGuid, false);
                                     if (res != null)
                                     {
                                         foreach (var f in res)
                                         {
-                                            resultList.Add(new RestoreFileViewModel(DI, false, true, f, f.GetFilespace(),
+                                            resultList.Add(new RestoreFileViewModel(device, false, true, f, f.GetFilespace(),
                                                 RestoreSourceType.TSMEncrypted));
                                         }
                                     }
@@ -1447,18 +1447,18 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 }
                                 else
                                 {
-                                    var workstationDrives = tsmProxy.GetFileSpacesForWorkstation(DI.Workstation);
+                                    var workstationDrives = tsmProxy.GetFileSpacesForWorkstation(device.Workstation);
                                     foreach (string drive in workstationDrives)
                                     {
                                         tsmProxy.SearchFileFromWorkstation(drive, "*" + searchValue + "*",
-                                            PointInTime, DI.Workstation).ForEach(d => resultList.Add(new RestoreFileViewModel(DI, false, true, d)));
+                                            PointInTime, device.Workstation).ForEach(d => resultList.Add(new RestoreFileViewModel(device, false, true, d)));
                                     }
                                 }
 
                             }
                             else
                             {
-                                var res = tsmProxy.SearchKodoFile(searchValue, DI.DeviceGuid, false);
+                                var res = tsmProxy.SearchKodoFile(searchValue, device.DeviceGuid, false);
                                 if (res != null)
                                 {
                                     foreach (var f in res)
@@ -1467,14 +1467,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         // A mobile device's source type follows the device's own
                                         // encryption flag, so that the restore picks the
                                         // decrypting download.
-                                        if (DI.Device != null && DI.Device.Encrypted)
+                                        if (device.Device != null && device.Device.Encrypted)
                                         {
                                             restoreSourceType = RestoreSourceType.MobileDeviceEncrypted;
                                         }
                                         else
                                             restoreSourceType = RestoreSourceType.MobileDevice;
 
-                                        resultList.Add(new RestoreFileViewModel(DI, false, true, f, "", restoreSourceType));
+                                        resultList.Add(new RestoreFileViewModel(device, false, true, f, "", restoreSourceType));
                                     }
                                 }
                             }
@@ -1567,15 +1567,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// report(1).pdf, report(2).pdf. On any error, or when no dictionary or file is given, the
         /// original key is returned unchanged.
         /// </summary>
-        private string SetShorterRestorePath(KeyValuePair<string, RestoreFileViewModel> SelectedFile, IDictionary<string, RestoreFileViewModel> FileToRestore,
-            string SelectedPath, RestoreLocationType RestoreLocationType)
+        private string SetShorterRestorePath(KeyValuePair<string, RestoreFileViewModel> selectedFile, IDictionary<string, RestoreFileViewModel> filesToRestore,
+            string selectedPath, RestoreLocationType restoreLocationType)
         {
             try
             {
-                if (FileToRestore != null)
+                if (filesToRestore != null)
                 {
-                    var restorePath = SelectedFile.Key;
-                    if (SelectedFile.Value != null)
+                    var restorePath = selectedFile.Key;
+                    if (selectedFile.Value != null)
                     {
                         var root = Path.GetPathRoot(restorePath);
                         var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(restorePath);
@@ -1584,17 +1584,17 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         StringBuilder groupKeyBuilder = new StringBuilder();
                         string groupKey = "";
 
-                        // Desktop and a different location both use SelectedPath, which for a
+                        // Desktop and a different location both use selectedPath, which for a
                         // desktop restore is the desktop path with a trailing separator.
-                        switch (RestoreLocationType)
+                        switch (restoreLocationType)
                         {
                             case RestoreLocationType.Desktop:
-                                groupKeyBuilder.Append(SelectedPath);
+                                groupKeyBuilder.Append(selectedPath);
                                 groupKeyBuilder.Append(Path.DirectorySeparatorChar);
                                 break;
 
                             case RestoreLocationType.DifferentLocation:
-                                groupKeyBuilder.Append(SelectedPath);
+                                groupKeyBuilder.Append(selectedPath);
                                 groupKeyBuilder.Append(Path.DirectorySeparatorChar);
                                 break;
 
@@ -1610,7 +1610,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         int autonumber = 1;
                         var directoryNameAndFileName = fileNameWithoutExtension + fileExtension;
-                        while (FileToRestore.ContainsKey(groupKey + directoryNameAndFileName))
+                        while (filesToRestore.ContainsKey(groupKey + directoryNameAndFileName))
                         {
                             StringBuilder newGroupKeyBuilder = new StringBuilder();
                             newGroupKeyBuilder.Append(fileNameWithoutExtension).Append("(").Append(autonumber.ToString()).Append(")").Append(fileExtension);
@@ -1625,7 +1625,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 Log.Error(e, "ChangeRestoredPathToShorter error:");
             }
-            return SelectedFile.Key;
+            return selectedFile.Key;
         }
 
         /// <summary>
