@@ -59,7 +59,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public override List<RestoreFileViewModel> GetCheckedFiles()
         {
-            List<RestoreFileViewModel> Result = new List<RestoreFileViewModel>();
+            List<RestoreFileViewModel> result = new List<RestoreFileViewModel>();
             bool fetched = IsChecked && !this.IsLoaded;
 
             if (fetched)
@@ -74,15 +74,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // so the listing is not paged.
                         foreach (TsmObjectDto e in client.GetFileFromWorkstation(Name, "*", _pointInTime, _workstation, true, Int32.MaxValue, 1))
                         {
-                            Result.Add(new RestoreFileViewModel(this.DeviceItemViewModel, IsChecked, false, e));
+                            result.Add(new RestoreFileViewModel(this.DeviceItemViewModel, IsChecked, false, e));
                         }
                     }
                     else if (DeviceItemViewModel.Device.Encrypted)
                     {
-                        List<Element> e = client.GetFilesList(DeviceItemViewModel.DeviceGuid, Name + ":/", _pointInTime, false);
-                        foreach (Element element in e)
+                        List<Element> elements = client.GetFilesList(DeviceItemViewModel.DeviceGuid, Name + ":/", _pointInTime, false);
+                        foreach (Element element in elements)
                         {
-                            Result.Add(new RestoreFileViewModel(this.DeviceItemViewModel, IsChecked, false, element, Name, RestoreSourceType.TSMEncrypted));
+                            result.Add(new RestoreFileViewModel(this.DeviceItemViewModel, IsChecked, false, element, Name, RestoreSourceType.TSMEncrypted));
                         }
                         // Loads the child folders now so that the folder loop further down has
                         // folders to recurse into.
@@ -101,7 +101,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 foreach (RestoreFileViewModel file in Files)
                 {
                     if (file.IsChecked && !fetched)
-                        Result.Add(file);
+                        result.Add(file);
 
                     // File versions are ticked one by one, so each version is checked separately
                     // from its file.
@@ -110,7 +110,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         foreach (RestoreFileViewModel fileVersion in file.FileVersions)
                         {
                             if (fileVersion.IsChecked)
-                                Result.Add(fileVersion);
+                                result.Add(fileVersion);
                         }
                     }
                 }
@@ -119,10 +119,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             // Only TSM folders are recursed into. Any other child type adds nothing here.
             foreach (TsmDirectoryItemViewModel child in Children.OfType<TsmDirectoryItemViewModel>())
             {
-                Result.AddRange(child.GetCheckedFiles());
+                result.AddRange(child.GetCheckedFiles());
             }
 
-            return Result;
+            return result;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public override List<DirectoryItemViewModel> GetCheckedTopDirectories()
         {
-            List<DirectoryItemViewModel> Result = new List<DirectoryItemViewModel>();
+            List<DirectoryItemViewModel> result = new List<DirectoryItemViewModel>();
 
             foreach (ITreeViewItemViewModel child in this.Children)
             {
@@ -139,10 +139,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 if (dir == null)
                     continue;
 
-                Result.AddRange(dir.GetCheckedTopDirectories());
+                result.AddRange(dir.GetCheckedTopDirectories());
             }
 
-            return Result;
+            return result;
         }
 
         /// <summary>
@@ -262,8 +262,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // between batches. For example, 40 folders are added as 15, 15 and 10.
                         int skip = 0;
                         int take = 15;
-                        List<TsmDirectoryItemViewModel> DirList = new List<TsmDirectoryItemViewModel>();
-                        dirs.ForEach(d => DirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, Name, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted)));
+                        List<TsmDirectoryItemViewModel> dirList = new List<TsmDirectoryItemViewModel>();
+                        dirs.ForEach(d => dirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, Name, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted)));
 
                         List<TsmDirectoryItemViewModel> tempList = new List<TsmDirectoryItemViewModel>();
                         // The closure reads tempList by reference, so each Invoke adds the batch
@@ -275,7 +275,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         while (skip < dirs.Count)
                         {
-                            tempList = DirList.Skip(skip).Take(take).ToList();
+                            tempList = dirList.Skip(skip).Take(take).ToList();
                             // Children is bound to the UI, so it must be changed on the dispatcher
                             // thread.
                             Application.Current.Dispatcher.Invoke(action);

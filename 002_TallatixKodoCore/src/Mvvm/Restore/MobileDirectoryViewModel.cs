@@ -96,8 +96,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public override List<RestoreFileViewModel> GetCheckedFiles()
         {
 
-            List<Element> Elements;
-            List<RestoreFileViewModel> AllFiles = new List<RestoreFileViewModel>();
+            List<Element> fileElements;
+            List<RestoreFileViewModel> allFiles = new List<RestoreFileViewModel>();
 
             if (IsChecked && !IsLoaded)
             {
@@ -105,13 +105,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 {
                     client.Connect();
                     var elements = client.ListMobileDir(_deviceItemViewModel.DeviceGuid, FullName, _pointInTime, true);
-                    Elements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
-                    // The view models are created on the dispatcher thread, even though AllFiles
+                    fileElements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
+                    // The view models are created on the dispatcher thread, even though allFiles
                     // is a local list.
                     Application.Current.Dispatcher.Invoke(
                         () =>
                         {
-                            foreach (var e in Elements)
+                            foreach (var e in fileElements)
                             {
                                 RestoreSourceType source;
                                 if (_deviceItemViewModel != null &&
@@ -125,7 +125,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     source = RestoreSourceType.MobileDevice;
                                 }
 
-                                AllFiles.Add(new RestoreFileViewModel(_deviceItemViewModel, IsChecked, false, e, e.GetFilespace(), source));
+                                allFiles.Add(new RestoreFileViewModel(_deviceItemViewModel, IsChecked, false, e, e.GetFilespace(), source));
                             }
                         }
                         );
@@ -136,22 +136,22 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 if (file.IsChecked)
                 {
-                    AllFiles.Add(file);
+                    allFiles.Add(file);
                 }
                 else if (file.FileVersions != null)
                 {
                     RestoreFileViewModel lastVersion = file.GetLastVersion();
                     if (lastVersion != null)
-                        AllFiles.Add(lastVersion);
+                        allFiles.Add(lastVersion);
                 }
             }
 
             foreach (MobileDirectoryViewModel child in Children.OfType<MobileDirectoryViewModel>())
             {
-                AllFiles.AddRange(child.GetCheckedFiles());
+                allFiles.AddRange(child.GetCheckedFiles());
             }
 
-            return AllFiles;
+            return allFiles;
         }
 
         /// <summary>
@@ -160,11 +160,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public override List<DirectoryItemViewModel> GetCheckedTopDirectories()
         {
-            List<DirectoryItemViewModel> Result = new List<DirectoryItemViewModel>();
+            List<DirectoryItemViewModel> result = new List<DirectoryItemViewModel>();
 
             if (IsChecked)
             {
-                Result.Add(this);
+                result.Add(this);
             }
             else
             {
@@ -175,11 +175,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     if (dir == null)
                         continue;
 
-                    Result.AddRange(dir.GetCheckedTopDirectories());
+                    result.AddRange(dir.GetCheckedTopDirectories());
                 }
             }
 
-            return Result;
+            return result;
         }
 
         /// <summary>
@@ -286,8 +286,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         protected override void LoadChildrenSynch()
         {
-            List<Element> Dirs;
-            List<Element> Elements;
+            List<Element> dirElements;
+            List<Element> fileElements;
 
             string operationGUID = Guid.NewGuid().ToString();
             try
@@ -307,12 +307,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         if (!ShowDeleted)
                             elements.RemoveAll(f => f.Deleted);
 
-                        Dirs = elements.Where(d => d.Rel == ElementType.DIRECTORY).ToList();
-                        Elements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
+                        dirElements = elements.Where(d => d.Rel == ElementType.DIRECTORY).ToList();
+                        fileElements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
 
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            foreach (var d in Dirs)
+                            foreach (var d in dirElements)
                             {
                                 // The child's server path is this folder's path plus "/" and the
                                 // child's name. New children take this folder's tick state.
@@ -324,7 +324,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
                             Files = new ObservableCollection<RestoreFileViewModel>();
 
-                            foreach (var e in Elements)
+                            foreach (var e in fileElements)
                             {
                                 RestoreSourceType source;
                                 if (_deviceItemViewModel != null &&

@@ -78,19 +78,19 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 // Checked files not fetched above and any checked older versions of each file
                 // are returned.
-                foreach (var fileViewModel2 in Files)
+                foreach (var file in Files)
                 {
-                    if (fileViewModel2.IsChecked && !fetched)
+                    if (file.IsChecked && !fetched)
                     {
-                        list.Add(fileViewModel2);
+                        list.Add(file);
                     }
-                    if (fileViewModel2.FileVersions != null)
+                    if (file.FileVersions != null)
                     {
-                        foreach (var restoreFileViewModel2 in fileViewModel2.FileVersions)
+                        foreach (var fileVersion in file.FileVersions)
                         {
-                            if (restoreFileViewModel2.IsChecked)
+                            if (fileVersion.IsChecked)
                             {
-                                list.Add(restoreFileViewModel2);
+                                list.Add(fileVersion);
                             }
                         }
                     }
@@ -98,9 +98,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             }
             // Recursion covers every loaded subfolder; unloaded ones are handled by the first
             // branch.
-            foreach (var directoryItemViewModel2 in Children.OfType<TsmDirectoryItemViewModel>())
+            foreach (var child in Children.OfType<TsmDirectoryItemViewModel>())
             {
-                list.AddRange(directoryItemViewModel2.GetCheckedFiles());
+                list.AddRange(child.GetCheckedFiles());
             }
             return list;
         }
@@ -118,9 +118,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             }
             else
             {
-                foreach (ITreeViewItemViewModel itreeViewItemViewModel in Children)
+                foreach (ITreeViewItemViewModel child in Children)
                 {
-                    var tsmDirectoryItemViewModel = itreeViewItemViewModel as TsmDirectoryItemViewModel;
+                    var tsmDirectoryItemViewModel = child as TsmDirectoryItemViewModel;
                     if (tsmDirectoryItemViewModel != null)
                     {
                         list.AddRange(tsmDirectoryItemViewModel.GetCheckedTopDirectories());
@@ -241,13 +241,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // Children are added 15 at a time with a short pause so the UI stays
                         // responsive on large folders.
                         int packageSize = 15;
-                        List<TsmDirectoryItemViewModel> DirList = new List<TsmDirectoryItemViewModel>();
+                        List<TsmDirectoryItemViewModel> dirList = new List<TsmDirectoryItemViewModel>();
 
                         directoryFromWorkstation.ForEach(d =>
                         {
                             // New children inherit this node's check state, point in time and
                             // deleted-items setting.
-                            DirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, FileSpace, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted));
+                            dirList.Add(new TsmDirectoryItemViewModel(d.Ll, d.FullName, this, FileSpace, _workstation, _pointInTime, IsChecked, d.IsDeleted, ShowDeleted));
                         });
                         List<TsmDirectoryItemViewModel> tempList = new List<TsmDirectoryItemViewModel>();
                         Action addAction = () =>
@@ -261,7 +261,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
                             // tempList is replaced before each Invoke; the delegate reads the
                             // current batch because Invoke waits until it has run.
-                            tempList = DirList.Skip(index).Take(packageSize).ToList();
+                            tempList = dirList.Skip(index).Take(packageSize).ToList();
                             Application.Current.Dispatcher.Invoke(addAction);
                             Thread.Sleep(10);
                             index += packageSize;
