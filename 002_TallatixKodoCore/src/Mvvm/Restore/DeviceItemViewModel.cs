@@ -117,22 +117,22 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                 // A rooted drive path leaves "C:" here, which no mobile directory name is expected
                 // to match.
-                var android = Path.GetPathRoot(path).Replace("\\", "");
+                var mobileRoot = Path.GetPathRoot(path).Replace("\\", "");
 
-                if (string.IsNullOrEmpty(android))
+                if (string.IsNullOrEmpty(mobileRoot))
                 {
-                    var strings = path.Split(new[] {"\\"}, StringSplitOptions.RemoveEmptyEntries);
-                    if (strings != null && strings.Length != 0)
+                    var segments = path.Split(new[] {"\\"}, StringSplitOptions.RemoveEmptyEntries);
+                    if (segments != null && segments.Length != 0)
                     {
-                        android = strings[0];
+                        mobileRoot = segments[0];
                     }
                 }
                 foreach (
                     var mobileDir in Children.OfType<MobileDirectoryViewModel>().ToList())
                 {
-                    if (mobileDir != null && mobileDir.Name == android)
+                    if (mobileDir != null && mobileDir.Name == mobileRoot)
                     {
-                        if (path.TrimEnd('\\') == android)
+                        if (path.TrimEnd('\\') == mobileRoot)
                         {
                             mobileDir.IsSelected = true;
                             mobileDir.IsExpanded = true;
@@ -140,7 +140,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         }
                         // Drops the first segment and one separator: "DCIM\Camera" becomes
                         // "Camera".
-                        var subpath = path.Remove(0, android.Length + 1);
+                        var subpath = path.Remove(0, mobileRoot.Length + 1);
                         mobileDir.SelectDirectory(subpath);
                         break;
                     }

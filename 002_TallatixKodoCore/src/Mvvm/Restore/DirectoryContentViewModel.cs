@@ -102,23 +102,23 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public List<RestoreFileViewModel> GetCheckedFile()
         {
-            var listSelectedDirecory = new List<RestoreFileViewModel>();
-            foreach (var var in FilesInDirectory)
+            var checkedFiles = new List<RestoreFileViewModel>();
+            foreach (var file in FilesInDirectory)
             {
-                if (var.IsChecked)
+                if (file.IsChecked)
                 {
-                    listSelectedDirecory.Add(var);
+                    checkedFiles.Add(file);
                 }
-                else if (var.FileVersions != null)
+                else if (file.FileVersions != null)
                 {
-                    var f = var.GetLastVersion();
-                    if (f != null)
+                    var lastVersion = file.GetLastVersion();
+                    if (lastVersion != null)
                     {
-                        listSelectedDirecory.Add(f);
+                        checkedFiles.Add(lastVersion);
                     }
                 }
             }
-            return listSelectedDirecory;
+            return checkedFiles;
         }
 
         /// <summary>
@@ -143,9 +143,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             FilesInDirectory = null;
         }
 
-        public void SetSearchResult(ObservableCollection<RestoreFileViewModel> SearchResult)
+        public void SetSearchResult(ObservableCollection<RestoreFileViewModel> searchResult)
         {
-            FilesInDirectory = SearchResult;
+            FilesInDirectory = searchResult;
             CurrentFileSource = FileSource.Search;
             IsCheckedCheckAll = false;
         }

@@ -240,9 +240,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         {
             get
             {
-                var a = !string.IsNullOrEmpty(FullName);
-                var b = !string.IsNullOrEmpty(ThumbnailUrl);
-                return a || b;
+                var hasFullName = !string.IsNullOrEmpty(FullName);
+                var hasThumbnail = !string.IsNullOrEmpty(ThumbnailUrl);
+                return hasFullName || hasThumbnail;
             }
         }
 
@@ -389,21 +389,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             else
                             {
                                 // A row without a device lists its versions with no device guid.
-                                var ds =
+                                var versions =
                                         apiProxyService.ListMobileVersion(DeviceItemViewModel?.DeviceGuid,RestorObject.KodoDirectory + "/" + RestorObject.Ll)
                                             .Where(t => t.GetLastWriteTime() < RestorObject.BackupDate)
                                             .OrderByDescending(t => t.LastWriteTime)
                                             .ToList();
-                                RestoreSourceType rst;
+                                RestoreSourceType restoreSourceType;
                                 if (DeviceItemViewModel != null && DeviceItemViewModel.Device != null  && DeviceItemViewModel.Device.Encrypted)
                                 {
-                                    rst = RestoreSourceType.MobileDeviceEncrypted;
+                                    restoreSourceType = RestoreSourceType.MobileDeviceEncrypted;
                                 }
                                 else
                                 {
-                                    rst = RestoreSourceType.MobileDevice;
+                                    restoreSourceType = RestoreSourceType.MobileDevice;
                                 }
-                                ds.ForEach(ver => FileVersions.Add(new RestoreFileViewModel(DeviceItemViewModel, false, false, ver, ver.GetFilespace(), rst)));
+                                versions.ForEach(ver => FileVersions.Add(new RestoreFileViewModel(DeviceItemViewModel, false, false, ver, ver.GetFilespace(), restoreSourceType)));
                             }
                         }
                     }

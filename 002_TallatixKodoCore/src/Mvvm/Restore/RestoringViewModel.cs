@@ -265,21 +265,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 // 99.9 shows as 99.
                 ProgressPercent = $"{(int)(bytesRestored / (float)RestoreDataViewModel.BytesToRestore * 100f)} %";
                 ProgressBytes = string.Format(Resources.KbRestoredOfTotal, FileHelper.ConvertBytesToKb(bytesRestored), FileHelper.ConvertBytesToKb(RestoreDataViewModel.BytesToRestore));
-                var timeSpan = DateTime.Now - _restoreStartTime;
-                double num = 0.0;
+                var elapsed = DateTime.Now - _restoreStartTime;
+                double bytesPerMillisecond = 0.0;
                 // No time elapsed or nothing restored yet gives no rate, so the remaining time
                 // keeps its previous text.
-                if (timeSpan.TotalMilliseconds != 0.0)
+                if (elapsed.TotalMilliseconds != 0.0)
                 {
                     // Rate in bytes per millisecond since ResetProgressBar; e.g. 5000 bytes in
                     // 1000 ms is 5, leaving 5000 bytes about 1000 ms.
-                    num = bytesRestored / timeSpan.TotalMilliseconds;
-                    if (num != 0.0)
+                    bytesPerMillisecond = bytesRestored / elapsed.TotalMilliseconds;
+                    if (bytesPerMillisecond != 0.0)
                     {
-                        var timeSpan2 = TimeSpan.FromMilliseconds((RestoreDataViewModel.BytesToRestore - bytesRestored) / num);
+                        var timeRemaining = TimeSpan.FromMilliseconds((RestoreDataViewModel.BytesToRestore - bytesRestored) / bytesPerMillisecond);
                         // Only hours, minutes and seconds are shown, so an estimate of a day or
                         // more drops the days.
-                        ProgressTimeRemaining = $"{timeSpan2.Hours:D2}:{timeSpan2.Minutes:D2}:{timeSpan2.Seconds:D2}";
+                        ProgressTimeRemaining = $"{timeRemaining.Hours:D2}:{timeRemaining.Minutes:D2}:{timeRemaining.Seconds:D2}";
                     }
                 }
             }

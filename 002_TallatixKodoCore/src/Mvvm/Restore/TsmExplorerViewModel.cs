@@ -107,7 +107,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                      .OrderBy(s => s.DeviceOS)
                                      .ThenBy(s => s.Name).ToList();
 
-                    var deviceWorkstation = apiProxyService.GetWorkstations();
+                    var workstations = apiProxyService.GetWorkstations();
 
                     // The lists are fetched first, but nodes are only built for the restore view.
                     if (_currentViewtype != ViewType.RestoreViewType)
@@ -121,11 +121,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     foreach (DeviceListRecordForDevice device in kodoDeviceList)
                     {
                         Workstation workstation = null;
-                        if (deviceWorkstation != null)
+                        if (workstations != null)
                         {
                             // SingleOrDefault throws if two workstations share a GUID; the catch
                             // below then logs it and no devices are added.
-                            workstation = deviceWorkstation.SingleOrDefault(d => d.WorkstationGuid == device.Guid);
+                            workstation = workstations.SingleOrDefault(d => d.WorkstationGuid == device.Guid);
                         }
                         TreeViewItemType itemType;
                         // A device with a matching workstation is a PC even if its OS is browser.
