@@ -61,16 +61,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 			}
 		}
 
-		private String _OriginalPath = "";
+		private String _originalPath = "";
 		public string OriginalPath
 		{
 			get
 			{
-				return _OriginalPath;
+				return _originalPath;
 			}
 			set
 			{
-				_OriginalPath = value;
+				_originalPath = value;
 				RaisePropertyChanged(nameof(OriginalPath));
 			}
 		}
@@ -90,7 +90,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
 		private string _skipAllFileWithToLongPathToolTip = "";
 		private List<KeyValuePair<String, RestoreFileViewModel>> _withToLongPath;
-		private KeyValuePair<String, RestoreFileViewModel> SelectedFile;
+		private KeyValuePair<String, RestoreFileViewModel> _selectedFile;
 
 		public RestoreLocationType RestoreLocationType { get; set; }
 
@@ -136,8 +136,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 		/// </summary>
 		protected void OnSkipSelectedFileClick()
 		{
-            OnSkipSelectedFile?.Invoke(SelectedFile);
-            _withToLongPath.Remove(SelectedFile);
+            OnSkipSelectedFile?.Invoke(_selectedFile);
+            _withToLongPath.Remove(_selectedFile);
 			if (_withToLongPath.Count > 0)
 				GetNextElement();
 			else
@@ -161,15 +161,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 		{
 			// Takes the first remaining file. With an empty list the default pair has a null
 			// Value, which closes the window.
-			SelectedFile = _withToLongPath.FirstOrDefault();
+			_selectedFile = _withToLongPath.FirstOrDefault();
 
-			if (SelectedFile.Value != null)
+			if (_selectedFile.Value != null)
 			{
-				FilePath = SelectedFile.Key;
+				FilePath = _selectedFile.Key;
 				// The count passed to the tooltip includes the file being shown.
 				SkipAllFileWithToLongPathToolTip = String.Format(Resources.SkipAllFileWithToLongPath, _withToLongPath.Count);
-				OriginalPath = SelectedFile.Value.Hl;
-				FileName = SelectedFile.Value.DisplayName;
+				OriginalPath = _selectedFile.Value.Hl;
+				FileName = _selectedFile.Value.DisplayName;
 			}
 			else
 				OnCloseWindow?.Invoke();

@@ -27,7 +27,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         private bool _isRemoteVersionDeleted;
         private bool _isVersionEnabled = true;
         private bool _isVersionShowed;
-        private RestoreObject _restorObject;
+        private RestoreObject _restoreObject;
         private bool _showFullName;
         private string _thumbnailUrl;
 
@@ -263,10 +263,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         public RestoreObject RestorObject
         {
-            get { return _restorObject; }
+            get { return _restoreObject; }
             set
             {
-                _restorObject = value;
+                _restoreObject = value;
                 RaisePropertyChanged("RestorObject");
                 RaisePropertyChanged("BackupDate");
                 RaisePropertyChanged("DisplayName");

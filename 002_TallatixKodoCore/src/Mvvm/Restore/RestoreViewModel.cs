@@ -46,8 +46,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         private bool _showDeleted;
         private SingleFileExistsViewModel<RestoreViewModel> _singleFileExistsPopupViewModel;
         private TsmExplorerViewModel _tsmExplorerViewModel;
-        private CancellationTokenSource cancellationTokenSource;
-        private List<string> LoadingItemList;
+        private CancellationTokenSource _cancellationTokenSource;
+        private List<string> _loadingItemList;
 
         private bool _isPreviousPageEnabled;
         private bool _isNextPageEnabled;
@@ -72,7 +72,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 PathToLongPopupViewModel = new PathToLongPopupViewModel<RestoreViewModel>(this, new List<KeyValuePair<string, RestoreFileViewModel>>());
                 SelectedPathToLongPopupViewModel = new SelectedPathToLongPopupViewModel<RestoreViewModel>(this);
 
-                LoadingItemList = new List<string>();
+                _loadingItemList = new List<string>();
                 // These are static events, so the handlers stay attached for the life of the
                 // application and collect node guids while children load.
                 DirectoryItemViewModel.ChildsLoading += (string s) => OnChildsLoadingStart(s);
@@ -87,7 +87,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 };
 
                 RestoringPopupViewModel.OnCanceling += CancelRestoring;
-                cancellationTokenSource = new CancellationTokenSource();
+                _cancellationTokenSource = new CancellationTokenSource();
                 RestoreInProgress = false;
 
                 PageSizes = GetPageSizes();
@@ -542,7 +542,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void CancelRestoring()
         {
-            cancellationTokenSource.Cancel();
+            _cancellationTokenSource.Cancel();
             using (var tsmProxy = new ApiProxyService())
             {
                 tsmProxy.Connect();
@@ -635,7 +635,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
             // A fresh source is created for each restore so that a cancel from an earlier run does
             // not stop this one.
-            cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource = new CancellationTokenSource();
             Task.Factory.StartNew(() =>
             {
                 try
@@ -1100,7 +1100,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 // Cancellation is checked only between files, so the file
                                 // currently running finishes first. CancelRestoring also asks the
                                 // service to stop it.
-                                if (cancellationTokenSource.IsCancellationRequested) return;
+                                if (_cancellationTokenSource.IsCancellationRequested) return;
                             }
                             return;
                         }
@@ -1116,7 +1116,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     RestoreInProgress = false;
                 }
 
-            }, cancellationTokenSource.Token).ContinueWith((t) =>
+            }, _cancellationTokenSource.Token).ContinueWith((t) =>
             {
                 // IsCompleted is true for completed, faulted and cancelled tasks alike, so this
                 // cleanup runs after every restore and resets all checkboxes and counters. A fault
@@ -1345,7 +1345,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             if (TsmExplorerViewModel != null)
                 TsmExplorerViewModel.ClearAll();
 
-            LoadingItemList = new List<string>();
+            _loadingItemList = new List<string>();
             LoadingIndicatorVisibility = Visibility.Hidden;
             // Clears the static loading event handlers before the tree is rebuilt.
             DirectoryItemViewModel.ResetEvent();
@@ -1675,8 +1675,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         private void OnChildsLoaded(string guid)
         {
-            LoadingItemList.Remove(guid);
-            if(LoadingItemList.Count == 0)
+            _loadingItemList.Remove(guid);
+            if(_loadingItemList.Count == 0)
             {
                 Application.Current.Dispatcher.Invoke(() => LoadingIndicatorVisibility = Visibility.Hidden);
             }
@@ -1684,7 +1684,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         private void OnChildsLoadingStart(string guid)
         {
-            LoadingItemList.Add(guid);
+            _loadingItemList.Add(guid);
             Application.Current.Dispatcher.Invoke(() => LoadingIndicatorVisibility = Visibility.Visible);
         }
     }

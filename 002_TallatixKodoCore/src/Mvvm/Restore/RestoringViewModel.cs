@@ -241,13 +241,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             RestoreErrorText = string.Format(wordFormByCurrentCulture, errorCount);
         }
 
-        public void UpdateFilesRestored(int numberFilesResotred)
+        public void UpdateFilesRestored(int numberFilesRestored)
         {
             // Stores the count on the data model as well, so it stays in step with the text shown.
-            RestoreDataViewModel.NumberFilesRestored = numberFilesResotred;
+            RestoreDataViewModel.NumberFilesRestored = numberFilesRestored;
             ProgressFiles = string.Format(Resources.NumberFilesOfTotalRestored,
-               numberFilesResotred, RestoreDataViewModel.NumberFilesToRestore,
-               MessageFormatingHealper.GetWordFormByCurrentCulture(numberFilesResotred, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
+               numberFilesRestored, RestoreDataViewModel.NumberFilesToRestore,
+               MessageFormatingHealper.GetWordFormByCurrentCulture(numberFilesRestored, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
     /// </summary>
     public class TsmExplorerViewModel : TreeViewItemViewModel
     {
-        private readonly ViewType _currentViewtype;
+        private readonly ViewType _currentViewType;
         private readonly string _path;
         private DateTime _pointInTime;
         private bool _showDeleted;
@@ -28,7 +28,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             _path = path;
             _showDeleted = showDeleted;
             UseKodoAPI = useKodoAPI;
-            _currentViewtype = currentViewType;
+            _currentViewType = currentViewType;
         }
 
         public void ClearAll()
@@ -110,7 +110,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     var workstations = apiProxyService.GetWorkstations();
 
                     // The lists are fetched first, but nodes are only built for the restore view.
-                    if (_currentViewtype != ViewType.RestoreViewType)
+                    if (_currentViewType != ViewType.RestoreViewType)
                     {
                         return;
                     }
