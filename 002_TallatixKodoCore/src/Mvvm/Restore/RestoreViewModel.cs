@@ -864,9 +864,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         waiterToLongPath.Set();
                                     };
                                 }
-                                catch (Exception bex)
+                                catch (Exception ex)
                                 {
-                                    Log.Error(bex, "ToLong Path dialog error: ");
+                                    Log.Error(ex, "ToLong Path dialog error: ");
                                     waiterToLongPath.Set();
                                     PathToLongPopupViewModel.IsOpened = false;
                                 }
@@ -930,7 +930,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // Iterates in dictionary order. Each file's outcome, whether restored,
                             // skipped or errored, updates the counters before the cancellation
                             // check, so the popup always shows the last file's result.
-                            foreach (var sfile in filesToRestore)
+                            foreach (var fileToRestore in filesToRestore)
                             {
                                 try
                                 {
@@ -942,13 +942,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     {
                                         restore = true;
                                     }
-                                    else if (File.Exists(sfile.Key) && restoreType == RestoreType.DecidePerFile)
+                                    else if (File.Exists(fileToRestore.Key) && restoreType == RestoreType.DecidePerFile)
                                     {
                                         // Reuses the shared waiter. The overwrite and skip
                                         // callbacks are replaced for every file, so they always
                                         // refer to the current file's restore flag.
                                         SingleFileExistsPopupViewModel.IsOpened = true;
-                                        SingleFileExistsPopupViewModel.FilePath = sfile.Key;
+                                        SingleFileExistsPopupViewModel.FilePath = fileToRestore.Key;
 
                                         SingleFileExistsPopupViewModel.OnOverwrite = () =>
                                         {
@@ -964,7 +964,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         waiter.WaitOne();
                                         SingleFileExistsPopupViewModel.IsOpened = false;
                                     }
-                                    else if (File.Exists(sfile.Key) && restoreType == RestoreType.Skip)
+                                    else if (File.Exists(fileToRestore.Key) && restoreType == RestoreType.Skip)
                                     {
                                         restore = false;
                                     }
@@ -974,7 +974,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                         try
                                         {
-                                            string directory = Path.GetDirectoryName(sfile.Key);
+                                            string directory = Path.GetDirectoryName(fileToRestore.Key);
 
                                             // Creates the missing folders one level at a time from
                                             // the root. Skip(1) drops the drive segment, for
@@ -1000,14 +1000,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                             // from. A workstation without a GUID uses the plain
                                             // TSM restore, and one with a GUID is restored through
                                             // that workstation.
-                                            if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSM)//Standard TSM restore.
+                                            if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSM)//Standard TSM restore.
                                             {
-                                                if (sfile.Value.DeviceItemViewModel.Workstation == null ||
+                                                if (fileToRestore.Value.DeviceItemViewModel.Workstation == null ||
                                                     string.IsNullOrEmpty(
-                                                        sfile.Value.DeviceItemViewModel.Workstation.WorkstationGuid))
+                                                        fileToRestore.Value.DeviceItemViewModel.Workstation.WorkstationGuid))
                                                 {
-                                                    restoreResult = tsmProxy.RestoreObject(sfile.Value.RestorObject.ToTsmObjectDto(),
-                                                        sfile.Value.TSMBackupDate, sfile.Key,
+                                                    restoreResult = tsmProxy.RestoreObject(fileToRestore.Value.RestorObject.ToTsmObjectDto(),
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key,
                                                         (i) =>
                                                         {
                                                             // Progress is cumulative across all files, so
@@ -1018,9 +1018,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 }
                                                 else
                                                 {
-                                                    restoreResult = tsmProxy.RestoreObjectFromWorkstation(sfile.Value.DeviceItemViewModel.Workstation,
-                                                        sfile.Value.RestorObject.ToTsmObjectDto(),
-                                                        sfile.Value.TSMBackupDate, sfile.Key,
+                                                    restoreResult = tsmProxy.RestoreObjectFromWorkstation(fileToRestore.Value.DeviceItemViewModel.Workstation,
+                                                        fileToRestore.Value.RestorObject.ToTsmObjectDto(),
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key,
                                                         (i) =>
                                                         {
                                                             restoredBytes += i;
@@ -1029,21 +1029,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 }
                                             }
 
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSMEncrypted)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSMEncrypted)
                                             {
                                                 // An encrypted TSM object is restored only when its
                                                 // device is flagged encrypted. Otherwise
                                                 // restoreResult stays 0 and the file counts as
                                                 // restored.
-                                                if (sfile.Value.DeviceItemViewModel.IsEncrypted)
+                                                if (fileToRestore.Value.DeviceItemViewModel.IsEncrypted)
                                                 {
                                                     // The password is copied onto the restore object
                                                     // because the encrypted service calls take the
                                                     // object itself, not the device.
-                                                    sfile.Value.RestorObject.IsEncrypted = true;
-                                                    sfile.Value.RestorObject.EncryptionPasword = sfile.Value.DeviceItemViewModel.Password;
-                                                    restoreResult = tsmProxy.RestorEncryptedObject(sfile.Value.DeviceItemViewModel.Workstation, sfile.Value.RestorObject,
-                                                        sfile.Value.TSMBackupDate, sfile.Key, (i) =>
+                                                    fileToRestore.Value.RestorObject.IsEncrypted = true;
+                                                    fileToRestore.Value.RestorObject.EncryptionPasword = fileToRestore.Value.DeviceItemViewModel.Password;
+                                                    restoreResult = tsmProxy.RestorEncryptedObject(fileToRestore.Value.DeviceItemViewModel.Workstation, fileToRestore.Value.RestorObject,
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key, (i) =>
                                                         {
                                                             restoredBytes += i;
                                                             RestoringPopupViewModel.UpdateProgessBar(restoredBytes);
@@ -1051,9 +1051,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                                 }
                                             }
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDevice)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDevice)
                                             {
-                                                restoreResult = tsmProxy.DownloadMobileFile(sfile.Value.RestorObject, sfile.Key,
+                                                restoreResult = tsmProxy.DownloadMobileFile(fileToRestore.Value.RestorObject, fileToRestore.Key,
                                                      (i) =>
                                                      {
                                                          restoredBytes += i;
@@ -1061,11 +1061,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                      });
                                             }
 
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDeviceEncrypted)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDeviceEncrypted)
                                             {
-                                                sfile.Value.RestorObject.IsEncrypted = true;
-                                                sfile.Value.RestorObject.EncryptionPasword = sfile.Value.DeviceItemViewModel.Password;
-                                                restoreResult = tsmProxy.DownloadMobileEncryptedFile(sfile.Value.RestorObject, sfile.Key,
+                                                fileToRestore.Value.RestorObject.IsEncrypted = true;
+                                                fileToRestore.Value.RestorObject.EncryptionPasword = fileToRestore.Value.DeviceItemViewModel.Password;
+                                                restoreResult = tsmProxy.DownloadMobileEncryptedFile(fileToRestore.Value.RestorObject, fileToRestore.Key,
                                                      (i) =>
                                                      {
                                                          restoredBytes += i;
@@ -1084,7 +1084,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         }
                                         catch (UnauthorizedAccessException)
                                         {
-                                            Log.Error("UnauthorizedAccess Exception while restoring: {path}", sfile.Value.FullName);
+                                            Log.Error("UnauthorizedAccess Exception while restoring: {path}", fileToRestore.Value.FullName);
                                             errorFileCounter++;
                                         }
                                     }
@@ -1093,7 +1093,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 {
                                     errorFileCounter++;
                                     Log.Error(e,
-                                        "Restore Files error: {path}", sfile.Value.FullName);
+                                        "Restore Files error: {path}", fileToRestore.Value.FullName);
                                 }
                                 RestoringPopupViewModel.UpdateFilesRestored(restoredFileCounter);
                                 RestoringPopupViewModel.UpdateErrorCount(errorFileCounter);
