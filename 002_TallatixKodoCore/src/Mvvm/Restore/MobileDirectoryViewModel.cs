@@ -96,8 +96,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public override List<RestoreFileViewModel> GetCheckedFiles()
         {
 
-            List<Element> Elements;
-            List<RestoreFileViewModel> AllFiles = new List<RestoreFileViewModel>();
+            List<Element> fileElements;
+            List<RestoreFileViewModel> allFiles = new List<RestoreFileViewModel>();
 
             if (IsChecked && !IsLoaded)
             {
@@ -105,13 +105,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 {
                     client.Connect();
                     var elements = client.ListMobileDir(_deviceItemViewModel.DeviceGuid, FullName, _pointInTime, true);
-                    Elements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
-                    // The view models are created on the dispatcher thread, even though AllFiles
+                    fileElements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
+                    // The view models are created on the dispatcher thread, even though allFiles
                     // is a local list.
                     Application.Current.Dispatcher.Invoke(
-                        new Action(() =>
+                        () =>
                         {
-                            foreach (var e in Elements)
+                            foreach (var e in fileElements)
                             {
                                 RestoreSourceType source;
                                 if (_deviceItemViewModel != null &&
@@ -125,10 +125,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     source = RestoreSourceType.MobileDevice;
                                 }
 
-                                AllFiles.Add(new RestoreFileViewModel(_deviceItemViewModel, IsChecked, false, e, e.GetFilespace(), source));
+                                allFiles.Add(new RestoreFileViewModel(_deviceItemViewModel, IsChecked, false, e, e.GetFilespace(), source));
                             }
                         }
-                        ));
+                        );
                 }
             }
 
@@ -136,22 +136,22 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 if (file.IsChecked)
                 {
-                    AllFiles.Add(file);
+                    allFiles.Add(file);
                 }
                 else if (file.FileVersions != null)
                 {
                     RestoreFileViewModel lastVersion = file.GetLastVersion();
                     if (lastVersion != null)
-                        AllFiles.Add(lastVersion);
+                        allFiles.Add(lastVersion);
                 }
             }
 
             foreach (MobileDirectoryViewModel child in Children.OfType<MobileDirectoryViewModel>())
             {
-                AllFiles.AddRange(child.GetCheckedFiles());
+                allFiles.AddRange(child.GetCheckedFiles());
             }
 
-            return AllFiles;
+            return allFiles;
         }
 
         /// <summary>
@@ -160,11 +160,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public override List<DirectoryItemViewModel> GetCheckedTopDirectories()
         {
-            List<DirectoryItemViewModel> Result = new List<DirectoryItemViewModel>();
+            List<DirectoryItemViewModel> result = new List<DirectoryItemViewModel>();
 
             if (IsChecked)
             {
-                Result.Add(this);
+                result.Add(this);
             }
             else
             {
@@ -175,11 +175,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     if (dir == null)
                         continue;
 
-                    Result.AddRange(dir.GetCheckedTopDirectories());
+                    result.AddRange(dir.GetCheckedTopDirectories());
                 }
             }
 
-            return Result;
+            return result;
         }
 
         /// <summary>
@@ -213,12 +213,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     return;
                 }
 
-                Action act = new Action(() =>
+                Action act = () =>
                 {
                     var items = Children.OfType<MobileDirectoryViewModel>().ToList();
                     foreach (var item in items)
                     {
-                        MobileDirectoryViewModel child = item as MobileDirectoryViewModel;
+                        MobileDirectoryViewModel child = item;
 
                         if (child != null && child.Name == dirs[0])
                         {
@@ -239,7 +239,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             }
                         }
                     }
-                });
+                };
 
                 if (IsLoaded)
                 {
@@ -286,8 +286,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         protected override void LoadChildrenSynch()
         {
-            List<Element> Dirs;
-            List<Element> Elements;
+            List<Element> dirElements;
+            List<Element> fileElements;
 
             string operationGUID = Guid.NewGuid().ToString();
             try
@@ -307,24 +307,24 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         if (!ShowDeleted)
                             elements.RemoveAll(f => f.Deleted);
 
-                        Dirs = elements.Where(d => d.Rel == ElementType.DIRECTORY).ToList();
-                        Elements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
+                        dirElements = elements.Where(d => d.Rel == ElementType.DIRECTORY).ToList();
+                        fileElements = elements.Where(d => d.Rel == ElementType.FILE).ToList();
 
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
-                            foreach (var d in Dirs)
+                            foreach (var d in dirElements)
                             {
                                 // The child's server path is this folder's path plus "/" and the
                                 // child's name. New children take this folder's tick state.
                                 Children.Add(new MobileDirectoryViewModel(d.DisplayName, this.FullName + "/" + d.DisplayName, this, _deviceItemViewModel, _pointInTime, this.IsChecked, d.Deleted, ShowDeleted));
                             }
-                        }));
+                        });
                         
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             Files = new ObservableCollection<RestoreFileViewModel>();
 
-                            foreach (var e in Elements)
+                            foreach (var e in fileElements)
                             {
                                 RestoreSourceType source;
                                 if (_deviceItemViewModel != null &&
@@ -346,7 +346,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // built.
                             IsFilesLoaded = true;
                         }
-                        ));
+                        );
 
                     }
                     IsLoaded = true;

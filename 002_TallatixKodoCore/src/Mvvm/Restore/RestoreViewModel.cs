@@ -46,8 +46,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         private bool _showDeleted;
         private SingleFileExistsViewModel<RestoreViewModel> _singleFileExistsPopupViewModel;
         private TsmExplorerViewModel _tsmExplorerViewModel;
-        private CancellationTokenSource cancellationTokenSource;
-        private List<string> LoadingItemList;
+        private CancellationTokenSource _cancellationTokenSource;
+        private List<string> _loadingItemList;
 
         private bool _isPreviousPageEnabled;
         private bool _isNextPageEnabled;
@@ -72,7 +72,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 PathToLongPopupViewModel = new PathToLongPopupViewModel<RestoreViewModel>(this, new List<KeyValuePair<string, RestoreFileViewModel>>());
                 SelectedPathToLongPopupViewModel = new SelectedPathToLongPopupViewModel<RestoreViewModel>(this);
 
-                LoadingItemList = new List<string>();
+                _loadingItemList = new List<string>();
                 // These are static events, so the handlers stay attached for the life of the
                 // application and collect node guids while children load.
                 DirectoryItemViewModel.ChildsLoading += (string s) => OnChildsLoadingStart(s);
@@ -87,8 +87,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 };
 
                 RestoringPopupViewModel.OnCanceling += CancelRestoring;
-                cancellationTokenSource = new CancellationTokenSource();
-                RestorInProgress = false;
+                _cancellationTokenSource = new CancellationTokenSource();
+                RestoreInProgress = false;
 
                 PageSizes = GetPageSizes();
                 TreeViewItemViewModel.TotalPagesChanged += () => OnTotalPagesChange();
@@ -532,7 +532,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 RaisePropertyChanged("TsmExplorerViewModel");
             }
         }
-        internal bool RestorInProgress { get; private set; }
+        internal bool RestoreInProgress { get; private set; }
         protected TsmDirectoryItemViewModel CurrentSelectedTsmDirectoryItemViewModel { get; private set; }
         protected bool UseKodoAPI { get; set; }
 
@@ -542,7 +542,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void CancelRestoring()
         {
-            cancellationTokenSource.Cancel();
+            _cancellationTokenSource.Cancel();
             using (var tsmProxy = new ApiProxyService())
             {
                 tsmProxy.Connect();
@@ -557,11 +557,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public IDictionary<string, RestoreFileViewModel> GetCheckedFileFromDevice(DeviceItemViewModel device, RestoreLocationType restoreLocation)
         {
-            var file = new Dictionary<string, RestoreFileViewModel>();
+            var checkedFiles = new Dictionary<string, RestoreFileViewModel>();
             if (device.Workstation != null && !UseKodoAPI)
             {
-                var Drives = device.Children.OfType<DriveItemViewModel>().ToList();
-                foreach (var drive in Drives)
+                var drives = device.Children.OfType<DriveItemViewModel>().ToList();
+                foreach (var drive in drives)
                 {
                     var files = new List<RestoreFileViewModel>();
                     files.AddRange(drive.GetCheckedFiles());
@@ -584,13 +584,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         {
 
                             foreach (RestoreFileViewModel f in group)
-                                file.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_HH-mm-ss}" + f.Name, f);
+                                checkedFiles.Add(restoreLocationInfo.directoryPath + $"{f.BackupDate:yyyy-MM-dd_HH-mm-ss}" + f.Name, f);
                         }
-                        else file.Add(restoreLocationInfo.directoryPath + singleFile.Name, singleFile);
+                        else checkedFiles.Add(restoreLocationInfo.directoryPath + singleFile.Name, singleFile);
 
                     }
                 }
-                return file;
+                return checkedFiles;
             }
             else
             {
@@ -604,15 +604,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     foreach (var f in files)
                     {
                         var restoreLocationInfo = GetMobileTargetDiskPath(f, restoreLocation, additionaldirs);
-                        if (!file.Any(c => c.Key.Equals(restoreLocationInfo.directoryPath + f.Name, StringComparison.CurrentCultureIgnoreCase)))
+                        if (!checkedFiles.Any(c => c.Key.Equals(restoreLocationInfo.directoryPath + f.Name, StringComparison.CurrentCultureIgnoreCase)))
                         {
-                            file.Add(restoreLocationInfo.directoryPath + f.Name, f);
+                            checkedFiles.Add(restoreLocationInfo.directoryPath + f.Name, f);
                         }
 
                     }
                 }
             }
-            return file;
+            return checkedFiles;
         }
 
         /// <summary>
@@ -635,17 +635,17 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
             // A fresh source is created for each restore so that a cancel from an earlier run does
             // not stop this one.
-            cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource = new CancellationTokenSource();
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    RestorInProgress = true;
-                    int restoredShare = 0;
+                    RestoreInProgress = true;
+                    int restoredFileCounter = 0;
                     using (var tsmProxy = new ApiProxyService())
                     {
                         tsmProxy.Connect();
-                        int filesToRestoreCount = 0;
+                        int existingFilesCount = 0;
 
                         // Checked search results are collected first. Their target folder is built
                         // from the object's filespace and high-level path, or from the chosen
@@ -655,16 +655,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             var listOfCheckedFilesFromViewModel = DirectoryContentViewModel.GetCheckedFile();
                             if (listOfCheckedFilesFromViewModel != null && listOfCheckedFilesFromViewModel.Count > 0)
                             {
-                                foreach (var Selectedfile in listOfCheckedFilesFromViewModel)
+                                foreach (var selectedFile in listOfCheckedFilesFromViewModel)
                                 {
                                     string directoryPath = string.Empty;
                                     // An encrypted device with no password asks for one. If the
                                     // dialog is cancelled and the password stays empty, the file
                                     // is left out of the restore.
-                                    if (Selectedfile.DeviceItemViewModel != null && Selectedfile.DeviceItemViewModel.IsEncrypted && string.IsNullOrEmpty(Selectedfile.DeviceItemViewModel.Password))
+                                    if (selectedFile.DeviceItemViewModel != null && selectedFile.DeviceItemViewModel.IsEncrypted && string.IsNullOrEmpty(selectedFile.DeviceItemViewModel.Password))
                                     {
-                                        ShowGetPasswordDialog(Selectedfile.DeviceItemViewModel, waiter);
-                                        if (string.IsNullOrEmpty(Selectedfile.DeviceItemViewModel.Password))
+                                        ShowGetPasswordDialog(selectedFile.DeviceItemViewModel, waiter);
+                                        if (string.IsNullOrEmpty(selectedFile.DeviceItemViewModel.Password))
                                             continue;
                                     }
                                     if (restoreLocation == RestoreLocationType.OriginalLocation)
@@ -673,14 +673,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         // letter, so the system drive is used instead. For
                                         // example, system directory C:\Windows gives "C", and the
                                         // path becomes C:<Hl>\.
-                                        if (string.IsNullOrEmpty(Selectedfile.RestorObject.FileSpace) || Selectedfile.RestorObject.FileSpace == "\\")
+                                        if (string.IsNullOrEmpty(selectedFile.RestorObject.FileSpace) || selectedFile.RestorObject.FileSpace == "\\")
                                         {
                                             var drive = Path.GetPathRoot(Environment.SystemDirectory).Replace(":\\", "");
-                                            directoryPath = $"{drive}:{Selectedfile.RestorObject.Hl}\\";
+                                            directoryPath = $"{drive}:{selectedFile.RestorObject.Hl}\\";
                                         }
                                         else
                                         {
-                                            directoryPath = $"{Selectedfile.RestorObject.FileSpace}:{Selectedfile.RestorObject.Hl}\\";
+                                            directoryPath = $"{selectedFile.RestorObject.FileSpace}:{selectedFile.RestorObject.Hl}\\";
                                         }
                                     }
                                     else if (restoreLocation == RestoreLocationType.Desktop)
@@ -695,9 +695,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     // duplicates are dropped. The comparison ignores case because
                                     // Windows paths are case-insensitive, and a plain dictionary
                                     // Add would throw on an exact duplicate key.
-                                    if (!filesToRestore.Any(c => c.Key.Equals(directoryPath + Selectedfile.RestorObject.Ll, StringComparison.CurrentCultureIgnoreCase)))
+                                    if (!filesToRestore.Any(c => c.Key.Equals(directoryPath + selectedFile.RestorObject.Ll, StringComparison.CurrentCultureIgnoreCase)))
                                     {
-                                        filesToRestore.Add(directoryPath + Selectedfile.RestorObject.Ll, Selectedfile);
+                                        filesToRestore.Add(directoryPath + selectedFile.RestorObject.Ll, selectedFile);
                                     }
                                 }
                             }
@@ -706,13 +706,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         // using the same case-insensitive first-wins rule.
                         foreach (var device in TsmExplorerViewModel.Children.OfType<RootItemViewModel>())
                         {
-                            IDictionary<string, RestoreFileViewModel> file = new Dictionary<string, RestoreFileViewModel>();
+                            IDictionary<string, RestoreFileViewModel> deviceFiles = new Dictionary<string, RestoreFileViewModel>();
                             if (device is DeviceItemViewModel)
                             {
-                                file = GetCheckedFileFromDevice(device as DeviceItemViewModel, restoreLocation);
+                                deviceFiles = GetCheckedFileFromDevice(device as DeviceItemViewModel, restoreLocation);
                             }
 
-                            foreach (var f in file)
+                            foreach (var f in deviceFiles)
                             {
                                 if (!filesToRestore.Any(c => c.Key.Equals(f.Key, StringComparison.CurrentCultureIgnoreCase)))
                                 {
@@ -723,7 +723,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // The password prompt for a device comes after its files are already
                             // added. Cancelling it only moves on to the next device, and the files
                             // stay in the list.
-                            if (device.IsEncrypted && file.Count > 0 && string.IsNullOrEmpty(device.Password))
+                            if (device.IsEncrypted && deviceFiles.Count > 0 && string.IsNullOrEmpty(device.Password))
                             {
                                 if (device is DeviceItemViewModel)
                                 {
@@ -850,13 +850,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                     // Each too-long file is moved to a shorter key under the
                                     // chosen folder. The new key is computed before the old one is
-                                    // removed, so the uniqueness check in SetShorterRestorPath
+                                    // removed, so the uniqueness check in SetShorterRestorePath
                                     // still sees the old entry.
                                     PathToLongPopupViewModel.OnChangePath = () =>
                                     {
                                         foreach (var tooLongFile in withToLongPath)
                                         {
-                                            var newPath = SetShorterRestorPath(tooLongFile, filesToRestore, restorePath,
+                                            var newPath = SetShorterRestorePath(tooLongFile, filesToRestore, restorePath,
                                                 restoreLocation);
                                             filesToRestore.Remove(tooLongFile.Key);
                                             filesToRestore[newPath] = tooLongFile.Value;
@@ -864,9 +864,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         waiterToLongPath.Set();
                                     };
                                 }
-                                catch (Exception bex)
+                                catch (Exception ex)
                                 {
-                                    Log.Error(bex, "ToLong Path dialog error: ");
+                                    Log.Error(ex, "ToLong Path dialog error: ");
                                     waiterToLongPath.Set();
                                     PathToLongPopupViewModel.IsOpened = false;
                                 }
@@ -878,10 +878,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         // Counts targets that already exist on disk. The dialog only opens when at
                         // least one exists and the restore was not cancelled.
-                        filesToRestoreCount = filesToRestore.Count(f => File.Exists(f.Key));
-                        if (filesToRestoreCount > 0 && restoreType != RestoreType.Cancel)
+                        existingFilesCount = filesToRestore.Count(f => File.Exists(f.Key));
+                        if (existingFilesCount > 0 && restoreType != RestoreType.Cancel)
                         {
-                            FilesExistPopupViewModel.NumberOfExistingFiles = filesToRestoreCount;
+                            FilesExistPopupViewModel.NumberOfExistingFiles = existingFilesCount;
                             FilesExistPopupViewModel.IsOpened = true;
                             FilesExistPopupViewModel.OnOverwrite = () =>
                             {
@@ -930,7 +930,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                             // Iterates in dictionary order. Each file's outcome, whether restored,
                             // skipped or errored, updates the counters before the cancellation
                             // check, so the popup always shows the last file's result.
-                            foreach (var sfile in filesToRestore)
+                            foreach (var fileToRestore in filesToRestore)
                             {
                                 try
                                 {
@@ -942,13 +942,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                     {
                                         restore = true;
                                     }
-                                    else if (File.Exists(sfile.Key) && restoreType == RestoreType.DecidePerFile)
+                                    else if (File.Exists(fileToRestore.Key) && restoreType == RestoreType.DecidePerFile)
                                     {
                                         // Reuses the shared waiter. The overwrite and skip
                                         // callbacks are replaced for every file, so they always
                                         // refer to the current file's restore flag.
                                         SingleFileExistsPopupViewModel.IsOpened = true;
-                                        SingleFileExistsPopupViewModel.FilePath = sfile.Key;
+                                        SingleFileExistsPopupViewModel.FilePath = fileToRestore.Key;
 
                                         SingleFileExistsPopupViewModel.OnOverwrite = () =>
                                         {
@@ -964,7 +964,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         waiter.WaitOne();
                                         SingleFileExistsPopupViewModel.IsOpened = false;
                                     }
-                                    else if (File.Exists(sfile.Key) && restoreType == RestoreType.Skip)
+                                    else if (File.Exists(fileToRestore.Key) && restoreType == RestoreType.Skip)
                                     {
                                         restore = false;
                                     }
@@ -974,7 +974,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                         try
                                         {
-                                            string directory = Path.GetDirectoryName(sfile.Key);
+                                            string directory = Path.GetDirectoryName(fileToRestore.Key);
 
                                             // Creates the missing folders one level at a time from
                                             // the root. Skip(1) drops the drive segment, for
@@ -1000,14 +1000,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                             // from. A workstation without a GUID uses the plain
                                             // TSM restore, and one with a GUID is restored through
                                             // that workstation.
-                                            if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSM)//Standard TSM restore.
+                                            if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSM)//Standard TSM restore.
                                             {
-                                                if (sfile.Value.DeviceItemViewModel.Workstation == null ||
+                                                if (fileToRestore.Value.DeviceItemViewModel.Workstation == null ||
                                                     string.IsNullOrEmpty(
-                                                        sfile.Value.DeviceItemViewModel.Workstation.WorkstationGuid))
+                                                        fileToRestore.Value.DeviceItemViewModel.Workstation.WorkstationGuid))
                                                 {
-                                                    restoreResult = tsmProxy.RestoreObject(sfile.Value.RestorObject.ToTsmObjectDto(),
-                                                        sfile.Value.TSMBackupDate, sfile.Key,
+                                                    restoreResult = tsmProxy.RestoreObject(fileToRestore.Value.RestorObject.ToTsmObjectDto(),
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key,
                                                         (i) =>
                                                         {
                                                             // Progress is cumulative across all files, so
@@ -1018,9 +1018,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 }
                                                 else
                                                 {
-                                                    restoreResult = tsmProxy.RestoreObjectFromWorkstation(sfile.Value.DeviceItemViewModel.Workstation,
-                                                        sfile.Value.RestorObject.ToTsmObjectDto(),
-                                                        sfile.Value.TSMBackupDate, sfile.Key,
+                                                    restoreResult = tsmProxy.RestoreObjectFromWorkstation(fileToRestore.Value.DeviceItemViewModel.Workstation,
+                                                        fileToRestore.Value.RestorObject.ToTsmObjectDto(),
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key,
                                                         (i) =>
                                                         {
                                                             restoredBytes += i;
@@ -1029,21 +1029,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 }
                                             }
 
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSMEncrypted)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.TSMEncrypted)
                                             {
                                                 // An encrypted TSM object is restored only when its
                                                 // device is flagged encrypted. Otherwise
                                                 // restoreResult stays 0 and the file counts as
                                                 // restored.
-                                                if (sfile.Value.DeviceItemViewModel.IsEncrypted)
+                                                if (fileToRestore.Value.DeviceItemViewModel.IsEncrypted)
                                                 {
                                                     // The password is copied onto the restore object
                                                     // because the encrypted service calls take the
                                                     // object itself, not the device.
-                                                    sfile.Value.RestorObject.IsEncrypted = true;
-                                                    sfile.Value.RestorObject.EncryptionPasword = sfile.Value.DeviceItemViewModel.Password;
-                                                    restoreResult = tsmProxy.RestorEncryptedObject(sfile.Value.DeviceItemViewModel.Workstation, sfile.Value.RestorObject,
-                                                        sfile.Value.TSMBackupDate, sfile.Key, (i) =>
+                                                    fileToRestore.Value.RestorObject.IsEncrypted = true;
+                                                    fileToRestore.Value.RestorObject.EncryptionPasword = fileToRestore.Value.DeviceItemViewModel.Password;
+                                                    restoreResult = tsmProxy.RestorEncryptedObject(fileToRestore.Value.DeviceItemViewModel.Workstation, fileToRestore.Value.RestorObject,
+                                                        fileToRestore.Value.TSMBackupDate, fileToRestore.Key, (i) =>
                                                         {
                                                             restoredBytes += i;
                                                             RestoringPopupViewModel.UpdateProgessBar(restoredBytes);
@@ -1051,9 +1051,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                                                 }
                                             }
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDevice)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDevice)
                                             {
-                                                restoreResult = tsmProxy.DownloadMobileFile(sfile.Value.RestorObject, sfile.Key,
+                                                restoreResult = tsmProxy.DownloadMobileFile(fileToRestore.Value.RestorObject, fileToRestore.Key,
                                                      (i) =>
                                                      {
                                                          restoredBytes += i;
@@ -1061,11 +1061,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                      });
                                             }
 
-                                            else if (sfile.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDeviceEncrypted)
+                                            else if (fileToRestore.Value.RestorObject.RestoreSourceType == RestoreSourceType.MobileDeviceEncrypted)
                                             {
-                                                sfile.Value.RestorObject.IsEncrypted = true;
-                                                sfile.Value.RestorObject.EncryptionPasword = sfile.Value.DeviceItemViewModel.Password;
-                                                restoreResult = tsmProxy.DownloadMobileEncryptedFile(sfile.Value.RestorObject, sfile.Key,
+                                                fileToRestore.Value.RestorObject.IsEncrypted = true;
+                                                fileToRestore.Value.RestorObject.EncryptionPasword = fileToRestore.Value.DeviceItemViewModel.Password;
+                                                restoreResult = tsmProxy.DownloadMobileEncryptedFile(fileToRestore.Value.RestorObject, fileToRestore.Key,
                                                      (i) =>
                                                      {
                                                          restoredBytes += i;
@@ -1080,27 +1080,27 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                                 errorFileCounter++;
                                             }
                                             else
-                                                restoredShare++;
+                                                restoredFileCounter++;
                                         }
                                         catch (UnauthorizedAccessException)
                                         {
-                                            Serilog.Log.Error("UnauthorizedAccess Exception while restoring: {path}", sfile.Value.FullName);
+                                            Log.Error("UnauthorizedAccess Exception while restoring: {path}", fileToRestore.Value.FullName);
                                             errorFileCounter++;
                                         }
                                     }
                                 }
-                                catch (System.Exception e)
+                                catch (Exception e)
                                 {
                                     errorFileCounter++;
                                     Log.Error(e,
-                                        "Restore Files error: {path}", sfile.Value.FullName);
+                                        "Restore Files error: {path}", fileToRestore.Value.FullName);
                                 }
-                                RestoringPopupViewModel.UpdateFilesRestored(restoredShare);
+                                RestoringPopupViewModel.UpdateFilesRestored(restoredFileCounter);
                                 RestoringPopupViewModel.UpdateErrorCount(errorFileCounter);
                                 // Cancellation is checked only between files, so the file
                                 // currently running finishes first. CancelRestoring also asks the
                                 // service to stop it.
-                                if (cancellationTokenSource.IsCancellationRequested) return;
+                                if (_cancellationTokenSource.IsCancellationRequested) return;
                             }
                             return;
                         }
@@ -1113,10 +1113,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 {
                     // Cleared on every exit, including early returns and exceptions, so a new
                     // restore can start.
-                    RestorInProgress = false;
+                    RestoreInProgress = false;
                 }
 
-            }, cancellationTokenSource.Token).ContinueWith((t) =>
+            }, _cancellationTokenSource.Token).ContinueWith((t) =>
             {
                 // IsCompleted is true for completed, faulted and cancelled tasks alike, so this
                 // cleanup runs after every restore and resets all checkboxes and counters. A fault
@@ -1241,7 +1241,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// or the system drive when none is set. Otherwise, it is the chosen folder plus the path
         /// from the checked base directory down.
         /// </summary>
-        protected RestoreLocationInfo GetTSMTargetDiskPath(RestoreFileViewModel file, RestoreLocationType restoreLocation, DriveItemViewModel driver, List<DirectoryItemViewModel> baseDirs)
+        protected RestoreLocationInfo GetTSMTargetDiskPath(RestoreFileViewModel file, RestoreLocationType restoreLocation, DriveItemViewModel driveItem, List<DirectoryItemViewModel> baseDirs)
         {
             var tsmBaseDirs = baseDirs.Cast<TsmDirectoryItemViewModel>().ToList();
             RestoreLocationInfo restoreLocationInfo = new RestoreLocationInfo();
@@ -1267,7 +1267,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 string basePath = string.Empty;
                 // If the drive's children were never loaded, there are no base directories to
                 // match, so the whole Hl is kept under the chosen folder.
-                if (!driver.IsLoaded)
+                if (!driveItem.IsLoaded)
                 {
                     basePath = file.Hl;
                 }
@@ -1345,7 +1345,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             if (TsmExplorerViewModel != null)
                 TsmExplorerViewModel.ClearAll();
 
-            LoadingItemList = new List<string>();
+            _loadingItemList = new List<string>();
             LoadingIndicatorVisibility = Visibility.Hidden;
             // Clears the static loading event handlers before the tree is rebuilt.
             DirectoryItemViewModel.ResetEvent();
@@ -1421,25 +1421,25 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 Task.Factory.StartNew(() =>
                 {
                     var resultList = new ObservableCollection<RestoreFileViewModel>();
-                    var deviceItem = TsmExplorerViewModel.Children.OfType<DeviceItemViewModel>();
+                    var devices = TsmExplorerViewModel.Children.OfType<DeviceItemViewModel>();
 
                     //Check for workstation and encryption flag
                     using (var tsmProxy = new ApiProxyService())
                     {
-                        foreach (var DI in deviceItem)
+                        foreach (var device in devices)
                         {
                             // Connect is called again for each device on the same proxy.
                             tsmProxy.Connect();
-                            if (DI.Workstation != null)
+                            if (device.Workstation != null)
                             {
-                                if (DI.IsEncrypted)
+                                if (device.IsEncrypted)
                                 {
-                                    var res = tsmProxy.SearchKodoFile(searchValue, DI.DeviceGuid, false);
+                                    var res = tsmProxy.SearchKodoFile(searchValue, device.DeviceGuid, false);
                                     if (res != null)
                                     {
                                         foreach (var f in res)
                                         {
-                                            resultList.Add(new RestoreFileViewModel(DI, false, true, f, f.GetFilespace(),
+                                            resultList.Add(new RestoreFileViewModel(device, false, true, f, f.GetFilespace(),
                                                 RestoreSourceType.TSMEncrypted));
                                         }
                                     }
@@ -1447,18 +1447,18 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                 }
                                 else
                                 {
-                                    var workstationDrives = tsmProxy.GetFileSpacesForWorkstation(DI.Workstation);
+                                    var workstationDrives = tsmProxy.GetFileSpacesForWorkstation(device.Workstation);
                                     foreach (string drive in workstationDrives)
                                     {
                                         tsmProxy.SearchFileFromWorkstation(drive, "*" + searchValue + "*",
-                                            PointInTime, DI.Workstation).ForEach(d => resultList.Add(new RestoreFileViewModel(DI, false, true, d)));
+                                            PointInTime, device.Workstation).ForEach(d => resultList.Add(new RestoreFileViewModel(device, false, true, d)));
                                     }
                                 }
 
                             }
                             else
                             {
-                                var res = tsmProxy.SearchKodoFile(searchValue, DI.DeviceGuid, false);
+                                var res = tsmProxy.SearchKodoFile(searchValue, device.DeviceGuid, false);
                                 if (res != null)
                                 {
                                     foreach (var f in res)
@@ -1467,14 +1467,14 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                         // A mobile device's source type follows the device's own
                                         // encryption flag, so that the restore picks the
                                         // decrypting download.
-                                        if (DI.Device != null && DI.Device.Encrypted)
+                                        if (device.Device != null && device.Device.Encrypted)
                                         {
                                             restoreSourceType = RestoreSourceType.MobileDeviceEncrypted;
                                         }
                                         else
                                             restoreSourceType = RestoreSourceType.MobileDevice;
 
-                                        resultList.Add(new RestoreFileViewModel(DI, false, true, f, "", restoreSourceType));
+                                        resultList.Add(new RestoreFileViewModel(device, false, true, f, "", restoreSourceType));
                                     }
                                 }
                             }
@@ -1567,34 +1567,34 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// report(1).pdf, report(2).pdf. On any error, or when no dictionary or file is given, the
         /// original key is returned unchanged.
         /// </summary>
-        private string SetShorterRestorPath(KeyValuePair<string, RestoreFileViewModel> SelectedFile, IDictionary<string, RestoreFileViewModel> FileToRestore,
-            string SelectedPath, RestoreLocationType RestoreLocationType)
+        private string SetShorterRestorePath(KeyValuePair<string, RestoreFileViewModel> selectedFile, IDictionary<string, RestoreFileViewModel> filesToRestore,
+            string selectedPath, RestoreLocationType restoreLocationType)
         {
             try
             {
-                if (FileToRestore != null)
+                if (filesToRestore != null)
                 {
-                    var restorePath = SelectedFile.Key;
-                    if (SelectedFile.Value != null)
+                    var restorePath = selectedFile.Key;
+                    if (selectedFile.Value != null)
                     {
-                        var root = System.IO.Path.GetPathRoot(restorePath);
-                        var fileNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(restorePath);
-                        var fileExtension = System.IO.Path.GetExtension(restorePath);
-                        var restoreDirectory = System.IO.Path.GetDirectoryName(restorePath);
+                        var root = Path.GetPathRoot(restorePath);
+                        var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(restorePath);
+                        var fileExtension = Path.GetExtension(restorePath);
+                        var restoreDirectory = Path.GetDirectoryName(restorePath);
                         StringBuilder groupKeyBuilder = new StringBuilder();
                         string groupKey = "";
 
-                        // Desktop and a different location both use SelectedPath, which for a
+                        // Desktop and a different location both use selectedPath, which for a
                         // desktop restore is the desktop path with a trailing separator.
-                        switch (RestoreLocationType)
+                        switch (restoreLocationType)
                         {
                             case RestoreLocationType.Desktop:
-                                groupKeyBuilder.Append(SelectedPath);
+                                groupKeyBuilder.Append(selectedPath);
                                 groupKeyBuilder.Append(Path.DirectorySeparatorChar);
                                 break;
 
                             case RestoreLocationType.DifferentLocation:
-                                groupKeyBuilder.Append(SelectedPath);
+                                groupKeyBuilder.Append(selectedPath);
                                 groupKeyBuilder.Append(Path.DirectorySeparatorChar);
                                 break;
 
@@ -1610,7 +1610,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         int autonumber = 1;
                         var directoryNameAndFileName = fileNameWithoutExtension + fileExtension;
-                        while (FileToRestore.ContainsKey(groupKey + directoryNameAndFileName))
+                        while (filesToRestore.ContainsKey(groupKey + directoryNameAndFileName))
                         {
                             StringBuilder newGroupKeyBuilder = new StringBuilder();
                             newGroupKeyBuilder.Append(fileNameWithoutExtension).Append("(").Append(autonumber.ToString()).Append(")").Append(fileExtension);
@@ -1625,7 +1625,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 Log.Error(e, "ChangeRestoredPathToShorter error:");
             }
-            return SelectedFile.Key;
+            return selectedFile.Key;
         }
 
         /// <summary>
@@ -1675,8 +1675,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         private void OnChildsLoaded(string guid)
         {
-            LoadingItemList.Remove(guid);
-            if(LoadingItemList.Count == 0)
+            _loadingItemList.Remove(guid);
+            if(_loadingItemList.Count == 0)
             {
                 Application.Current.Dispatcher.Invoke(() => LoadingIndicatorVisibility = Visibility.Hidden);
             }
@@ -1684,7 +1684,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         private void OnChildsLoadingStart(string guid)
         {
-            LoadingItemList.Add(guid);
+            _loadingItemList.Add(guid);
             Application.Current.Dispatcher.Invoke(() => LoadingIndicatorVisibility = Visibility.Visible);
         }
     }

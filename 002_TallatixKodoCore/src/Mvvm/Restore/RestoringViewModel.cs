@@ -42,7 +42,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             CancelClick = new RelayCommand(OnCancelClick);
             // The opening handler reads RestoreDataViewModel, so it must be assigned, e.g. by
             // ResetRestoringView, before the dialog opens.
-            OnOpening += new EventHandler(RestoringViewModel_OnOpening);
+            OnOpening += RestoringViewModel_OnOpening;
         }
 
         public ICommand CancelClick { get; set; }
@@ -106,7 +106,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             }
         }
 
-        public System.Action OnCanceling;
+        public Action OnCanceling;
 
         public long ProgressBarByte
         {
@@ -228,7 +228,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void SetEndOfWork()
         {
-            ProgressPercent = $"{100} %";
+            ProgressPercent = "100 %";
             ProgressBarByte = RestoreDataViewModel.BytesToRestore;
         }
 
@@ -238,16 +238,16 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             // The culture helper picks between the singular and two plural forms by count; the
             // chosen text is then used as a format string with the count as its argument.
             var wordFormByCurrentCulture = MessageFormatingHealper.GetWordFormByCurrentCulture(errorCount, Resources.RestoreErrorTextSingular, Resources.RestoreErrorTextPlural1, Resources.RestoreErrorTextPlural2);
-            RestoreErrorText = $"{string.Format(wordFormByCurrentCulture, errorCount)}";
+            RestoreErrorText = string.Format(wordFormByCurrentCulture, errorCount);
         }
 
-        public void UpdateFilesRestored(int numberFilesResotred)
+        public void UpdateFilesRestored(int numberFilesRestored)
         {
             // Stores the count on the data model as well, so it stays in step with the text shown.
-            RestoreDataViewModel.NumberFilesRestored = numberFilesResotred;
+            RestoreDataViewModel.NumberFilesRestored = numberFilesRestored;
             ProgressFiles = string.Format(Resources.NumberFilesOfTotalRestored,
-               numberFilesResotred, RestoreDataViewModel.NumberFilesToRestore,
-               MessageFormatingHealper.GetWordFormByCurrentCulture(numberFilesResotred, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
+               numberFilesRestored, RestoreDataViewModel.NumberFilesToRestore,
+               MessageFormatingHealper.GetWordFormByCurrentCulture(numberFilesRestored, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
         }
 
         /// <summary>
@@ -265,21 +265,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 // 99.9 shows as 99.
                 ProgressPercent = $"{(int)(bytesRestored / (float)RestoreDataViewModel.BytesToRestore * 100f)} %";
                 ProgressBytes = string.Format(Resources.KbRestoredOfTotal, FileHelper.ConvertBytesToKb(bytesRestored), FileHelper.ConvertBytesToKb(RestoreDataViewModel.BytesToRestore));
-                var timeSpan = DateTime.Now - _restoreStartTime;
-                double num = 0.0;
+                var elapsed = DateTime.Now - _restoreStartTime;
+                double bytesPerMillisecond = 0.0;
                 // No time elapsed or nothing restored yet gives no rate, so the remaining time
                 // keeps its previous text.
-                if (timeSpan.TotalMilliseconds != 0.0)
+                if (elapsed.TotalMilliseconds != 0.0)
                 {
                     // Rate in bytes per millisecond since ResetProgressBar; e.g. 5000 bytes in
                     // 1000 ms is 5, leaving 5000 bytes about 1000 ms.
-                    num = bytesRestored / timeSpan.TotalMilliseconds;
-                    if (num != 0.0)
+                    bytesPerMillisecond = bytesRestored / elapsed.TotalMilliseconds;
+                    if (bytesPerMillisecond != 0.0)
                     {
-                        var timeSpan2 = TimeSpan.FromMilliseconds((double)(RestoreDataViewModel.BytesToRestore - bytesRestored) / num);
+                        var timeRemaining = TimeSpan.FromMilliseconds((RestoreDataViewModel.BytesToRestore - bytesRestored) / bytesPerMillisecond);
                         // Only hours, minutes and seconds are shown, so an estimate of a day or
                         // more drops the days.
-                        ProgressTimeRemaining = $"{timeSpan2.Hours:D2}:{timeSpan2.Minutes:D2}:{timeSpan2.Seconds:D2}";
+                        ProgressTimeRemaining = $"{timeRemaining.Hours:D2}:{timeRemaining.Minutes:D2}:{timeRemaining.Seconds:D2}";
                     }
                 }
             }
@@ -294,8 +294,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             IsCancelVisible = true;
             ErrorCount = 0;
             RestoreErrorText = "";
-            ProgressPercent = $"{0} %";
-            ProgressTimeRemaining = $"{0:D2}:{0:D2}:{0:D2}";
+            ProgressPercent = "0 %";
+            ProgressTimeRemaining = "00:00:00";
             ProgressBytes = string.Format(Resources.KbRestoredOfTotal, "0 KB", FileHelper.ConvertBytesToKb(RestoreDataViewModel.BytesToRestore));
             ProgressFiles = string.Format(Resources.NumberFilesOfTotalRestored, 0, RestoreDataViewModel.NumberFilesToRestore, MessageFormatingHealper.GetWordFormByCurrentCulture(0, Resources.FileSingular, Resources.FilePlural1, Resources.FilePlural2));
         }

@@ -25,12 +25,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             {
                 OnSkip();
             });
-            OnOpening += new EventHandler(FileExistsPopupViewModel_OnOpening);
+            OnOpening += FileExistsPopupViewModel_OnOpening;
         }
 
-        public System.Action OnOverwrite;
+        public Action OnOverwrite;
 
-        public System.Action OnSkip;
+        public Action OnSkip;
         public string FilePath
         {
             get

@@ -17,7 +17,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
     /// </summary>
     public class TsmExplorerViewModel : TreeViewItemViewModel
     {
-        private readonly ViewType _currentViewtype;
+        private readonly ViewType _currentViewType;
         private readonly string _path;
         private DateTime _pointInTime;
         private bool _showDeleted;
@@ -28,7 +28,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
             _path = path;
             _showDeleted = showDeleted;
             UseKodoAPI = useKodoAPI;
-            _currentViewtype = currentViewType;
+            _currentViewType = currentViewType;
         }
 
         public void ClearAll()
@@ -38,7 +38,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 treeViewItemViewModel.ClearAll();
             }
             // Children is bound to the view, so clearing goes through the UI thread.
-            Application.Current.Dispatcher.Invoke(delegate ()
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 Children.Clear();
             });
@@ -47,7 +47,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public void PointInTimeHasChanged(DateTime pointInTime)
         {
             _pointInTime = pointInTime;
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(pointInTime, _showDeleted, PageSize);
             });
@@ -55,7 +55,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         public void PageSizeHasChanged()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, _showDeleted, PageSize);
             });
@@ -67,7 +67,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         /// </summary>
         public void PageNumberHasChanged()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, _showDeleted, PageSize);
             });
@@ -75,7 +75,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
         public void RefreshView()
         {
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.UpdateTreeView(null);
             });
@@ -84,7 +84,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
         public void ShowDeletedChanged(bool showDeleted)
         {
             _showDeleted = showDeleted;
-            Children.OfType<RootItemViewModel>().ToList().ForEach(delegate (RootItemViewModel d)
+            Children.OfType<RootItemViewModel>().ToList().ForEach(d =>
             {
                 d.RefreshView(_pointInTime, showDeleted, PageSize);
             });
@@ -107,10 +107,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                                      .OrderBy(s => s.DeviceOS)
                                      .ThenBy(s => s.Name).ToList();
 
-                    var deviceWorkstation = apiProxyService.GetWorkstations();
+                    var workstations = apiProxyService.GetWorkstations();
 
                     // The lists are fetched first, but nodes are only built for the restore view.
-                    if (_currentViewtype != ViewType.RestoreViewType)
+                    if (_currentViewType != ViewType.RestoreViewType)
                     {
                         return;
                     }
@@ -121,11 +121,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                     foreach (DeviceListRecordForDevice device in kodoDeviceList)
                     {
                         Workstation workstation = null;
-                        if (deviceWorkstation != null)
+                        if (workstations != null)
                         {
                             // SingleOrDefault throws if two workstations share a GUID; the catch
                             // below then logs it and no devices are added.
-                            workstation = deviceWorkstation.SingleOrDefault(d => d.WorkstationGuid == device.Guid);
+                            workstation = workstations.SingleOrDefault(d => d.WorkstationGuid == device.Guid);
                         }
                         TreeViewItemType itemType;
                         // A device with a matching workstation is a PC even if its OS is browser.
@@ -157,7 +157,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
 
                         // Queued without waiting, so devices appear in order after this method
                         // returns.
-                        Application.Current.Dispatcher.BeginInvoke(new System.Action(() => Children.Add(deviceItemViewModel)));
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => Children.Add(deviceItemViewModel)));
                     }
                 }
             }
