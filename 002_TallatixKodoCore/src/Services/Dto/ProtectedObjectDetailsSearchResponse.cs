@@ -55,7 +55,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
         /// </summary>
         private Element ToElementHelper()
         {
-            var e = new Element
+            var element = new Element
             {
                 Deleted = Deleted.Value,
                 Directory = this.Directory,
@@ -66,36 +66,36 @@ namespace Tallatix.Kodo.Core.Services.Dto
             // name gets a leading dot while DisplayName keeps the plain name.
             if (this.LastVersion == null)
             {
-                e.CreationTime = 0;
-                e.ElementSize = 0;
-                e.FileId = this.Guid;
-                e.Guid = null;
-                e.HashCode = DirectoryHashCode;
-                e.LastWriteTime = 0;
-                e.Name = "." + this.Name;
-                e.Rel = Enums.ElementType.DIRECTORY;
-                e.DisplayName = this.Name;
-                e.Extension = null;
+                element.CreationTime = 0;
+                element.ElementSize = 0;
+                element.FileId = this.Guid;
+                element.Guid = null;
+                element.HashCode = DirectoryHashCode;
+                element.LastWriteTime = 0;
+                element.Name = "." + this.Name;
+                element.Rel = Enums.ElementType.DIRECTORY;
+                element.DisplayName = this.Name;
+                element.Extension = null;
             }
             else
             {
                 // Server dates are in milliseconds and are stored as seconds, e.g. 1500000000000
                 // becomes 1500000000.
-                e.CreationTime = this.LastVersion.CreationDate.Value / 1000;
-                e.ElementSize = this.LastVersion.FileSize.Value;
-                e.FileId = this.LastVersion.Guid;
-                e.Guid = this.LastVersion.Guid;
-                e.HashCode = this.LastVersion.HashCode;
-                e.LastWriteTime = this.LastVersion.LastWriteDate.Value / 1000;
-                e.Name = this.Name;
-                e.Metadata = this.LastVersion.Metadata;
+                element.CreationTime = this.LastVersion.CreationDate.Value / 1000;
+                element.ElementSize = this.LastVersion.FileSize.Value;
+                element.FileId = this.LastVersion.Guid;
+                element.Guid = this.LastVersion.Guid;
+                element.HashCode = this.LastVersion.HashCode;
+                element.LastWriteTime = this.LastVersion.LastWriteDate.Value / 1000;
+                element.Name = this.Name;
+                element.Metadata = this.LastVersion.Metadata;
                 // Type is dereferenced here, so a null type throws before the null check below is
                 // reached.
-                e.Url = "res/" + this.Type.Value.ToString().ToLower() + StringsUtils.RawUrlEncode(e.Directory + "/" + e.Name);
-                UrlBuilder ub = new UrlBuilder(e.Url);
+                element.Url = "res/" + this.Type.Value.ToString().ToLower() + StringsUtils.RawUrlEncode(element.Directory + "/" + element.Name);
+                UrlBuilder builder = new UrlBuilder(element.Url);
                 // The creation time is added to the URL as a query parameter.
-                ub.AddParam(QueryStringKey.LAST_MODIFIED_DATE, e.CreationTime.ToString());
-                e.Url = ub.Build();
+                builder.AddParam(QueryStringKey.LAST_MODIFIED_DATE, element.CreationTime.ToString());
+                element.Url = builder.Build();
                 if (this.Type != null)
                 {
                     switch (this.Type.Value)
@@ -108,8 +108,8 @@ namespace Tallatix.Kodo.Core.Services.Dto
                         case ElementType.METADATA:
                         case ElementType.LOGS:
                             {
-                                e.Rel = this.Type.Value;
-                                e.DisplayName = this.Name;
+                                element.Rel = this.Type.Value;
+                                element.DisplayName = this.Name;
                                 break;
                             }
                         case ElementType.OFFICE365_CALENDAR:
@@ -117,9 +117,9 @@ namespace Tallatix.Kodo.Core.Services.Dto
                                 CalendarMetadata metadata = JsonConvert.DeserializeObject<CalendarMetadata>(this.LastVersion.Metadata.Value);
                                 if (metadata?.Name != null)
                                 {
-                                    e.Rel = this.Type.Value;
-                                    e.DisplayName = metadata.Name;
-                                    e.Extension = "json";
+                                    element.Rel = this.Type.Value;
+                                    element.DisplayName = metadata.Name;
+                                    element.Extension = "json";
                                 }
 
                                 break;
@@ -129,9 +129,9 @@ namespace Tallatix.Kodo.Core.Services.Dto
                                 CalendarEventMetadata metadata = JsonConvert.DeserializeObject<CalendarEventMetadata>(this.LastVersion.Metadata.Value);
                                 if (metadata?.Subject != null)
                                 {
-                                    e.Rel = this.Type.Value;
-                                    e.DisplayName = metadata.Subject;
-                                    e.Extension = "ics";
+                                    element.Rel = this.Type.Value;
+                                    element.DisplayName = metadata.Subject;
+                                    element.Extension = "ics";
                                 }
 
                                 break;
@@ -141,11 +141,11 @@ namespace Tallatix.Kodo.Core.Services.Dto
                                 ContactV2Metadata metadata = JsonConvert.DeserializeObject<ContactV2Metadata>(this.LastVersion.Metadata.Value);
                                 if (metadata != null)
                                 {
-                                    e.Rel = this.Type.Value;
+                                    element.Rel = this.Type.Value;
                                     // Name parts are joined with spaces, so a missing middle name
                                     // leaves a double space.
-                                    e.DisplayName = string.Join(" ", metadata.GivenName, metadata.MiddleName, metadata.Surname);
-                                    e.Extension = "json";
+                                    element.DisplayName = string.Join(" ", metadata.GivenName, metadata.MiddleName, metadata.Surname);
+                                    element.Extension = "json";
                                 }
 
                                 break;
@@ -155,9 +155,9 @@ namespace Tallatix.Kodo.Core.Services.Dto
                                 EmailMetadata metadata = JsonConvert.DeserializeObject<EmailMetadata>(this.LastVersion.Metadata.Value);
                                 if (metadata != null)
                                 {
-                                    e.Rel = this.Type.Value;
-                                    e.DisplayName = metadata.Subject;
-                                    e.Extension = "eml";
+                                    element.Rel = this.Type.Value;
+                                    element.DisplayName = metadata.Subject;
+                                    element.Extension = "eml";
                                 }
 
                                 break;
@@ -173,7 +173,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
 
 
             }
-            return e;
+            return element;
         }
         /// <summary>
         /// Converts once and caches the result; later changes to this response do not update it.
