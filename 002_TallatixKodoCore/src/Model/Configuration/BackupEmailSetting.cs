@@ -47,7 +47,7 @@ namespace Tallatix.Kodo.Core.Model.Configuration
 
             // The policy sends the time of day as milliseconds; only the converted DateTime is
             // kept.
-            BackupTime = Infrastructure.Helpers.DateTimeHelper.ConvertMilisecondToDateTime(excludePolicy.EmailBackupTime);
+            BackupTime = DateTimeHelper.ConvertMilisecondToDateTime(excludePolicy.EmailBackupTime);
             IsMondaySelected = excludePolicy.ShouldBackupEmailOnMonday;
             IsTuesdaySelected = excludePolicy.ShouldBackupEmailOnTuesday;
             IsWednesdaySelected = excludePolicy.ShouldBackupEmailOnWednesday;

@@ -15,7 +15,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
             {
                 // Path.Combine returns LL alone when LL is rooted, and throws if either part is
                 // null.
-                return System.IO.Path.Combine(this.HL, this.LL);
+                return Path.Combine(this.HL, this.LL);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
                 element.HashCode = DirectoryHashCode;
                 element.LastWriteTime = 0;
                 element.Name = "." + this.Name;
-                element.Rel = Enums.ElementType.DIRECTORY;
+                element.Rel = ElementType.DIRECTORY;
                 element.DisplayName = this.Name;
                 element.Extension = null;
             }

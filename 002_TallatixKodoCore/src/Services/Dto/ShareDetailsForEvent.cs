@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote.Responses.MyKodoShare;
 
@@ -10,13 +11,13 @@ namespace Tallatix.Kodo.Core.Services.Dto
     public class ShareDetailsForEvent : BaseEventDTO
     {
 
-        [Newtonsoft.Json.JsonProperty("sharedPaths")]
+        [JsonProperty("sharedPaths")]
         public List<ProtectedObjectListRecordForShareList> SharedPaths { get; set; }
 
-        [Newtonsoft.Json.JsonProperty("shareSources")]
+        [JsonProperty("shareSources")]
         public List<ShareSourceDetailsForDevice> ShareSources { get; set; }
         
-        [Newtonsoft.Json.JsonProperty("type")]
+        [JsonProperty("type")]
         public ShareType Type { get; set; }
     }
 }
