@@ -71,11 +71,11 @@ namespace Tallatix.Kodo.Core.Model.Configuration
             // Each extension "*.pst" becomes the escaped suffix "\.pst$", joined with "|", so {
             // "*.pst", "*.ost" } yields "\.pst$|\.ost$". An empty Extensions list yields an empty
             // pattern, which matches every file.
-            var parttern = ClientType.Extensions.Select(e => e.Extension).Aggregate(string.Empty, (x, y) => (x.Length > 0 ? x.Replace("*", string.Empty) + "|" : x.Replace("*", string.Empty)) + Regex.Escape(y.Replace("*", string.Empty)) + "$");
+            var pattern = ClientType.Extensions.Select(e => e.Extension).Aggregate(string.Empty, (x, y) => (x.Length > 0 ? x.Replace("*", string.Empty) + "|" : x.Replace("*", string.Empty)) + Regex.Escape(y.Replace("*", string.Empty)) + "$");
             // Only fixed drives are scanned; removable, network and optical drives are never
             // searched.
             var directories = new List<string>(DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed).Select(d => d.RootDirectory.FullName));
-            var regEx = new Regex(parttern, RegexOptions.IgnoreCase);
+            var regEx = new Regex(pattern, RegexOptions.IgnoreCase);
 
             foreach (var directory in directories)
             {

@@ -64,14 +64,14 @@ namespace Tallatix.Kodo.Core.Model.Configuration
 
             if (IsUserProfileSpecialDirectory)
             {
-                string userProfile = string.Empty;
+                string pathInProfile = string.Empty;
                 // Strips a leading "%name%" token; "%USERPROFILE%\Documents" leaves "\Documents"
                 // to append to the current profile path.
                 string[] parts = Regex.Split(this.Path, @"^%[a-zA-Z]+%", RegexOptions.IgnoreCase);
 
                 if (parts.Length > 1)
                 {
-                    userProfile = parts[1];
+                    pathInProfile = parts[1];
                 }
 
                 string currentUserPath = UserProfileHelper.Instance.GetCurrentUserProfilePath();
@@ -80,7 +80,7 @@ namespace Tallatix.Kodo.Core.Model.Configuration
                 {
                     // MgmtClass is copied only in this branch. The copies use the three-argument
                     // constructor, so IsCustom is always false.
-                    includeExcludes.Add(new IncludeExclude(currentUserPath + userProfile, this.Type, this.Extensions) { MgmtClass = this.MgmtClass });
+                    includeExcludes.Add(new IncludeExclude(currentUserPath + pathInProfile, this.Type, this.Extensions) { MgmtClass = this.MgmtClass });
                 }
             }
             else if (IsUserProfileNameSpecialDirectory)

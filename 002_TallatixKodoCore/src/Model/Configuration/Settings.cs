@@ -256,10 +256,10 @@ namespace Tallatix.Kodo.Core.Model.Configuration
             }
 
             // The same conversion is applied to exclude rules.
-            foreach (var includedNetworkShare in Excluded.Where(f => !f.Path.StartsWith(@"\")  && !f.IsSpecialDirectoryPattern))
+            foreach (var excludedNetworkShare in Excluded.Where(f => !f.Path.StartsWith(@"\")  && !f.IsSpecialDirectoryPattern))
             {
-                if (DriveHelper.IsMappedNetworkDrive(includedNetworkShare.Path))
-                    includedNetworkShare.Path = DirectoryHelper.GetUNCPath(includedNetworkShare.Path);
+                if (DriveHelper.IsMappedNetworkDrive(excludedNetworkShare.Path))
+                    excludedNetworkShare.Path = DirectoryHelper.GetUNCPath(excludedNetworkShare.Path);
             }
         }
 

@@ -127,16 +127,16 @@ namespace Tallatix.Kodo.Core.Model.Storage
         /// </summary>
         public String UserDisplayName()
         {
-            String temp = "";
+            String displayName = "";
             if (!String.IsNullOrEmpty(name))
             {
-                foreach (String li in userName.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Reverse().ToArray())
+                foreach (String part in userName.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Reverse().ToArray())
                 {
-                    temp = temp + li + " ";
+                    displayName = displayName + part + " ";
                 }
             }
-            temp = temp.Trim();
-            return temp;
+            displayName = displayName.Trim();
+            return displayName;
         }
          
     }
