@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using Tallatix.Kodo.Core.Infrastructure.Model;
+using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
 using Tallatix.Kodo.Core.Services.Remote.Responses.MyKodoShare;
@@ -97,7 +98,7 @@ namespace Tallatix.Kodo.Core.Model.Storage
                 Directory = directory,
                 DisplayName = name,
                 ElementSize = 0,
-                HashCode = "d41d8cd98f00b204e9800998ecf8427e",
+                HashCode = ProtectedObjectDetailsSearchResponse.DirectoryHashCode,
                 LastWriteTime = DateTimeHelper.DateTimeToUnixTimeStamp(DateTime.Now),
                 MyKodoGuid = userGuid,
                 MyKodoShareGuid = ShareGuid,

@@ -93,7 +93,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
             {
                 // With no version the element gets this fixed hash, zero size, the current time
                 // and Guid "0".
-                element.HashCode = "d41d8cd98f00b204e9800998ecf8427e";
+                element.HashCode = ProtectedObjectDetailsSearchResponse.DirectoryHashCode;
                 element.ElementSize = 0;
 
                 element.LastWriteTime = DateTimeHelper.DateTimeToUnixTimeStamp(System.DateTime.Now);
