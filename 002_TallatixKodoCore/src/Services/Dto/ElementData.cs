@@ -60,8 +60,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
         {
             if (path.StartsWith(snapshotPath))
             {
-                path = path.Remove(0, snapshotPath.Length);
-                return path;
+                return path.Remove(0, snapshotPath.Length);
             }
             else throw new ArgumentException(path + " not start with " + snapshotPath);
         }

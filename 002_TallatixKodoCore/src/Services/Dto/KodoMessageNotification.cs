@@ -56,7 +56,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
         /// </summary>
         public override NotificationHistory ToNotificationHistory()
         {
-            var notificationHistory = new NotificationHistory
+            return new NotificationHistory
             {
                 CreationDate = CreationDate,
                 Title = Title,
@@ -64,8 +64,6 @@ namespace Tallatix.Kodo.Core.Services.Dto
                 FullPath = FullPath,
                 MessageType = MessageType
             };
-
-            return notificationHistory;
         }
     }
 }

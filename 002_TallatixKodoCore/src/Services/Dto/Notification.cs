@@ -117,13 +117,11 @@ namespace Tallatix.Kodo.Core.Services.Dto
         /// </summary>
         public virtual NotificationHistory ToNotificationHistory()
         {
-            var notificationHistory = new NotificationHistory
+            return new NotificationHistory
             {
                 CreationDate = CreationDate,
                 Title = GetTitleByNotificationType()
             };
-               
-            return notificationHistory;
         }
 
         /// <summary>

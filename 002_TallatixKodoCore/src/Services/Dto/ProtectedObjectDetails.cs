@@ -73,8 +73,7 @@ namespace Tallatix.Kodo.Core.Services.Dto
         /// </summary>
         public Element ToElement()
         {
-            Element element = null;
-            element = new Element();
+            Element element = new Element();
             element.Rel = Type;
             element.DisplayName = Name;
             element.Name = Name;
