@@ -56,13 +56,13 @@ namespace Tallatix.Kodo.Core.Services.Dto
         /// "\docs\a.txt"; a path outside the root throws ArgumentException. The match is an
         /// ordinal, case-sensitive prefix check.
         /// </summary>
-        private string RemoveSnapshotPath(string path, string snapshotPath)
+        private string RemoveSnapshotPath(string path, string snapshotRootPath)
         {
-            if (path.StartsWith(snapshotPath))
+            if (path.StartsWith(snapshotRootPath))
             {
-                return path.Remove(0, snapshotPath.Length);
+                return path.Remove(0, snapshotRootPath.Length);
             }
-            else throw new ArgumentException(path + " not start with " + snapshotPath);
+            else throw new ArgumentException(path + " not start with " + snapshotRootPath);
         }
 
         public uint Attributes { get; private set; }
