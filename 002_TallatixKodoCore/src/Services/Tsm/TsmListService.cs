@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Tallatix.Kodo.Core.Infrastructure.Mapping;
-using Scc = Tallatix.Kodo.Core.Services.Dto;
+using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Infrastructure.Tsm;
 using Tallatix.TsmApi.Net;
 
@@ -45,9 +45,9 @@ namespace Tallatix.Kodo.Core.Services.Tsm
         {
         }
 
-        public List<Scc::TsmObjectDto> GetAllFilesFromRemoteStorage(bool onlyActive)
+        public List<TsmObjectDto> GetAllFilesFromRemoteStorage(bool onlyActive)
         {
-            var result = new List<Scc::TsmObjectDto>();
+            var result = new List<TsmObjectDto>();
             TsmSession tsmSession = null;
             try
             {
@@ -57,8 +57,8 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
                     // Each filespace must be connected before GetBackupInfo, which queries the
                     // connected filespace; results from all filespaces go into one list.
-                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, onlyActive,
-                        TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", null, onlyActive,
+                        TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
                 }
             }
             catch
@@ -76,9 +76,9 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetAllObjectsFromRemoteStorage()
+        public List<TsmObjectDto> GetAllObjectsFromRemoteStorage()
         {
-            var result = new List<Scc::TsmObjectDto>();
+            var result = new List<TsmObjectDto>();
             TsmSession tsmSession = null;
             try
             {
@@ -86,7 +86,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", null, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
                 }
             }
             catch
@@ -102,20 +102,20 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetAllObjectsFromRemoteStorage(
+        public List<TsmObjectDto> GetAllObjectsFromRemoteStorage(
             string server,
             string node,
             string password)
         {
             TsmSession tsmSession = null;
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             try
             {
                 tsmSession = new TsmSession(server, node, password);
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo("*", null, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
                 }
             }
             catch
@@ -128,16 +128,16 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetAvailableBackupVersions(Scc::TsmObjectDto tsmObjectDto)
+        public List<TsmObjectDto> GetAvailableBackupVersions(TsmObjectDto tsmObjectDto)
         {
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             TsmSession tsmSession = null;
             try
             {
                 tsmSession = this.AcuireSession();
                 tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
-                TsmObject map = Mapper.Map<Scc::TsmObjectDto, TsmObject>(tsmObjectDto, true);
-                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>(p => new Scc::TsmObjectDto(p)).ToList<Scc::TsmObjectDto>();
+                TsmObject map = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto, true);
+                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList();
             }
             catch
             {
@@ -152,21 +152,21 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetAvailableBackupVersions(
-            Scc::TsmObjectDto tsmObjectDto,
+        public List<TsmObjectDto> GetAvailableBackupVersions(
+            TsmObjectDto tsmObjectDto,
             string server,
             string node,
             string password,
             bool showDeletedFile)
         {
             TsmSession tsmSession = null;
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             try
             {
                 tsmSession = new TsmSession(server, node, password);
                 tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
-                TsmObject map = Mapper.Map<Scc::TsmObjectDto, TsmObject>(tsmObjectDto, true);
-                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, showDeletedFile, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>(p => new Scc::TsmObjectDto(p)).ToList<Scc::TsmObjectDto>();
+                TsmObject map = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto, true);
+                result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, showDeletedFile, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList();
             }
             catch
             {
@@ -180,7 +180,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetDirectoryFromWorkstation(
+        public List<TsmObjectDto> GetDirectoryFromWorkstation(
             string fileSpace,
             string hl,
             DateTime pointInTime,
@@ -190,12 +190,12 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             bool showDeletedFile)
         {
             TsmSession tsmSession = null;
-            List<Scc::TsmObjectDto> source = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> source = new List<TsmObjectDto>();
             try
             {
                 tsmSession = new TsmSession(server, node, password);
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.DIRECTORY).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                List<TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, null, pointInTime, TsmObjectType.DIRECTORY).Select(p => new TsmObjectDto(p)).ToList();
                 // list comes from ToList and is never null here, so only the showDeletedFile
                 // branch matters.
                 if (list != null)
@@ -214,7 +214,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             }
             return source;
         }
-        public List<Scc::TsmObjectDto> GetFileFromWorkstation(
+        public List<TsmObjectDto> GetFileFromWorkstation(
             string fileSpace,
             string hl,
             DateTime pointInTime,
@@ -228,19 +228,19 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+                List<TsmObjectDto> result = new List<TsmObjectDto>();
                 tsmSession = new TsmSession(server, node, password);
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
                 // Paging is applied after deleted files are merged, so a page holds at most
                 // pageSize items; pageNumber is 1-based, e.g. pageSize 50, pageNumber 3 skips
                 // 100 and takes 50. A pageNumber of 0 gives a negative skip, which Skip treats as
                 // 0.
-                List<Scc::TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, (string) null, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                List<TsmObjectDto> list = tsmSession.Proxy.GetBackupInfoByPointInTime(hl, null, pointInTime, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList();
                 if (list != null)
                 {
                     if (showDeletedFile)
                         list = this.AddDeletedFiles(hl, list, pointInTime, tsmSession);
-                    result = list.Skip<Scc::TsmObjectDto>((pageNumber - 1) * pageSize).Take<Scc::TsmObjectDto>(pageSize).ToList<Scc::TsmObjectDto>();
+                    result = list.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList();
                 }
 
                 return result;
@@ -264,7 +264,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             try
             {
                 tsmSession = this.AcuireSession();
-                result = tsmSession.Proxy.GetFileSpaces().ToList<string>();
+                result = tsmSession.Proxy.GetFileSpaces().ToList();
             }
             catch
             {
@@ -286,7 +286,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             try
             {
                 tsmSession = new TsmSession(server, node, password);
-                list = tsmSession.Proxy.GetFileSpaces().ToList<string>();
+                list = tsmSession.Proxy.GetFileSpaces().ToList();
                 // Sort is ordinal-by-culture on the filespace names; this overload has no catch,
                 // so errors reach the caller after the session is disposed.
                 if (list != null)
@@ -306,7 +306,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             try
             {
                 tsmSession = this.AcuireSession();
-                result = tsmSession.Proxy.GetMgmtClasses().ToList<string>();
+                result = tsmSession.Proxy.GetMgmtClasses().ToList();
             }
             catch
             {
@@ -321,21 +321,21 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetObjectsFromRemoteDirectory(
+        public List<TsmObjectDto> GetObjectsFromRemoteDirectory(
             string hl,
             string server,
             string node,
             string password)
         {
             TsmSession tsmSession = null;
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             try
             {
                 tsmSession = new TsmSession(server, node, password);
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                    result.AddRange(tsmSession.Proxy.GetBackupInfo(hl, (string) null, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                    result.AddRange(tsmSession.Proxy.GetBackupInfo(hl, null, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
                 }
             }
             finally
@@ -345,9 +345,9 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> GetObjectsFromRemoteStorage(string filespace, string hl)
+        public List<TsmObjectDto> GetObjectsFromRemoteStorage(string filespace, string hl)
         {
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             TsmSession tsmSession = null;
             try
             {
@@ -355,7 +355,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 tsmSession.Proxy.ConnectToFileSpace(filespace);
                 // Unlike the other queries, no object type is passed and the third argument is
                 // true.
-                result = tsmSession.Proxy.GetBackupInfo(hl, (string) null, true).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>();
+                result = tsmSession.Proxy.GetBackupInfo(hl, null, true).Select(p => new TsmObjectDto(p)).ToList();
             }
             catch
             {
@@ -370,12 +370,12 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> SearchFileFromRemoteStorage(
+        public List<TsmObjectDto> SearchFileFromRemoteStorage(
             string fileSpace,
             string ll,
             DateTime pointInTime)
         {
-            List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+            List<TsmObjectDto> result = new List<TsmObjectDto>();
             TsmSession tsmSession = null;
             try
             {
@@ -383,7 +383,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
                 // "*" as high-level name matches any path, so this searches the low-level name
                 // across the whole filespace as of pointInTime.
-                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
             }
             catch
             {
@@ -398,7 +398,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return result;
         }
 
-        public List<Scc::TsmObjectDto> SearchFileFromWorkstation(
+        public List<TsmObjectDto> SearchFileFromWorkstation(
             string fileSpace,
             string ll,
             DateTime pointInTime,
@@ -409,10 +409,10 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                List<Scc::TsmObjectDto> result = new List<Scc::TsmObjectDto>();
+                List<TsmObjectDto> result = new List<TsmObjectDto>();
                 tsmSession = new TsmSession(server, node, password);
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
-                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>());
+                result.AddRange(tsmSession.Proxy.GetBackupInfoByPointInTime("*", ll, pointInTime, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList());
                 return result;
             }
             catch
@@ -440,16 +440,16 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             return this.IsLoacal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(this._host, this._username, this._password);
         }
 
-        private List<Scc::TsmObjectDto> AddDeletedDirectory(
+        private List<TsmObjectDto> AddDeletedDirectory(
             string hl,
-            List<Scc::TsmObjectDto> existingFileList,
+            List<TsmObjectDto> existingFileList,
             DateTime pointInTime,
             TsmSession tsmSession)
         {
-            var dictionary = new Dictionary<string, Scc::TsmObjectDto>();
-            foreach (Scc::TsmObjectDto tsmObjectDto in existingFileList)
+            var dictionary = new Dictionary<string, TsmObjectDto>();
+            foreach (TsmObjectDto tsmObjectDto in existingFileList)
                 dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
-            foreach (Scc::TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.DIRECTORY).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>())
+            foreach (TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.DIRECTORY).Select(p => new TsmObjectDto(p)).ToList())
             {
                 // IsDeleted is set on every fetched entry before the date filter, so any entry
                 // that replaces an existing one is also flagged deleted.
@@ -467,20 +467,20 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             }
             // The result order follows dictionary enumeration, not the order the server returned,
             // so callers should not rely on it.
-            existingFileList = dictionary.Select<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>((Func<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>)(v => v.Value)).ToList<Scc::TsmObjectDto>();
+            existingFileList = dictionary.Select(v => v.Value).ToList();
             return existingFileList;
         }
 
-        private List<Scc::TsmObjectDto> AddDeletedFiles(
+        private List<TsmObjectDto> AddDeletedFiles(
             string hl,
-            List<Scc::TsmObjectDto> existingFileList,
+            List<TsmObjectDto> existingFileList,
             DateTime pointInTime,
             TsmSession tsmSession)
         {
-            var dictionary = new Dictionary<string, Scc::TsmObjectDto>();
-            foreach (Scc::TsmObjectDto tsmObjectDto in existingFileList)
+            var dictionary = new Dictionary<string, TsmObjectDto>();
+            foreach (TsmObjectDto tsmObjectDto in existingFileList)
                 dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
-            foreach (Scc::TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.FILE).Select<TsmObject, Scc::TsmObjectDto>((Func<TsmObject, Scc::TsmObjectDto>)(p => new Scc::TsmObjectDto(p))).ToList<Scc::TsmObjectDto>())
+            foreach (TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList())
             {
                 tsmObjectDto1.IsDeleted = true;
                 // Only deleted entries backed up at or before pointInTime are merged; for a name
@@ -494,7 +494,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                         dictionary[tsmObjectDto1.FullName] = tsmObjectDto1;
                 }
             }
-            existingFileList = dictionary.Select<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>((Func<KeyValuePair<string, Scc::TsmObjectDto>, Scc::TsmObjectDto>)(v => v.Value)).ToList<Scc::TsmObjectDto>();
+            existingFileList = dictionary.Select(v => v.Value).ToList();
             return existingFileList;
         }
     }
