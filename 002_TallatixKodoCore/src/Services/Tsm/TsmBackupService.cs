@@ -35,7 +35,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession session = null;
             try
             {
-                session = AcuireSession();
+                session = AcquireSession();
                 var tsmObjectDto = Mapper.Map<FileSystemChangeDto, TsmObjectDto>(fileChangeDto);
                 var tsmObject = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto);
 
@@ -68,7 +68,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             }
         }
 
-        internal long BackupAndEncryptObject(FileSystemChangeDto fileChangeDto, byte[] Key, byte[] IV)
+        internal long BackupAndEncryptObject(FileSystemChangeDto fileChangeDto, byte[] key, byte[] iv)
         {
             if (!(fileChangeDto is VssFileSystemChangeDto) && !File.Exists(fileChangeDto.TemporaryFileName))
             {
@@ -79,7 +79,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession session = null;
             try
             {
-                session = AcuireSession();
+                session = AcquireSession();
                 var tsmObjectDto = Mapper.Map<FileSystemChangeDto, TsmObjectDto>(fileChangeDto);
                 var tsmObject = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto);
 
@@ -100,7 +100,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                     session.Proxy.SendData(data);
                     size += data.Length;
                 
-                }, Key,IV);
+                }, key,iv);
                 session.Proxy.EndBackup();
             }
             catch (Exception)
@@ -121,7 +121,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
         }
 
-        private TsmSession AcuireSession()
+        private TsmSession AcquireSession()
         {
             var session = TsmSessionProvider.Instance.GetSession(false);
             return session;

@@ -26,7 +26,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession session = null;
             try
             {
-                session = AcuireSession();
+                session = AcquireSession();
                 var tsmObject = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto);
 
                 session.Proxy.ConnectToFileSpace(tsmObject.FileSpace);
@@ -48,7 +48,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             }
         }
 
-        private TsmSession AcuireSession()
+        private TsmSession AcquireSession()
         {
             var session = TsmSessionProvider.Instance.GetSession(false);
             return session;

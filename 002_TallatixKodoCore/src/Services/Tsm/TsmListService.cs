@@ -18,13 +18,13 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
         /// <summary>
         /// True for the parameterless constructor, false when host and credentials are supplied;
-        /// decides which pool AcuireSession uses.
+        /// decides which pool AcquireSession uses.
         /// </summary>
-        private bool IsLoacal = true;
+        private bool _isLocal = true;
 
         public TsmListService()
         {
-            IsLoacal = true;
+            _isLocal = true;
         }
 
         public TsmListService(string host, string username, string password)
@@ -35,7 +35,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
             _host = host;
 
-            IsLoacal = false;
+            _isLocal = false;
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
@@ -82,7 +82,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
@@ -134,7 +134,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
                 TsmObject map = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto, true);
                 result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList();
@@ -263,7 +263,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 result = tsmSession.Proxy.GetFileSpaces().ToList();
             }
             catch
@@ -305,7 +305,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 result = tsmSession.Proxy.GetMgmtClasses().ToList();
             }
             catch
@@ -351,7 +351,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(filespace);
                 // Unlike the other queries, no object type is passed and the third argument is
                 // true.
@@ -379,7 +379,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcuireSession();
+                tsmSession = this.AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
                 // "*" as high-level name matches any path, so this searches the low-level name
                 // across the whole filespace as of pointInTime.
@@ -435,9 +435,9 @@ namespace Tallatix.Kodo.Core.Services.Tsm
         /// Chooses the pooled local session or a pooled remote session keyed by the constructor's
         /// host and credentials; a null or empty host reaches the provider as given.
         /// </summary>
-        private TsmSession AcuireSession()
+        private TsmSession AcquireSession()
         {
-            return this.IsLoacal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(this._host, this._username, this._password);
+            return this._isLocal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(this._host, this._username, this._password);
         }
 
         private List<TsmObjectDto> AddDeletedDirectory(
@@ -449,20 +449,20 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             var dictionary = new Dictionary<string, TsmObjectDto>();
             foreach (TsmObjectDto tsmObjectDto in existingFileList)
                 dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
-            foreach (TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.DIRECTORY).Select(p => new TsmObjectDto(p)).ToList())
+            foreach (TsmObjectDto deletedObject in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.DIRECTORY).Select(p => new TsmObjectDto(p)).ToList())
             {
                 // IsDeleted is set on every fetched entry before the date filter, so any entry
                 // that replaces an existing one is also flagged deleted.
-                tsmObjectDto1.IsDeleted = true;
+                deletedObject.IsDeleted = true;
                 // Only deleted entries backed up at or before pointInTime are merged; for a name
                 // already present, the later backup wins (09:00 replaces 08:00; an equal time
                 // keeps the existing entry).
-                if (tsmObjectDto1.BackupDate <= pointInTime)
+                if (deletedObject.BackupDate <= pointInTime)
                 {
-                    if (!dictionary.ContainsKey(tsmObjectDto1.FullName))
-                        dictionary.Add(tsmObjectDto1.FullName, tsmObjectDto1);
-                    else if (dictionary[tsmObjectDto1.FullName].BackupDate < tsmObjectDto1.BackupDate)
-                        dictionary[tsmObjectDto1.FullName] = tsmObjectDto1;
+                    if (!dictionary.ContainsKey(deletedObject.FullName))
+                        dictionary.Add(deletedObject.FullName, deletedObject);
+                    else if (dictionary[deletedObject.FullName].BackupDate < deletedObject.BackupDate)
+                        dictionary[deletedObject.FullName] = deletedObject;
                 }
             }
             // The result order follows dictionary enumeration, not the order the server returned,
@@ -480,18 +480,18 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             var dictionary = new Dictionary<string, TsmObjectDto>();
             foreach (TsmObjectDto tsmObjectDto in existingFileList)
                 dictionary.Add(tsmObjectDto.FullName, tsmObjectDto);
-            foreach (TsmObjectDto tsmObjectDto1 in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList())
+            foreach (TsmObjectDto deletedObject in tsmSession.Proxy.GetBackupInfo(hl, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList())
             {
-                tsmObjectDto1.IsDeleted = true;
+                deletedObject.IsDeleted = true;
                 // Only deleted entries backed up at or before pointInTime are merged; for a name
                 // already present, the later backup wins, and on equal BackupDate the entry
                 // already in the dictionary stays.
-                if (tsmObjectDto1.BackupDate <= pointInTime)
+                if (deletedObject.BackupDate <= pointInTime)
                 {
-                    if (!dictionary.ContainsKey(tsmObjectDto1.FullName))
-                        dictionary.Add(tsmObjectDto1.FullName, tsmObjectDto1);
-                    else if (dictionary[tsmObjectDto1.FullName].BackupDate < tsmObjectDto1.BackupDate)
-                        dictionary[tsmObjectDto1.FullName] = tsmObjectDto1;
+                    if (!dictionary.ContainsKey(deletedObject.FullName))
+                        dictionary.Add(deletedObject.FullName, deletedObject);
+                    else if (dictionary[deletedObject.FullName].BackupDate < deletedObject.BackupDate)
+                        dictionary[deletedObject.FullName] = deletedObject;
                 }
             }
             existingFileList = dictionary.Select(v => v.Value).ToList();

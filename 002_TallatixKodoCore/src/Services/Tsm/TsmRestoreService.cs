@@ -28,11 +28,11 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
         private string _username;
 
-        private bool IsLoacal = true;
+        private bool _isLocal = true;
 
         public TsmRestoreService()
         {
-            IsLoacal = true;
+            _isLocal = true;
         }
 
         public TsmRestoreService(string host, string username, string password)
@@ -40,7 +40,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             _host = host;
             _username = username;
             _password = password;
-            IsLoacal = false;
+            _isLocal = false;
         }
 
         public void Dispose()
@@ -82,7 +82,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 TsmSession session = null;
                 try
                 {
-                    session = AcuireSession();
+                    session = AcquireSession();
                     session.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
                     var map = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto, true);
                     var tsmObject = session.Proxy.GetBackupInfoByPointInTime(map.Hl, map.Ll, pointInTime ?? DateTime.Now, TsmObjectType.FILE)
@@ -130,9 +130,9 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             });
         }
 
-        private TsmSession AcuireSession()
+        private TsmSession AcquireSession()
         {
-            return IsLoacal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(_host, _username, _password);
+            return _isLocal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(_host, _username, _password);
         }
 
         private static void DeletePartiallyRestoredFile(string restorePath)
