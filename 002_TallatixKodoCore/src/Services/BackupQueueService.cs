@@ -13,7 +13,6 @@ using Tallatix.Kodo.Core.Properties;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote;
-using Task = System.Threading.Tasks.Task;
 
 namespace Tallatix.Kodo.Core.Services
 {

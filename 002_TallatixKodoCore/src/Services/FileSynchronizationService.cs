@@ -20,7 +20,6 @@ using Tallatix.Kodo.Core.Services.Remote;
 using Tallatix.Kodo.Core.Services.Remote.Responses;
 using Tallatix.Kodo.Core.Services.Tsm;
 
-using Element = Tallatix.Kodo.Core.Services.Remote.Responses.Element;
 using ChangeType = Tallatix.Kodo.Core.Model.Storage.ChangeType;
 
 namespace Tallatix.Kodo.Core.Services

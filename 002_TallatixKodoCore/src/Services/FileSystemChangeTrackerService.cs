@@ -103,8 +103,8 @@ namespace Tallatix.Kodo.Core.Services
                     return;
                 }
 
-                var name = System.IO.Path.GetFileName(e.FullPath);
-                var nameLength = Encoding.UTF8.GetByteCount(System.IO.Path.GetFileName(name));
+                var name = Path.GetFileName(e.FullPath);
+                var nameLength = Encoding.UTF8.GetByteCount(Path.GetFileName(name));
                 var pathLength = Encoding.UTF8.GetByteCount(e.FullPath);
 
                 // Limits are in UTF-8 bytes, not characters: the name may be at most 255 bytes and
@@ -118,7 +118,7 @@ namespace Tallatix.Kodo.Core.Services
 
                 // Names starting with "~" are skipped unless the change is a delete, so that a
                 // delete of such a file still reaches the queue.
-                if (System.IO.Path.GetFileName(e.Name).StartsWith("~") && e.ChangeType != WatcherChangeTypes.Deleted)
+                if (Path.GetFileName(e.Name).StartsWith("~") && e.ChangeType != WatcherChangeTypes.Deleted)
                 {
                     return;
                 }
@@ -347,8 +347,8 @@ namespace Tallatix.Kodo.Core.Services
                     }
                     else
                     {
-                        var fileName = System.IO.Path.GetFileName(path);
-                        var directory = System.IO.Path.GetDirectoryName(path);
+                        var fileName = Path.GetFileName(path);
+                        var directory = Path.GetDirectoryName(path);
                         if (backupRepository.Get(directory, fileName) != null)
                         {
                             var fileSystemChange = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, ChangeType.Deleted)

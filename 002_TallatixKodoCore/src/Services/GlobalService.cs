@@ -131,13 +131,13 @@ namespace Tallatix.Kodo.Core.Services
 
                         if (GlobalService.IsTSMServerAvailable == false)
                         {
-                            Services.NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMConnectionError, NotificationCategory.KodoHistory));
+                            NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMConnectionError, NotificationCategory.KodoHistory));
                             GlobalService.CurrentProtectionState = ProtectionState.UnProtected;
                         }
 
                         if (_isTSMServerAvailable)
                         {
-                            Services.NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMReconnect, NotificationCategory.KodoHistory));
+                            NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMReconnect, NotificationCategory.KodoHistory));
                             OnReconnectToTsm?.Invoke();
                         }
                     }

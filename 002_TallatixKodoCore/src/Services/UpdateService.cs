@@ -23,14 +23,14 @@ namespace Tallatix.Kodo.Core.Services
         {
             try
             {
-                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                var currentDirectory = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
                 if (File.Exists(currentDirectory))
                     File.Delete(currentDirectory);
 
             }
             catch (Exception ex)
             {        
-                Serilog.Log.Error(ex,"DeleteVersionFile error:");
+                Log.Error(ex,"DeleteVersionFile error:");
             }
         }
         public void CheckLastVersion()
@@ -38,7 +38,7 @@ namespace Tallatix.Kodo.Core.Services
             try
             {
                 var lastversion = ApplicationConfigurationManager.ProductVersion;
-                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                var currentDirectory = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
                 if (File.Exists(currentDirectory))
                     using (FileStream fs = new FileStream(currentDirectory, FileMode.Open))
                     {
@@ -55,14 +55,14 @@ namespace Tallatix.Kodo.Core.Services
                                 {
                                     NotificationService.Instance.SendNotification(new Notification(NotificationType.ClientUpdateSuccesfull, NotificationCategory.KodoHistory));
                                 }
-                                Serilog.Log.Information("Updated Successfully.");
+                                Log.Information("Updated Successfully.");
                             }
                         }
                     }
             }
             catch (Exception ex)
             {        
-                Serilog.Log.Error(ex,"CheckLastVersion:");
+                Log.Error(ex,"CheckLastVersion:");
             }
 
         }
@@ -98,18 +98,18 @@ namespace Tallatix.Kodo.Core.Services
                     {
                         fs.Write(data, 0, data.Length);
                     }
-                    Serilog.Log.Information("Upgraded package downloaded from server");
+                    Log.Information("Upgraded package downloaded from server");
                     var workingDirectory = new FileInfo(destinationPath).DirectoryName;
                     var args = "";
                     if (!forceInstallation)
                     {
                          args = String.Format("/i {0}", "\"" + destinationPath + "\"");
-                        Serilog.Log.Error("Begin force Upgrade");
+                        Log.Error("Begin force Upgrade");
                 
                     } else
                     {
                         args = String.Format("/i {0} /quiet ", "\"" + destinationPath + "\"");
-                        Serilog.Log.Error("Begin Upgrade");
+                        Log.Error("Begin Upgrade");
                         
                     }
                     Process p = new Process()
@@ -219,7 +219,7 @@ namespace Tallatix.Kodo.Core.Services
             }
             catch (Exception ex)
             {
-                Serilog.Log.Error(ex,"SaveCurrentVersionToFile: ");
+                Log.Error(ex,"SaveCurrentVersionToFile: ");
             }
         }
 

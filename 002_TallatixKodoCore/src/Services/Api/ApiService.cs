@@ -130,7 +130,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "ChangeEncryptionPassword exception: ");
                 SendLogs();
@@ -290,7 +290,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             {
                 UpdateService.DeleteVersionFile();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "ConfirmActualization error:");
             }
@@ -314,7 +314,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "DeleteTag error: {name}", currentTagName);
             }
@@ -375,7 +375,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                 var tagRestService = new TagRestService(GlobalService.Settings.KodoServer);
                 editTag = tagRestService.EditProtectedObjectTags(file.Guid, tagList);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "EditProtectedObjectTag error: ");
             }
@@ -727,7 +727,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     result = GlobalService.Settings.Language;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "GetKodoLanguage error:");
             }
@@ -1356,7 +1356,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "ResolvEncryptionPoliceConflict exception:");
                 SendLogs();
@@ -1704,7 +1704,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "SetEncryptionSettings exception:");
                 SendLogs();
@@ -1737,7 +1737,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "SetKodoLanguage error:");
             }

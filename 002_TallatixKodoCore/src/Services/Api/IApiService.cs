@@ -9,8 +9,6 @@ namespace Tallatix.Kodo.Core.Services.Api
     using Tallatix.Kodo.Core.Services.Enums;
     using Tallatix.Kodo.Core.Services.Remote.Responses;
 
-    using Element = Tallatix.Kodo.Core.Services.Remote.Responses.Element;
-
     /// <summary>
     /// Duplex WCF contract. Clients must supply an IRestoreServiceCallback so restore progress can
     /// be pushed back to them.
