@@ -80,7 +80,7 @@ namespace Tallatix.Kodo.Core.Services
                             var backupServiceByKodo = new BackupServiceByKodo(unitOfWork);
                             foreach (var fileSystemChanged in backupServiceByKodo.GetTemporaryBackupFiles()
                                 .Where(t => t.TempFileType == FileType.Backup)
-                                .Select(t => (FileSystemChangeDto)t.Map<TemporaryBackupFile, FileSystemChangeDto>(true)))
+                                .Select(t => t.Map<TemporaryBackupFile, FileSystemChangeDto>(true)))
                             {
                                 if (fileSystemChanged.IsPathToLongForTSM())
                                 {
