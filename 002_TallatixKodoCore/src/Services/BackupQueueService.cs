@@ -315,7 +315,7 @@ namespace Tallatix.Kodo.Core.Services
                         lock (_lockerLastBackup)
                         {
                             //Resolves signalling backup end multiple times from different threads
-                            if (dateTime.Ticks - lastBackup.Ticks < 10000000) // 1s
+                            if (dateTime.Ticks - lastBackup.Ticks < TimeSpan.TicksPerSecond) // 1s
                                 return;
                             lastBackup = DateTime.Now;
                         }
