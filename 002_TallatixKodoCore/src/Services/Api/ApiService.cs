@@ -105,21 +105,21 @@ namespace Tallatix.Kodo.Core.Services.Api
                 if (response != null)
                     return response;
 
-                using (var unitOfWole = new UnitOfWork())
+                using (var unitOfWork = new UnitOfWork())
                 {
                     var backupRest = new BackupRESTService(GlobalService.Settings.KodoServer);
-                    var configurationService = new ConfigurationService(unitOfWole);
+                    var configurationService = new ConfigurationService(unitOfWork);
                     lock (GlobalService.GetSettingsLocker())
                     {
                         var pKey = backupRest.GetPublicKey();
                         var newPassSend = CryptographyHelper.EncryptPasword(pKey, newPassNoEncr);
                         var oldPassSend = CryptographyHelper.EncryptPasword(pKey, oldPassNoEncr);
 
-                        var responseResult = backupRest.ChangeEncryptionPassword(oldPassSend, newPassSend,
+                        var changePasswordResponse = backupRest.ChangeEncryptionPassword(oldPassSend, newPassSend,
                             GlobalService.Settings.DeviceGuid);
 
-                        if (responseResult != null)
-                            return PrepareErrorResult("Incorrect encryption Password ", responseResult,
+                        if (changePasswordResponse != null)
+                            return PrepareErrorResult("Incorrect encryption Password ", changePasswordResponse,
                                 EncryptionSettingsResult.IncorrectPassword, Resources.IncorrectEncryptionPassword);
 
                         GlobalService.Settings.EncryptionSettings.EncryptionPassword = newPassword;
@@ -335,8 +335,8 @@ namespace Tallatix.Kodo.Core.Services.Api
             var clientCallBack = OperationContext.Current.GetCallbackChannel<IRestoreServiceCallback>();
             try
             {
-                var restorRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
-               return restorRestService.DownloadMobileEncryptedFile(restoreObject, restorePath, (data) =>
+                var restoreRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
+               return restoreRestService.DownloadMobileEncryptedFile(restoreObject, restorePath, (data) =>
                 {
                     clientCallBack.DataRestored(data);
                 });
@@ -350,8 +350,8 @@ namespace Tallatix.Kodo.Core.Services.Api
             var clientCallBack = OperationContext.Current.GetCallbackChannel<IRestoreServiceCallback>();
             try
             {
-                var restorRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
-                return restorRestService.DownloadMobileFile(restoreObject, restorePath, (data) =>
+                var restoreRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
+                return restoreRestService.DownloadMobileFile(restoreObject, restorePath, (data) =>
                {
                    clientCallBack.DataRestored(data);
                });
@@ -914,11 +914,11 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public EncryptionInfo IsEncriptionEnable()
         {
-            var encriptionInfo = new EncryptionInfo();
+            var encryptionInfo = new EncryptionInfo();
             try
             {
                 if (GlobalService.Settings == null)
-                    return encriptionInfo;
+                    return encryptionInfo;
 
                 if (GlobalService.Settings.EncryptionSettings == null)
                 {
@@ -926,7 +926,7 @@ namespace Tallatix.Kodo.Core.Services.Api
                     var loginService = new LoginService(GlobalService.Settings.KodoServer, GlobalService.Settings.ClientId, GlobalService.Settings.ClientSecret);
                     var response = loginService.Login();
                     if (response == null || response.ErrorCode != KodoErrorCodes.OK || response.Content == null)
-                        return encriptionInfo;
+                        return encryptionInfo;
 
                     GlobalService.Settings.EncryptionSettings.UseEncryption = response.Content.Encrypted;
                     GlobalService.Settings.EncryptionSettings.EncryptionAllowed = response.Content.ExcludePolicy.EncryptionAllowed;
@@ -939,17 +939,17 @@ namespace Tallatix.Kodo.Core.Services.Api
 
                 if (GlobalService.Settings.EncryptionSettings != null)
                 {
-                    encriptionInfo.UseEncryption = GlobalService.Settings.EncryptionSettings.UseEncryption;
-                    encriptionInfo.EmptyEncryptionPassword = string.IsNullOrEmpty(Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword)));
-                    encriptionInfo.EncryptionAllowed = GlobalService.Settings.EncryptionSettings.EncryptionAllowed;
-                    encriptionInfo.IsValid = true;
+                    encryptionInfo.UseEncryption = GlobalService.Settings.EncryptionSettings.UseEncryption;
+                    encryptionInfo.EmptyEncryptionPassword = string.IsNullOrEmpty(Encryption.ToInsecureString(Encryption.DecryptString(GlobalService.Settings.EncryptionSettings.EncryptionPassword)));
+                    encryptionInfo.EncryptionAllowed = GlobalService.Settings.EncryptionSettings.EncryptionAllowed;
+                    encryptionInfo.IsValid = true;
                 }
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "IsEncriptionEnable error:");
             }
-            return encriptionInfo;
+            return encryptionInfo;
         }
 
         public bool IsFileIncluded(string fileName)
@@ -1071,8 +1071,8 @@ namespace Tallatix.Kodo.Core.Services.Api
             var response = new List<Element>();
             try
             {
-                var backupRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
-                response = backupRestService.ListMobileDir(deviceGuid, path, pointInTime, includeSubdirs);
+                var restoreRestService = new RestoreRestService(GlobalService.Settings.KodoServer);
+                response = restoreRestService.ListMobileDir(deviceGuid, path, pointInTime, includeSubdirs);
             }
             catch (Exception ex)
             {
@@ -1326,16 +1326,16 @@ namespace Tallatix.Kodo.Core.Services.Api
 
                         if (GlobalService.Settings.EncryptionSettings.UseEncryption && !GlobalService.Settings.EncryptionSettings.EncryptionAllowed)
                         {
-                            var responseResult = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
-                            if (responseResult != null)
-                                return PrepareErrorResult("DeleteAllBackup error ", responseResult,
+                            var deleteAllBackupResponse = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
+                            if (deleteAllBackupResponse != null)
+                                return PrepareErrorResult("DeleteAllBackup error ", deleteAllBackupResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
 
-                            var responseResult2 = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
+                            var setEncryptionResponse = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
                                 false);
-                            if (responseResult2 != null)
-                                return PrepareErrorResult("SetEncryption error ", responseResult2,
+                            if (setEncryptionResponse != null)
+                                return PrepareErrorResult("SetEncryption error ", setEncryptionResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
 
@@ -1389,13 +1389,13 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public long RestorEncryptedObjectFromCurrentWorkstation(RestoreObject restorObject, DateTime? pointInTime, string restorePath)
         {
-            var encriptionSettings = GlobalService.Settings.EncryptionSettings;
-            if (encriptionSettings != null && encriptionSettings.UseEncryption && string.IsNullOrEmpty(Encryption.ToInsecureString(Encryption.DecryptString(encriptionSettings.EncryptionPassword))))
+            var encryptionSettings = GlobalService.Settings.EncryptionSettings;
+            if (encryptionSettings != null && encryptionSettings.UseEncryption && string.IsNullOrEmpty(Encryption.ToInsecureString(Encryption.DecryptString(encryptionSettings.EncryptionPassword))))
             {
                 NotificationService.Instance.SendNotification(new Notification(NotificationType.EncryptionPasswordRequired, NotificationCategory.KodoHistory));
                 return -2;
             }
-            restorObject.EncryptionPasword = Encryption.ToInsecureString(Encryption.DecryptString(encriptionSettings?.EncryptionPassword));
+            restorObject.EncryptionPasword = Encryption.ToInsecureString(Encryption.DecryptString(encryptionSettings?.EncryptionPassword));
             var clientCallBack = OperationContext.Current.GetCallbackChannel<IRestoreServiceCallback>();
             try
             {
@@ -1601,18 +1601,18 @@ namespace Tallatix.Kodo.Core.Services.Api
                                 return result;
                             }
 
-                            var responseResult = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
-                            if (responseResult != null)
+                            var deleteAllBackupResponse = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
+                            if (deleteAllBackupResponse != null)
                             {
-                                return PrepareErrorResult("DeleteAllBackup error ", responseResult,
+                                return PrepareErrorResult("DeleteAllBackup error ", deleteAllBackupResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
                             }
 
-                            var responseResult2 = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
+                            var setEncryptionResponse = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
                                 useEncryption);
-                            if (responseResult2 != null)
-                                return PrepareErrorResult("SetEncryption error ", responseResult2,
+                            if (setEncryptionResponse != null)
+                                return PrepareErrorResult("SetEncryption error ", setEncryptionResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
 
@@ -1640,9 +1640,9 @@ namespace Tallatix.Kodo.Core.Services.Api
                                 var pKey = backupRest.GetPublicKey();
                                 var oldPassSend = CryptographyHelper.EncryptPasword(pKey, oldPassNoEncr);
 
-                                var responseResult0 = backupRest.ChangeEncryptionPassword(oldPassSend, oldPassSend, GlobalService.Settings.DeviceGuid);
-                                if (responseResult0 != null)
-                                    return PrepareErrorResult("Incorrect encryption Password ", responseResult0,
+                                var changePasswordResponse = backupRest.ChangeEncryptionPassword(oldPassSend, oldPassSend, GlobalService.Settings.DeviceGuid);
+                                if (changePasswordResponse != null)
+                                    return PrepareErrorResult("Incorrect encryption Password ", changePasswordResponse,
                                         EncryptionSettingsResult.IncorrectPassword, Resources.IncorrectEncryptionPassword);
                             }
                             else
@@ -1653,16 +1653,16 @@ namespace Tallatix.Kodo.Core.Services.Api
                             }
 
 
-                            var responseResult = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
-                            if (responseResult != null)
-                                return PrepareErrorResult("DeleteAllBackup error ", responseResult,
+                            var deleteAllBackupResponse = backupRest.DeleteAllBackup(GlobalService.Settings.DeviceGuid);
+                            if (deleteAllBackupResponse != null)
+                                return PrepareErrorResult("DeleteAllBackup error ", deleteAllBackupResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
 
-                            var responseResult2 = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
+                            var setEncryptionResponse = backupRest.SetEncryption(GlobalService.Settings.DeviceGuid,
                                 useEncryption);
-                            if (responseResult2 != null)
-                                return PrepareErrorResult("SetEncryption error ", responseResult2,
+                            if (setEncryptionResponse != null)
+                                return PrepareErrorResult("SetEncryption error ", setEncryptionResponse,
                                     EncryptionSettingsResult.UnexpectedError,
                                     Resources.UnexpectedErrorHasOccurred);
 
@@ -1687,9 +1687,9 @@ namespace Tallatix.Kodo.Core.Services.Api
                             var pKey = backupRest.GetPublicKey();
                             var oldPassSend = CryptographyHelper.EncryptPasword(pKey, oldPassNoEncr);
 
-                            var responseResult0 = backupRest.ChangeEncryptionPassword(oldPassSend, oldPassSend, GlobalService.Settings.DeviceGuid);
-                            if (responseResult0 != null)
-                                return PrepareErrorResult("Incorrect encryption Password ", responseResult0,
+                            var changePasswordResponse = backupRest.ChangeEncryptionPassword(oldPassSend, oldPassSend, GlobalService.Settings.DeviceGuid);
+                            if (changePasswordResponse != null)
+                                return PrepareErrorResult("Incorrect encryption Password ", changePasswordResponse,
                                     EncryptionSettingsResult.IncorrectPassword, Resources.IncorrectEncryptionPassword);
 
                             GlobalService.Settings.EncryptionSettings.EncryptionPassword = oldPassword;
@@ -1748,7 +1748,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             RestResponseObject<ErrorResponse> result = null;
             try
             {
-                var changePasswor = new NewPasswordRequest
+                var newPasswordRequest = new NewPasswordRequest
                 {
                     UserName = userName,
                     NewPassword = newPassword,
@@ -1756,15 +1756,15 @@ namespace Tallatix.Kodo.Core.Services.Api
                 };
                 if (useOldPassword)
                 {
-                    changePasswor.OldPassword = GlobalService.Settings.Password;
+                    newPasswordRequest.OldPassword = GlobalService.Settings.Password;
                 }
                 else if (!string.IsNullOrEmpty(GlobalService.PasswordCookie))
                 {
-                    changePasswor.PasswordCookie = GlobalService.PasswordCookie;
+                    newPasswordRequest.PasswordCookie = GlobalService.PasswordCookie;
                 }
                 using (var userService = new UserService(server))
                 {
-                    result = userService.SetPassword(changePasswor);
+                    result = userService.SetPassword(newPasswordRequest);
                     if (result.ErrorCode == KodoErrorCodes.OK)
                     {
                         return result;
