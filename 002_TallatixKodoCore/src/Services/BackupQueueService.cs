@@ -319,9 +319,9 @@ namespace Tallatix.Kodo.Core.Services
                                 return;
                             lastBackup = DateTime.Now;
                         }
-                        var output = new DevicesService(GlobalService.Settings.KodoServer, GlobalService.Settings.ClientId,
+                        var devicesService = new DevicesService(GlobalService.Settings.KodoServer, GlobalService.Settings.ClientId,
                                                     GlobalService.Settings.ClientSecret);
-                        output.TsmBackupDone();
+                        devicesService.TsmBackupDone();
                         GlobalService.Settings.LastBackupDone = dateTime;
 
                         // Notify later to avoid dead lock - in case of backup wait for event by the thread waiting for notification

@@ -84,9 +84,9 @@ namespace Tallatix.Kodo.Core.Services
                             {
                                 if (fileSystemChanged.IsPathToLongForTSM())
                                 {
-                                    var tool = backupServiceByKodo.GetTemporaryBackupFiles().First(f =>  f.Hl == fileSystemChanged.Hl && f.Ll == fileSystemChanged.Ll);
-                                    if(tool != null)
-                                        backupServiceByKodo.DeleteTemporaryBackupFile(tool);
+                                    var temporaryBackupFile = backupServiceByKodo.GetTemporaryBackupFiles().First(f =>  f.Hl == fileSystemChanged.Hl && f.Ll == fileSystemChanged.Ll);
+                                    if(temporaryBackupFile != null)
+                                        backupServiceByKodo.DeleteTemporaryBackupFile(temporaryBackupFile);
                                 }
                                 else
                                 {

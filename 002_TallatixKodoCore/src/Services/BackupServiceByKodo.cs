@@ -285,13 +285,13 @@ namespace Tallatix.Kodo.Core.Services
             {
                 lock (_tempLocker)
                 {
-                    var temporyBackupFile = BackupRepository.GetTemporaryBackupFile(fileChanged.Hl, fileChanged.Ll, fileChanged.BackupDate);
+                    var tempFile = BackupRepository.GetTemporaryBackupFile(fileChanged.Hl, fileChanged.Ll, fileChanged.BackupDate);
                     if (fileChanged as VssFileSystemChangeDto == null)
                     {
                         fileChanged.DeleteTempFile();
-                        if (temporyBackupFile != null)
+                        if (tempFile != null)
                         {
-                            BackupRepository.DeleteEntity(temporyBackupFile);
+                            BackupRepository.DeleteEntity(tempFile);
                         }
                     }
                     else
@@ -299,9 +299,9 @@ namespace Tallatix.Kodo.Core.Services
                         if (((VssFileSystemChangeDto)fileChanged).CopyFileToTempFolder)
                         {
                             fileChanged.DeleteTempFile();
-                            if (temporyBackupFile != null)
+                            if (tempFile != null)
                             {
-                                BackupRepository.DeleteEntity(temporyBackupFile);
+                                BackupRepository.DeleteEntity(tempFile);
                             }
                         }
                     }
@@ -377,17 +377,17 @@ namespace Tallatix.Kodo.Core.Services
                             return false;
                         }
                     }
-                    var temporyBackupFile = BackupRepository.GetTemporaryBackupFile(fileChanged.Hl, fileChanged.Ll, fileChanged.BackupDate);
-                    if (temporyBackupFile != null)
+                    var tempFile = BackupRepository.GetTemporaryBackupFile(fileChanged.Hl, fileChanged.Ll, fileChanged.BackupDate);
+                    if (tempFile != null)
                     {
                         return false;
                     }
 
                     fileChanged.LastModyficationTime = FileHelper.GetLastModyficationTime(fileChanged.FullName);
-                    temporyBackupFile = BackupRepository.GetTemporaryBackupFileByLastModyfication(fileChanged.Hl, fileChanged.Ll, fileChanged.LastModyficationTime);
-                    if (temporyBackupFile != null)
+                    tempFile = BackupRepository.GetTemporaryBackupFileByLastModyfication(fileChanged.Hl, fileChanged.Ll, fileChanged.LastModyficationTime);
+                    if (tempFile != null)
                     {
-                        if (temporyBackupFile.CheckSum.Equals(fileChanged.CheckSum, StringComparison.InvariantCultureIgnoreCase))
+                        if (tempFile.CheckSum.Equals(fileChanged.CheckSum, StringComparison.InvariantCultureIgnoreCase))
                         {
                             return false;
                         }
