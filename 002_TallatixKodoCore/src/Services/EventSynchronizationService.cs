@@ -208,7 +208,7 @@ namespace Tallatix.Kodo.Core.Services
             Synchronization();
         }
 
-        private void EventProccessing(long lastUpdate, List<EntityEventListRecord> eventList)
+        private void EventProcessing(long lastUpdate, List<EntityEventListRecord> eventList)
         {
             if (eventList != null)
             {
@@ -235,26 +235,26 @@ namespace Tallatix.Kodo.Core.Services
                             unitOfWork.Commit();
                             try
                             {
-                                var isComplited = false;
+                                var isCompleted = false;
                                 switch (kodoEvent.EntityType)
                                 {
                                     case EntityType.PROTECTEDOBJECT:
-                                        isComplited = ProtectedObjectEventHandle(kodoEvent);
+                                        isCompleted = ProtectedObjectEventHandle(kodoEvent);
                                         break;
 
                                     case EntityType.SHARE:
-                                        isComplited = ShareEventHandle(kodoEvent);
+                                        isCompleted = ShareEventHandle(kodoEvent);
                                         break;
 
                                     default:
                                         // Unknown entity types are marked completed so they do not
                                         // hold back the resume point forever.
-                                        isComplited = true;
+                                        isCompleted = true;
                                         Serilog.Log.Error("UnKnown event type: {type}, guid: {guid}", kodoEvent.EntityType, kodoEvent.Guid);
                                         break;
                                 }
 
-                                kodoEventEntity.Complited = isComplited;
+                                kodoEventEntity.Complited = isCompleted;
                                 eventRepository.AddOrUpdate(kodoEventEntity);
                                 unitOfWork.Commit();
                             }
@@ -295,7 +295,7 @@ namespace Tallatix.Kodo.Core.Services
                             {
                                 if (eventList != null)
                                 {
-                                    EventProccessing(lastUpdate, eventList);
+                                    EventProcessing(lastUpdate, eventList);
                                     // A full page of 200 events means more may follow, so the next
                                     // page starts at the date of the last event. Events that share
                                     // that date are fetched again but skipped once completed; a page

@@ -389,7 +389,7 @@ namespace Tallatix.Kodo.Core.Services
             {
                 IEnumerable<Element> allFilesInStorage = restoreService.ListAllMobileDir(Settings.DeviceGuid, DateTime.Now);
 
-                foreach (Element tsmObject in allFilesInStorage)
+                foreach (Element element in allFilesInStorage)
                 {
                     if (_restartSynchronization)
                     {
@@ -401,21 +401,21 @@ namespace Tallatix.Kodo.Core.Services
                         return;
                     }
 
-                    StringBuilder fileChanged = new StringBuilder();
-                    fileChanged.Append(tsmObject.GetFilespace());
-                    fileChanged.Append(":");
-                    fileChanged.Append(tsmObject.Hl);
+                    StringBuilder pathBuilder = new StringBuilder();
+                    pathBuilder.Append(element.GetFilespace());
+                    pathBuilder.Append(":");
+                    pathBuilder.Append(element.Hl);
                     // The path is built as filespace + ":" + Hl + DisplayName, which assumes Hl
                     // holds the directory with its separators.
-                    fileChanged.Append(tsmObject.DisplayName);
-                    string file = fileChanged.ToString();
+                    pathBuilder.Append(element.DisplayName);
+                    string file = pathBuilder.ToString();
 
                     // Only elements still held on the server whose local file is gone are
                     // reported as deleted.
-                    if (!tsmObject.Deleted && !FileHelper.FileExists(file, true))
+                    if (!element.Deleted && !FileHelper.FileExists(file, true))
                     {
-                        FileSystemChangeDto fileChanged2 = new FileSystemChangeDto(file, ChangeType.Deleted);
-                        FileSystemChanged(fileChanged2);
+                        FileSystemChangeDto fileChanged = new FileSystemChangeDto(file, ChangeType.Deleted);
+                        FileSystemChanged(fileChanged);
                     }
                 }
             }

@@ -132,10 +132,10 @@ namespace Tallatix.Kodo.Core.Services
                 {
                     // For anything other than a delete, the path must still exist as a folder or a
                     // file; a path that has vanished since the event is dropped.
-                    var isNotSystem = Directory.Exists(e.FullPath);
-                    var isNotFile = FileHelper.FileExists(e.FullPath, true);
+                    var isDirectory = Directory.Exists(e.FullPath);
+                    var isFile = FileHelper.FileExists(e.FullPath, true);
 
-                    if (!isNotSystem && !isNotFile)
+                    if (!isDirectory && !isFile)
                         return;
 
                     var attributes = File.GetAttributes(e.FullPath);
@@ -293,8 +293,8 @@ namespace Tallatix.Kodo.Core.Services
                             else if (changedType == ChangeType.Deleted || isIncluded)
                             {
                                 Serilog.Log.Debug("Queue count {count} - Change detected for: {path}, fileSystem: {@fileSystem}", FileSystemDetectedChanged.Count, detectedChange.FileSystemEventArgs.FullPath, detectedChange.FileSystemEventArgs);
-                                var fileSystemChange2 = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);
-                                FileSystemChanged(fileSystemChange2);
+                                var fileSystemChange = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);
+                                FileSystemChanged(fileSystemChange);
                             }
                         }
 
