@@ -313,10 +313,10 @@ namespace Tallatix.Kodo.Core.Services
                     includesExcludesList.Add(include);
                 }
 
-                foreach (var includeDto in excludePolicy.Excludes)
+                foreach (var excludeDto in excludePolicy.Excludes)
                 {
-                    IncludeExclude exclude = new IncludeExclude(includeDto.Dir, IncludeExcludeEntryType.Exclude, false);
-                    foreach (var ext in includeDto.Ext.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(e =>
+                    IncludeExclude exclude = new IncludeExclude(excludeDto.Dir, IncludeExcludeEntryType.Exclude, false);
+                    foreach (var ext in excludeDto.Ext.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(e =>
                     {
                         var extension = Path.GetExtension(e);
                         if (string.IsNullOrEmpty(extension))

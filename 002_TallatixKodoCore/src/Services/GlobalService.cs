@@ -16,7 +16,7 @@ namespace Tallatix.Kodo.Core.Services
 
         protected static bool IsKodoServerAvailable { get; set; } = true;
 
-        private static readonly object _clientSettingsLlocker = new object();
+        private static readonly object _clientSettingsLocker = new object();
 
         private static readonly object _configurationServiceLocker = new object();
 
@@ -54,7 +54,7 @@ namespace Tallatix.Kodo.Core.Services
         #region Methods
         protected static object GetClientSettingsLocker()
         {
-            return _clientSettingsLlocker;
+            return _clientSettingsLocker;
         }
 
         protected static object GetConfigurationServiceLocker()

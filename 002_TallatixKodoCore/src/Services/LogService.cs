@@ -62,11 +62,11 @@ namespace Tallatix.Kodo.Core.Services
                         if (string.IsNullOrEmpty(logText))
                             return;
 
-                        var serv = new FileStoreService(Settings.KodoServer, Settings.ClientId, Settings.ClientSecret);
+                        var fileStoreService = new FileStoreService(Settings.KodoServer, Settings.ClientId, Settings.ClientSecret);
 
                         // The sent date is written only after the upload returns; if it throws,
                         // the catch skips the commit and the same lines go again next time.
-                        serv.SendLogFileContent(logText);
+                        fileStoreService.SendLogFileContent(logText);
 
                         if (data == null)
                             data = new LogData { Guid = Settings.UserGuid ?? ManufactureHelper.GetDeviceUuid() };
@@ -90,7 +90,7 @@ namespace Tallatix.Kodo.Core.Services
         /// Returns the lines written after the given time, or null when the file is missing or
         /// yields no such lines.
         /// </summary>
-        private string ReadLog(string filename, Regex dateRegex, DateTime? logData)
+        private string ReadLog(string filename, Regex dateRegex, DateTime? sentDate)
         {
             var logs = new StringBuilder();
             var path = System.IO.Path.Combine(ApplicationConfigurationManager.AppData, filename);
@@ -102,21 +102,21 @@ namespace Tallatix.Kodo.Core.Services
             using (var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
             using (var sr = new System.IO.StreamReader(fs))
             {
-                var canAppend = !logData.HasValue;
+                var canAppend = !sentDate.HasValue;
                 while (!sr.EndOfStream)
                 {
                     string line = sr.ReadLine();
 
                     // Once one dated line is newer than the cutoff, every later line is kept,
                     // including undated continuation lines such as stack traces.
-                    if (logData.HasValue && !canAppend)
+                    if (sentDate.HasValue && !canAppend)
                     {
                         var match = dateRegex.Match(line);
 
                         DateTime date;
                         if (match.Success && DateTime.TryParse(match.Value, out date))
                         {
-                            if (date > logData)
+                            if (date > sentDate)
                                 canAppend = true;
                         }
                     }

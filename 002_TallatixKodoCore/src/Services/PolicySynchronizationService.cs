@@ -201,9 +201,9 @@ namespace Tallatix.Kodo.Core.Services
                 {
                     lock (GetSettingsLocker())
                     {
-                        using (UnitOfWork unofWork = new UnitOfWork())
+                        using (UnitOfWork unitOfWork = new UnitOfWork())
                         {
-                            ConfigurationService configurationService = new ConfigurationService(unofWork);
+                            ConfigurationService configurationService = new ConfigurationService(unitOfWork);
                             Settings = configurationService.UpdateBackupPolicy(Settings, policy);
                             if (!Settings.UseKodoAPI)
                             {
@@ -326,9 +326,9 @@ namespace Tallatix.Kodo.Core.Services
             {
                 lock (GetClientSettingsLocker())
                 {
-                    using (UnitOfWork unofWork = new UnitOfWork())
+                    using (UnitOfWork unitOfWork = new UnitOfWork())
                     {
-                        var service = new ConfigurationService(unofWork);
+                        var service = new ConfigurationService(unitOfWork);
                         Model.Configuration.ClientSettings clientSettings = service.GetClientSettings();
                         if (clientSettings == null)
                         {
