@@ -23,9 +23,9 @@ namespace Tallatix.Kodo.Core.Services
         {
             try
             {
-                var currentDirectory = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
-                if (File.Exists(currentDirectory))
-                    File.Delete(currentDirectory);
+                var versionFilePath = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                if (File.Exists(versionFilePath))
+                    File.Delete(versionFilePath);
 
             }
             catch (Exception ex)
@@ -38,9 +38,9 @@ namespace Tallatix.Kodo.Core.Services
             try
             {
                 var lastversion = ApplicationConfigurationManager.ProductVersion;
-                var currentDirectory = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
-                if (File.Exists(currentDirectory))
-                    using (FileStream fs = new FileStream(currentDirectory, FileMode.Open))
+                var versionFilePath = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                if (File.Exists(versionFilePath))
+                    using (FileStream fs = new FileStream(versionFilePath, FileMode.Open))
                     {
                         using (StreamReader reader = new StreamReader(fs))
                         {
@@ -75,8 +75,8 @@ namespace Tallatix.Kodo.Core.Services
             {             
                 using (var unitOfWork = new UnitOfWork())
                 {
-                    var cs = new ConfigurationService(unitOfWork);
-                    var setting = cs.GetSettings();
+                    var configurationService = new ConfigurationService(unitOfWork);
+                    var setting = configurationService.GetSettings();
 
                     if (setting == null)
                     {
@@ -112,7 +112,7 @@ namespace Tallatix.Kodo.Core.Services
                         Log.Error("Begin Upgrade");
                         
                     }
-                    Process p = new Process()
+                    Process process = new Process()
                     {
                         StartInfo = new ProcessStartInfo()
                         {
@@ -121,7 +121,7 @@ namespace Tallatix.Kodo.Core.Services
                             Arguments = args,
                         }
                     };
-                    p.Start();
+                    process.Start();
                     SaveCurrentVersionToFile();
 
                 }
@@ -145,8 +145,8 @@ namespace Tallatix.Kodo.Core.Services
                 
                 using (var unitOfWork = new UnitOfWork())
                 {
-                    var cs = new ConfigurationService(unitOfWork);
-                    var setting = cs.GetSettings();
+                    var configurationService = new ConfigurationService(unitOfWork);
+                    var setting = configurationService.GetSettings();
 
                     if (setting == null)
                     {
@@ -167,21 +167,21 @@ namespace Tallatix.Kodo.Core.Services
 
                     };
                     
-                    var aucResult = loginService.Login();
+                    var loginResponse = loginService.Login();
 
-                    if (aucResult == null || aucResult.ErrorCode != KodoErrorCodes.OK || aucResult.Content == null)
+                    if (loginResponse == null || loginResponse.ErrorCode != KodoErrorCodes.OK || loginResponse.Content == null)
                     {
                         return null;
                     }
-                    if (aucResult.Content.DeploymentPkgEligible != null && IsInstalledVersionLowerThanEligable(authInformation.AppVersion, aucResult.Content.DeploymentPkgEligible.Version))
+                    if (loginResponse.Content.DeploymentPkgEligible != null && IsInstalledVersionLowerThanEligable(authInformation.AppVersion, loginResponse.Content.DeploymentPkgEligible.Version))
                     {
                         
-                        var newestVersion = aucResult.Content.DeploymentPkgEligible.Version;
+                        var newestVersion = loginResponse.Content.DeploymentPkgEligible.Version;
                         
                         Log.Information("Your current version " + authInformation.AppVersion +  ". Upgraded required to version " + newestVersion);
                         SendLogs();
                         update.Version = newestVersion;
-                        update.ForceInstallation = aucResult.Content.ExcludePolicy.ForceAutomaticClientUpdate;
+                        update.ForceInstallation = loginResponse.Content.ExcludePolicy.ForceAutomaticClientUpdate;
                         return update;
                     }
 
