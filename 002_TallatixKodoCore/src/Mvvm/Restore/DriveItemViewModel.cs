@@ -168,13 +168,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                 else
                     client
                         .GetFileFromWorkstation(
-                            fileName: Name,
-                            path: "\\",
+                            fileSpace: Name,
+                            hl: "\\",
                             pointInTime: _pointInTime,
                             workstation: _workstation,
-                            showDeleted: ShowDeleted,
-                            limit: Int32.MaxValue,
-                            offset: 1
+                            showDeletedFile: ShowDeleted,
+                            pageSize: Int32.MaxValue,
+                            pageNumber: 1
                             )
                         .ForEach(d => Files.Add(new RestoreFileViewModel(this.DeviceItemViewModel, IsChecked, false, d)));
             }
@@ -251,11 +251,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Restore
                         client.Connect();
                         var dirs = client
                             .GetDirectoryFromWorkstation(
-                                directoryName: Name,
-                                path: "\\",
+                                fileSpace: Name,
+                                hl: "\\",
                                 pointInTime: _pointInTime,
                                 workstation: _workstation,
-                                showDeleted: ShowDeleted
+                                showDeletedFile: ShowDeleted
                             );
 
                         // Children are added to the UI in batches of 15, with a 10 ms pause

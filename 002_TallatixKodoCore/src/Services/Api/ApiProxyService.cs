@@ -133,15 +133,15 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public ApplicationOverviewDto GetDeviceStorageInfo() => _channel.GetDeviceStorageInfo();
 
-        public List<TsmObjectDto> GetDirectoryFromWorkstation(string directoryName, string path, DateTime pointInTime, Workstation workstation, bool showDeleted) =>
-            _channel.GetDirectoryFromWorkstation(directoryName, path, pointInTime, workstation, showDeleted);
+        public List<TsmObjectDto> GetDirectoryFromWorkstation(string fileSpace, string hl, DateTime pointInTime, Workstation workstation, bool showDeletedFile) =>
+            _channel.GetDirectoryFromWorkstation(fileSpace, hl, pointInTime, workstation, showDeletedFile);
 
         public List<EmailClientType> GetEmailClientTypes() => _channel.GetEmailClientTypes();
 
         public List<FileExtension> GetFileExtensions() => _channel.GetFileExtensions();
 
-        public List<TsmObjectDto> GetFileFromWorkstation(string fileName, string path, DateTime pointInTime, Workstation workstation, bool showDeleted, int limit, int offset) =>
-            _channel.GetFileFromWorkstation(fileName, path, pointInTime, workstation, showDeleted, limit, offset);
+        public List<TsmObjectDto> GetFileFromWorkstation(string fileSpace, string hl, DateTime pointInTime, Workstation workstation, bool showDeletedFile, int pageSize, int pageNumber) =>
+            _channel.GetFileFromWorkstation(fileSpace, hl, pointInTime, workstation, showDeletedFile, pageSize, pageNumber);
 
         public List<NotificationHistory> GetFilesHistoryList() => _channel.GetFilesHistoryList();
 
