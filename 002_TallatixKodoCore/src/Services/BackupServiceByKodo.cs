@@ -184,10 +184,9 @@ namespace Tallatix.Kodo.Core.Services
         /// </summary>
         public IList<TemporaryBackupFile> GetTemporaryBackupFiles()
         {
-            var result = BackupRepository.GetAllTemporaryBackupFiles()
-                                         .Where(tf => tf.TempFileType == FileType.Backup)
-                                         .ToList();
-            return result;
+            return BackupRepository.GetAllTemporaryBackupFiles()
+                                   .Where(tf => tf.TempFileType == FileType.Backup)
+                                   .ToList();
         }
 
         public bool SendToRemoteStorageAsMobile(FileSystemChangeDto fileChanged)

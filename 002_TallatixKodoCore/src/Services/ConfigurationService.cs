@@ -261,10 +261,8 @@ namespace Tallatix.Kodo.Core.Services
                 }
                 else
                 {
-                    var tmp1 = excludePolicy.TempFolder;
                     settings.TempDirectory = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "KodoTemp");
-                    var tmp2 = settings.TempDirectory;
-                    Log.Error("Temporary path is invalid: {tmp1}. Temporary path set to: {tmp2}", tmp1, tmp2);
+                    Log.Error("Temporary path is invalid: {tmp1}. Temporary path set to: {tmp2}", excludePolicy.TempFolder, settings.TempDirectory);
                 }
 
                 settings.MaxSessions = excludePolicy.MaxSessions;

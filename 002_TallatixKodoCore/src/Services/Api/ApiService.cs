@@ -430,8 +430,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             {
                 using (var tsmService = new TsmListService())
                 {
-                    List<TsmObjectDto> result = tsmService.GetAllObjectsFromRemoteStorage();
-                    return result;
+                    return tsmService.GetAllObjectsFromRemoteStorage();
                 }
             }
             catch
@@ -474,8 +473,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             {
                 using (var tsmService = new TsmListService())
                 {
-                    var result = tsmService.GetAvailableBackupVersions(tsmObjectDto);
-                    return result;
+                    return tsmService.GetAvailableBackupVersions(tsmObjectDto);
                 }
             }
             catch
@@ -491,8 +489,7 @@ namespace Tallatix.Kodo.Core.Services.Api
             {
                 using (var tsmService = new TsmListService())
                 {
-                    var result = tsmService.GetAvailableBackupVersions(tsmObjectDto, GlobalService.Settings.Server, workstation.TsmNodeName, workstation.TsmNodePassword, showDeletedFile);
-                    return result;
+                    return tsmService.GetAvailableBackupVersions(tsmObjectDto, GlobalService.Settings.Server, workstation.TsmNodeName, workstation.TsmNodePassword, showDeletedFile);
                 }
             }
             catch
@@ -893,8 +890,7 @@ namespace Tallatix.Kodo.Core.Services.Api
 
         public bool IsAuthenticated(string host, string username, string password)
         {
-            bool result = TsmSessionProvider.Instance.IsAuthenticated(host, username, password);
-            return result;
+            return TsmSessionProvider.Instance.IsAuthenticated(host, username, password);
         }
 
         public bool IsDirectoryIncluded(string directoryName)
@@ -1860,7 +1856,6 @@ namespace Tallatix.Kodo.Core.Services.Api
             try
             {
                 string processName = "Tallatix.Kodo";
-                List<Process> processes = new List<Process>();
                 foreach (Process process in Process.GetProcessesByName(processName).ToList())
                 {
                     Log.Error("KODO window terminated by Service {filename}", process.MainModule.FileName);

@@ -50,8 +50,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
 
         private TsmSession AcquireSession()
         {
-            var session = TsmSessionProvider.Instance.GetSession(false);
-            return session;
+            return TsmSessionProvider.Instance.GetSession(false);
         }
     }
 }
