@@ -51,7 +51,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
@@ -82,7 +82,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 foreach (string fileSpace in tsmSession.Proxy.GetFileSpaces())
                 {
                     tsmSession.Proxy.ConnectToFileSpace(fileSpace);
@@ -134,7 +134,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(tsmObjectDto.FileSpace);
                 TsmObject map = Mapper.Map<TsmObjectDto, TsmObject>(tsmObjectDto, true);
                 result = tsmSession.Proxy.GetBackupInfo(map.Hl, map.Ll, false, TsmObjectType.FILE).Select(p => new TsmObjectDto(p)).ToList();
@@ -201,7 +201,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 if (list != null)
                 {
                     if (showDeletedFile)
-                        list = this.AddDeletedDirectory(hl, list, pointInTime, tsmSession);
+                        list = AddDeletedDirectory(hl, list, pointInTime, tsmSession);
                     source = list;
                 }
             }
@@ -239,7 +239,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
                 if (list != null)
                 {
                     if (showDeletedFile)
-                        list = this.AddDeletedFiles(hl, list, pointInTime, tsmSession);
+                        list = AddDeletedFiles(hl, list, pointInTime, tsmSession);
                     result = list.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList();
                 }
 
@@ -263,7 +263,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 result = tsmSession.Proxy.GetFileSpaces().ToList();
             }
             catch
@@ -305,7 +305,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 result = tsmSession.Proxy.GetMgmtClasses().ToList();
             }
             catch
@@ -351,7 +351,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(filespace);
                 // Unlike the other queries, no object type is passed and the third argument is
                 // true.
@@ -379,7 +379,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
             TsmSession tsmSession = null;
             try
             {
-                tsmSession = this.AcquireSession();
+                tsmSession = AcquireSession();
                 tsmSession.Proxy.ConnectToFileSpace(fileSpace);
                 // "*" as high-level name matches any path, so this searches the low-level name
                 // across the whole filespace as of pointInTime.
@@ -437,7 +437,7 @@ namespace Tallatix.Kodo.Core.Services.Tsm
         /// </summary>
         private TsmSession AcquireSession()
         {
-            return this._isLocal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(this._host, this._username, this._password);
+            return _isLocal ? TsmSessionProvider.Instance.GetSession(true) : TsmSessionProvider.Instance.GetSession(_host, _username, _password);
         }
 
         private List<TsmObjectDto> AddDeletedDirectory(
