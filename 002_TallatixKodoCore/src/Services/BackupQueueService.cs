@@ -13,7 +13,6 @@ using Tallatix.Kodo.Core.Properties;
 using Tallatix.Kodo.Core.Services.Dto;
 using Tallatix.Kodo.Core.Services.Enums;
 using Tallatix.Kodo.Core.Services.Remote;
-using Task = System.Threading.Tasks.Task;
 
 namespace Tallatix.Kodo.Core.Services
 {
@@ -316,13 +315,13 @@ namespace Tallatix.Kodo.Core.Services
                         lock (_lockerLastBackup)
                         {
                             //Resolves signalling backup end multiple times from different threads
-                            if (dateTime.Ticks - lastBackup.Ticks < 10000000) // 1s
+                            if (dateTime.Ticks - lastBackup.Ticks < TimeSpan.TicksPerSecond) // 1s
                                 return;
                             lastBackup = DateTime.Now;
                         }
-                        var output = new DevicesService(GlobalService.Settings.KodoServer, GlobalService.Settings.ClientId,
+                        var devicesService = new DevicesService(GlobalService.Settings.KodoServer, GlobalService.Settings.ClientId,
                                                     GlobalService.Settings.ClientSecret);
-                        output.TsmBackupDone();
+                        devicesService.TsmBackupDone();
                         GlobalService.Settings.LastBackupDone = dateTime;
 
                         // Notify later to avoid dead lock - in case of backup wait for event by the thread waiting for notification

@@ -80,13 +80,13 @@ namespace Tallatix.Kodo.Core.Services
                             var backupServiceByKodo = new BackupServiceByKodo(unitOfWork);
                             foreach (var fileSystemChanged in backupServiceByKodo.GetTemporaryBackupFiles()
                                 .Where(t => t.TempFileType == FileType.Backup)
-                                .Select(t => (FileSystemChangeDto)t.Map<TemporaryBackupFile, FileSystemChangeDto>(true)))
+                                .Select(t => t.Map<TemporaryBackupFile, FileSystemChangeDto>(true)))
                             {
                                 if (fileSystemChanged.IsPathToLongForTSM())
                                 {
-                                    var tool = backupServiceByKodo.GetTemporaryBackupFiles().First(f =>  f.Hl == fileSystemChanged.Hl && f.Ll == fileSystemChanged.Ll);
-                                    if(tool != null)
-                                        backupServiceByKodo.DeleteTemporaryBackupFile(tool);
+                                    var temporaryBackupFile = backupServiceByKodo.GetTemporaryBackupFiles().First(f =>  f.Hl == fileSystemChanged.Hl && f.Ll == fileSystemChanged.Ll);
+                                    if(temporaryBackupFile != null)
+                                        backupServiceByKodo.DeleteTemporaryBackupFile(temporaryBackupFile);
                                 }
                                 else
                                 {

@@ -261,10 +261,8 @@ namespace Tallatix.Kodo.Core.Services
                 }
                 else
                 {
-                    var tmp1 = excludePolicy.TempFolder;
                     settings.TempDirectory = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "KodoTemp");
-                    var tmp2 = settings.TempDirectory;
-                    Log.Error("Temporary path is invalid: {tmp1}. Temporary path set to: {tmp2}", tmp1, tmp2);
+                    Log.Error("Temporary path is invalid: {tmp1}. Temporary path set to: {tmp2}", excludePolicy.TempFolder, settings.TempDirectory);
                 }
 
                 settings.MaxSessions = excludePolicy.MaxSessions;
@@ -313,10 +311,10 @@ namespace Tallatix.Kodo.Core.Services
                     includesExcludesList.Add(include);
                 }
 
-                foreach (var includeDto in excludePolicy.Excludes)
+                foreach (var excludeDto in excludePolicy.Excludes)
                 {
-                    IncludeExclude exclude = new IncludeExclude(includeDto.Dir, IncludeExcludeEntryType.Exclude, false);
-                    foreach (var ext in includeDto.Ext.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(e =>
+                    IncludeExclude exclude = new IncludeExclude(excludeDto.Dir, IncludeExcludeEntryType.Exclude, false);
+                    foreach (var ext in excludeDto.Ext.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(e =>
                     {
                         var extension = Path.GetExtension(e);
                         if (string.IsNullOrEmpty(extension))

@@ -103,8 +103,8 @@ namespace Tallatix.Kodo.Core.Services
                     return;
                 }
 
-                var name = System.IO.Path.GetFileName(e.FullPath);
-                var nameLength = Encoding.UTF8.GetByteCount(System.IO.Path.GetFileName(name));
+                var name = Path.GetFileName(e.FullPath);
+                var nameLength = Encoding.UTF8.GetByteCount(Path.GetFileName(name));
                 var pathLength = Encoding.UTF8.GetByteCount(e.FullPath);
 
                 // Limits are in UTF-8 bytes, not characters: the name may be at most 255 bytes and
@@ -118,7 +118,7 @@ namespace Tallatix.Kodo.Core.Services
 
                 // Names starting with "~" are skipped unless the change is a delete, so that a
                 // delete of such a file still reaches the queue.
-                if (System.IO.Path.GetFileName(e.Name).StartsWith("~") && e.ChangeType != WatcherChangeTypes.Deleted)
+                if (Path.GetFileName(e.Name).StartsWith("~") && e.ChangeType != WatcherChangeTypes.Deleted)
                 {
                     return;
                 }
@@ -132,10 +132,10 @@ namespace Tallatix.Kodo.Core.Services
                 {
                     // For anything other than a delete, the path must still exist as a folder or a
                     // file; a path that has vanished since the event is dropped.
-                    var isNotSystem = Directory.Exists(e.FullPath);
-                    var isNotFile = FileHelper.FileExists(e.FullPath, true);
+                    var isDirectory = Directory.Exists(e.FullPath);
+                    var isFile = FileHelper.FileExists(e.FullPath, true);
 
-                    if (!isNotSystem && !isNotFile)
+                    if (!isDirectory && !isFile)
                         return;
 
                     var attributes = File.GetAttributes(e.FullPath);
@@ -293,8 +293,8 @@ namespace Tallatix.Kodo.Core.Services
                             else if (changedType == ChangeType.Deleted || isIncluded)
                             {
                                 Serilog.Log.Debug("Queue count {count} - Change detected for: {path}, fileSystem: {@fileSystem}", FileSystemDetectedChanged.Count, detectedChange.FileSystemEventArgs.FullPath, detectedChange.FileSystemEventArgs);
-                                var fileSystemChange2 = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);
-                                FileSystemChanged(fileSystemChange2);
+                                var fileSystemChange = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, changedType, GlobalService.Settings.TempDirectory, ownerIncludeExclude == null ? string.Empty : ownerIncludeExclude.MgmtClass);
+                                FileSystemChanged(fileSystemChange);
                             }
                         }
 
@@ -347,8 +347,8 @@ namespace Tallatix.Kodo.Core.Services
                     }
                     else
                     {
-                        var fileName = System.IO.Path.GetFileName(path);
-                        var directory = System.IO.Path.GetDirectoryName(path);
+                        var fileName = Path.GetFileName(path);
+                        var directory = Path.GetDirectoryName(path);
                         if (backupRepository.Get(directory, fileName) != null)
                         {
                             var fileSystemChange = new FileSystemChangeDto(detectedChange.FileSystemEventArgs.FullPath, ChangeType.Deleted)

@@ -16,7 +16,7 @@ namespace Tallatix.Kodo.Core.Services
 
         protected static bool IsKodoServerAvailable { get; set; } = true;
 
-        private static readonly object _clientSettingsLlocker = new object();
+        private static readonly object _clientSettingsLocker = new object();
 
         private static readonly object _configurationServiceLocker = new object();
 
@@ -54,7 +54,7 @@ namespace Tallatix.Kodo.Core.Services
         #region Methods
         protected static object GetClientSettingsLocker()
         {
-            return _clientSettingsLlocker;
+            return _clientSettingsLocker;
         }
 
         protected static object GetConfigurationServiceLocker()
@@ -131,13 +131,13 @@ namespace Tallatix.Kodo.Core.Services
 
                         if (GlobalService.IsTSMServerAvailable == false)
                         {
-                            Services.NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMConnectionError, NotificationCategory.KodoHistory));
+                            NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMConnectionError, NotificationCategory.KodoHistory));
                             GlobalService.CurrentProtectionState = ProtectionState.UnProtected;
                         }
 
                         if (_isTSMServerAvailable)
                         {
-                            Services.NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMReconnect, NotificationCategory.KodoHistory));
+                            NotificationService.Instance.SendNotification(new Notification(NotificationType.TSMReconnect, NotificationCategory.KodoHistory));
                             OnReconnectToTsm?.Invoke();
                         }
                     }

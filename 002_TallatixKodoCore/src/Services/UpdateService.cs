@@ -23,14 +23,14 @@ namespace Tallatix.Kodo.Core.Services
         {
             try
             {
-                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
-                if (File.Exists(currentDirectory))
-                    File.Delete(currentDirectory);
+                var versionFilePath = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                if (File.Exists(versionFilePath))
+                    File.Delete(versionFilePath);
 
             }
             catch (Exception ex)
             {        
-                Serilog.Log.Error(ex,"DeleteVersionFile error:");
+                Log.Error(ex,"DeleteVersionFile error:");
             }
         }
         public void CheckLastVersion()
@@ -38,9 +38,9 @@ namespace Tallatix.Kodo.Core.Services
             try
             {
                 var lastversion = ApplicationConfigurationManager.ProductVersion;
-                var currentDirectory = System.IO.Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
-                if (File.Exists(currentDirectory))
-                    using (FileStream fs = new FileStream(currentDirectory, FileMode.Open))
+                var versionFilePath = Path.Combine(ApplicationConfigurationManager.InstallDir, "version.txt");
+                if (File.Exists(versionFilePath))
+                    using (FileStream fs = new FileStream(versionFilePath, FileMode.Open))
                     {
                         using (StreamReader reader = new StreamReader(fs))
                         {
@@ -55,14 +55,14 @@ namespace Tallatix.Kodo.Core.Services
                                 {
                                     NotificationService.Instance.SendNotification(new Notification(NotificationType.ClientUpdateSuccesfull, NotificationCategory.KodoHistory));
                                 }
-                                Serilog.Log.Information("Updated Successfully.");
+                                Log.Information("Updated Successfully.");
                             }
                         }
                     }
             }
             catch (Exception ex)
             {        
-                Serilog.Log.Error(ex,"CheckLastVersion:");
+                Log.Error(ex,"CheckLastVersion:");
             }
 
         }
@@ -75,8 +75,8 @@ namespace Tallatix.Kodo.Core.Services
             {             
                 using (var unitOfWork = new UnitOfWork())
                 {
-                    var cs = new ConfigurationService(unitOfWork);
-                    var setting = cs.GetSettings();
+                    var configurationService = new ConfigurationService(unitOfWork);
+                    var setting = configurationService.GetSettings();
 
                     if (setting == null)
                     {
@@ -98,21 +98,21 @@ namespace Tallatix.Kodo.Core.Services
                     {
                         fs.Write(data, 0, data.Length);
                     }
-                    Serilog.Log.Information("Upgraded package downloaded from server");
+                    Log.Information("Upgraded package downloaded from server");
                     var workingDirectory = new FileInfo(destinationPath).DirectoryName;
                     var args = "";
                     if (!forceInstallation)
                     {
                          args = String.Format("/i {0}", "\"" + destinationPath + "\"");
-                        Serilog.Log.Error("Begin force Upgrade");
+                        Log.Error("Begin force Upgrade");
                 
                     } else
                     {
                         args = String.Format("/i {0} /quiet ", "\"" + destinationPath + "\"");
-                        Serilog.Log.Error("Begin Upgrade");
+                        Log.Error("Begin Upgrade");
                         
                     }
-                    Process p = new Process()
+                    Process process = new Process()
                     {
                         StartInfo = new ProcessStartInfo()
                         {
@@ -121,7 +121,7 @@ namespace Tallatix.Kodo.Core.Services
                             Arguments = args,
                         }
                     };
-                    p.Start();
+                    process.Start();
                     SaveCurrentVersionToFile();
 
                 }
@@ -145,8 +145,8 @@ namespace Tallatix.Kodo.Core.Services
                 
                 using (var unitOfWork = new UnitOfWork())
                 {
-                    var cs = new ConfigurationService(unitOfWork);
-                    var setting = cs.GetSettings();
+                    var configurationService = new ConfigurationService(unitOfWork);
+                    var setting = configurationService.GetSettings();
 
                     if (setting == null)
                     {
@@ -167,21 +167,21 @@ namespace Tallatix.Kodo.Core.Services
 
                     };
                     
-                    var aucResult = loginService.Login();
+                    var loginResponse = loginService.Login();
 
-                    if (aucResult == null || aucResult.ErrorCode != KodoErrorCodes.OK || aucResult.Content == null)
+                    if (loginResponse == null || loginResponse.ErrorCode != KodoErrorCodes.OK || loginResponse.Content == null)
                     {
                         return null;
                     }
-                    if (aucResult.Content.DeploymentPkgEligible != null && IsInstalledVersionLowerThanEligable(authInformation.AppVersion, aucResult.Content.DeploymentPkgEligible.Version))
+                    if (loginResponse.Content.DeploymentPkgEligible != null && IsInstalledVersionLowerThanEligable(authInformation.AppVersion, loginResponse.Content.DeploymentPkgEligible.Version))
                     {
                         
-                        var newestVersion = aucResult.Content.DeploymentPkgEligible.Version;
+                        var newestVersion = loginResponse.Content.DeploymentPkgEligible.Version;
                         
                         Log.Information("Your current version " + authInformation.AppVersion +  ". Upgraded required to version " + newestVersion);
                         SendLogs();
                         update.Version = newestVersion;
-                        update.ForceInstallation = aucResult.Content.ExcludePolicy.ForceAutomaticClientUpdate;
+                        update.ForceInstallation = loginResponse.Content.ExcludePolicy.ForceAutomaticClientUpdate;
                         return update;
                     }
 
@@ -219,7 +219,7 @@ namespace Tallatix.Kodo.Core.Services
             }
             catch (Exception ex)
             {
-                Serilog.Log.Error(ex,"SaveCurrentVersionToFile: ");
+                Log.Error(ex,"SaveCurrentVersionToFile: ");
             }
         }
 
