@@ -37,7 +37,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
         protected static bool NeedAuthorization = false;
 
-        private static readonly string _endingingLine = "--->--------------------";
+        private static readonly string _endingLine = "--->--------------------";
 
         private static readonly string _openingLine = "+++>--------------------";
 
@@ -106,13 +106,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// Unlike the other getters, this one does not set a content type and has no catch, but
         /// GetPlain already catches its own errors and returns null.
         /// </summary>
-        public List<ProtectedObjectDetails> GetProtectedObjectByTag(QueryStringKey contenerType, string contenerGuid, string tags)
+        public List<ProtectedObjectDetails> GetProtectedObjectByTag(QueryStringKey containerType, string containerGuid, string tags)
         {
             Headers.Clear();
 
             var builder = new UrlBuilder($"protected-objects");
             
-            builder.AddParam(contenerType, contenerGuid);
+            builder.AddParam(containerType, containerGuid);
             builder.AddParam(QueryStringKey.tags, tags);
 
             return GetPlain<List<ProtectedObjectDetails>>(builder.Build());
@@ -240,20 +240,20 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 
                 SetLanguage();
 
-                string s = JsonConvert.SerializeObject(request);
+                string body = JsonConvert.SerializeObject(request);
                 
                 string u = $"https://{Server}/api/{url}";
                 
-                string r = UploadString(u, "PATCH", s);
+                string response = UploadString(u, "PATCH", body);
 
-                return JsonConvert.DeserializeObject<ProtectedObjectDetails>(r);
+                return JsonConvert.DeserializeObject<ProtectedObjectDetails>(response);
             };
 
-            ProtectedObjectDetails o = null;
+            ProtectedObjectDetails protectedObject = null;
             
             try
             {
-                o = invoke();
+                protectedObject = invoke();
             }
             catch (WebException e)
             {
@@ -265,7 +265,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     {
                         SetAuthorizedFailure();
                         
-                        o = invoke();
+                        protectedObject = invoke();
                     }
                     else
                     {
@@ -282,7 +282,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 return null;
             }
 
-            return o;
+            return protectedObject;
         }
 
         /// <summary>
@@ -300,13 +300,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     var u = $"https://{Server}/api/{url}";
 
-                    var webReuqest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri(u));
 
-                    webReuqest.Method = "DELETE";
+                    webRequest.Method = "DELETE";
 
                     byte[] bytes;
 
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -360,17 +360,17 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                 var u = $"https://{Server}/api/{url}";
 
-                var webReuqest = GetWebRequest(new Uri(u));
+                var webRequest = GetWebRequest(new Uri(u));
 
                 // DELETE with an explicit zero Content-Length and no content-type header; this
                 // variant never sets a JSON content type.
-                webReuqest.ContentLength = 0;
+                webRequest.ContentLength = 0;
 
-                webReuqest.Method = "DELETE";
+                webRequest.Method = "DELETE";
 
                 byte[] bytes;
 
-                using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                 {
                     using (var outputStream = new MemoryStream())
                     {
@@ -443,15 +443,15 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                 var u = $"https://{Server}/api/{url}";
 
-                var webReuqest = GetWebRequest(new Uri(u));
+                var webRequest = GetWebRequest(new Uri(u));
 
-                webReuqest.Method = "DELETE";
+                webRequest.Method = "DELETE";
 
-                webReuqest.ContentLength = 0;
+                webRequest.ContentLength = 0;
 
                 byte[] bytes;
 
-                using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                 {
                     using (var outputStream = new MemoryStream())
                     {
@@ -541,13 +541,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     var u = $"https://{Server}/api/{url}";
 
-                    var webReuqest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri(u));
                         
-                    webReuqest.Method = "DELETE";
+                    webRequest.Method = "DELETE";
                         
                     byte[] bytes;
                         
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -734,14 +734,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// </summary>
         protected override WebRequest GetWebRequest(Uri address)
         {
-            WebRequest w = base.GetWebRequest(address);
+            WebRequest request = base.GetWebRequest(address);
             
-            if (w is HttpWebRequest hwr)
+            if (request is HttpWebRequest hwr)
             {
                 hwr.CookieContainer = CookieContainer;
             }
 
-            return w;
+            return request;
         }
 
         protected RestResponseObject<TResponse> Post<TRequestBody, TResponse>(string url, TRequestBody requestBody)
@@ -817,13 +817,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     var u = $"https://{Server}/api/{url}";
 
-                    var webReuqest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri(u));
 
-                    webReuqest.Method = "POST";
+                    webRequest.Method = "POST";
 
                     byte[] bytes;
 
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -1249,7 +1249,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// Same logging as WebExceptionHandling, for callers that only hold the HttpWebResponse, so
         /// no exception is attached to the log.
         /// </summary>
-        protected RestResponseObject<ErrorResponse> WebExceptionHandling2(
+        protected RestResponseObject<ErrorResponse> WebResponseErrorHandling(
             HttpWebResponse webResponse, string method, string url)
         {
             RestResponseObject<ErrorResponse> errorData = null;
