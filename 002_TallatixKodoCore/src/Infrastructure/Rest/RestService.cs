@@ -110,7 +110,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         {
             Headers.Clear();
 
-            var builder = new UrlBuilder($"protected-objects");
+            var builder = new UrlBuilder("protected-objects");
             
             builder.AddParam(containerType, containerGuid);
             builder.AddParam(QueryStringKey.tags, tags);
@@ -124,9 +124,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
                 
-                var u = $"https://{Server}/api/{url}";
-
-                return DownloadString(u);
+                return DownloadString($"https://{Server}/api/{url}");
             };
 
             try
@@ -174,9 +172,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                         pointInTime.Value.DateTimeToUnixTimeStamp().ToString());
                 }
 
-                string u = $"https://{Server}/api/{builder.Build()}";
-
-                return OpenRead(u);
+                return OpenRead($"https://{Server}/api/{builder.Build()}");
             };
 
             try
@@ -242,9 +238,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                 string body = JsonConvert.SerializeObject(request);
                 
-                string u = $"https://{Server}/api/{url}";
-                
-                string response = UploadString(u, "PATCH", body);
+                string response = UploadString($"https://{Server}/api/{url}", "PATCH", body);
 
                 return JsonConvert.DeserializeObject<ProtectedObjectDetails>(response);
             };
@@ -298,9 +292,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
-
-                    var webRequest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
                     webRequest.Method = "DELETE";
 
@@ -358,9 +350,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
 
-                var u = $"https://{Server}/api/{url}";
-
-                var webRequest = GetWebRequest(new Uri(u));
+                var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
                 // DELETE with an explicit zero Content-Length and no content-type header; this
                 // variant never sets a JSON content type.
@@ -390,9 +380,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
             try
             {
-                RestResponseObject<ErrorResponse> result = invoke();
-
-                return result;
+                return invoke();
             }
             catch (WebException e)
             {
@@ -441,9 +429,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                 SetLanguage();
 
-                var u = $"https://{Server}/api/{url}";
-
-                var webRequest = GetWebRequest(new Uri(u));
+                var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
                 webRequest.Method = "DELETE";
 
@@ -539,9 +525,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 {
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
-
-                    var webRequest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
                         
                     webRequest.Method = "DELETE";
                         
@@ -612,9 +596,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     return null;
                 }
 
-                RestResponseObject<TResponse> rsp = JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(response);
-
-                return rsp;
+                return JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(response);
             };
 
             try
@@ -658,9 +640,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     throw new NullReferenceException($"empty response from {url}");
                 }
 
-                TResponse rsp = JsonConvert.DeserializeObject<TResponse>(response);
-
-                return rsp;
+                return JsonConvert.DeserializeObject<TResponse>(response);
             };
 
             try
@@ -699,9 +679,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
 
-                string u = $"https://{Server}/api/{url}";
-
-                return OpenRead(u);
+                return OpenRead($"https://{Server}/api/{url}");
             };
 
             try
@@ -815,9 +793,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 {
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
-
-                    var webRequest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
                     webRequest.Method = "POST";
 
@@ -942,9 +918,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     SetHeadersKey("content-type", "application/octet-stream; charset=utf-8");
 
-                    string u = $"https://{Server}/api/{url}";
-
-                    byte[] response = UploadData(u, "PUT", input);
+                    byte[] response = UploadData($"https://{Server}/api/{url}", "PUT", input);
 
                     return JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(Encoding.UTF8.GetString(response));
                 };
@@ -1219,7 +1193,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             }
             else
             {
-                lang = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+                lang = Thread.CurrentThread.CurrentUICulture.Name;
             }
 
             if (lang.Equals("pl-PL", StringComparison.InvariantCultureIgnoreCase))
