@@ -244,13 +244,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             // A file whose size changes within one second is still being written; the method
             // recurses until two readings match, so a file that keeps growing blocks the caller
             // indefinitely.
-            long length1 = GetFileSize(path);
+            long sizeBefore = GetFileSize(path);
             Thread.Sleep(1000);
-            long length2 = GetFileSize(path);
+            long sizeAfter = GetFileSize(path);
 
             // true -> file completed;
             // false -> another change was done to the file, we have to wait for completion;
-            return length1 == length2 || IsFileReadyToBackup(path, isCreated);
+            return sizeBefore == sizeAfter || IsFileReadyToBackup(path, isCreated);
         }
 
         /// <summary>
@@ -379,7 +379,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             // for optimization reason I check whether it is better to use 4mb, 10mb, 30mb
             int maxChunkSize = 32 * 1024 * 1024;
 
-            using (BufferedStream bufferedWriter = new BufferedStream(stream))
+            using (BufferedStream bufferedStream = new BufferedStream(stream))
             {
                 var output = 0;
                 long totalOutput = 0;
@@ -387,14 +387,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 {
                     var buffer = new byte[maxChunkSize];
 
-                    output = bufferedWriter.Read(buffer, 0, buffer.Length); // until it returns 0 bytes
+                    output = bufferedStream.Read(buffer, 0, buffer.Length); // until it returns 0 bytes
 
                     totalOutput = totalOutput + output;
                     callback(buffer.Take(output).ToArray());
                 }
                 while (output > 0 && totalOutput < fileSize);
 
-                bufferedWriter.Close();
+                bufferedStream.Close();
             }
         }
 
@@ -408,21 +408,21 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             using (FileStream readfileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 var fileInfo = new FileInfo(fileName);
-                using (BufferedStream bufferedWriter = new BufferedStream(readfileStream))
+                using (BufferedStream bufferedStream = new BufferedStream(readfileStream))
                 {
                     var output = 0;
                     long totalOutput = 0;
                     do
                     {
-                        output = bufferedWriter.Read(buffer, 0, buffer.Length); // until it returns 0 bytes
+                        output = bufferedStream.Read(buffer, 0, buffer.Length); // until it returns 0 bytes
 
                         totalOutput = totalOutput + output;
                         callback(buffer.Take(output).ToArray());
                     }
                     while (output > 0 && totalOutput < fileInfo.Length);
 
-                    bufferedWriter.Close();
-                    bufferedWriter.Dispose();
+                    bufferedStream.Close();
+                    bufferedStream.Dispose();
                 }
                 readfileStream.Close();
                 readfileStream.Dispose();
@@ -437,9 +437,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             // for optimization reason I check whether it is better to use 4mb, 10mb, 30mb
             int maxChunkSize = ReadSizeIncludeThrottle();
 
-            using (BufferedStream bufferedWriter = new BufferedStream(stream))
+            using (BufferedStream bufferedStream = new BufferedStream(stream))
             {
-                using (var throttledStream = new ThrottledUploadStream(bufferedWriter))
+                using (var throttledStream = new ThrottledUploadStream(bufferedStream))
                 {
 
                     var output = 0;
@@ -454,7 +454,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                     }
                     while (output > 0 && totalOutput < fileSize);
                 }
-                bufferedWriter.Close();
+                bufferedStream.Close();
             }
         }
 
@@ -464,9 +464,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             using (FileStream readfileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 var fileInfo = new FileInfo(fileName);
-                using (BufferedStream bufferedWriter = new BufferedStream(readfileStream))
+                using (BufferedStream bufferedStream = new BufferedStream(readfileStream))
                 {
-                    using (var throttledStream = new ThrottledUploadStream(bufferedWriter))
+                    using (var throttledStream = new ThrottledUploadStream(bufferedStream))
                     {
                         var output = 0;
                         long totalOutput = 0;
@@ -480,8 +480,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                         while (output > 0 && totalOutput < fileInfo.Length);
                     }
 
-                    bufferedWriter.Close();
-                    bufferedWriter.Dispose();
+                    bufferedStream.Close();
+                    bufferedStream.Dispose();
                 }
                 readfileStream.Close();
                 readfileStream.Dispose();
