@@ -282,7 +282,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         /// </summary>
         public static void ReadAndEncryptSharedFile(string fileName, Action<byte[]> callback, byte[] Key, byte[] IV)
         {
-            var buffer = new byte[512 * 1024];
+            var buffer = new byte[maxReadSize];
             using (FileStream readfileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 long size = readfileStream.Length;
@@ -404,7 +404,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         /// </summary>
         public static void ReadSharedFile(string fileName, Action<byte[]> callback)
         {
-            var buffer = new byte[512 * 1024];
+            var buffer = new byte[maxReadSize];
             using (FileStream readfileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 var fileInfo = new FileInfo(fileName);
