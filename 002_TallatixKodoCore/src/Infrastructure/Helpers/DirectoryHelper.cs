@@ -53,16 +53,16 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 
             try
             {
-                DirectoryInfo dir = new DirectoryInfo(path); ;
-                dir.Attributes &= ~FileAttributes.ReadOnly | System.IO.FileAttributes.System;
+                DirectoryInfo dir = new DirectoryInfo(path);
+                dir.Attributes &= ~FileAttributes.ReadOnly | FileAttributes.System;
 
-                foreach (System.IO.FileInfo fi in dir.GetFiles())
+                foreach (FileInfo fi in dir.GetFiles())
                 {
                     try
                     {
                         if (File.Exists(fi.FullName))
                         {
-                            fi.Attributes &= ~FileAttributes.ReadOnly | System.IO.FileAttributes.System;
+                            fi.Attributes &= ~FileAttributes.ReadOnly | FileAttributes.System;
                             fi.Delete();
                         }
                     }
@@ -91,7 +91,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         /// </summary>
         public static string GetCheckSum()
         {
-            MD5 hashObject = System.Security.Cryptography.MD5.Create();
+            MD5 hashObject = MD5.Create();
 
             byte[] byteTemp = new byte[0];
             return BitConverter.ToString(hashObject.ComputeHash(byteTemp)).Replace("-", string.Empty);
@@ -161,7 +161,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         // where path and filenames are case insensitive but case preserving.
         public static string GetExactPathName(string pathName)
         {
-            if (!(System.IO.File.Exists(pathName) || Directory.Exists(pathName)))
+            if (!(File.Exists(pathName) || Directory.Exists(pathName)))
             {
                 return pathName;
             }
@@ -280,8 +280,8 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             pattern = pattern.Replace(@"\*:\\", @"[a-zA-Z]:\\");
             pattern = string.Format(@"^{0}$", pattern);
 
-            return System.Text.RegularExpressions.Regex.IsMatch(directoryPath, pattern,
-                                                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return Regex.IsMatch(directoryPath, pattern,
+                                                         RegexOptions.IgnoreCase);
         }
 
         public static bool IsValidDirectory(string path)
@@ -374,14 +374,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             // Bare roots and patterns ending in "\...\" are returned as is, so their trailing
             // separator stays.
-            if (System.Text.RegularExpressions.Regex.IsMatch(path, @"(^[\*a-zA-Z]:\\$)|(\\\.\.\.\\$)", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(path, @"(^[\*a-zA-Z]:\\$)|(\\\.\.\.\\$)", RegexOptions.IgnoreCase))
             {
                 return path;
             }
 
             // Wildcard patterns are not real paths; only trailing separators are trimmed, because
             // Uri would reject them.
-            if (System.Text.RegularExpressions.Regex.IsMatch(path, @"(\\\.\.\.\\)|(^\*:\\)", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(path, @"(\\\.\.\.\\)|(^\*:\\)", RegexOptions.IgnoreCase))
             {
                 return path.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             }
