@@ -93,23 +93,23 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             MD5 hashObject = MD5.Create();
 
-            byte[] byteTemp = new byte[0];
-            return BitConverter.ToString(hashObject.ComputeHash(byteTemp)).Replace("-", string.Empty);
+            byte[] emptyBytes = new byte[0];
+            return BitConverter.ToString(hashObject.ComputeHash(emptyBytes)).Replace("-", string.Empty);
         }
 
-        public static IEnumerable<string> GetDirectories(string path, bool includeSubirectories)
+        public static IEnumerable<string> GetDirectories(string path, bool includeSubdirectories)
         {
-            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, null, null), includeSubirectories);
+            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, null, null), includeSubdirectories);
         }
 
-        public static IEnumerable<string> GetDirectories(string path, bool includeSubirectories, Func<string, bool> isDirectoryExcluded)
+        public static IEnumerable<string> GetDirectories(string path, bool includeSubdirectories, Func<string, bool> isDirectoryExcluded)
         {
-            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, null, isDirectoryExcluded), includeSubirectories);
+            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, null, isDirectoryExcluded), includeSubdirectories);
         }
 
-        public static IEnumerable<string> GetDirectories(string path, Regex directorySearchPattern, bool includeSubirectories, Func<string, bool> isDirectoryExcluded)
+        public static IEnumerable<string> GetDirectories(string path, Regex directorySearchPattern, bool includeSubdirectories, Func<string, bool> isDirectoryExcluded)
         {
-            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, directorySearchPattern, isDirectoryExcluded), includeSubirectories);
+            return DirectoryHelper.Traverse(path, (node) => DirectoryHelper.GetDirectories(node, directorySearchPattern, isDirectoryExcluded), includeSubdirectories);
         }
 
         /// <summary>
