@@ -33,9 +33,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             byte[] key = PKCS5S2KeyTempKey(EncryptedKey, password, salt);
 
-            KeyParameter parametsKey = ParameterUtilities.CreateKeyParameter("AES", key);
+            KeyParameter keyParameter = ParameterUtilities.CreateKeyParameter("AES", key);
 
-            ICipherParameters cipherParameter = new ParametersWithIV(parametsKey, IV);
+            ICipherParameters cipherParameter = new ParametersWithIV(keyParameter, IV);
             IBufferedCipher cipher = CipherUtilities.GetCipher("AES/GCM/NoPadding");
 
             cipher.Init(false, cipherParameter);
@@ -47,9 +47,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 cipher.DoFinal(decodeBuffer, length);
             }
-            catch (System.Exception v)
+            catch (System.Exception ex)
             {
-                Console.WriteLine(v.Message);
+                Console.WriteLine(ex.Message);
                 Array.Clear(decodeBuffer, 0, decodeBuffer.Length);
                 throw;
             }
@@ -65,36 +65,36 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         }
         public static CipherStream GetDecryptStream(Stream ToDecrypt, byte[] Key, byte[] IV)
         {
-            ICipherParameters CipherParemeter = new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", Key), IV);
+            ICipherParameters cipherParameter = new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", Key), IV);
 
             IBufferedCipher cipher = CipherUtilities.GetCipher("AES/GCM/NoPadding");
-            cipher.Init(false, CipherParemeter);
+            cipher.Init(false, cipherParameter);
 
             try
             {
                 return new CipherStream(ToDecrypt, null, cipher);
             }
-            catch (System.Exception v)
+            catch (System.Exception ex)
             {
-                Console.WriteLine(v.Message);
+                Console.WriteLine(ex.Message);
             }
 
             return null;
         }
         public static CipherStream GetEncryptStream(Stream ToEncrypted, byte[] Key, byte[] IV)
         {
-            ICipherParameters CipherParemeter = new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", Key), IV);
+            ICipherParameters cipherParameter = new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", Key), IV);
 
             IBufferedCipher cipher = CipherUtilities.GetCipher("AES/GCM/NoPadding");
-            cipher.Init(true, CipherParemeter);
+            cipher.Init(true, cipherParameter);
 
             try
             {
                 return new CipherStream(ToEncrypted, cipher, null);
             }
-            catch (System.Exception v)
+            catch (System.Exception ex)
             {
-                Console.WriteLine(v.Message);
+                Console.WriteLine(ex.Message);
             }
 
             return null;
@@ -163,11 +163,11 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             byte[] PlainTextBytes = Encoding.UTF8.GetBytes(textToEncrypt);
 
             byte[] share = GetECSecret(publicKey, KeyPair);
-            byte[] keySHA256 = new byte[32];
+            byte[] aesKey = new byte[32];
 
-            Array.Copy(share, keySHA256, 32);
+            Array.Copy(share, aesKey, 32);
 
-            KeyParameter key = ParameterUtilities.CreateKeyParameter("AES", keySHA256);
+            KeyParameter key = ParameterUtilities.CreateKeyParameter("AES", aesKey);
 
             IBufferedCipher cipher = CipherUtilities.GetCipher("AES/ECB/PKCS5Padding");
             cipher.Init(true, key);
@@ -197,10 +197,10 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             X9ECParameters ecParameters = ECNamedCurveTable.GetByName("secp521r1");
 
             ECKeyGenerationParameters ecParams = new ECKeyGenerationParameters(new ECDomainParameters(ecParameters.Curve, ecParameters.G, ecParameters.N, ecParameters.H), new SecureRandom());
-            ECKeyPairGenerator secp256R1KeyPairGen = new ECKeyPairGenerator("ECDH");
-            secp256R1KeyPairGen.Init(ecParams);
+            ECKeyPairGenerator keyPairGenerator = new ECKeyPairGenerator("ECDH");
+            keyPairGenerator.Init(ecParams);
 
-            return secp256R1KeyPairGen.GenerateKeyPair();
+            return keyPairGenerator.GenerateKeyPair();
         }
         public static byte[] GetECSecret(byte[] publicKey, AsymmetricCipherKeyPair KeyPair)
         {
