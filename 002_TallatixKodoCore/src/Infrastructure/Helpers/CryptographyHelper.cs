@@ -47,7 +47,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 cipher.DoFinal(decodeBuffer, length);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
                 Array.Clear(decodeBuffer, 0, decodeBuffer.Length);
@@ -74,7 +74,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 return new CipherStream(ToDecrypt, null, cipher);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
             }
@@ -92,7 +92,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 return new CipherStream(ToEncrypted, cipher, null);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
             }
@@ -122,14 +122,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 PlainTextBytes = Encoding.UTF8.GetBytes(textToEncrypt);
 
-                var publicKey = PublicKeyFactory.CreateKey(System.Convert.FromBase64String(publicKeyString));
+                var publicKey = PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyString));
                 RsaEngine RSAServices = new RsaEngine();
                 RSAServices.Init(true, publicKey);
                 int batchSize = RSAServices.GetInputBlockSize();
 
                 EncryptedBytes = RSAServices.ProcessBlock(PlainTextBytes, 0, PlainTextBytes.Length);
 
-                EncryptedValue = System.Convert.ToBase64String(EncryptedBytes);
+                EncryptedValue = Convert.ToBase64String(EncryptedBytes);
             }
             catch (Exception)
             {
