@@ -183,9 +183,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                     File.Delete(pathFileToAdd);
                 }
 
-                var process2 = GetConsole(kodoDir);
-                process2.Start();
-                using (var sw = process2.StandardInput)
+                var listProcess = GetConsole(kodoDir);
+                listProcess.Start();
+                using (var sw = listProcess.StandardInput)
                 {
                     if (sw.BaseStream.CanWrite)
                     {
@@ -203,7 +203,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 }
 
                 // stdin is already closed at this point, so ReadToEnd finishes when cmd exits.
-                using (var sr = process2.StandardOutput)
+                using (var sr = listProcess.StandardOutput)
                 {
                     if (sr.BaseStream.CanRead)
                     {

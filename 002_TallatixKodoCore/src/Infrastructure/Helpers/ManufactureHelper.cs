@@ -83,10 +83,10 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystemProduct ");
             foreach (var o in searcher.Get())
             {
-                var service = (ManagementObject)o;
+                var product = (ManagementObject)o;
                 try
                 {
-                    return service.GetPropertyValue("Vendor").ToString();
+                    return product.GetPropertyValue("Vendor").ToString();
                 }
                 catch { }
             }
@@ -104,10 +104,10 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 
             foreach (var o in searcher.Get())
             {
-                var service = (ManagementObject)o;
+                var product = (ManagementObject)o;
                 try
                 {
-                    return service.GetPropertyValue("Version").ToString();
+                    return product.GetPropertyValue("Version").ToString();
                 }
                 catch { }
             }

@@ -74,11 +74,11 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 return plural2;
             }
-            int number2 = number % 10;
-            bool value = number2 >= 2 && number2 <= 4;
+            int lastDigit = number % 10;
+            bool lastDigitTwoToFour = lastDigit >= 2 && lastDigit <= 4;
             if (number > 19)
             {
-                if (value)
+                if (lastDigitTwoToFour)
                 {
                     return plural1;
                 }

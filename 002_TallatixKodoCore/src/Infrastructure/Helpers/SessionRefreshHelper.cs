@@ -17,7 +17,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             SessionFiles = new List<FileSystemChangeDto>();
             timer.Enabled = false;
             timer.AutoReset = true;
-            timer.Interval = _miliSecondRefreshPeriod;
+            timer.Interval = _refreshPeriodMilliseconds;
             timer.Elapsed += RefreshSession;
         }
 
@@ -26,7 +26,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         private readonly Timer timer;
         private static readonly object InstanceLock = new object();
         private static readonly object SessionFilesLock = new object();
-        private readonly int _miliSecondRefreshPeriod = 15000;
+        private readonly int _refreshPeriodMilliseconds = 15000;
 
         public void AddFileToSession(FileSystemChangeDto file)
         {

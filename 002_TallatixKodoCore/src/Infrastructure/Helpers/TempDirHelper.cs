@@ -20,9 +20,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         public static event Action<Dictionary<string, FileSystemChangeDto>> OnFreeSpaceAvailableIsEnable;
         public static Action SetUnProtected;
 
-        public static void SetMaxTempSize(long maxTemoSize)
+        public static void SetMaxTempSize(long maxTempSize)
         {
-            MaxTempSize = maxTemoSize;
+            MaxTempSize = maxTempSize;
         }
         public static void AfterDeleteFileToTemp(string fileName, long fileSize)
         {
@@ -54,9 +54,9 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 lock (_currentTempSizeLocker)
                 {
-                    var fileInfor = new FileInfo(TemporaryFileName);
+                    var fileInfo = new FileInfo(TemporaryFileName);
 
-                    CurrentTempSize += fileInfor.Length;
+                    CurrentTempSize += fileInfo.Length;
                 }
             }
         }

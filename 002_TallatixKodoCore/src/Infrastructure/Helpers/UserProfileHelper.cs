@@ -52,7 +52,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 lock (SettingLock)
                 {
                     this.CurrentUserName = userName;
-                    this.CurrentUserProfilePath = this.SetCurrentUserProfilPath();
+                    this.CurrentUserProfilePath = this.SetCurrentUserProfilePath();
                 }
             }
             catch (Exception ex)
@@ -96,7 +96,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         /// Reads ProfileList under the local machine hive by SID. The path stays empty when there
         /// is no name, no SID, or no key.
         /// </summary>
-        private string SetCurrentUserProfilPath()
+        private string SetCurrentUserProfilePath()
         {
             string userProfilePath = string.Empty;
 
@@ -106,17 +106,17 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
                 return this.CurrentUserProfilePath;
             }
 
-            Microsoft.Win32.RegistryKey hkcu;
+            Microsoft.Win32.RegistryKey localMachine;
 
             // Picks the registry view that matches the OS, so a 32-bit process on 64-bit Windows
             // does not read the redirected view.
             if (Environment.Is64BitOperatingSystem)
             {
-                hkcu = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                localMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
             }
             else
             {
-                hkcu = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+                localMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
             }
             Microsoft.Win32.RegistryKey userProfile;
 
@@ -125,7 +125,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             if (!String.IsNullOrEmpty(currentUserSID))
             {
                 String registryHivePath = String.Format(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{0}", currentUserSID);
-                userProfile = hkcu.OpenSubKey(registryHivePath);
+                userProfile = localMachine.OpenSubKey(registryHivePath);
 
                 if (userProfile != null)
                 {
