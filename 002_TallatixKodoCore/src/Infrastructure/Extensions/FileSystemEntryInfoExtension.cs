@@ -11,16 +11,16 @@ namespace Tallatix.Kodo.Core.Infrastructure.Extensions
         /// </summary>
         public static DateTime GetLastModifiedDate(this FileSystemEntryInfo fileSystemEntryInfo)
         {
-            DateTime lastModyficationDate;
+            DateTime lastModificationDate;
             if (fileSystemEntryInfo.LastWriteTime > fileSystemEntryInfo.CreationTime)
             {
-                lastModyficationDate = fileSystemEntryInfo.LastWriteTime;
+                lastModificationDate = fileSystemEntryInfo.LastWriteTime;
             }
             else
             {
-                lastModyficationDate = fileSystemEntryInfo.CreationTime;
+                lastModificationDate = fileSystemEntryInfo.CreationTime;
             }
-            return lastModyficationDate;
+            return lastModificationDate;
         }
     }
 }

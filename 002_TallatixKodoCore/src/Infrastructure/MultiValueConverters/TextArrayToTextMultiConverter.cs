@@ -6,7 +6,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.MultiValueConverters
 {
     public class TextArrayToTextMultiConverter : IMultiValueConverter
     {
-        private string _seperator = " ";
+        private string _separator = " ";
         /// <summary>
         /// Joins two strings as "first (second)", or gives the second alone when the first is null,
         /// empty or whitespace; for example "Disk" and "C:" become "Disk (C:)". values must hold at
@@ -20,7 +20,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.MultiValueConverters
             }
             else
             {
-                return (values[0] as string) + _seperator + "(" + (values[1] as string) + ")";
+                return (values[0] as string) + _separator + "(" + (values[1] as string) + ")";
             }
         }
 
@@ -29,7 +29,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.MultiValueConverters
             // Splits on the separator's first character, so it only undoes the join when the first
             // part has no spaces; the parentheses stay on the second item, e.g. "Disk (C:)" gives
             // "Disk" and "(C:)".
-            var splited = (((string)value).Split(_seperator[0]));
+            var splited = (((string)value).Split(_separator[0]));
             return splited;
         }
     }

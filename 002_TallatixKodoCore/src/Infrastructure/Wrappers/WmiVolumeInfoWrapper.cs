@@ -14,7 +14,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Wrappers
         /// Disabled when the caption equals the system directory's root, e.g. "C:\" from
         /// "C:\Windows\system32"; case is ignored, so "c:\" also matches.
         /// </summary>
-        public bool IsEnabled => IsVisible && !WmiVolumeInfo.Caption.Equals(SystemDirecoryRoot, System.StringComparison.InvariantCultureIgnoreCase);
+        public bool IsEnabled => IsVisible && !WmiVolumeInfo.Caption.Equals(SystemDirectoryRoot, System.StringComparison.InvariantCultureIgnoreCase);
 
         /// <summary>
         /// Only fixed drives with a drive letter are shown.
@@ -25,6 +25,6 @@ namespace Tallatix.Kodo.Core.Infrastructure.Wrappers
         public WmiVolumeInfo WmiVolumeInfo { get; }
         public bool IsExcluded { get; set; }
 
-        private static string SystemDirecoryRoot = Path.GetPathRoot(System.Environment.SystemDirectory);
+        private static string SystemDirectoryRoot = Path.GetPathRoot(System.Environment.SystemDirectory);
     }
 }
