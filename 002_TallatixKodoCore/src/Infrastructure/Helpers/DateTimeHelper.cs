@@ -26,14 +26,12 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
         {
             // An Unspecified kind is taken as local by ToUniversalTime; the cast drops the
             // fraction toward zero.
-            long unixTimestamp = (long)(dateTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1))).TotalMilliseconds;
-            return unixTimestamp;
+            return (long)(dateTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1))).TotalMilliseconds;
         }
 
         public static long DateTimeToUnixTimeStamp(DateTime dateTime)
         {
-            long unixTimestamp = (long)(dateTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-            return unixTimestamp;
+            return (long)(dateTime.ToUniversalTime().Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
         }
 
     }

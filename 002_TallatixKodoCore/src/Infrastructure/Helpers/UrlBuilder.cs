@@ -79,11 +79,11 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
             {
                 // A repeated key keeps its last value; a pair with more than one '=' falls to the
                 // empty-value branch.
-                var item = toReturn[pair[0]] = pair[1];
+                toReturn[pair[0]] = pair[1];
             }
             else
             {
-                var item = toReturn[pair[0]] = String.Empty;
+                toReturn[pair[0]] = String.Empty;
             }
         }
 

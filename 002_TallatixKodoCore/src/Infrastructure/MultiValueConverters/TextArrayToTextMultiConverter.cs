@@ -29,8 +29,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.MultiValueConverters
             // Splits on the separator's first character, so it only undoes the join when the first
             // part has no spaces; the parentheses stay on the second item, e.g. "Disk (C:)" gives
             // "Disk" and "(C:)".
-            var splited = (((string)value).Split(_separator[0]));
-            return splited;
+            return ((string)value).Split(_separator[0]);
         }
     }
 }
