@@ -126,14 +126,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Helpers
 
                 switch (kodoEvent.Type)
                 {
-                    case Services.Enums.EventType.CREATED:
+                    case EventType.CREATED:
                         {
                             var info = string.Format(Properties.Resources.NewFileInGlobalShare, globalShare.Name);
                             var notification = new KodoMessageNotification(protectedObject.Name, info, KodoMessageType.Info, NotificationCategory.FileHistory);
                             NotificationService.Instance.SendNotification(notification);
                             return true;
                         }
-                    case Services.Enums.EventType.UPDATED:
+                    case EventType.UPDATED:
                         {
                             var info = string.Format(Properties.Resources.UpdatedFileInGlobalShare, globalShare.Name);
                             var notification = new KodoMessageNotification(protectedObject.Name, info, KodoMessageType.Info, NotificationCategory.FileHistory);

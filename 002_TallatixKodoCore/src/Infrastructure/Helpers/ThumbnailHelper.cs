@@ -1,5 +1,4 @@
 using Serilog;
-using Tallatix.Kodo.Core.Infrastructure.Helpers;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
