@@ -37,7 +37,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
         protected static bool NeedAuthorization = false;
 
-        private static readonly string _endingingLine = "--->--------------------";
+        private static readonly string _endingLine = "--->--------------------";
 
         private static readonly string _openingLine = "+++>--------------------";
 
@@ -106,13 +106,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// Unlike the other getters, this one does not set a content type and has no catch, but
         /// GetPlain already catches its own errors and returns null.
         /// </summary>
-        public List<ProtectedObjectDetails> GetProtectedObjectByTag(QueryStringKey contenerType, string contenerGuid, string tags)
+        public List<ProtectedObjectDetails> GetProtectedObjectByTag(QueryStringKey containerType, string containerGuid, string tags)
         {
             Headers.Clear();
 
-            var builder = new UrlBuilder($"protected-objects");
+            var builder = new UrlBuilder("protected-objects");
             
-            builder.AddParam(contenerType, contenerGuid);
+            builder.AddParam(containerType, containerGuid);
             builder.AddParam(QueryStringKey.tags, tags);
 
             return GetPlain<List<ProtectedObjectDetails>>(builder.Build());
@@ -124,9 +124,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
                 
-                var u = $"https://{Server}/api/{url}";
-
-                return DownloadString(u);
+                return DownloadString($"https://{Server}/api/{url}");
             };
 
             try
@@ -174,9 +172,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                         pointInTime.Value.DateTimeToUnixTimeStamp().ToString());
                 }
 
-                string u = $"https://{Server}/api/{builder.Build()}";
-
-                return OpenRead(u);
+                return OpenRead($"https://{Server}/api/{builder.Build()}");
             };
 
             try
@@ -240,20 +236,18 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 
                 SetLanguage();
 
-                string s = JsonConvert.SerializeObject(request);
+                string body = JsonConvert.SerializeObject(request);
                 
-                string u = $"https://{Server}/api/{url}";
-                
-                string r = UploadString(u, "PATCH", s);
+                string response = UploadString($"https://{Server}/api/{url}", "PATCH", body);
 
-                return JsonConvert.DeserializeObject<ProtectedObjectDetails>(r);
+                return JsonConvert.DeserializeObject<ProtectedObjectDetails>(response);
             };
 
-            ProtectedObjectDetails o = null;
+            ProtectedObjectDetails protectedObject = null;
             
             try
             {
-                o = invoke();
+                protectedObject = invoke();
             }
             catch (WebException e)
             {
@@ -265,7 +259,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     {
                         SetAuthorizedFailure();
                         
-                        o = invoke();
+                        protectedObject = invoke();
                     }
                     else
                     {
@@ -282,7 +276,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 return null;
             }
 
-            return o;
+            return protectedObject;
         }
 
         /// <summary>
@@ -298,15 +292,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
-                    var webReuqest = GetWebRequest(new Uri(u));
-
-                    webReuqest.Method = "DELETE";
+                    webRequest.Method = "DELETE";
 
                     byte[] bytes;
 
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -358,19 +350,17 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
 
-                var u = $"https://{Server}/api/{url}";
-
-                var webReuqest = GetWebRequest(new Uri(u));
+                var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
                 // DELETE with an explicit zero Content-Length and no content-type header; this
                 // variant never sets a JSON content type.
-                webReuqest.ContentLength = 0;
+                webRequest.ContentLength = 0;
 
-                webReuqest.Method = "DELETE";
+                webRequest.Method = "DELETE";
 
                 byte[] bytes;
 
-                using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                 {
                     using (var outputStream = new MemoryStream())
                     {
@@ -390,9 +380,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
             try
             {
-                RestResponseObject<ErrorResponse> result = invoke();
-
-                return result;
+                return invoke();
             }
             catch (WebException e)
             {
@@ -441,17 +429,15 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                 SetLanguage();
 
-                var u = $"https://{Server}/api/{url}";
+                var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
-                var webReuqest = GetWebRequest(new Uri(u));
+                webRequest.Method = "DELETE";
 
-                webReuqest.Method = "DELETE";
-
-                webReuqest.ContentLength = 0;
+                webRequest.ContentLength = 0;
 
                 byte[] bytes;
 
-                using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                 {
                     using (var outputStream = new MemoryStream())
                     {
@@ -539,15 +525,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 {
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
-
-                    var webReuqest = GetWebRequest(new Uri(u));
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
                         
-                    webReuqest.Method = "DELETE";
+                    webRequest.Method = "DELETE";
                         
                     byte[] bytes;
                         
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -612,9 +596,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     return null;
                 }
 
-                RestResponseObject<TResponse> rsp = JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(response);
-
-                return rsp;
+                return JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(response);
             };
 
             try
@@ -658,9 +640,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                     throw new NullReferenceException($"empty response from {url}");
                 }
 
-                TResponse rsp = JsonConvert.DeserializeObject<TResponse>(response);
-
-                return rsp;
+                return JsonConvert.DeserializeObject<TResponse>(response);
             };
 
             try
@@ -699,9 +679,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             {
                 SetLanguage();
 
-                string u = $"https://{Server}/api/{url}";
-
-                return OpenRead(u);
+                return OpenRead($"https://{Server}/api/{url}");
             };
 
             try
@@ -734,14 +712,14 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// </summary>
         protected override WebRequest GetWebRequest(Uri address)
         {
-            WebRequest w = base.GetWebRequest(address);
+            WebRequest request = base.GetWebRequest(address);
             
-            if (w is HttpWebRequest hwr)
+            if (request is HttpWebRequest hwr)
             {
                 hwr.CookieContainer = CookieContainer;
             }
 
-            return w;
+            return request;
         }
 
         protected RestResponseObject<TResponse> Post<TRequestBody, TResponse>(string url, TRequestBody requestBody)
@@ -815,15 +793,13 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
                 {
                     SetLanguage();
 
-                    var u = $"https://{Server}/api/{url}";
+                    var webRequest = GetWebRequest(new Uri($"https://{Server}/api/{url}"));
 
-                    var webReuqest = GetWebRequest(new Uri(u));
-
-                    webReuqest.Method = "POST";
+                    webRequest.Method = "POST";
 
                     byte[] bytes;
 
-                    using (Stream inputStream = ((HttpWebResponse)webReuqest.GetResponse()).GetResponseStream())
+                    using (Stream inputStream = ((HttpWebResponse)webRequest.GetResponse()).GetResponseStream())
                     {
                         using (var outputStream = new MemoryStream())
                         {
@@ -942,9 +918,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
 
                     SetHeadersKey("content-type", "application/octet-stream; charset=utf-8");
 
-                    string u = $"https://{Server}/api/{url}";
-
-                    byte[] response = UploadData(u, "PUT", input);
+                    byte[] response = UploadData($"https://{Server}/api/{url}", "PUT", input);
 
                     return JsonConvert.DeserializeObject<RestResponseObject<TResponse>>(Encoding.UTF8.GetString(response));
                 };
@@ -1219,7 +1193,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
             }
             else
             {
-                lang = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+                lang = Thread.CurrentThread.CurrentUICulture.Name;
             }
 
             if (lang.Equals("pl-PL", StringComparison.InvariantCultureIgnoreCase))
@@ -1249,7 +1223,7 @@ namespace Tallatix.Kodo.Core.Infrastructure.Rest
         /// Same logging as WebExceptionHandling, for callers that only hold the HttpWebResponse, so
         /// no exception is attached to the log.
         /// </summary>
-        protected RestResponseObject<ErrorResponse> WebExceptionHandling2(
+        protected RestResponseObject<ErrorResponse> WebResponseErrorHandling(
             HttpWebResponse webResponse, string method, string url)
         {
             RestResponseObject<ErrorResponse> errorData = null;
