@@ -47,12 +47,12 @@ namespace Tallatix.Kodo.Core.Mvvm
 
 
         private string _token;
-        public System.Action<Size> ChangeWindowsSize;
-        public System.Action CloseApplication;
+        public Action<Size> ChangeWindowsSize;
+        public Action CloseApplication;
         private string _waitingMessage = Resources.WaitingMessage;
         private Visibility _waitingVisibility = Visibility.Collapsed;
         public event Action CloseWindow;
-        public System.Action OnSuccessLogin;
+        public Action OnSuccessLogin;
 
         public MainWindowViewModel(string token)
         {
@@ -178,7 +178,7 @@ namespace Tallatix.Kodo.Core.Mvvm
             }
         }
 
-        public System.Action ShowKodoWindowsFromTray;
+        public Action ShowKodoWindowsFromTray;
 
         public void ChangeStatusByTray(ProtectionState status)
         {
@@ -207,7 +207,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                         ReturnToLoginView(string.Empty);
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Log.Error(ex, "Logout error:");
                     ReturnToLoginView(Resources.UnexpectedErrorHasOccurred);

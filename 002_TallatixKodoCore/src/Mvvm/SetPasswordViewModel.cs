@@ -16,7 +16,7 @@ namespace Tallatix.Kodo.Core.Mvvm
 {
     public class SetPasswordViewModel : ViewModel
     {
-        public System.Action<string> ReturnToLoginViev;
+        public Action<string> ReturnToLoginViev;
 
         private string _errorPassowrdText = "";
 
@@ -341,9 +341,9 @@ namespace Tallatix.Kodo.Core.Mvvm
                     return;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-               Serilog.Log.Error(ex, "ValidatePassword error:");
+               Log.Error(ex, "ValidatePassword error:");
             }
 
             IsPasswordValid = true;

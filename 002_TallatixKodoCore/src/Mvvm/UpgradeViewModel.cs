@@ -18,7 +18,7 @@ namespace Tallatix.Kodo.Core.Mvvm
     {
         public event Action PackageInstalled;
         public event Action<bool> UpgradeRequired;
-        public System.Action StartForceUpgrade;
+        public Action StartForceUpgrade;
 
         private bool _isUpdateAvailable;
 
@@ -105,7 +105,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                     PackageInstalled();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "Upgrade error: ");
             }
@@ -150,7 +150,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex, "Check For Updates error");
             }

@@ -9,7 +9,6 @@ using Tallatix.Kodo.Core.Model.Configuration;
 using Tallatix.Kodo.Core.Properties;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Application = System.Windows.Application;
 
 namespace Tallatix.Kodo.Core.Mvvm.Configuration
 {

@@ -113,7 +113,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         // Protection-state changes can arrive off the UI thread, so bound
                         // properties are set on the dispatcher synchronously. Application.Current
                         // must exist when this runs.
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             CurrentState = status;
                             PanelText = Resources.YouAreProtected;
@@ -121,7 +121,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         });
                         break;
                     case  ProtectionState.ProtectedDisable:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             CurrentState = status;
                             PanelText = Resources.Disabled;
@@ -129,7 +129,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         });
                         break;
                     case  ProtectionState.UnProtected:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             IsKodoPaused = false;
                             CurrentState = status;
@@ -138,7 +138,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         break;
 
                     case  ProtectionState.BackupInProgres:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             IsKodoPaused = false;
                             CurrentState = status;
@@ -352,11 +352,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 // deduplicated size.
                 if (TotalDataDedup > 0)
                 {
-                    return System.Windows.Visibility.Visible;
+                    return Visibility.Visible;
                 }
                 else
                 {
-                    return System.Windows.Visibility.Collapsed;
+                    return Visibility.Collapsed;
                 }
             }
         }
@@ -604,11 +604,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         private long _totalFiles;
 
-        public System.Windows.Input.ICommand OnGoToPolicyView { get; set; }
+        public ICommand OnGoToPolicyView { get; set; }
 
-        public System.Windows.Input.ICommand OnPauseTimeSelected { get; set; }
+        public ICommand OnPauseTimeSelected { get; set; }
 
-        public System.Windows.Input.ICommand OnUnPause { get; set; }
+        public ICommand OnUnPause { get; set; }
 
         public Action ShowPolicyView;
     }

@@ -93,7 +93,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             _initiallServerAdres = kodoServer;
             LanguagetList = new ObservableCollection<string>();
 
-            foreach(string languageName in Core.Infrastructure.Helpers.LocalizationHelper.GetLanguageList())
+            foreach(string languageName in LocalizationHelper.GetLanguageList())
             {
                 LanguagetList.Add(languageName);
             }
