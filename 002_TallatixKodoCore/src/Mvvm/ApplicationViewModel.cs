@@ -231,15 +231,15 @@ namespace Tallatix.Kodo.Core.Mvvm
 
                     if (pendingData.NotificationType == NotificationType.BackupApiHasBeenChange)
                     {
-                        var api = pendingData as BooleanNotification;
+                        var apiNotification = pendingData as BooleanNotification;
 
-                        if (api != null)
+                        if (apiNotification != null)
                         {
                             CurrentViewIndex = ViewType.OverviewViewType;
                             // The restore view is rebuilt with the new API flag. The current view
                             // switches to overview first, so the replaced restore view is no
                             // longer the one on screen.
-                            RestoreViewModel = new RestoreViewModel(string.Empty, api.Value);
+                            RestoreViewModel = new RestoreViewModel(string.Empty, apiNotification.Value);
                             ConfirmActualization();
                         }
                         NotificationReceived(pendingData);

@@ -331,9 +331,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
                             // The flag passed on is true exactly when the entry being edited is an
                             // Include entry.
-                            bool isExclude = IncludeExcludeEntryType == IncludeExcludeEntryType.Include;
+                            bool childrenEnabled = IncludeExcludeEntryType == IncludeExcludeEntryType.Include;
 
-                            currentDirectoryItemViewModel.Check(true, isExclude, true);
+                            currentDirectoryItemViewModel.Check(true, childrenEnabled, true);
 
                             //prepare directories for uncheck
                             IList<string> directoriesToUnCheck =
@@ -471,8 +471,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         protected void OnDirectoryChecked(object sender, DirectoryItemCheckedEventArgs e)
         {
-            var excl = Excluded;
-            var incl = Included;
+            var excluded = Excluded;
+            var included = Included;
 
             var directoryItemViewModel = (DirectoryItemViewModel)sender;
 
@@ -488,9 +488,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     //update or create exclude object with given directory
                     if (directoryItemViewModel.IncludeSubdirectories == false)
                     {
-                        // Excluded builds new wrappers on every read, so excl is taken once at the
+                        // Excluded builds new wrappers on every read, so excluded is taken once at the
                         // start and searched by each branch.
-                        var excludeDirectory = excl.FirstOrDefault(d => d.RootDirectorySearchPath == directoryItemViewModel.FullName);
+                        var excludeDirectory = excluded.FirstOrDefault(d => d.RootDirectorySearchPath == directoryItemViewModel.FullName);
 
                         if (excludeDirectory != null)
                         {
@@ -522,7 +522,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     // Re-checking the whole folder removes the exclude entry that was carving it
                     // out.
-                    var excludeDirectory = excl.FirstOrDefault(d => d.RootDirectorySearchPath == directoryItemViewModel.FullName);
+                    var excludeDirectory = excluded.FirstOrDefault(d => d.RootDirectorySearchPath == directoryItemViewModel.FullName);
 
                     if (excludeDirectory != null)
                     {

@@ -324,9 +324,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         // Desktop and My Documents take every file under the folder through the
                         // "*" extension; the other kinds scan any drive for their tagged
                         // extensions.
-                        var exe = new IncludeExclude(path, IncludeExtensionsType.Desktop, true);
-                        exe.Extensions.Add(_allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*")));
-                        Settings.IncludesExcludes.Add(exe);
+                        var include = new IncludeExclude(path, IncludeExtensionsType.Desktop, true);
+                        include.Extensions.Add(_allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*")));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else
@@ -387,12 +387,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     if (!Settings.Included.Any(i => i.ExtensionType == IncludeExtensionsType.Music))
                     {
-                        var exe = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Music, true);
+                        var include = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Music, true);
                         // The entry takes a snapshot of the extensions tagged MUSIC at the moment
                         // of ticking. Later edits in the popup do not update an entry that already
                         // exists.
-                        exe.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "MUSIC"));
-                        Settings.IncludesExcludes.Add(exe);
+                        include.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "MUSIC"));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else
@@ -415,9 +415,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     {
                         var path = $@"{Environment.GetFolderPath(Environment.SpecialFolder.Personal)}\...\";
 
-                        var exe = new IncludeExclude(path, IncludeExtensionsType.MyDocuments, true);
-                        exe.Extensions.Add(_allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*")));
-                        Settings.IncludesExcludes.Add(exe);
+                        var include = new IncludeExclude(path, IncludeExtensionsType.MyDocuments, true);
+                        include.Extensions.Add(_allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*")));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else
@@ -438,9 +438,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     if (!Settings.Included.Any(i => i.ExtensionType == IncludeExtensionsType.Office))
                     {
-                        var exe = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Office, true);
-                        exe.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "OFFICE"));
-                        Settings.IncludesExcludes.Add(exe);
+                        var include = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Office, true);
+                        include.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "OFFICE"));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else
@@ -461,9 +461,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     if (!Settings.Included.Any(i => i.ExtensionType == IncludeExtensionsType.Photo))
                     {
-                        var exe = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Photo, true);
-                        exe.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "PHOTO"));
-                        Settings.IncludesExcludes.Add(exe);
+                        var include = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Photo, true);
+                        include.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "PHOTO"));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else
@@ -484,9 +484,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     if (!Settings.Included.Any(i => i.ExtensionType == IncludeExtensionsType.Video))
                     {
-                        var exe = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Video, true);
-                        exe.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "VIDEO"));
-                        Settings.IncludesExcludes.Add(exe);
+                        var include = new IncludeExclude(@"*:\...\", IncludeExtensionsType.Video, true);
+                        include.Extensions.AddRange(_allAvailableFileExtensions.Where(e => e.Type == "VIDEO"));
+                        Settings.IncludesExcludes.Add(include);
                     }
                 }
                 else

@@ -56,7 +56,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     IsTsmAvailable = true;
                     CanChangePolicy = Settings.PolicyModificationAllowed;
 
-                    var exclusionList = client.GetFileExtensions();
+                    var fileExtensions = client.GetFileExtensions();
                     List<string> mgmtClasses = new List<string>();
                     // Failing to read management classes marks the server as unavailable but still
                     // builds the tabs with an empty class list.
@@ -69,9 +69,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         IsTsmAvailable = false;
                     }
 
-                    BackupPolicyApplicationsViewModel = new BackupPolicyApplicationsViewModel(Settings, exclusionList, mgmtClasses);
+                    BackupPolicyApplicationsViewModel = new BackupPolicyApplicationsViewModel(Settings, fileExtensions, mgmtClasses);
                     BackupPolicyApplicationsViewModel.InitView(false);
-                    BackupPolicyAdvancedViewModel = new BackupPolicyAdvancedViewModel(Settings, exclusionList, mgmtClasses);
+                    BackupPolicyAdvancedViewModel = new BackupPolicyAdvancedViewModel(Settings, fileExtensions, mgmtClasses);
                     // Set after both child view models exist, because the setter calls UpdateView
                     // on one of them.
                     SelectedTab = 0;

@@ -115,11 +115,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 else
                 {
                     DirectoryInfo directory = new DirectoryInfo(FullName);
-                    foreach (var rootDirectory in directory.GetDirectories())
+                    foreach (var subdirectory in directory.GetDirectories())
                     {
                         try
                         {
-                            var directoryViewModel = new DirectoryItemViewModel(true, rootDirectory, this, IncludeExcludeEntryType, TreeViewItemType.Folder);
+                            var directoryViewModel = new DirectoryItemViewModel(true, subdirectory, this, IncludeExcludeEntryType, TreeViewItemType.Folder);
                             // Assigned rather than added, unlike the drive branch; both share the
                             // parent's handler.
                             directoryViewModel.OnDirectoryChecked = OnDirectoryChecked;
