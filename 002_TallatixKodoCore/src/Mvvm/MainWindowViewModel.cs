@@ -84,7 +84,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                 _currentView = value;
                 RaisePropertyChanged("CurrentView");
 
-                RezizeWindow();
+                ResizeWindow();
             }
         }
 
@@ -337,7 +337,7 @@ namespace Tallatix.Kodo.Core.Mvvm
             }
         }
 
-        protected void RezizeWindow()
+        protected void ResizeWindow()
         {
             Task.Factory.StartNew(() =>
             {

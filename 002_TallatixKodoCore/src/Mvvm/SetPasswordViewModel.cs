@@ -18,13 +18,13 @@ namespace Tallatix.Kodo.Core.Mvvm
     {
         public Action<string> ReturnToLoginViev;
 
-        private string _errorPassowrdText = "";
+        private string _errorPasswordText = "";
 
         private bool _ErrorPassowrdTextVisible;
 
         private bool _isPasswordValid;
 
-        private bool _isUseArLeastNCharactersVisible;
+        private bool _isUseAtLeastNCharactersVisible;
 
         private int _minimumCharacters = 1;
 
@@ -86,10 +86,10 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         public bool IsUseAtLeastNCharactersVisible
         {
-            get { return _isUseArLeastNCharactersVisible; }
+            get { return _isUseAtLeastNCharactersVisible; }
             set
             {
-                _isUseArLeastNCharactersVisible = value;
+                _isUseAtLeastNCharactersVisible = value;
                 RaisePropertyChanged("IsUseAtLeastNCharactersVisible");
             }
         }
@@ -184,10 +184,10 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         public string ErrorPassowrdText
         {
-            get { return _errorPassowrdText; }
+            get { return _errorPasswordText; }
             private set
             {
-                _errorPassowrdText = value;
+                _errorPasswordText = value;
                 RaisePropertyChanged("ErrorPassowrdText");
             }
         }

@@ -375,11 +375,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         {
             try
             {
-                var newExtenstion = new FileExtension(ExtensionSearchText);
+                var newExtension = new FileExtension(ExtensionSearchText);
                 // The new extension goes into the master list as well, so it is still offered
                 // after the filter is rebuilt and for other entries.
-                _allAvailableFileExtensions.Add(newExtenstion);
-                AvailableExtensions.Add(newExtenstion);
+                _allAvailableFileExtensions.Add(newExtension);
+                AvailableExtensions.Add(newExtension);
                 IsAddExtensionVisible = false;
             }
             catch (Exception ex)
@@ -400,12 +400,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     {
                         // The instance from the master list is moved rather than the clicked item,
                         // so the same object moves between the lists.
-                        var extenstionToMove =
+                        var extensionToMove =
                             _allAvailableFileExtensions.First(e => e.Extension == selectedExtension.Extension);
 
-                        AvailableExtensions.Remove(extenstionToMove);
+                        AvailableExtensions.Remove(extensionToMove);
 
-                        SelectedIncludeExlude.AddExtension(extenstionToMove);
+                        SelectedIncludeExlude.AddExtension(extensionToMove);
 
                         // The count check skips the case where the just-added extension is the
                         // only one, so the wildcard is only removed when something else is now
@@ -415,10 +415,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                             //when * was selected it should be removed throught this way
                             if (SelectedIncludeExlude.Extensions.Any(e => e.Extension.Equals("*.*")))
                             {
-                                var astrixExtension =
+                                var asteriskExtension =
                                     SelectedIncludeExlude.Extensions.First(e => e.Extension.Equals("*.*"));
-                                SelectedIncludeExlude.RemoveExtension(astrixExtension);
-                                AddToAvailableExtensions(astrixExtension);
+                                SelectedIncludeExlude.RemoveExtension(asteriskExtension);
+                                AddToAvailableExtensions(asteriskExtension);
                             }
                         }
                         RaisePropertyChanged("SelectedIncludeExlude");
@@ -432,12 +432,12 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                             SelectedIncludeExlude.RemoveExtension(extension);
                         }
 
-                        var extenstionToMove =
+                        var extensionToMove =
                             _allAvailableFileExtensions.First(e => e.Extension == selectedExtension.Extension);
 
-                        AvailableExtensions.Remove(extenstionToMove);
+                        AvailableExtensions.Remove(extensionToMove);
 
-                        SelectedIncludeExlude.AddExtension(extenstionToMove);
+                        SelectedIncludeExlude.AddExtension(extensionToMove);
 
 
                         RaisePropertyChanged("SelectedIncludeExlude");
@@ -598,19 +598,19 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 // specific extension.
                 if (selectedExtension != null && !selectedExtension.Extension.Equals("*.*"))
                 {
-                    var extenstionToMove =
+                    var extensionToMove =
                         _allAvailableFileExtensions.First(e => e.Extension == selectedExtension.Extension);
-                    AddToAvailableExtensions(extenstionToMove);
-                    SelectedIncludeExlude.RemoveExtension(extenstionToMove);
+                    AddToAvailableExtensions(extensionToMove);
+                    SelectedIncludeExlude.RemoveExtension(extensionToMove);
 
                     // An entry is never left without extensions; removing the last one puts "*"
                     // back, taken from the master list.
                     if (SelectedIncludeExlude.Extensions.Count == 0)
                     {
-                        var asteriskExtenstion = _allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*"));
-                        if (asteriskExtenstion != null)
+                        var asteriskExtension = _allAvailableFileExtensions.FirstOrDefault(e => e.Id.Equals("*"));
+                        if (asteriskExtension != null)
                         {
-                            SelectedIncludeExlude.AddExtension(asteriskExtenstion);
+                            SelectedIncludeExlude.AddExtension(asteriskExtension);
                             //remove * from available extensions as * is moved to selected
                             var asteriskExtensionInAvailableList = AvailableExtensions.FirstOrDefault(e => e.Id.Equals("*"));
 

@@ -41,7 +41,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             _extensions = new ObservableCollection<FileExtension>();
 
             EditApplicationExtensions = new RelayCommand<string>(OnEditApplicationExtensions);
-            ClosePopupClick = new RelayCommand<object>(OnClosePopupClick, CanClosePoup);
+            ClosePopupClick = new RelayCommand<object>(OnClosePopupClick, CanClosePopup);
 
             BackupPolicyEmailViewModel = new BackupPolicyEmailViewModel(Settings.BackupEmailSetting, Settings.PolicyModificationAllowed, managmentClasses);
             BackupPolicyEmailViewModel.OnClose += (o, e) =>
@@ -84,7 +84,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         /// The close command is enabled only while the view passed as the parameter validates,
         /// which keeps an invalid extension list from being merged and saved.
         /// </summary>
-        protected bool CanClosePoup(object obj)
+        protected bool CanClosePopup(object obj)
         {
             return IsValid(obj as DependencyObject);
         }
@@ -157,7 +157,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         protected override void OnInitView()
         {
-            UpdateIncludeExcludeExtenionTypesForGoSyncVersion();
+            UpdateIncludeExcludeExtensionTypesForGoSyncVersion();
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         /// extension tags, so retagging extensions can stop an existing entry from matching on the
         /// next load.
         /// </summary>
-        protected void UpdateIncludeExcludeExtenionTypesForGoSyncVersion()
+        protected void UpdateIncludeExcludeExtensionTypesForGoSyncVersion()
         {
             var basePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             basePath += "\\...\\";
@@ -277,11 +277,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     // Accepted forms are "*.*" or "*." followed by 1 to 6 letters or digits,
                     // ignoring case: "*.docx" passes, "*.torrent" (7 characters) and ".docx" fail.
                     // Only the first bad entry is reported.
-                    var extensionMatchinRegex = new Regex(@"^(\*\.\*)$|^(\*\.[a-zA-Z0-9]{1,6})$",
+                    var extensionMatchingRegex = new Regex(@"^(\*\.\*)$|^(\*\.[a-zA-Z0-9]{1,6})$",
                         RegexOptions.IgnoreCase);
                     foreach (var e in value)
                     {
-                        if (!extensionMatchinRegex.IsMatch(e.Extension))
+                        if (!extensionMatchingRegex.IsMatch(e.Extension))
                         {
                             RaiseError(true, nameof(Extensions), $"{e} is invalid");
                             return;

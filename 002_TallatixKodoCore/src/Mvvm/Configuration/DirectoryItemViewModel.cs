@@ -21,13 +21,13 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             IncludeExcludeEntryType = includeExcludeEntryType;
         }
 
-        public DirectoryItemViewModel(bool addDummy, DirectoryInfo driectoryInfo, IncludeExcludeEntryType includeExcludeEntryType, TreeViewItemType treeViewItemType) : this(addDummy, includeExcludeEntryType, treeViewItemType)
+        public DirectoryItemViewModel(bool addDummy, DirectoryInfo directoryInfo, IncludeExcludeEntryType includeExcludeEntryType, TreeViewItemType treeViewItemType) : this(addDummy, includeExcludeEntryType, treeViewItemType)
         {
-            Name = driectoryInfo.Name;
-            FullName = driectoryInfo.FullName;
+            Name = directoryInfo.Name;
+            FullName = directoryInfo.FullName;
         }
 
-        public DirectoryItemViewModel(bool addDummy, DirectoryInfo driectoryInfo, DirectoryItemViewModel parentDirectory, IncludeExcludeEntryType includeExcludeEntryType, TreeViewItemType treeViewItemType) : this(addDummy, driectoryInfo, includeExcludeEntryType, treeViewItemType)
+        public DirectoryItemViewModel(bool addDummy, DirectoryInfo directoryInfo, DirectoryItemViewModel parentDirectory, IncludeExcludeEntryType includeExcludeEntryType, TreeViewItemType treeViewItemType) : this(addDummy, directoryInfo, includeExcludeEntryType, treeViewItemType)
         {
             ParentDirectory = parentDirectory;
         }

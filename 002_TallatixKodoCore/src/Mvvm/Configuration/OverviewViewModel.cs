@@ -209,7 +209,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     // and the panel stays disabled.
                     OnProtectedStatusChange(ProtectionState.ProtectedDisable);
                     accessRemote.Connect();
-                    var pausingTimeInMiliseconds = 0;
+                    var pausingTimeInMilliseconds = 0;
                     if (SelectedTime == -1)
                     {
                         // -1 is the choice that pauses until the next restart; int.MaxValue
@@ -223,11 +223,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     {
                         // SelectedTime is in minutes; 15 becomes 15 * 1000 * 60 = 900000 ms. This
                         // is int arithmetic, so a value above 35791 minutes overflows.
-                        pausingTimeInMiliseconds = SelectedTime * 1000 * 60;
-                        accessRemote.PausingSendingFor(pausingTimeInMiliseconds);
+                        pausingTimeInMilliseconds = SelectedTime * 1000 * 60;
+                        accessRemote.PausingSendingFor(pausingTimeInMilliseconds);
                         // The end time is local wall-clock time shown as hours and minutes only. A
                         // pause that crosses midnight, or lasts over a day, gives no date.
-                        PanelText = Resources.DisabledUntil +" "+ DateTime.Now.AddMilliseconds(pausingTimeInMiliseconds).ToString("HH:mm");
+                        PanelText = Resources.DisabledUntil +" "+ DateTime.Now.AddMilliseconds(pausingTimeInMilliseconds).ToString("HH:mm");
                     }
                     IsKodoPaused = true;
                 }

@@ -19,7 +19,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 {
     public class SettingsViewModel : ViewModel
     {
-        private string _initiallLanguage = "";
+        private string _initialLanguage = "";
             
         private bool _isChangeEncryptionPasswordDialogBoxOpen;
         
@@ -29,7 +29,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         private bool _isEnableEncryptionWarningDialogBoxOpen;
 
-        private bool _isEncriptionInfoIsValid;
+        private bool _isEncryptionInfoValid;
         
         private bool _isEncryptionAllowed;
 
@@ -49,7 +49,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         private string _kodoServer;
 
-        private string _initiallServerAdres = "";
+        private string _initialServerAddress = "";
 
         private ObservableCollection<string> _languagetList;
 
@@ -79,7 +79,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         
         private bool _currentEncryptionState;
 
-        private string _errorPaswordText;
+        private string _errorPasswordText;
         
         private bool _passwordValid;
 
@@ -90,7 +90,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         public SettingsViewModel(string kodoServer)
         {
             KodoServer = kodoServer;
-            _initiallServerAdres = kodoServer;
+            _initialServerAddress = kodoServer;
             LanguagetList = new ObservableCollection<string>();
 
             foreach(string languageName in LocalizationHelper.GetLanguageList())
@@ -132,10 +132,10 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         
         public string ErrorPassowrdText
         {
-            get => _errorPaswordText;
+            get => _errorPasswordText;
             set
             {
-                _errorPaswordText = value;
+                _errorPasswordText = value;
                 RaisePropertyChanged("ErrorPassowrdText");
             }
         }
@@ -204,7 +204,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             }
         }
 
-        public bool IsEncryptedEnable => IsEncriptionInfoIsValid && IsEncryptionAllowed;
+        public bool IsEncryptedEnable => IsEncryptionInfoValid && IsEncryptionAllowed;
 
         public bool IsEncryptionPasswordChangedConfirmationDialogBoxOpen
         {
@@ -508,15 +508,15 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         /// </summary>
         private bool IsEmptyPasswordState => CurrentEncryptionState && UseEncryption && IsOldPasswordEmpty == true;
 
-        private bool IsEncriptionInfoIsValid
+        private bool IsEncryptionInfoValid
         {
             get
             {
-                return _isEncriptionInfoIsValid;
+                return _isEncryptionInfoValid;
             }
             set
             {
-                _isEncriptionInfoIsValid = value;
+                _isEncryptionInfoValid = value;
                 RaisePropertyChanged("IsEncryptedEnable");
             }
         }
@@ -567,7 +567,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         private void OnChangeLanguageCancel()
         {
             IsLanguageChangeDialogBoxOpen = false;
-            int index = LocalizationHelper.ShortcutToIndex(_initiallLanguage);
+            int index = LocalizationHelper.ShortcutToIndex(_initialLanguage);
             SelectedLanguageIndex = index;
         }
 
@@ -709,9 +709,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     LoginToKodoServer(KodoServer);
                     // Updated after the login attempt so that Save does not send the same server
                     // again.
-                    _initiallServerAdres = KodoServer;
-                    _initiallLanguage = api.GetKodoLanguage();
-                    SelectedLanguageIndex = LocalizationHelper.ShortcutToIndex(_initiallLanguage);
+                    _initialServerAddress = KodoServer;
+                    _initialLanguage = api.GetKodoLanguage();
+                    SelectedLanguageIndex = LocalizationHelper.ShortcutToIndex(_initialLanguage);
                     var settings = api.GetClientSettings();
                     if (settings != null)
                     {
@@ -838,21 +838,21 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     api.Connect();
 
-                    _initiallLanguage = api.GetKodoLanguage();
-                    SelectedLanguageIndex = LocalizationHelper.ShortcutToIndex(_initiallLanguage);
+                    _initialLanguage = api.GetKodoLanguage();
+                    SelectedLanguageIndex = LocalizationHelper.ShortcutToIndex(_initialLanguage);
 
                     SaveEncryptionSettingsResultText = "";
-                    EncryptionInfo encriptionInfo = api.IsEncriptionEnable();
-                    IsEncriptionInfoIsValid = encriptionInfo.IsValid;
+                    EncryptionInfo encryptionInfo = api.IsEncriptionEnable();
+                    IsEncryptionInfoValid = encryptionInfo.IsValid;
 
                     // When the service reports invalid info, encryption is shown as off and not
                     // allowed, so no encryption state transition applies.
-                    if (encriptionInfo.IsValid)
+                    if (encryptionInfo.IsValid)
                     {
-                        CurrentEncryptionState = encriptionInfo.UseEncryption;
-                        UseEncryption = encriptionInfo.UseEncryption;
-                        IsEncryptionAllowed = encriptionInfo.EncryptionAllowed;
-                        IsOldPasswordEmpty = encriptionInfo.EmptyEncryptionPassword;
+                        CurrentEncryptionState = encryptionInfo.UseEncryption;
+                        UseEncryption = encryptionInfo.UseEncryption;
+                        IsEncryptionAllowed = encryptionInfo.EncryptionAllowed;
+                        IsOldPasswordEmpty = encryptionInfo.EmptyEncryptionPassword;
                         Password = Encryption.ToSecureString("");
                         PasswordConfirm = Encryption.ToSecureString("");
                         PasswordOld = Encryption.ToSecureString("");
@@ -893,7 +893,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             }
             catch (Exception ex)
             {
-                IsEncriptionInfoIsValid = false;
+                IsEncryptionInfoValid = false;
                 Log.Error(ex, "SettingsViewModel - OnInit threw an exception");
             }
             finally
@@ -925,7 +925,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
                             // The server is changed and logged in again only when the address differs,
                             // ignoring case.
-                            if (!KodoServer.Equals(_initiallServerAdres, StringComparison.InvariantCultureIgnoreCase))
+                            if (!KodoServer.Equals(_initialServerAddress, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 api.ChangeServer(KodoServer);
                                 LoginToKodoServer(KodoServer);
@@ -952,7 +952,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     }
 
                     string language = LocalizationHelper.IndexToShortcut(SelectedLanguageIndex);
-                    if (!_initiallLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase))
+                    if (!_initialLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsLanguageChangeDialogBoxOpen = true;
                     }
