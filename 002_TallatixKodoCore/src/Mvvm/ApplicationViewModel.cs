@@ -32,7 +32,7 @@ namespace Tallatix.Kodo.Core.Mvvm
         /// Close window emitter
         /// </summary>
         public event Action CloseWindow;
-        private DateTime _nextserviceErrorLog = DateTime.MinValue;
+        private DateTime _nextServiceErrorLog = DateTime.MinValue;
         private SettingsViewModel _settingsViewModel;
         private UpgradeViewModel _upgradeViewModel;
         private string _userName;
@@ -189,7 +189,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                         pendingData.NotificationType == NotificationType.EncryptionPoliceConflict)
                     {
                         ShowWindow();
-                        ShowSettingsview();
+                        ShowSettingsView();
                         NotificationReceived(pendingData);
                         return;
                     }
@@ -257,10 +257,10 @@ namespace Tallatix.Kodo.Core.Mvvm
                 // falls through to the outage handling below.
                 if (ex is EndpointNotFoundException || ex is CommunicationObjectFaultedException)
                 {
-                    if (DateTime.Now > _nextserviceErrorLog)
+                    if (DateTime.Now > _nextServiceErrorLog)
                     {
                         Log.Error("!!! Kodo Service is not available !!!");
-                        _nextserviceErrorLog = DateTime.Now.AddMinutes(15);
+                        _nextServiceErrorLog = DateTime.Now.AddMinutes(15);
                     }
                 }
 
@@ -410,7 +410,7 @@ namespace Tallatix.Kodo.Core.Mvvm
             CurrentViewIndex = ViewType.OverviewViewType;
         }
 
-        protected void ShowSettingsview()
+        protected void ShowSettingsView()
         {
             if (SettingsViewModel != null && CurrentViewIndex != ViewType.SettingsViewType)
                 CurrentViewIndex = ViewType.SettingsViewType;

@@ -20,7 +20,7 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         private string _errorPasswordText = "";
 
-        private bool _ErrorPassowrdTextVisible;
+        private bool _errorPasswordTextVisible;
 
         private bool _isPasswordValid;
 
@@ -40,16 +40,16 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         private bool _useUppercaseLetters;
 
-        private PasswordPolicyResult PasswordPolicy;
+        private PasswordPolicyResult _passwordPolicy;
 
-        private string ServerAddress;
+        private string _serverAddress;
 
-        private string UserName;
+        private string _userName;
 
         public SetPasswordViewModel(string userName, string serverAddress)
         {
-            UserName = userName;
-            ServerAddress = serverAddress;
+            _userName = userName;
+            _serverAddress = serverAddress;
             ConfirmCommand = new RelayCommand(OnConfirm);
         }
 
@@ -57,23 +57,23 @@ namespace Tallatix.Kodo.Core.Mvvm
         {
             try
             {
-                if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(ServerAddress))
+                if (!string.IsNullOrEmpty(_userName) && !string.IsNullOrEmpty(_serverAddress))
                 {
                     using (var api = new ApiProxyService())
                     {
                         api.Connect();
 
-                        PasswordPolicy = api.GetPasswordPolicy(ServerAddress, UserName);
+                        _passwordPolicy = api.GetPasswordPolicy(_serverAddress, _userName);
 
-                        if (PasswordPolicy != null)
+                        if (_passwordPolicy != null)
                         {
-                            MinimumCharacters = PasswordPolicy.MinPasswordLength;
+                            MinimumCharacters = _passwordPolicy.MinPasswordLength;
                        
                             IsUseAtLeastNCharactersVisible = true;
-                            UseLowercaseLetters = PasswordPolicy.UseLowerCaseLetters;
-                            UseNumbers = PasswordPolicy.UseNumbers;
-                            UseSpecialCharacters = PasswordPolicy.UseSpecialCharacters;
-                            UseUppercaseLetters = PasswordPolicy.UseUpperCaseLetters;
+                            UseLowercaseLetters = _passwordPolicy.UseLowerCaseLetters;
+                            UseNumbers = _passwordPolicy.UseNumbers;
+                            UseSpecialCharacters = _passwordPolicy.UseSpecialCharacters;
+                            UseUppercaseLetters = _passwordPolicy.UseUpperCaseLetters;
                         }
                     }
                 }
@@ -194,10 +194,10 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         public bool ErrorPassowrdTextVisible
         {
-            get { return _ErrorPassowrdTextVisible; }
+            get { return _errorPasswordTextVisible; }
             set
             {
-                _ErrorPassowrdTextVisible = value;
+                _errorPasswordTextVisible = value;
                 RaisePropertyChanged("ErrorPassowrdTextVisible");
             }
         }
@@ -263,7 +263,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                         {
                             api.Connect();
 
-                            var response = api.SetPassword(ServerAddress, UserName, newPasswordString, false);
+                            var response = api.SetPassword(_serverAddress, _userName, newPasswordString, false);
                             if (response != null)
                             {
                                 if (response.ErrorCode == Services.Enums.KodoErrorCodes.OK)
@@ -325,7 +325,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                     return;
                 }
 
-                if (PasswordPolicy != null && !PasswordValidatorHelper.IsPasswordValid(passwordString, PasswordPolicy))
+                if (_passwordPolicy != null && !PasswordValidatorHelper.IsPasswordValid(passwordString, _passwordPolicy))
                 {
                     ErrorPassowrdTextVisible = true;
                     IsPasswordValid = false;

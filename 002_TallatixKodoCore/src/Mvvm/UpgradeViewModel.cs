@@ -29,7 +29,7 @@ namespace Tallatix.Kodo.Core.Mvvm
         private string _upgradeInfo;
 
         private string _versionAvailable;
-        private UpdateDTO updateDTO;
+        private UpdateDTO _updateDto;
 
         public UpgradeViewModel()
         {
@@ -51,9 +51,9 @@ namespace Tallatix.Kodo.Core.Mvvm
             {
                 _isUpdateAvailable = value;
                 RaisePropertyChanged("IsUpdateAvailable");
-                if (value && updateDTO != null)
+                if (value && _updateDto != null)
                 {
-                    UpgradeRequired?.Invoke(updateDTO.ForceInstallation);
+                    UpgradeRequired?.Invoke(_updateDto.ForceInstallation);
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace Tallatix.Kodo.Core.Mvvm
             try
             {
                 string args = "";
-                if (updateDTO!=null && updateDTO.ForceInstallation)
+                if (_updateDto!=null && _updateDto.ForceInstallation)
                 {
                     args = "ACTUALIZATION=KodoUpdate REBOOT=ReallySuppress /norestart /qn";
                 }
@@ -124,23 +124,23 @@ namespace Tallatix.Kodo.Core.Mvvm
                     {
                         api.Connect();
 
-                        updateDTO = api.IsUpdateRequired();
+                        _updateDto = api.IsUpdateRequired();
 
-                        if (updateDTO != null)
+                        if (_updateDto != null)
                         {
-                            _versionAvailable = updateDTO.Version;
+                            _versionAvailable = _updateDto.Version;
 
                             if (!string.IsNullOrEmpty(_versionAvailable))
                             {
                                 string destFile =
                                     Path.Combine(ApplicationConfigurationManager.AppData, "KodoUpdate.msi");
 
-                                if (api.DownloadPackage(_versionAvailable, destFile, updateDTO.ForceInstallation))
+                                if (api.DownloadPackage(_versionAvailable, destFile, _updateDto.ForceInstallation))
                                 {
                                     UpgradeInfo = string.Format(Resources.UpgradeInfo, _versionAvailable);
                                     IsUpdateAvailable = true;
 
-                                    if (updateDTO.ForceInstallation)
+                                    if (_updateDto.ForceInstallation)
                                     {
                                         StartForceUpgrade?.Invoke();
                                     }

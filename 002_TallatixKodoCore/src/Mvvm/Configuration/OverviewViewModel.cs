@@ -197,7 +197,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 ShowPolicyView();
         }
 
-        private  void PauseKodo(int SelectedTime)
+        private  void PauseKodo(int selectedTime)
         {
             try
             {
@@ -210,7 +210,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     OnProtectedStatusChange(ProtectionState.ProtectedDisable);
                     accessRemote.Connect();
                     var pausingTimeInMilliseconds = 0;
-                    if (SelectedTime == -1)
+                    if (selectedTime == -1)
                     {
                         // -1 is the choice that pauses until the next restart; int.MaxValue
                         // milliseconds stands for it instead of a duration.
@@ -221,9 +221,9 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     }
                     else
                     {
-                        // SelectedTime is in minutes; 15 becomes 15 * 1000 * 60 = 900000 ms. This
+                        // selectedTime is in minutes; 15 becomes 15 * 1000 * 60 = 900000 ms. This
                         // is int arithmetic, so a value above 35791 minutes overflows.
-                        pausingTimeInMilliseconds = SelectedTime * 1000 * 60;
+                        pausingTimeInMilliseconds = selectedTime * 1000 * 60;
                         accessRemote.PausingSendingFor(pausingTimeInMilliseconds);
                         // The end time is local wall-clock time shown as hours and minutes only. A
                         // pause that crosses midnight, or lasts over a day, gives no date.
@@ -234,7 +234,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
             }
             catch (Exception exception)
             {
-                Log.Debug("SelectedTime: {time}", SelectedTime);
+                Log.Debug("SelectedTime: {time}", selectedTime);
                 Log.Error(exception, "OverviewViewModel --- PauseKodo threw an exception");
             }
         }
