@@ -250,7 +250,7 @@ namespace Tallatix.Kodo.Core.Mvvm
         {
             try
             {
-                var task = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     try
                     {
@@ -269,8 +269,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                                 if (response.ErrorCode == Services.Enums.KodoErrorCodes.OK)
                                 {
 
-                                    var changeView = ReturnToLoginViev;
-                                    changeView?.Invoke("");
+                                    ReturnToLoginViev?.Invoke("");
                                 }
                                 else
                                 {

@@ -567,8 +567,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
         private void OnChangeLanguageCancel()
         {
             IsLanguageChangeDialogBoxOpen = false;
-            int index = LocalizationHelper.ShortcutToIndex(_initialLanguage);
-            SelectedLanguageIndex = index;
+            SelectedLanguageIndex = LocalizationHelper.ShortcutToIndex(_initialLanguage);
         }
 
         private void OnChangeLanguageConfirm()
@@ -747,9 +746,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
                         api.Connect();
 
-                        SetEncryptionSettingsResult result = new SetEncryptionSettingsResult();
-
-                        result = api.ResolvEncryptionPoliceConflict();
+                        SetEncryptionSettingsResult result = api.ResolvEncryptionPoliceConflict();
 
                         // On success the view is reloaded from the service; on failure the service
                         // detail is shown, or a generic message when it is null.
