@@ -271,7 +271,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 {
                     var directories =
                         includeExcludeDirectory.Path.Split(new[] { Path.DirectorySeparatorChar },
-                            StringSplitOptions.RemoveEmptyEntries).ToArray();
+                            StringSplitOptions.RemoveEmptyEntries);
 
                     // A path ending in a "\...\" segment stands for the folder plus all its
                     // subfolders.
