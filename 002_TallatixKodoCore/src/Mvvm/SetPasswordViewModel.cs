@@ -16,15 +16,15 @@ namespace Tallatix.Kodo.Core.Mvvm
 {
     public class SetPasswordViewModel : ViewModel
     {
-        public System.Action<string> ReturnToLoginViev;
+        public Action<string> ReturnToLoginViev;
 
-        private string _errorPassowrdText = "";
+        private string _errorPasswordText = "";
 
-        private bool _ErrorPassowrdTextVisible;
+        private bool _errorPasswordTextVisible;
 
         private bool _isPasswordValid;
 
-        private bool _isUseArLeastNCharactersVisible;
+        private bool _isUseAtLeastNCharactersVisible;
 
         private int _minimumCharacters = 1;
 
@@ -40,16 +40,16 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         private bool _useUppercaseLetters;
 
-        private PasswordPolicyResult PasswordPolicy;
+        private PasswordPolicyResult _passwordPolicy;
 
-        private string ServerAddress;
+        private string _serverAddress;
 
-        private string UserName;
+        private string _userName;
 
         public SetPasswordViewModel(string userName, string serverAddress)
         {
-            UserName = userName;
-            ServerAddress = serverAddress;
+            _userName = userName;
+            _serverAddress = serverAddress;
             ConfirmCommand = new RelayCommand(OnConfirm);
         }
 
@@ -57,23 +57,23 @@ namespace Tallatix.Kodo.Core.Mvvm
         {
             try
             {
-                if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(ServerAddress))
+                if (!string.IsNullOrEmpty(_userName) && !string.IsNullOrEmpty(_serverAddress))
                 {
                     using (var api = new ApiProxyService())
                     {
                         api.Connect();
 
-                        PasswordPolicy = api.GetPasswordPolicy(ServerAddress, UserName);
+                        _passwordPolicy = api.GetPasswordPolicy(_serverAddress, _userName);
 
-                        if (PasswordPolicy != null)
+                        if (_passwordPolicy != null)
                         {
-                            MinimumCharacters = PasswordPolicy.MinPasswordLength;
+                            MinimumCharacters = _passwordPolicy.MinPasswordLength;
                        
                             IsUseAtLeastNCharactersVisible = true;
-                            UseLowercaseLetters = PasswordPolicy.UseLowerCaseLetters;
-                            UseNumbers = PasswordPolicy.UseNumbers;
-                            UseSpecialCharacters = PasswordPolicy.UseSpecialCharacters;
-                            UseUppercaseLetters = PasswordPolicy.UseUpperCaseLetters;
+                            UseLowercaseLetters = _passwordPolicy.UseLowerCaseLetters;
+                            UseNumbers = _passwordPolicy.UseNumbers;
+                            UseSpecialCharacters = _passwordPolicy.UseSpecialCharacters;
+                            UseUppercaseLetters = _passwordPolicy.UseUpperCaseLetters;
                         }
                     }
                 }
@@ -86,10 +86,10 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         public bool IsUseAtLeastNCharactersVisible
         {
-            get { return _isUseArLeastNCharactersVisible; }
+            get { return _isUseAtLeastNCharactersVisible; }
             set
             {
-                _isUseArLeastNCharactersVisible = value;
+                _isUseAtLeastNCharactersVisible = value;
                 RaisePropertyChanged("IsUseAtLeastNCharactersVisible");
             }
         }
@@ -184,20 +184,20 @@ namespace Tallatix.Kodo.Core.Mvvm
 
         public string ErrorPassowrdText
         {
-            get { return _errorPassowrdText; }
+            get { return _errorPasswordText; }
             private set
             {
-                _errorPassowrdText = value;
+                _errorPasswordText = value;
                 RaisePropertyChanged("ErrorPassowrdText");
             }
         }
 
         public bool ErrorPassowrdTextVisible
         {
-            get { return _ErrorPassowrdTextVisible; }
+            get { return _errorPasswordTextVisible; }
             set
             {
-                _ErrorPassowrdTextVisible = value;
+                _errorPasswordTextVisible = value;
                 RaisePropertyChanged("ErrorPassowrdTextVisible");
             }
         }
@@ -250,7 +250,7 @@ namespace Tallatix.Kodo.Core.Mvvm
         {
             try
             {
-                var task = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     try
                     {
@@ -263,14 +263,13 @@ namespace Tallatix.Kodo.Core.Mvvm
                         {
                             api.Connect();
 
-                            var response = api.SetPassword(ServerAddress, UserName, newPasswordString, false);
+                            var response = api.SetPassword(_serverAddress, _userName, newPasswordString, false);
                             if (response != null)
                             {
                                 if (response.ErrorCode == Services.Enums.KodoErrorCodes.OK)
                                 {
 
-                                    var changeView = ReturnToLoginViev;
-                                    changeView?.Invoke("");
+                                    ReturnToLoginViev?.Invoke("");
                                 }
                                 else
                                 {
@@ -325,7 +324,7 @@ namespace Tallatix.Kodo.Core.Mvvm
                     return;
                 }
 
-                if (PasswordPolicy != null && !PasswordValidatorHelper.IsPasswordValid(passwordString, PasswordPolicy))
+                if (_passwordPolicy != null && !PasswordValidatorHelper.IsPasswordValid(passwordString, _passwordPolicy))
                 {
                     ErrorPassowrdTextVisible = true;
                     IsPasswordValid = false;
@@ -341,9 +340,9 @@ namespace Tallatix.Kodo.Core.Mvvm
                     return;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-               Serilog.Log.Error(ex, "ValidatePassword error:");
+               Log.Error(ex, "ValidatePassword error:");
             }
 
             IsPasswordValid = true;

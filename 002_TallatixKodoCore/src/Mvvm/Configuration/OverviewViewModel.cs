@@ -113,7 +113,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         // Protection-state changes can arrive off the UI thread, so bound
                         // properties are set on the dispatcher synchronously. Application.Current
                         // must exist when this runs.
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             CurrentState = status;
                             PanelText = Resources.YouAreProtected;
@@ -121,7 +121,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         });
                         break;
                     case  ProtectionState.ProtectedDisable:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             CurrentState = status;
                             PanelText = Resources.Disabled;
@@ -129,7 +129,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         });
                         break;
                     case  ProtectionState.UnProtected:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             IsKodoPaused = false;
                             CurrentState = status;
@@ -138,7 +138,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                         break;
 
                     case  ProtectionState.BackupInProgres:
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             IsKodoPaused = false;
                             CurrentState = status;
@@ -197,7 +197,7 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 ShowPolicyView();
         }
 
-        private  void PauseKodo(int SelectedTime)
+        private  void PauseKodo(int selectedTime)
         {
             try
             {
@@ -209,8 +209,8 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     // and the panel stays disabled.
                     OnProtectedStatusChange(ProtectionState.ProtectedDisable);
                     accessRemote.Connect();
-                    var pausingTimeInMiliseconds = 0;
-                    if (SelectedTime == -1)
+                    var pausingTimeInMilliseconds = 0;
+                    if (selectedTime == -1)
                     {
                         // -1 is the choice that pauses until the next restart; int.MaxValue
                         // milliseconds stands for it instead of a duration.
@@ -221,20 +221,20 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                     }
                     else
                     {
-                        // SelectedTime is in minutes; 15 becomes 15 * 1000 * 60 = 900000 ms. This
+                        // selectedTime is in minutes; 15 becomes 15 * 1000 * 60 = 900000 ms. This
                         // is int arithmetic, so a value above 35791 minutes overflows.
-                        pausingTimeInMiliseconds = SelectedTime * 1000 * 60;
-                        accessRemote.PausingSendingFor(pausingTimeInMiliseconds);
+                        pausingTimeInMilliseconds = selectedTime * 1000 * 60;
+                        accessRemote.PausingSendingFor(pausingTimeInMilliseconds);
                         // The end time is local wall-clock time shown as hours and minutes only. A
                         // pause that crosses midnight, or lasts over a day, gives no date.
-                        PanelText = Resources.DisabledUntil +" "+ DateTime.Now.AddMilliseconds(pausingTimeInMiliseconds).ToString("HH:mm");
+                        PanelText = Resources.DisabledUntil +" "+ DateTime.Now.AddMilliseconds(pausingTimeInMilliseconds).ToString("HH:mm");
                     }
                     IsKodoPaused = true;
                 }
             }
             catch (Exception exception)
             {
-                Log.Debug("SelectedTime: {time}", SelectedTime);
+                Log.Debug("SelectedTime: {time}", selectedTime);
                 Log.Error(exception, "OverviewViewModel --- PauseKodo threw an exception");
             }
         }
@@ -352,11 +352,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
                 // deduplicated size.
                 if (TotalDataDedup > 0)
                 {
-                    return System.Windows.Visibility.Visible;
+                    return Visibility.Visible;
                 }
                 else
                 {
-                    return System.Windows.Visibility.Collapsed;
+                    return Visibility.Collapsed;
                 }
             }
         }
@@ -604,11 +604,11 @@ namespace Tallatix.Kodo.Core.Mvvm.Configuration
 
         private long _totalFiles;
 
-        public System.Windows.Input.ICommand OnGoToPolicyView { get; set; }
+        public ICommand OnGoToPolicyView { get; set; }
 
-        public System.Windows.Input.ICommand OnPauseTimeSelected { get; set; }
+        public ICommand OnPauseTimeSelected { get; set; }
 
-        public System.Windows.Input.ICommand OnUnPause { get; set; }
+        public ICommand OnUnPause { get; set; }
 
         public Action ShowPolicyView;
     }
